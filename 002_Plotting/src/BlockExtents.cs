@@ -1,0 +1,397 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using System;
+
+
+namespace Plotting
+{
+    /// <summary>
+    /// Helpers that map points and extents from block definition space into the space of a block
+    /// reference, and find the largest rectangular frame inside a block.
+    /// </summary>
+    public static class BlockExtents
+    {
+        public static Point3d ToPoint3d(this Vector32 cps)
+        {
+
+            return new Point3d(cps.X(), cps.Y(), cps.Z());
+        }
+
+        public static Vector32 ToVector3(this Point3d at)
+        {
+            return new Vector32(at.X, at.Y, at.Z);
+        }
+
+        /// <summary>
+        /// Only the two corner points are transformed, so after a quarter turn they may swap.
+        /// Min/max rebuilds a valid box, and Z is flattened to 0.
+        /// </summary>
+        public static Extents3d TransformExtents(this Extents3d ext, BlockReference block)
+        {
+            var pMin = ext.MinPoint.ToVector3().TransformPoint(block).ToPoint3d();
+            var pMax = ext.MaxPoint.ToVector3().TransformPoint(block).ToPoint3d();
+            var minPoints = new Point3d(Math.Min(pMin.X, pMax.X), Math.Min(pMin.Y, pMax.Y), 0);
+            var MaxPoints = new Point3d(Math.Max(pMin.X, pMax.X), Math.Max(pMin.Y, pMax.Y), 0);
+            Extents3d extents3d = new Extents3d(minPoints, MaxPoints);
+            return extents3d;
+        }
+
+        /// <summary>
+        /// Scales the point per axis, then applies the block's quarter-turn rotation about its
+        /// insertion point. Angles between the quarter turns snap to the nearest one.
+        /// </summary>
+        public static Vector32 TransformPoint(this Vector32 cps, BlockReference block)
+        {
+            Scale3d ss = block.ScaleFactors;
+
+            var bkRelativityPoint = block.Position.ToVector3();
+
+
+            // Fallback origin: the block position scaled by the block's own scale factors. It is
+            // used only when the compound transform carries no translation.
+            Vector32 opbkRelativityPoint = new Vector32(bkRelativityPoint.X() * ss.X, bkRelativityPoint.Y() * ss.Y, bkRelativityPoint.Z() * ss.Z);
+
+            PlotQuality direction = block.GetRotation();
+            // A nonzero translation in CompoundObjectTransform replaces the scaled position as the
+            // origin.
+            Vector3d pppp1 = block.CompoundObjectTransform == new Matrix3d() ? new Matrix3d().Translation : block.CompoundObjectTransform.Translation;
+
+            if (pppp1 != new Vector3d())
+            {
+                opbkRelativityPoint = new Vector32(pppp1.X, pppp1.Y, pppp1.Z);
+            }
+            Vector32 first = new Vector32(cps.X() * ss.X, cps.Y() * ss.Y, cps.Z() * ss.Z);
+
+            // With rotation Draft (0°) or any other value, the result is just scaled point plus
+            // origin.
+            Vector32 first1 = first + opbkRelativityPoint;
+            if (direction == PlotQuality.Normal)
+            {
+                // 90°: (x, y) maps to (-y, x). For example, with origin (10,0) and scaled point
+                // (2,3), the result is (7,2,z).
+                first1 = new Vector32(opbkRelativityPoint.X() - first.Y(), opbkRelativityPoint.Y() + first.X(), first.Z());
+            }
+            else if (direction == PlotQuality.High)
+            {
+                // 180°: (x, y) maps to (-x, -y).
+                first1 = new Vector32(opbkRelativityPoint.X() - first.X(), opbkRelativityPoint.Y() - first.Y(), first.Z());
+            }
+            else if (direction == PlotQuality.Best)
+            {
+                // 270°: (x, y) maps to (y, -x).
+                first1 = new Vector32(opbkRelativityPoint.X() + first.Y(), opbkRelativityPoint.Y() - first.X(), first.Z());
+            }
+            return first1;
+        }
+
+        /// <summary>
+        /// Returns the largest axis-aligned frame found among rectangular polylines, nested blocks
+        /// down to three levels deep, and a box formed by outermost horizontal and vertical lines.
+        /// Returns null if none is found. The result is in the space of br.
+        /// </summary>
+        public static Extents3d? GetLargestBlockExtents(BlockReference br, Transaction transaction, int depth)
+        {
+            double iArea = 0.0;
+            double hi = 0;
+            double vi = 0;
+            Extents3d? extMax = null;
+            Extents3d ext = new Extents3d();
+            double h = 0;
+            double v = 0;
+            Segment[] Ps = new Segment[4];
+            // A reference without a definition has nothing to scan.
+            if (br.BlockTableRecord == ObjectId.Null)
+            {
+                return null;
+            }
+            BlockTableRecord btr = transaction.GetObject(br.BlockTableRecord,
+            OpenMode.ForRead) as BlockTableRecord;
+
+            foreach (ObjectId id in btr)
+            {
+                DBObject dbObject = transaction.GetObject(id,
+            OpenMode.ForRead, false, true);
+                if (dbObject is Polyline)
+                {
+                    Polyline polyline = dbObject as Polyline;
+                    // A closed rectangle has 4 vertices, or 5 when the first vertex is repeated as
+                    // the last.
+                    if (polyline is not null && polyline.Visible && !polyline.IsErased && polyline.NumberOfVertices >= 4 && polyline.NumberOfVertices <= 5)
+                    {
+                        bool isRectangle = false;
+                        int index = 0;
+
+                        Point3d[] corners = new Point3d[] { Point3d.Origin, Point3d.Origin, Point3d.Origin, Point3d.Origin };
+                        corners[0] = polyline.GetPoint3dAt(0);
+                        Point3d point = Point3d.Origin;
+                        // Walks the vertices with a 1-unit tolerance. A step that moves in both X
+                        // and Y is a diagonal, so it rejects the shape. A step that moves in one
+                        // axis records a new corner. Reaching the fourth corner marks the shape as
+                        // a rectangle.
+                        for (int i = 1; i < polyline.NumberOfVertices; i++)
+                        {
+                            point = polyline.GetPoint3dAt(i);
+
+                            if (Math.Abs(point.X - corners[index].X) < 1 && Math.Abs(point.Y - corners[index].Y) < 1)
+                            {
+                                continue;
+                            }
+                            else if (Math.Abs(point.X - corners[index].X) >= 1 && Math.Abs(point.Y - corners[index].Y) >= 1)
+                            {
+                                isRectangle = false;
+                                break;
+                            }
+                            else
+                            {
+                                index++;
+                                if (index == corners.Length)
+                                {
+                                    index = 0;
+                                }
+                                corners[index] = point;
+                                if (index == corners.Length - 1)
+                                {
+                                    isRectangle = true;
+                                }
+                            }
+
+                        }
+                        if (!isRectangle)
+                        {
+                            continue;
+                        }
+
+                        // The axis-aligned bounding box of the four corners, in block definition
+                        // space.
+                        var pMin = new Point3d(Math.Min(Math.Min(Math.Min(corners[0].X, corners[1].X), corners[2].X), corners[3].X),
+                            Math.Min(Math.Min(Math.Min(corners[0].Y, corners[1].Y), corners[2].Y), corners[3].Y),
+                            Math.Min(Math.Min(Math.Min(corners[0].Z, corners[1].Z), corners[2].Z), corners[3].Z));
+                        var pMax = new Point3d(Math.Max(Math.Max(Math.Max(corners[0].X, corners[1].X), corners[2].X), corners[3].X),
+                            Math.Max(Math.Max(Math.Max(corners[0].Y, corners[1].Y), corners[2].Y), corners[3].Y),
+                            Math.Max(Math.Max(Math.Max(corners[0].Z, corners[1].Z), corners[2].Z), corners[3].Z));
+
+                        Vector32 p1 = pMin.ToVector3();
+                        Vector32 p2 = pMax.ToVector3();
+                        var pMin3 = p1.TransformPoint(br);
+                        var pMax3 = p2.TransformPoint(br);
+                        ext = new Extents3d(new Point3d(Math.Min(pMin3.X(), pMax3.X()), Math.Min(pMin3.Y(), pMax3.Y()), 0), new Point3d(Math.Max(pMin3.X(), pMax3.X()), Math.Max(pMin3.Y(), pMax3.Y()), 0));
+                        double area = (ext.MaxPoint.X - ext.MinPoint.X) * (ext.MaxPoint.Y - ext.MinPoint.Y);
+                        if (area > iArea)
+                        {
+                            iArea = area;
+                            extMax = ext;
+                        }
+                    }
+
+                }
+                else if (dbObject is Autodesk.AutoCAD.DatabaseServices.Line)
+                {
+
+                    Autodesk.AutoCAD.DatabaseServices.Line li = dbObject as Autodesk.AutoCAD.DatabaseServices.Line;
+                    if (li.Visible && !li.IsErased)
+                    {
+                        Segment lineSegment = new Segment();
+                        lineSegment.Start(li.StartPoint.ToVector3().TransformPoint(br));
+                        lineSegment.End(li.EndPoint.ToVector3().TransformPoint(br));
+                        Segment segment = lineSegment;
+                        // Exact equality on X means a vertical line. Ps[0] keeps the leftmost and
+                        // Ps[2] the rightmost of the longest vertical lines seen so far.
+                        if (segment.Start().X() == segment.End().X())
+                        {
+                            vi = Math.Abs(segment.Start().Y() - segment.End().Y());
+                            v = ((vi > v) ? vi : v);
+                            // The first vertical line seeds both sides. Separate copies are made
+                            // so that later updates to one side do not move the other.
+                            if (Ps[0] == null)
+                            {
+
+                                Segment left = new Segment();
+                                left.Start(segment.Start());
+                                left.End(segment.End());
+                                Ps[0] = left;
+                                Segment right = new Segment();
+                                right.Start(segment.Start());
+                                right.End(segment.End());
+                                Ps[2] = right;
+                            }
+                            else
+                            {
+                                var f0 = Math.Abs(Ps[0].Start().Y() - Ps[0].End().Y());
+                                var f2 = Math.Abs(Ps[2].Start().Y() - Ps[2].End().Y());
+                                if (vi >= f0)
+                                {
+                                    if (segment.Start().X() <= Ps[0].Start().X())
+                                    {
+                                        Ps[0].Start(segment.Start());
+                                        Ps[0].End(segment.End());
+                                    }
+
+                                }
+                                if (vi >= f2)
+                                {
+                                    if (segment.Start().X() >= Ps[2].Start().X())
+                                    {
+                                        Ps[2].Start(segment.Start());
+                                        Ps[2].End(segment.End());
+                                    }
+                                }
+                            }
+
+                        }
+
+                        else if (segment.Start().Y() == segment.End().Y())
+                        {
+                            hi = Math.Abs(segment.Start().X() - segment.End().X());
+                            h = ((hi > h) ? hi : h);
+                            if (Ps[1] == null)
+                            {
+                                Segment p3 = new Segment();
+
+                                p3.Start(segment.Start());
+                                p3.End(segment.End());
+                                Ps[1] = p3;
+                                Segment p4 = new Segment();
+
+                                p4.Start(segment.Start());
+                                p4.End(segment.End());
+                                Ps[3] = p4;
+                            }
+                            else
+                            {
+                                var f1 = Math.Abs(Ps[1].Start().X() - Ps[1].End().X());
+                                var f3 = Math.Abs(Ps[3].Start().X() - Ps[3].End().X());
+                                if (hi >= f1)
+                                {
+                                    if (segment.Start().Y() >= Ps[1].Start().Y())
+                                    {
+                                        Ps[1].Start(segment.Start());
+                                        Ps[1].End(segment.End());
+                                    }
+
+                                }
+                                if (hi >= f3)
+                                {
+                                    if (segment.Start().Y() <= Ps[3].Start().Y())
+                                    {
+                                        Ps[3].Start(segment.Start());
+                                        Ps[3].End(segment.End());
+                                    }
+                                }
+                            }
+
+                        }
+
+                    }
+                }
+
+
+
+                // Recursion stops after depth 3, which limits cost and guards against deeply
+                // nested blocks.
+                if (depth >= 0 && depth < 3 && dbObject is BlockReference)
+                {
+
+                    BlockReference bRef = dbObject as BlockReference;
+
+                    //check that the block reference is visible
+                    if (bRef.Visible && !bRef.IsErased)
+                    {
+
+                        //get the extents of the block reference
+                        Extents3d? blkExt = GetLargestBlockExtents(dbObject as BlockReference, transaction, depth + 1);
+                        if (blkExt != null)
+                        {
+                            // The child result is already in the nested reference's space, so it
+                            // is mapped once more, into br's space.
+                            blkExt = blkExt.Value.TransformExtents(br);
+                            double area = (blkExt.Value.MaxPoint.X - blkExt.Value.MinPoint.X) * (blkExt.Value.MaxPoint.Y - blkExt.Value.MinPoint.Y);
+
+                            if (area > iArea)
+                            {
+                                iArea = area;
+                                extMax = blkExt;
+
+                            }
+                        }
+
+                    }
+                }
+            }
+            // h and v being greater than zero guarantees that Ps holds all four sides. The line
+            // box is tried only if it is at least as wide and tall as the current best.
+            if (h > 0 && v > 0)
+            {
+
+                if (extMax == null || (h >= Math.Abs(extMax.Value.MaxPoint.X - extMax.Value.MinPoint.X) && v >= Math.Abs(extMax.Value.MaxPoint.Y - extMax.Value.MinPoint.Y)))
+                {
+                    // Eight endpoints, two per side, ordered around the box: left, top, right,
+                    // bottom.
+                    var point3ds = new[] {
+                    new Point3d(Ps[0].Start().X(), Math.Min(Ps[0].Start().Y(), Ps[0].End().Y()), 0), new Point3d(Ps[0].Start().X(), Math.Max(Ps[0].Start().Y(), Ps[0].End().Y()), 0),
+                    new Point3d(Math.Min(Ps[1].Start().X(), Ps[1].End().X()), Ps[1].Start().Y(), 0), new Point3d(Math.Max(Ps[1].Start().X(), Ps[1].End().X()), Ps[1].Start().Y(), 0),
+                    new Point3d(Ps[2].Start().X(), Math.Max(Ps[2].Start().Y(), Ps[2].End().Y()), 0), new Point3d(Ps[2].Start().X(), Math.Min(Ps[2].Start().Y(), Ps[2].End().Y()), 0),
+                    new Point3d(Math.Max(Ps[3].Start().X(), Ps[3].End().X()), Ps[3].Start().Y(), 0), new Point3d(Math.Min(Ps[3].Start().X(), Ps[3].End().X()), Ps[3].Start().Y(), 0) };
+                    // Adjacent sides must meet within 1 unit at each corner; otherwise the lines
+                    // do not form a closed frame.
+                    if (point3ds[2].X <= point3ds[1].X + 1d
+                        && point3ds[1].Y >= point3ds[2].Y - 1d
+                        && point3ds[3].X >= point3ds[4].X - 1d
+                        && point3ds[4].Y >= point3ds[3].Y - 1d
+                        && point3ds[6].X >= point3ds[5].X - 1d
+                        && point3ds[5].Y <= point3ds[6].Y + 1d
+                        && point3ds[7].X <= point3ds[0].X + 1d
+                        && point3ds[0].Y <= point3ds[7].Y + 1d
+                        )
+                    {
+                        var ext1 = new Extents3d(new Point3d(point3ds[0].X, point3ds[7].Y, 0), new Point3d(point3ds[4].X, point3ds[3].Y, 0));
+
+
+                        double area = (ext1.MaxPoint.X - ext1.MinPoint.X) * (ext1.MaxPoint.Y - ext1.MinPoint.Y);
+                        if (area > iArea)
+                        {
+                            iArea = area;
+                            extMax = ext1;
+                        }
+                    }
+                }
+            }
+            return extMax;
+        }
+
+        /// <summary>
+        /// The same mapping as TransformPoint, except that the fallback origin uses the raw Point3d
+        /// position.
+        /// </summary>
+        public static Vector32 TransformOffset(Vector32 point, BlockReference block)
+        {
+            Scale3d ss = block.ScaleFactors;
+
+            var bkRelativityPoint = block.Position;
+            PlotQuality degree1234 = block.GetRotation();
+
+
+            Vector32 opbkRelativityPoint = new Vector32(bkRelativityPoint.X * ss.X, bkRelativityPoint.Y * ss.Y, bkRelativityPoint.Z * ss.Z);
+
+            Vector3d pppp1 = block.CompoundObjectTransform == new Matrix3d() ? new Matrix3d().Translation : block.CompoundObjectTransform.Translation;
+
+            if (pppp1 != new Vector3d()) opbkRelativityPoint = new Vector32(pppp1.X, pppp1.Y, pppp1.Z);
+            Vector32 first = new Vector32(point.X() * ss.X, point.Y() * ss.Y, point.Z() * ss.Z);
+
+            Vector32 first1 = first + opbkRelativityPoint;
+            if (degree1234 == PlotQuality.Normal)
+            {
+                first1 = new Vector32(opbkRelativityPoint.X() - first.Y(), opbkRelativityPoint.Y() + first.X(), first.Z());
+            }
+            else if (degree1234 == PlotQuality.High)
+            {
+                first1 = new Vector32(opbkRelativityPoint.X() - first.X(), opbkRelativityPoint.Y() - first.Y(), first.Z());
+            }
+            else if (degree1234 == PlotQuality.Best)
+            {
+                first1 = new Vector32(opbkRelativityPoint.X() + first.Y(), opbkRelativityPoint.Y() - first.X(), first.Z());
+
+            }
+            return first1;
+        }
+    }
+}

@@ -1,0 +1,628 @@
+using System;
+using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using EplotPlugin_Cad_Core;
+using EplotPlugin_Cad_Core.Design;
+
+namespace Plotting
+{
+    /// <summary>
+    /// This wraps nullable extents so that they can be passed and updated by reference. Null means
+    /// no frame has been found.
+    /// </summary>
+    public class ExtentsHolder
+    {
+        private Extents3d? MyExtents;
+        public Extents3d? Extents
+        {
+            get
+            {
+                return MyExtents;
+            }
+            set
+            {
+                MyExtents = value;
+            }
+        }
+        public ExtentsHolder(Extents3d? extents)
+        {
+            MyExtents = extents;
+        }
+    }
+    internal static class ExtentsHelper
+    {
+
+        /// <summary>
+        /// 判断是否是规则的矩形
+        /// </summary>
+        /// <returns>是否为与坐标轴对齐的矩形</returns>
+        internal static bool IsAxisAlignedRectangle(Polyline poly)
+        {
+            if (poly == null)
+            {
+                return false;
+            }
+            // An edge counts as axis-parallel when its unit direction is within 1 degree of an
+            // axis. That is, the absolute dot product exceeds cos(1°), about 0.99985.
+            double cosTolerance = Math.Cos(1 * Math.PI / 180); // 1度的余弦值
+            int n = poly.NumberOfVertices;
+
+            // 检查是否有足够的顶点形成一个矩形
+            if (n < 4)
+            {
+                return false;
+            }
+
+            // 检查每段是否为直线（无凸度）
+            for (int i = 0; i < n; i++)
+            {
+                // Any bulge means an arc segment, so the shape cannot be a rectangle.
+                if (Math.Abs(poly.GetBulgeAt(i)) > 0.00000001)
+                {
+                    return false;
+                }
+            }
+
+            // 检查边是否平行于坐标轴
+            List<double> xpos = new List<double>();
+            List<double> ypos = new List<double>();
+            for (int i = 0; i < n; i++)
+            {
+                Point2d point = poly.GetPoint2dAt(i);
+                xpos.Add(point.X);
+                ypos.Add(point.Y);
+            }
+            // 检查x数组
+            List<double> xs = GetArrys(xpos);
+            List<double> ys = GetArrys(ypos);
+            // Exactly two distinct X levels and two distinct Y levels are required. This rejects
+            // L-shapes and stepped outlines even when every edge is axis-aligned.
+            if (xs.Count != 2)
+            {
+                return false;
+            }
+            if (ys.Count != 2)
+            {
+                return false;
+            }
+
+
+            for (int i = 0; i < n - 1; i++)
+            {
+                Point2d p1 = poly.GetPoint2dAt(i);
+                Point2d p2 = poly.GetPoint2dAt(i + 1);
+
+                Vector2d edge = p2 - p1;
+
+                // 跳过长度为0的边（重合的点）
+                if (edge.Length < 0.1)
+                    continue;
+
+                Vector2d normal = edge.GetNormal();
+
+                // 检查与X轴或Y轴的夹角（忽略180度旋转）
+                bool isXParallel = Math.Abs(normal.DotProduct(Vector2d.XAxis)) > cosTolerance;
+                bool isYParallel = Math.Abs(normal.DotProduct(Vector2d.YAxis)) > cosTolerance;
+                if (!isXParallel && !isYParallel)
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+        private static bool IsLiveEntity(BlockReference blockReference, Transaction tr)
+        {
+            if (blockReference == null)
+            {
+                return false;
+            }
+            if (blockReference.ExtensionDictionary.IsNull)
+            {
+                return false;
+            }
+            // This returns true only when the reference has an extension dictionary holding an
+            // ACAD_FILTER entry.
+            DBDictionary? dict = tr.GetObject(blockReference.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
+            if (dict == null)
+            {
+                return false;
+            }
+            return dict.Contains("ACAD_FILTER");
+        }
+        /// <summary>
+        /// This collapses a list of values into distinct levels within the tolerance. It sorts the
+        /// caller's list in place. Example: 0, 0.05, 10, 10.02 gives 0 and 10. Each level is
+        /// compared against the first value of its group, so a slow drift of 0.09 per step starts a
+        /// new level only after it passes 0.1. An empty input gives an empty list.
+        /// </summary>
+        static List<double> GetArrys(List<double> xpos, double error = 0.1)
+        {
+            List<double> result = new List<double>();
+            if (xpos.Count == 0)
+            {
+                // 处理空列表情况
+                return result;
+            }
+
+            // 排序列表以确保有序
+            xpos.Sort();
+
+            // 初始化结果列表
+            double currentX = xpos[0];
+            result.Add(currentX);
+
+            // 遍历列表中的每个元素
+            for (int i = 1; i < xpos.Count; i++)
+            {
+                if (Math.Abs(xpos[i] - currentX) > error)
+                {
+                    currentX = xpos[i];
+                    result.Add(currentX);
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// 是否是个图块垂直或是横向
+        /// </summary>
+        /// <param name="blockReference"></param>
+        /// <param name="tolerance"></param>
+        /// <returns></returns>
+        public static bool IsRightAngleRotated(BlockReference blockReference, double tolerance = 1E-06)
+        {
+            // Normalisation maps negative and multi-turn angles into 0 to 360. Example: -90
+            // degrees becomes 270. An angle just below 360, such as 359.9999999, is not matched
+            // against 0.
+            double angleInDegrees = blockReference.Rotation * (180.0 / Math.PI);
+
+            // 规范化角度到 0-360 度
+            angleInDegrees = (angleInDegrees % 360 + 360) % 360;
+
+            // 检查角度是否接近 0, 90, 180, 270 度
+            return Math.Abs(angleInDegrees - 0) < tolerance ||
+                   Math.Abs(angleInDegrees - 90) < tolerance ||
+                   Math.Abs(angleInDegrees - 180) < tolerance ||
+                   Math.Abs(angleInDegrees - 270) < tolerance;
+        }
+        /// <summary>
+        /// 检查实体是否在当前视图中可见（未关闭、未冻结）
+        /// </summary>
+        /// <param name="objId"></param>
+        /// <param name="tr"></param>
+        /// <returns></returns>
+        public static bool IsVisibleOnScreen(ObjectId objId, Transaction tr)
+        {
+            try
+            {
+                if (objId.IsNull || objId.IsErased)
+                {
+                    return false;
+                }
+                Entity entity = tr.GetObject(objId, OpenMode.ForRead) as Entity;
+                if (entity == null || entity.Visible == false)
+                {
+                    return false;
+                }
+
+                // 获取实体所在的图层
+                LayerTableRecord? layer = tr.GetObject(entity.LayerId, OpenMode.ForRead) as LayerTableRecord;
+                if (layer.IsOff || layer.IsFrozen)
+                {
+                    return false;
+                }
+
+                // 检查当前视口中被冻结的图层
+                Database db = objId.Database;
+                // Layers frozen only in the active viewport also hide the entity. This needs an
+                // open document for the entity's database.
+                ObjectId viewportId = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.GetDocument(db).Editor.ActiveViewportId;
+                if (!viewportId.IsNull)
+                {
+                    using (Viewport? viewport = tr.GetObject(viewportId, OpenMode.ForRead) as Viewport)
+                    {
+                        if (viewport != null)
+                        {
+                            ObjectIdCollection frozenLayers = viewport.GetFrozenLayers();
+                            if (frozenLayers != null)
+                            {
+                                foreach (object? frozenLayerId in frozenLayers)
+                                {
+                                    if ((ObjectId)frozenLayerId == entity.LayerId)
+                                    {
+                                        return false;
+                                    }
+                                }
+
+                            }
+                        }
+                    }
+                }
+
+
+
+                return true;
+            }
+            catch
+            {
+                // Any failure during the check counts as visible, so the entity stays a candidate.
+                return true;
+
+            }
+
+        }
+
+
+        /// <summary>
+        /// 检查是否位于忽略的图层
+        /// </summary>
+        /// <param name="objId"></param>
+        /// <param name="tr"></param>
+        /// <returns></returns>
+        public static bool IsIgnoredLayer(ObjectId objId, Transaction tr)
+        {
+            if (objId.IsNull || objId.IsErased)
+            {
+                // Null, erased or non-entity objects count as ignored, so callers skip them.
+                return true;
+            }
+            Entity Entity = tr.GetObject(objId, OpenMode.ForRead) as Entity;
+            if (Entity == null)
+            {
+                return true;
+            }
+            string layerName = Entity.Layer;
+
+            // Check if the layer name is in the ignore list
+            if (Singleton<Config>.Instance.IgnoreLayerNames != null && Singleton<Config>.Instance.IgnoreLayerNames.Contains(layerName))
+            {
+                return true;
+            }
+            return false;
+        }
+
+        internal static Extents3d? CalculateBlockExtents(BlockReference block, Transaction tr, int level)
+        {
+
+            double maxArea = 0;
+            Extents3d? result = null; ;
+            Extents3d Extents3d = new Extents3d();
+            // 用于存储每个方向上的最长线段
+            double maxX = 0;
+            double maxY = 0;
+            Segment2[] polylinesWidthSegments = new Segment2[4];
+
+
+            // 遍历图块定义
+            if (block.BlockTableRecord == ObjectId.Null)
+            {
+                return null;
+            }
+
+            using (BlockTableRecord blockDef = tr.GetObject(block.BlockTableRecord, OpenMode.ForRead, true, true) as BlockTableRecord)
+            {
+                foreach (ObjectId objId in blockDef)
+                {
+                    DBObject obj = tr.GetObject(objId, OpenMode.ForRead, true, true);
+                    //是否是实体
+                    if (obj != null && obj is Entity)
+                    {
+                        Entity entity = tr.GetObject(objId, OpenMode.ForRead) as Entity;
+                        //检查可见性 是否删除 是否在忽略图层 是否被冻结
+                        if (entity == null || entity.Visible == false || entity.IsErased == true || entity.Visible == false || IsIgnoredLayer(objId, tr) || !IsVisibleOnScreen(objId, tr))
+                        {
+                            continue;
+                        }
+
+                    }
+                    if (obj is Polyline)
+                    {
+                        Polyline? polyline = obj as Polyline;
+                        if (polyline.Visible && polyline.IsErased == false && IsAxisAlignedRectangle(polyline) == true)
+                        {
+                            bool isConnected = false;
+                            int index = 0;
+                            Point3d[] points = new Point3d[] { Point3d.Origin, 
+                                                               Point3d.Origin, 
+                                                                Point3d.Origin, 
+                                                                Point3d.Origin};
+                            points[0] = polyline.GetPoint3dAt(0);
+                            Point3d endPoint = Point3d.Origin;
+                            // This walks the vertices and keeps up to four distinct corners.
+                            // Points within 1 unit of the current corner are merged. A move along
+                            // only one axis starts the next corner. A diagonal move rejects the
+                            // polyline. The shape counts as connected only once the fourth corner
+                            // slot has been filled.
+                            for (int i = 1; i < polyline.NumberOfVertices; i++)
+                            {
+                                endPoint = polyline.GetPoint3dAt(i);
+                                //与当前角点距离小于1个单位的点视为同一点
+                                if (Math.Abs(endPoint.X - points[index].X) < 1 && Math.Abs(endPoint.Y - points[index].Y) < 1)
+                                {
+                                    continue;
+                                }
+                                //相邻角点只能在X轴或者Y轴一个方向上偏移
+                                else if (Math.Abs(endPoint.X - points[index].X) < 1 || Math.Abs(endPoint.Y - points[index].Y) < 1)
+                                {
+                                    index++;
+                                    // The corner index wraps to 0 after the fourth corner, so
+                                    // extra vertices overwrite earlier corners.
+                                    if (index == points.Length)
+                                    {
+                                        index = 0;
+                                    }
+                                    points[index] = endPoint;
+                                    if (index == points.Length - 1)
+                                    {
+                                        isConnected = true;
+                                    }
+                                }
+                                //只要不满足连接线的条件直接退出
+                                else
+                                {
+                                    isConnected = false;
+                                    break;
+                                }
+                            }
+                            //检查是否为连线的情况
+                            if (!isConnected)
+                            {
+                                continue;
+                            }
+                            //找到最小值 
+                            Point3d minPoint = new Point3d(Math.Min(Math.Min(Math.Min(points[0].X, points[1].X), points[2].X), points[3].X), Math.Min(Math.Min(Math.Min(points[0].Y, points[1].Y), points[2].Y), points[3].Y), Math.Min(Math.Min(Math.Min(points[0].Z, points[1].Z), points[2].Z), points[3].Z));
+                            //找到最大值
+                            Point3d maxPoint = new Point3d(Math.Max(Math.Max(Math.Max(points[0].X, points[1].X), points[2].X), points[3].X), Math.Max(Math.Max(Math.Max(points[0].Y, points[1].Y), points[2].Y), points[3].Y), Math.Max(Math.Max(Math.Max(points[0].Z, points[1].Z), points[2].Z), points[3].Z));
+                            //通过图块坐标点换算实际坐标点
+                            Vector3 realMinPoint = GeometryExtensions.ToVector(minPoint);
+                            Vector3 realMaxPoint = GeometryExtensions.ToVector(maxPoint);
+                            //计算出实际图块的偏移量
+                            Vector3 minPointTransform = TransformPoint(realMinPoint, block);
+                            Vector3 maxPointTransform = TransformPoint(realMaxPoint, block);
+                            //记录新的坐标
+                            Extents3d = new Extents3d(new Point3d(Math.Min(minPointTransform.X, maxPointTransform.X), Math.Min(minPointTransform.Y, maxPointTransform.Y), 0), new Point3d(Math.Max(minPointTransform.X, maxPointTransform.X), Math.Max(minPointTransform.Y, maxPointTransform.Y), 0));
+                            double area = (Extents3d.MaxPoint.X - Extents3d.MinPoint.X) * (Extents3d.MaxPoint.Y - Extents3d.MinPoint.Y);
+                            // Among all candidates, only a strictly larger area replaces the
+                            // result. On a tie the first one found is kept.
+                            if (area > maxArea)
+                            {
+                                maxArea = area;
+                                result = Extents3d;
+                            }
+                        }
+                    }
+                    else if (obj is Line)
+                    {
+
+                        Line? line = obj as Line;
+                        if (line.Visible && line.IsErased == false)
+                        {
+                            Segment2 newLine3d = new Segment2();
+                            // Line endpoints are converted to drawing coordinates before being
+                            // compared. Left, right, top and bottom therefore refer to the
+                            // drawing, not the block definition.
+                            newLine3d.Start = TransformPoint(GeometryExtensions.ToVector(line.StartPoint), block);
+                            newLine3d.End = TransformPoint(GeometryExtensions.ToVector(line.EndPoint), block);
+                            Segment2 nlewline = newLine3d;
+                            // 检查是否是垂直线
+                            if (nlewline.Start.X == nlewline.End.X)
+                            {
+                                double length = Math.Abs(nlewline.Start.Y - nlewline.End.Y);
+                                maxY = length > maxY ? length : maxY;
+
+                                // The first vertical line fills both the left and right slots, and
+                                // the first horizontal line fills both the top and bottom slots. A
+                                // later line replaces a slot only if it is at least as long and
+                                // lies no further inward.
+                                if (polylinesWidthSegments[0] == null)
+                                {
+                                    polylinesWidthSegments[0] = new Segment2() { Start = nlewline.Start, End = nlewline.End };
+                                    polylinesWidthSegments[2] = new Segment2() { Start = nlewline.Start, End = nlewline.End };
+                                }
+                                else
+                                {
+                                 
+                                    double lastLength = Math.Abs(polylinesWidthSegments[0].Start.Y - polylinesWidthSegments[0].End.Y);
+                                    double rightLength = Math.Abs(polylinesWidthSegments[2].Start.Y - polylinesWidthSegments[2].End.Y);
+                                    if (length >= lastLength)
+                                    {
+                                        if (nlewline.Start.X <= polylinesWidthSegments[0].Start.X)
+                                        {
+                                            polylinesWidthSegments[0].Start = nlewline.Start;
+                                            polylinesWidthSegments[0].End = nlewline.End;
+                                        }
+                                    }
+                                  
+                                     if (length >= rightLength)
+                                    {
+                                        if (nlewline.Start.X >= polylinesWidthSegments[2].Start.X)
+                                        {
+                                            polylinesWidthSegments[2].Start = nlewline.Start;
+                                            polylinesWidthSegments[2].End = nlewline.End;
+                                        }
+                                    }
+                                
+                                }
+                            }
+                            // 检查是否是水平线
+                            else if (nlewline.Start.Y == nlewline.End.Y)
+                            {
+                                double length = Math.Abs(nlewline.Start.X - nlewline.End.X);
+                                maxX = length > maxX ? length : maxX;
+
+
+                                if (polylinesWidthSegments[1] == null)
+                                {
+                                    polylinesWidthSegments[1] = new Segment2() { Start = nlewline.Start, End = nlewline.End };
+                                    polylinesWidthSegments[3] = new Segment2() { Start = nlewline.Start, End = nlewline.End };
+                                }
+                                else
+                                {
+                                    double top = Math.Abs(polylinesWidthSegments[1].Start.X - polylinesWidthSegments[1].End.X);
+                                    double bottom = Math.Abs(polylinesWidthSegments[3].Start.X - polylinesWidthSegments[3].End.X);
+                                    if (length >= top)
+                                    {
+                                        if (nlewline.Start.Y >= polylinesWidthSegments[1].Start.Y)
+                                        {
+                                            polylinesWidthSegments[1].Start = nlewline.Start;
+                                            polylinesWidthSegments[1].End = nlewline.End;
+                                        }
+
+                                    }
+                                   
+                                      if (length >= bottom)
+                                    {
+                                        if (nlewline.Start.Y <= polylinesWidthSegments[3].Start.Y)
+                                        {
+                                            polylinesWidthSegments[3].Start = nlewline.Start;
+                                            polylinesWidthSegments[3].End = nlewline.End;
+                                        }
+                                    }
+                                
+                                }
+                            }
+                        }
+                    }
+                    //嵌套图块的情况下，最大支持3层
+                    if (level >= 0 && level < 3 && obj is BlockReference)
+                    {
+                        //获取图块类
+                        BlockReference? block2 = obj as BlockReference;
+                        //检查图块的可见性、过滤器和旋转角度
+                        if (block2.Visible == false || block2.IsErased || IsLiveEntity(block2, tr) == true || IsRightAngleRotated(block2) == false)
+                        {
+                            continue;
+                        }
+                        Extents3d? Extents3d2 = CalculateBlockExtents(obj as BlockReference, tr, level + 1);
+                        //获取图块内图块的坐标
+                       
+                        if (Extents3d2.HasValue)
+                        {
+                            // The child's extents are already in its parent's space from the
+                            // recursive call. This applies the outer block's transform as well.
+                            Extents3d2 = GeometryExtensions.TransformExtents(Extents3d2.Value, block);
+                            //计算面积
+                            double areas = (Extents3d2.Value.MaxPoint.X - Extents3d2.Value.MinPoint.X) * (Extents3d2.Value.MaxPoint.Y - Extents3d2.Value.MinPoint.Y);
+                            //和最大面积对比
+                            if (areas > maxArea)
+                            {
+                                maxArea = areas;
+                                result = Extents3d2.Value;
+                            }
+                        }
+
+                    }
+                }
+            }
+
+
+            if (maxX > 0 && maxY > 0)
+            {
+                // The line-built frame is considered only when no candidate exists yet, or when
+                // the longest horizontal and vertical lines are at least as wide and as tall as
+                // the current best result. A frame made of lines can therefore replace a smaller
+                // polyline or nested-block frame, but it must still beat it on area.
+                if (result == null || maxX >= Math.Abs(result.Value.MaxPoint.X - result.Value.MinPoint.X) &&
+                    maxY >= Math.Abs(result.Value.MaxPoint.Y - result.Value.MinPoint.Y))
+                {
+                    // Slot order is left, top, right, bottom. Each slot contributes its two
+                    // endpoints, ordered so that consecutive pairs should be a shared corner when
+                    // the frame is closed.
+                    Vector3[] points = new Vector3[]{
+                                            new Vector3(polylinesWidthSegments[0].Start.X, Math.Min(polylinesWidthSegments[0].Start.Y, polylinesWidthSegments[0].End.Y),0),
+                                            new Vector3(polylinesWidthSegments[0].Start.X, Math.Max(polylinesWidthSegments[0].Start.Y, polylinesWidthSegments[0].End.Y),0),
+                                            new Vector3(Math.Min(polylinesWidthSegments[1].Start.X, polylinesWidthSegments[1].End.X), polylinesWidthSegments[1].Start.Y,0),
+                                            new Vector3(Math.Max(polylinesWidthSegments[1].Start.X, polylinesWidthSegments[1].End.X), polylinesWidthSegments[1].Start.Y,0),
+                                            new Vector3(polylinesWidthSegments[2].Start.X, Math.Max(polylinesWidthSegments[2].Start.Y, polylinesWidthSegments[2].End.Y),0),
+                                            new Vector3(polylinesWidthSegments[2].Start.X, Math.Min(polylinesWidthSegments[2].Start.Y, polylinesWidthSegments[2].End.Y),0),  
+                                            new Vector3(Math.Max(polylinesWidthSegments[3].Start.X, polylinesWidthSegments[3].End.X), polylinesWidthSegments[3].Start.Y,0),  
+                                            new Vector3(Math.Min(polylinesWidthSegments[3].Start.X, polylinesWidthSegments[3].End.X), polylinesWidthSegments[3].Start.Y ,0)  
+                                            };
+                    //比较每条线的连通性
+                    if (points[2].X <= points[1].X + 1 && points[1].Y >= points[2].Y - 1 &&
+                        points[3].X >= points[4].X - 1 && points[4].Y >= points[3].Y - 1
+                       && points[6].X >= points[5].X - 1 && points[5].Y <= points[6].Y + 1
+                       && points[7].X <= points[0].X + 1 && points[0].Y <= points[7].Y + 1)
+                    {
+                        // The frame spans from the left line's X and the bottom line's Y to the
+                        // right line's X and the top line's Y.
+                        Extents3d = new Extents3d(new Point3d(points[0].X, points[7].Y, 0), new Point3d(points[4].X, points[3].Y, 0));
+                        double areas = (Extents3d.MaxPoint.X - Extents3d.MinPoint.X) * (Extents3d.MaxPoint.Y - Extents3d.MinPoint.Y);
+                        if (areas > maxArea)
+                        {
+                            maxArea = areas;
+                            result = Extents3d;
+                        }
+                    }
+                }
+            }
+
+            return result;
+        }
+
+        public static Vector3 TransformPoint(Vector3 realmin, BlockReference blockReference)
+        {
+            Scale3d BlockScale = blockReference.ScaleFactors;
+
+            // Get block's insertion point
+            Vector3 insertionPoint = GeometryExtensions.ToVector(blockReference.Position);
+            // This fallback offset scales the insertion point itself, component by component, by
+            // the block's scale factors. Example: position (10, 20, 0) at scale 2 gives (20, 40,
+            // 0).
+            Vector3 BlockOffset = new Vector3(insertionPoint.X * BlockScale.X,
+            insertionPoint.Y * BlockScale.Y,
+            insertionPoint.Z * BlockScale.Z);
+
+            PlotStage rotation = BlockRotation.GetQuarterTurn(blockReference);
+            Matrix3d blockTransform = blockReference.CompoundObjectTransform;
+            Vector3d offset;
+            if (blockTransform != new Matrix3d())
+            {
+                offset = blockTransform.Translation;
+            }
+            else
+            {
+                offset = new Vector3d();
+            }
+
+            // A non-zero translation from CompoundObjectTransform replaces the scaled insertion
+            // point as the offset. The scaled insertion point is used only when that translation
+            // is zero or the matrix equals a default Matrix3d.
+            if (offset != new Vector3d())
+            {
+                BlockOffset = new Vector3(offset.X,
+                                           offset.Y,
+                                           offset.Z);
+
+            }
+
+            // Local coordinates are scaled per axis before rotation and offset. Negative scale
+            // factors therefore mirror the point here.
+            Vector3 minPointScaled = new Vector3(realmin.X * BlockScale.X,
+            realmin.Y * BlockScale.Y,
+            realmin.Z * BlockScale.Z);
+            Vector3 transformPoint = minPointScaled + BlockOffset;
+            if (rotation == PlotStage.Begun)
+            {
+                // A quarter-turn result of Begun maps the scaled local point (x, y) to (ox - y, oy
+                // + x). Example: the offset is (100, 50) and the scaled point is (10, 20), so the
+                // result is (80, 60). Generate maps it to (ox - x, oy - y) and Generated to (ox +
+                // y, oy - x). Any other value keeps the plain sum.
+                transformPoint = new Vector3(BlockOffset.X - minPointScaled.Y, BlockOffset.Y + minPointScaled.X, minPointScaled.Z);
+            }
+            else if (rotation == PlotStage.Generate)
+            {
+                transformPoint = new Vector3(BlockOffset.X - minPointScaled.X, BlockOffset.Y - minPointScaled.Y, minPointScaled.Z);
+            }
+            else if (rotation == PlotStage.Generated)
+            {
+                transformPoint = new Vector3(BlockOffset.X + minPointScaled.Y, BlockOffset.Y - minPointScaled.X, minPointScaled.Z);
+            }
+
+            return transformPoint;
+        }
+    }
+}

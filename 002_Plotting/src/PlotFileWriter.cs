@@ -1,0 +1,89 @@
+using Autodesk.AutoCAD.PlottingServices;
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using EplotPlugin_Cad_Core.Common;
+using EplotPlugin_Cad_Core.Design;
+using EplotPlugin_Cad_Core.Interface.PlotStrategy.SubStrategy;
+
+namespace Plotting;
+
+/// <summary>
+/// 所有图纸 保存文件 文件生成策略
+/// </summary>
+public class PlotFileWriter : IFileGenerationStrategy
+{
+    /// <summary>
+    /// Plots one page of a layout to a file. The layout name doubles as the output file path, so
+    /// its folder must exist before the engine opens the document.
+    /// </summary>
+    public void FileGeneration(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
+    {
+        var pe = (PlotEngine)plotEngine;
+        var data1 = (PlotInfo)plotInfo;
+        var data2 = (PlotPageInfo)pageInfo;
+        // Path.GetDirectoryName returns null for a root path or a bare name without a folder.
+        var fileDir = Path.GetDirectoryName(layoutName);
+        if (!Directory.Exists(fileDir))
+        {
+            Directory.CreateDirectory(fileDir!);
+        }
+
+        // The engine calls must run in this order: each Begin before its matching End, and page
+        // before document.
+        try
+        {
+            // Passes one copy and plotToFile = true, with layoutName as the target file.
+            pe.BeginDocument(data1, path, null, 1, true, layoutName);
+            pe.BeginPage(data2, data1, true, null);
+            pe.BeginGenerateGraphics(null);
+            pe.EndGenerateGraphics(null);
+            pe.EndPage(null);
+            pe.EndDocument(null);
+            pe.EndPlot(null);
+        }
+        catch (Exception ex)
+        {
+           // Failures are logged by message only and not rethrown, so the caller cannot tell a
+           // failed page from a plotted one.
+           Singleton<Logger>.Instance.Error(ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Same sequence as FileGeneration, but the engine calls run on a thread-pool task. The folder
+    /// is still created on the calling thread first.
+    /// </summary>
+    public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
+    {
+        var pe = (PlotEngine)plotEngine;
+        var data1 = (PlotInfo)plotInfo;
+        var data2 = (PlotPageInfo)pageInfo;
+
+        var fileDir = Path.GetDirectoryName(layoutName);
+        if (!Directory.Exists(fileDir))
+        {
+            Directory.CreateDirectory(fileDir!);
+        }
+
+        try
+        {
+            // Exceptions from the task surface at this await and reach the catch below.
+            await Task.Run(() =>
+            {
+                pe.BeginDocument(data1, path, null, 1, true, layoutName);
+                pe.BeginPage(data2, data1, true, null);
+                pe.BeginGenerateGraphics(null);
+                pe.EndGenerateGraphics(null);
+                pe.EndPage(null);
+                pe.EndDocument(null);
+            }
+            );
+        }
+        catch (Exception ex)
+        {
+            Singleton<Logger>.Instance.Error(ex.Message);
+        }
+    }
+}

@@ -1,0 +1,73 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using Autodesk.AutoCAD.PlottingServices;
+using EplotPlugin_Cad_Core.Common;
+using EplotPlugin_Cad_Core.Design;
+using EplotPlugin_Cad_Core.Interface.PlotStrategy.SubStrategy;
+
+namespace Plotting;
+
+/// <summary>
+/// 全部图纸 不保存文件 文件生成策略
+/// </summary>
+internal class PlotNoFileWriter : IFileGenerationStrategy
+{
+    /// <summary>
+    /// Plots one page straight to the device; no output file or folder is involved.
+    /// </summary>
+    public void FileGeneration(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
+    {
+        var pe = (PlotEngine)plotEngine;
+        var data1 = (PlotInfo)plotInfo;
+        var data2 = (PlotPageInfo)pageInfo;
+
+        try
+        {
+            // plotToFile = false with an empty file name; the path is still passed as the document
+            // name.
+            pe.BeginDocument(data1, path, null, 1, false, "");
+            pe.BeginPage(data2, data1, true, null);
+            pe.BeginGenerateGraphics(null);
+            pe.EndGenerateGraphics(null);
+            pe.EndPage(null);
+            pe.EndDocument(null);
+            pe.EndPlot(null);
+        }
+        catch (Exception ex)
+        {
+           // Errors are logged and swallowed, so one failing page does not end the caller's loop.
+           Singleton<Logger>.Instance.Error(ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Runs the whole engine sequence, including EndPlot, on a thread-pool task.
+    /// </summary>
+    public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
+    {
+        var pe = (PlotEngine)plotEngine;
+        var data1 = (PlotInfo)plotInfo;
+        var data2 = (PlotPageInfo)pageInfo;
+
+        try
+        {
+            // The await brings task exceptions back into this method's catch.
+            await Task.Run(() =>
+                {
+                    pe.BeginDocument(data1, path, null, 1, false, "");
+                    pe.BeginPage(data2, data1, true, null);
+                    pe.BeginGenerateGraphics(null);
+                    pe.EndGenerateGraphics(null);
+                    pe.EndPage(null);
+                    pe.EndDocument(null);
+                    pe.EndPlot(null);
+                }
+            );
+        }
+        catch (Exception ex)
+        {
+            Singleton<Logger>.Instance.Error(ex.Message);
+        }
+    }
+}
