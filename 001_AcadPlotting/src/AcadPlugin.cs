@@ -17,6 +17,7 @@ using EplotPlugin_Cad_Core.Design;
 using EplotPlugin_Cad_Core.Interface;
 using EplotPlugin_Cad_ViewPlus.Common;
 using EplotPlugin_Cad_ViewPlus.UI.Other;
+using Plotting;
 
 namespace AcadPlotting
 {
@@ -24,7 +25,7 @@ namespace AcadPlotting
     /// AutoCAD plug-in entry point; startup steps are overridden here and driven by the
     /// EplotApplication base class.
     /// </summary>
-    public class AcadPlugin : EplotApplication, Autodesk.AutoCAD.Runtime.IExtensionApplication
+    public partial class AcadPlugin : EplotApplication, Autodesk.AutoCAD.Runtime.IExtensionApplication
     {
         public override void Initialize()
         {
@@ -42,7 +43,7 @@ namespace AcadPlotting
             // Must run after the write probe; the trusted-folder check below reads Config, so it
             // only sees loaded settings once the base startup has run.
             base.Initialize();
-            new TrustedFolderVerifier().VerifyTrustedFolder(Singleton<Config>.Instance.AutoLispSavePath);
+            new ToolboxLispHost().VerifyTrustedFolder(Singleton<Config>.Instance.AutoLispSavePath);
             // Fonts are replaced on every newly created document; Terminate removes this same
             // handler.
             Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.DocumentCreated += this.ReplaceCadFonts;
@@ -61,9 +62,9 @@ namespace AcadPlotting
             InvokeUiThreadService.RegisterFactory(new ViewInvokeUiThreadFactory(new EplotPlugin_Cad_ViewPlus.VoidWindow()));
             // Services are registered before the authorization manager, so the manager can rely on
             // the UI-thread invoker and splash services already being in place.
-            CoreServiceLocator.RegisterFactory(CadServiceFactory.Instance);
+            CoreServiceLocator.RegisterFactory(PlotterFactory.Instance);
             CoreServiceLocator.RegisterCadTableOperation(new TableToleranceDetector(0.1f));
-            CoreServiceLocator.RegisterTableBuilder(new TableBuilder2());
+            CoreServiceLocator.RegisterTableBuilder(new AutoCadTableBuilder());
             CoreServiceLocator.RegisterCustomSplashManager(EplotPlugin_Cad_ViewPlus.Common.CustomSplashManager.Instance);
             CoreServiceLocator.RegisterDrawingDirectoryGenerator(new DrawingDirectoryGenerator());
             CoreServiceLocator.RegisterEntityPropertyPick(new EntityPropertyPicker());

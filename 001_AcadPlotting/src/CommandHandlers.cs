@@ -3,21 +3,21 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Windows;
 using DevExpress.Xpf.Core;
-using CyleriaPlugin_Cad_Core;
-using CyleriaPlugin_Cad_Core.AbstractClass;
-using CyleriaPlugin_Cad_Core.Common;
-using CyleriaPlugin_Cad_Core.Common.CadToExcel;
-using CyleriaPlugin_Cad_Core.DataClass;
-using CyleriaPlugin_Cad_Core.Design;
-using CyleriaPlugin_Cad_Core.Enum;
-using CyleriaPlugin_Cad_ViewPlus.Net.ViewModels;
-using CyleriaPlugin_Cad_ViewPlus.UI;
-using CyleriaPlugin_Cad_ViewPlus.UI.CongfigSetting;
-using CyleriaPlugin_Cad_ViewPlus.UI.MultiTask;
-using CyleriaPlugin_Cad_ViewPlus.UI.Other;
-using CyleriaPlugin_Cad_ViewPlus.UI.Toolbox;
-using CyleriaPlugin_Cad_ViewPlus.UI.WebViewer;
-using CyleriaPlugin_Cad_ViewPlus.UI.Workspace;
+using EplotPlugin_Cad_Core;
+using EplotPlugin_Cad_Core.AbstractClass;
+using EplotPlugin_Cad_Core.Common;
+using EplotPlugin_Cad_Core.Common.CadToExcel;
+using EplotPlugin_Cad_Core.DataClass;
+using EplotPlugin_Cad_Core.Design;
+using EplotPlugin_Cad_Core.Enum;
+using EplotPlugin_Cad_ViewPlus.Net.ViewModels;
+using EplotPlugin_Cad_ViewPlus.UI;
+using EplotPlugin_Cad_ViewPlus.UI.CongfigSetting;
+using EplotPlugin_Cad_ViewPlus.UI.MultiTask;
+using EplotPlugin_Cad_ViewPlus.UI.Other;
+using EplotPlugin_Cad_ViewPlus.UI.Toolbox;
+using EplotPlugin_Cad_ViewPlus.UI.WebViewer;
+using EplotPlugin_Cad_ViewPlus.UI.Workspace;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -26,11 +26,12 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
+using Plotting;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Size = System.Drawing.Size;
 namespace AcadPlotting
 {
-    public class CommandHandlers : CyleriaPlugin_Cad_Core.Design.CommandFactory
+    public class CommandHandlers : EplotPlugin_Cad_Core.Design.CommandFactory
     {
         private static PaletteSet _paletteSet = null;
         private static ElementHost _hostControl = null;
@@ -40,7 +41,7 @@ namespace AcadPlotting
         private static ToolboxPaletteView _toolboxView = null;
         private static ElementHost _toolboxHostControl = null;
 
-        public override void CyleriaImportXlsxToTable()
+        public override void EplotImportXlsxToTable()
         {
             Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
             using (var dlg = new OpenFileDialog())
@@ -74,7 +75,7 @@ namespace AcadPlotting
             // skip it.
             ModuleInvokeSender.SendModuleMessage(Enum_Type_ModuleName.ExcelToCad);
         }
-        public override void CyleriaExportXlsxFromTable()
+        public override void EplotExportXlsxFromTable()
         {
             var doc = Application.DocumentManager.MdiActiveDocument;
             var ed = doc.Editor;
@@ -84,7 +85,7 @@ namespace AcadPlotting
             if (string.IsNullOrEmpty(defaultBase)) defaultBase = "drawing";
 
             // 1) 生成内存表格模型（用户可能在弹窗里自行框选/过滤/确认）
-            var model = CyleriaPlugin_Cad_Core.Common.CoreServiceLocator.TableBuilder.SelectCadTableToModel();
+            var model = EplotPlugin_Cad_Core.Common.CoreServiceLocator.TableBuilder.SelectCadTableToModel();
             // A null model means the user backed out of the table selection, so no file dialog is
             // shown.
             if (model == null) return; // 用户取消
@@ -115,7 +116,7 @@ namespace AcadPlotting
                 {
 
                     // 保存 Excel 文件
-                    CyleriaPlugin_Cad_Core.Common.CoreServiceLocator.ExcelTableWriter.SaveModelToPath(model, savePath);
+                    EplotPlugin_Cad_Core.Common.CoreServiceLocator.ExcelTableWriter.SaveModelToPath(model, savePath);
 
                     ed.WriteMessage($"\n已导出：{savePath}\n");
                     // 提示用户打开文件或所在目录
@@ -141,7 +142,7 @@ namespace AcadPlotting
             // 通知消息（可选）
             ModuleInvokeSender.SendModuleMessage(Enum_Type_ModuleName.ExcelToTable);
         }
-        public override void CyleriaExportXlsxFromGraphics()
+        public override void EplotExportXlsxFromGraphics()
         {
             var doc = Application.DocumentManager.MdiActiveDocument;
             var ed = doc.Editor;
@@ -182,7 +183,7 @@ namespace AcadPlotting
                 try
                 {
                     // 核心导出
-                    CyleriaPlugin_Cad_Core.Common.CadToExcel.ExcelTableExporter.Export(
+                    EplotPlugin_Cad_Core.Common.CadToExcel.ExcelTableExporter.Export(
                         data: emptyRow,
                         filePath: savePath,
                         emptyAbsTolInch: 1e-4,
@@ -214,7 +215,7 @@ namespace AcadPlotting
         /// <summary>
         /// 打开系统主页
         /// </summary>
-        public override void CyleriaOpenHomePage()
+        public override void EplotOpenHomePage()
         {
             try
             {
@@ -229,11 +230,11 @@ namespace AcadPlotting
         /// <summary>
         /// 打开用户中心
         /// </summary>
-        public override void CyleriaOpenUserCenter()
+        public override void EplotOpenUserCenter()
         {
             try
             {
-                new WebViewCommonWindow(Singleton<Config>.Instance.CyleriaWebUserUrl).Show();
+                new WebViewCommonWindow(Singleton<Config>.Instance.EplotWebUserUrl).Show();
             }
             catch (Exception ex)
             {
@@ -244,12 +245,12 @@ namespace AcadPlotting
         /// <summary>
         /// 批量出图
         /// </summary>
-        public override void CyleriaOpenBatchPrint()
+        public override void EplotOpenBatchPrint()
         {
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters
             {
-                BusinessOutPutType = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.None,
-                PostOpenBehavior = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.None,
+                BusinessOutPutType = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.None,
+                PostOpenBehavior = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.None,
             };
             var window = new MultiDrawingPlotWindow(parameters);
             Application.ShowModelessWindow(window);
@@ -258,7 +259,7 @@ namespace AcadPlotting
         /// <summary>
         /// 打开图纸导出工作区
         /// </summary>
-        public override void CyleriaOpenWorkspace()
+        public override void EplotOpenWorkspace()
         {
             // The workspace palette is built once and reused; a later call only shows it again and
             // skips the splash.
@@ -271,7 +272,7 @@ namespace AcadPlotting
             }
             // The splash must close in finally, or a failure while building the palette would
             // leave it on screen.
-            CyleriaPlugin_Cad_ViewPlus.Common.CustomSplashManager.Instance.ShowSplash("加载中...");
+            EplotPlugin_Cad_ViewPlus.Common.CustomSplashManager.Instance.ShowSplash("加载中...");
             try
             {
                 var paletteSet = new PaletteSet("易普出图工作区")
@@ -283,7 +284,7 @@ namespace AcadPlotting
                 };
                 paletteSet.DockEnabled = DockSides.Left | DockSides.Right;
 
-                WorkspacePaletteView view = new CyleriaPlugin_Cad_ViewPlus.UI.Workspace.WorkspacePaletteView();
+                WorkspacePaletteView view = new EplotPlugin_Cad_ViewPlus.UI.Workspace.WorkspacePaletteView();
 
                 ElementHost host = new ElementHost()
                 {
@@ -318,30 +319,30 @@ namespace AcadPlotting
             }
             finally
             {
-                CyleriaPlugin_Cad_ViewPlus.Common.CustomSplashManager.Instance.CloseSplash();
+                EplotPlugin_Cad_ViewPlus.Common.CustomSplashManager.Instance.CloseSplash();
             }
         }
 
         /// <summary>
         /// 打开配置设置
         /// </summary>
-        public override void CyleriaOpenConfigSettings()
+        public override void EplotOpenConfigSettings()
         {
             var window = new ConfigSettingWindow();
             Application.ShowModelessWindow(window);
         }
 
         /// <summary> 打开单文档出图窗口 </summary>
-        public override void CyleriaOpenSinglePlot()
+        public override void EplotOpenSinglePlot()
         {
-            CyleriaOpenSinglePlot(PrintEntrySource.Normal);
+            EplotOpenSinglePlot(PrintEntrySource.Normal);
         }
         /// <summary>
         /// 打开快捷出图
         /// </summary>
-        public override void CyleriaOpenSinglePlot(PrintEntrySource printEntrySource)
+        public override void EplotOpenSinglePlot(PrintEntrySource printEntrySource)
         {
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters
             {
                 EntrySource = printEntrySource,
                 BusinessOutPutType = OutputFormat.None,
@@ -356,9 +357,9 @@ namespace AcadPlotting
         /// <summary>
         /// 切分DWG打印
         /// </summary>
-        public override void CyleriaOpenSingleDWGSplit()
+        public override void EplotOpenSingleDWGSplit()
         {
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters
             {
                 BusinessOutPutType = OutputFormat.None,
                 PostOpenBehavior = PostOpenBehavior.None,
@@ -370,9 +371,9 @@ namespace AcadPlotting
         /// <summary>
         /// 打开DWG合并窗口
         /// </summary>
-        public override void CyleriaOpenDwgMerge()
+        public override void EplotOpenDwgMerge()
         {
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters
             {
                 BusinessOutPutType = OutputFormat.None,
                 PostOpenBehavior = PostOpenBehavior.None,
@@ -381,7 +382,7 @@ namespace AcadPlotting
             Application.ShowModelessWindow(window);
         }
 
-        public override void CyleriaPlotSelectedEntity()
+        public override void EplotPlotSelectedEntity()
         {
             var config = Singleton<Config>.Instance;
 
@@ -406,7 +407,7 @@ namespace AcadPlotting
             // Nothing is logged or opened when the pick is cancelled or returns nothing.
             if (selectObjectIdsData == null || selectObjectIdsData.IsCancel) { return; }
             Singleton<Logger>.Instance.Debug("触发框选打印");
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters
             {
                 BusinessOutPutType = OutputFormat.None,
                 PostOpenBehavior = PostOpenBehavior.None,
@@ -414,9 +415,9 @@ namespace AcadPlotting
             var window = new SingleDrawingPlotWindow(parameters, BusinessMode.Normal, ObjectIds: selectObjectIdsData.SelectObjects);
             Application.ShowModalWindow(window);
         }
-        public override void CyleriaOpenSingleRealPrint()
+        public override void EplotOpenSingleRealPrint()
         {
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters
             {
                 BusinessOutPutType = OutputFormat.None,
                 PostOpenBehavior = PostOpenBehavior.None,
@@ -426,13 +427,13 @@ namespace AcadPlotting
 
         }
 
-        public override void CyleriaAILispAssistant()
+        public override void EplotAILispAssistant()
         {
             // 检查用户是否有相应权限并且已登录
             var authService = CoreServiceLocator.AuthorizationManager;
             // Opening the chat is left to CommonMethod, run by the authorization service only for
             // a logged-in user with the Chat feature.
-            if (!authService.ExecuteOnlyUser(CommonMethod, CyleriaPlugin_Cad_Core.DataClass.Enum_Type_FeatureKey.Chat))
+            if (!authService.ExecuteOnlyUser(CommonMethod, EplotPlugin_Cad_Core.DataClass.Enum_Type_FeatureKey.Chat))
             {
                 return;
             }
@@ -442,7 +443,7 @@ namespace AcadPlotting
         /// <summary>
         /// 打开脚本工具箱
         /// </summary>
-        public override void CyleriaOpenToolbox()
+        public override void EplotOpenToolbox()
         {
             var authService = CoreServiceLocator.AuthorizationManager;
             // The body runs only for an authenticated user; a false result ends the command with
@@ -464,7 +465,7 @@ namespace AcadPlotting
                     };
                     _toolboxPaletteSet.DockEnabled = DockSides.Left | DockSides.Right;
 
-                    _toolboxView = new CyleriaPlugin_Cad_ViewPlus.UI.Toolbox.ToolboxPaletteView();
+                    _toolboxView = new EplotPlugin_Cad_ViewPlus.UI.Toolbox.ToolboxPaletteView();
                     var toolboxHost = new ElementHost
                     {
                         Dock = System.Windows.Forms.DockStyle.Fill,
@@ -496,7 +497,7 @@ namespace AcadPlotting
             }
         }
 
-        public override Task<ToolboxExecutionResult> CyleriaExecuteToolboxAsync(
+        public override Task<ToolboxExecutionResult> EplotExecuteToolboxAsync(
             ToolboxExecutionImplementation implementation,
             string runtimeParameterJson,
             string toolkitKey,
@@ -514,7 +515,7 @@ namespace AcadPlotting
             }
 
             return ToolboxLispExecutionRunner.ExecuteAsync(
-                new TrustedFolderVerifier(),
+                new ToolboxLispHost(),
                 implementation,
                 runtimeParameterJson,
                 toolkitKey,
@@ -525,7 +526,7 @@ namespace AcadPlotting
                 cancellationToken);
         }
 
-        public override Task<ToolboxExecutionResult> CyleriaExecuteToolboxRpcAsync(
+        public override Task<ToolboxExecutionResult> EplotExecuteToolboxRpcAsync(
             ToolboxExecutionImplementation implementation,
             string runtimeParameterJson,
             string toolkitKey,
@@ -541,13 +542,13 @@ namespace AcadPlotting
             if (implementation.Protocol != "eptool-lisp-rpc-v2")
             {
                 // 旧工具继续走 Run v1, 保持兼容。
-                return CyleriaExecuteToolboxAsync(implementation, runtimeParameterJson,
+                return EplotExecuteToolboxAsync(implementation, runtimeParameterJson,
                     toolkitKey, executionId, cloudFavoriteId, executorVersion,
                     logCallback, cancellationToken);
             }
 
             return ToolboxLispRpcRuntime.ExecuteAsync(
-                new TrustedFolderVerifier(),
+                new ToolboxLispHost(),
                 implementation,
                 runtimeParameterJson,
                 toolkitKey,
@@ -572,7 +573,7 @@ namespace AcadPlotting
             return doc.Name + "|" + doc.Database.FingerprintGuid.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        public override Task<string> CyleriaSaveToolboxExportAsync(
+        public override Task<string> EplotSaveToolboxExportAsync(
             ToolboxExportFile file,
             System.Threading.CancellationToken cancellationToken)
         {
@@ -687,7 +688,7 @@ namespace AcadPlotting
         /// <summary>
         /// 打开帮助文档
         /// </summary>
-        public override void CyleriaHelp()
+        public override void EplotHelp()
         {
             try
             {
@@ -695,7 +696,7 @@ namespace AcadPlotting
                 // is swallowed so the help command never throws.
                 Process.Start(new ProcessStartInfo
                 {
-                    FileName = Singleton<Config>.Instance.CyleRiaHelpUrl,
+                    FileName = Singleton<Config>.Instance.EplotHelpUrl,
                     UseShellExecute = true //设置为 true以使操作系统处理打开的默认浏览器，否则按照指示在cmd或bash中显式调用浏览器
                 });
             }
@@ -707,19 +708,19 @@ namespace AcadPlotting
         /// <summary>
         /// 打开关于界面
         /// </summary>
-        public override void CyleriaAbout()
+        public override void EplotAbout()
         {
-            var view = new CyleriaAboutWindow();
+            var view = new EplotAboutWindow();
             Application.ShowModelessWindow(view);
         }
         /// <summary>
         /// 打开反馈界面
         /// </summary>
-        public override void CyleriaFeedbacks()
+        public override void EplotFeedbacks()
         {
             try
             {
-                new WebViewCommonWindow(Singleton<Config>.Instance.CyleriaFeedbackURL).Show();
+                new WebViewCommonWindow(Singleton<Config>.Instance.EplotFeedbackURL).Show();
             }
             catch (Exception ex)
             {
@@ -730,13 +731,13 @@ namespace AcadPlotting
         /// <summary>
         /// 输出窗口
         /// </summary>
-        public override void CyleriaDirectoryTemplateConfigWindow()
+        public override void EplotDirectoryTemplateConfigWindow()
         {
             var window = new DirectoryTemplateConfigWindow();
             Application.ShowModelessWindow(window);
         }
 
-        public override void CyleriaDirectoryGenerateWindow()
+        public override void EplotDirectoryGenerateWindow()
         {
             var window = new DirectoryGenerateWindow();
             Application.ShowModelessWindow(window);
@@ -751,32 +752,32 @@ namespace AcadPlotting
             return true;
         }
 
-        public override void CyleriaAICommand_PrintCurrentPdf()
+        public override void EplotAICommand_PrintCurrentPdf()
         {
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
-            parameters.BusinessOutPutType = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.Pdf;
-            parameters.PostOpenBehavior = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.AutoPrint;
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
+            parameters.BusinessOutPutType = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.Pdf;
+            parameters.PostOpenBehavior = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.AutoPrint;
             var window = new SingleDrawingPlotWindow(parameters);
             Application.ShowModelessWindow(window);
         }
-        public override void CyleriaAICommand_PrintCurrentDwf()
+        public override void EplotAICommand_PrintCurrentDwf()
         {
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
-            parameters.BusinessOutPutType = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.Dwf;
-            parameters.PostOpenBehavior = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.AutoPrint;
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
+            parameters.BusinessOutPutType = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.Dwf;
+            parameters.PostOpenBehavior = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.AutoPrint;
             var window = new SingleDrawingPlotWindow(parameters);
             Application.ShowModelessWindow(window);
         }
-        public override void CyleriaAICommand_PrintCurrentReal()
+        public override void EplotAICommand_PrintCurrentReal()
         {
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
-            parameters.BusinessOutPutType = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.None;
-            parameters.PostOpenBehavior = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.AutoPrint;
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
+            parameters.BusinessOutPutType = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.None;
+            parameters.PostOpenBehavior = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.AutoPrint;
             var window = new SingleDrawingPlotWindow(parameters, BusinessMode.RealWorldPrint);
             Application.ShowModelessWindow(window);
         }
 
-        public override void CyleriaAICommand_PrintSelectionPdf()
+        public override void EplotAICommand_PrintSelectionPdf()
         {
             var selectObjectIds = GetSelectObjectIds();
             if (selectObjectIds == null || selectObjectIds.IsCancel)
@@ -785,14 +786,14 @@ namespace AcadPlotting
             }
 
             Singleton<Logger>.Instance.Debug("触发框选打印");
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
-            parameters.BusinessOutPutType = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.Pdf;
-            parameters.PostOpenBehavior = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.AutoPrint;
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
+            parameters.BusinessOutPutType = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.Pdf;
+            parameters.PostOpenBehavior = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.AutoPrint;
             var window = new SingleDrawingPlotWindow(parameters, BusinessMode.Normal, selectObjectIds.SelectObjects);
             Application.ShowModelessWindow(window);
         }
 
-        public override void CyleriaAICommand_PrintSelectionDwf()
+        public override void EplotAICommand_PrintSelectionDwf()
         {
             var selectObjectIds = GetSelectObjectIds();
             if (selectObjectIds == null || selectObjectIds.IsCancel)
@@ -801,16 +802,16 @@ namespace AcadPlotting
             }
 
             Singleton<Logger>.Instance.Debug("触发框选打印");
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
-            parameters.BusinessOutPutType = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.Dwf;
-            parameters.PostOpenBehavior = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.AutoPrint;
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
+            parameters.BusinessOutPutType = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.Dwf;
+            parameters.PostOpenBehavior = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.AutoPrint;
             var window = new SingleDrawingPlotWindow(parameters, BusinessMode.Normal, selectObjectIds.SelectObjects);
             Application.ShowModelessWindow(window);
         }
 
         /// <summary>
         /// Shared by the selection print commands; it uses the same plotter choice and entity
-        /// filter as CyleriaPlotSelectedEntity.
+        /// filter as EplotPlotSelectedEntity.
         /// </summary>
         private SelectObjectIdsData GetSelectObjectIds()
         {
@@ -830,7 +831,7 @@ namespace AcadPlotting
             }, message: "", IsSelectOptimize: false);
         }
 
-        public override void CyleriaAICommand_PrintSelectionReal()
+        public override void EplotAICommand_PrintSelectionReal()
         {
             var selectObjectIds = GetSelectObjectIds();
             if (selectObjectIds == null || selectObjectIds.IsCancel)
@@ -839,24 +840,24 @@ namespace AcadPlotting
             }
 
             Singleton<Logger>.Instance.Debug("触发框选打印");
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
-            parameters.BusinessOutPutType = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.None;
-            parameters.PostOpenBehavior = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.None;
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
+            parameters.BusinessOutPutType = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.None;
+            parameters.PostOpenBehavior = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.None;
             var window = new SingleDrawingPlotWindow(parameters, BusinessMode.RealWorldPrint, selectObjectIds.SelectObjects);
             Application.ShowModelessWindow(window);
         }
-        public override void CyleriaAICommand_PrintBatchPdf()
+        public override void EplotAICommand_PrintBatchPdf()
         {
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
-            parameters.BusinessOutPutType = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.Pdf;
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
+            parameters.BusinessOutPutType = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.Pdf;
             var window = new MultiDrawingPlotWindow(parameters);
             Application.ShowModelessWindow(window);
         }
 
-        public override void CyleriaAICommand_PrintBatchDwf()
+        public override void EplotAICommand_PrintBatchDwf()
         {
-            var parameters = new global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
-            parameters.BusinessOutPutType = global::CyleriaPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.Dwf;
+            var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
+            parameters.BusinessOutPutType = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.Dwf;
             var window = new MultiDrawingPlotWindow(parameters);
             Application.ShowModelessWindow(window);
         }
@@ -874,7 +875,7 @@ namespace AcadPlotting
                 _chatpaletteSet.KeepFocus = true;
                 _chatpaletteSet.DockEnabled = DockSides.Left | DockSides.Right;
 
-                _chathostControl = new WebViewCommonControl(Singleton<Config>.Instance.CyleriaChatURL);
+                _chathostControl = new WebViewCommonControl(Singleton<Config>.Instance.EplotChatURL);
                 var chatHost = new ElementHost
                 {
                     Dock = System.Windows.Forms.DockStyle.Fill,
@@ -888,7 +889,7 @@ namespace AcadPlotting
                 _chatpaletteSet.Size = preferredSize;
                 _chatpaletteSet.Dock = DockSides.Right;
             }
-            _chathostControl.NavigateTo(Singleton<Config>.Instance.CyleriaChatURL);
+            _chathostControl.NavigateTo(Singleton<Config>.Instance.EplotChatURL);
             _chatpaletteSet.Visible = true;
         }
         #endregion methods

@@ -303,7 +303,7 @@ namespace Plotting
                         {
                             // The child result is already in the nested reference's space, so it
                             // is mapped once more, into br's space.
-                            blkExt = blkExt.Value.TransformExtents(br);
+                            blkExt = BlockExtents.TransformExtents(blkExt.Value, br);
                             double area = (blkExt.Value.MaxPoint.X - blkExt.Value.MinPoint.X) * (blkExt.Value.MaxPoint.Y - blkExt.Value.MinPoint.Y);
 
                             if (area > iArea)

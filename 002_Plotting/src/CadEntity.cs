@@ -8,8 +8,8 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
-using CyleriaPlugin_Cad_Core;
-using CyleriaPlugin_Cad_Core.DataClass;
+using EplotPlugin_Cad_Core;
+using EplotPlugin_Cad_Core.DataClass;
 
 namespace Plotting
 {

@@ -576,7 +576,7 @@ namespace Plotting
             insertionPoint.Y * BlockScale.Y,
             insertionPoint.Z * BlockScale.Z);
 
-            PlotStage rotation = BlockRotation.GetQuarterTurn(blockReference);
+            QuarterTurn rotation = BlockRotation.GetQuarterTurn(blockReference);
             Matrix3d blockTransform = blockReference.CompoundObjectTransform;
             Vector3d offset;
             if (blockTransform != new Matrix3d())
@@ -605,19 +605,19 @@ namespace Plotting
             realmin.Y * BlockScale.Y,
             realmin.Z * BlockScale.Z);
             Vector3 transformPoint = minPointScaled + BlockOffset;
-            if (rotation == PlotStage.Begun)
+            if (rotation == QuarterTurn.Rotate90)
             {
-                // A quarter-turn result of Begun maps the scaled local point (x, y) to (ox - y, oy
+                // A quarter turn of Rotate90 maps the scaled local point (x, y) to (ox - y, oy
                 // + x). Example: the offset is (100, 50) and the scaled point is (10, 20), so the
-                // result is (80, 60). Generate maps it to (ox - x, oy - y) and Generated to (ox +
+                // result is (80, 60). Rotate180 maps it to (ox - x, oy - y) and Rotate270 to (ox +
                 // y, oy - x). Any other value keeps the plain sum.
                 transformPoint = new Vector3(BlockOffset.X - minPointScaled.Y, BlockOffset.Y + minPointScaled.X, minPointScaled.Z);
             }
-            else if (rotation == PlotStage.Generate)
+            else if (rotation == QuarterTurn.Rotate180)
             {
                 transformPoint = new Vector3(BlockOffset.X - minPointScaled.X, BlockOffset.Y - minPointScaled.Y, minPointScaled.Z);
             }
-            else if (rotation == PlotStage.Generated)
+            else if (rotation == QuarterTurn.Rotate270)
             {
                 transformPoint = new Vector3(BlockOffset.X + minPointScaled.Y, BlockOffset.Y - minPointScaled.X, minPointScaled.Z);
             }

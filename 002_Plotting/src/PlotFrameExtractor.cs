@@ -46,8 +46,8 @@ namespace Plotting
             var pframe = new List<PlotFrame>();
             foreach (ExtentsHolder i in enclosureObjectInfos)
             {
-                Autodesk.AutoCAD.Geometry.Point3d minp = i.Extents().Value.MinPoint;
-                Autodesk.AutoCAD.Geometry.Point3d maxp = i.Extents().Value.MaxPoint;
+                Autodesk.AutoCAD.Geometry.Point3d minp = i.Extents.Value.MinPoint;
+                Autodesk.AutoCAD.Geometry.Point3d maxp = i.Extents.Value.MaxPoint;
 
                 //将AUTOCAD框架转换为CAD内存框架
                 pframe.Add(new PlotFrame(new Core_Point2d(minp.X, minp.Y), new Core_Point2d(maxp.X, maxp.Y)));
@@ -78,8 +78,8 @@ namespace Plotting
             var pframe = new List<PlotFrame>();
             foreach (ExtentsHolder i in enclosureObjectInfos)
             {
-                Autodesk.AutoCAD.Geometry.Point3d minp = i.Extents().Value.MinPoint;
-                Autodesk.AutoCAD.Geometry.Point3d maxp = i.Extents().Value.MaxPoint;
+                Autodesk.AutoCAD.Geometry.Point3d minp = i.Extents.Value.MinPoint;
+                Autodesk.AutoCAD.Geometry.Point3d maxp = i.Extents.Value.MaxPoint;
 
                 //将AUTOCAD框架转换为CAD内存框架
                 pframe.Add(new PlotFrame(new Core_Point2d(minp.X, minp.Y), new Core_Point2d(maxp.X, maxp.Y)));
@@ -229,7 +229,7 @@ namespace Plotting
                 }
                 // Boxes are ordered top to bottom by their upper edge, then left to right by their
                 // left edge.
-                ret = ret.OrderByDescending(a => a.Extents().Value.MaxPoint.Y).ThenBy(a => a.Extents().Value.MinPoint.X).ToList();
+                ret = ret.OrderByDescending(a => a.Extents.Value.MaxPoint.Y).ThenBy(a => a.Extents.Value.MinPoint.X).ToList();
                 tr.Commit();
             }
             return ret;
@@ -284,7 +284,7 @@ namespace Plotting
                         ret.Add(new(i));
                     }
                 }
-                ret = ret.OrderByDescending(a => a.Extents().Value.MaxPoint.Y).ThenBy(a => a.Extents().Value.MinPoint.X).ToList();
+                ret = ret.OrderByDescending(a => a.Extents.Value.MaxPoint.Y).ThenBy(a => a.Extents.Value.MinPoint.X).ToList();
                 tr.Commit();
             }
             return ret;

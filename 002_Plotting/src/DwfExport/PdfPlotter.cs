@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.GraphicsInterface;
-using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.PlottingServices;
 using Autodesk.AutoCAD.Runtime;
 using EplotPlugin_Cad_Core.AbstractClass;

@@ -1,0 +1,324 @@
+// Stand-in for the AutoCAD .NET API (AutoCAD is not on this machine): geometry (points, vectors, matrices, scales, boxes).
+using System.Collections;
+using System.Globalization;
+
+namespace Autodesk.AutoCAD.Geometry
+{
+    internal static partial class Num
+    {
+        public const double Tol = 1e-10;
+        public static string F(double v) => v.ToString(CultureInfo.InvariantCulture);
+    }
+
+    public partial struct Point2d
+    {
+        public Point2d(double x, double y) { X = x; Y = y; }
+        public double X { get; }
+        public double Y { get; }
+        public static Point2d Origin => new Point2d(0, 0);
+        public double DistanceTo(Point2d p) => (p - this).Length;
+        public bool IsEqualTo(Point2d p, double tolerance = Num.Tol) => DistanceTo(p) <= tolerance;
+        public Vector2d GetAsVector() => new Vector2d(X, Y);
+        public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
+        public static Point2d operator +(Point2d a, Vector2d v) => new Point2d(a.X + v.X, a.Y + v.Y);
+        public static Point2d operator -(Point2d a, Vector2d v) => new Point2d(a.X - v.X, a.Y - v.Y);
+        public static bool operator ==(Point2d a, Point2d b) => a.X == b.X && a.Y == b.Y;
+        public static bool operator !=(Point2d a, Point2d b) => !(a == b);
+        public override bool Equals(object obj) => obj is Point2d p && p == this;
+        public override int GetHashCode() => X.GetHashCode() * 31 + Y.GetHashCode();
+        public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + ")";
+    }
+
+    public partial struct Vector2d
+    {
+        public Vector2d(double x, double y) { X = x; Y = y; }
+        public double X { get; }
+        public double Y { get; }
+        public static Vector2d XAxis => new Vector2d(1, 0);
+        public static Vector2d YAxis => new Vector2d(0, 1);
+        public double Length => Math.Sqrt(X * X + Y * Y);
+        public double Angle { get { double a = Math.Atan2(Y, X); return a < 0 ? a + 2 * Math.PI : a; } }
+        public Vector2d GetNormal() { double l = Length; return l == 0 ? this : new Vector2d(X / l, Y / l); }
+        public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
+        public bool IsEqualTo(Vector2d v, double tolerance = Num.Tol) => (this - v).Length <= tolerance;
+        public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
+        public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
+        public static Vector2d operator -(Vector2d a) => new Vector2d(-a.X, -a.Y);
+        public static Vector2d operator *(Vector2d a, double s) => new Vector2d(a.X * s, a.Y * s);
+        public static Vector2d operator *(double s, Vector2d a) => a * s;
+        public static bool operator ==(Vector2d a, Vector2d b) => a.X == b.X && a.Y == b.Y;
+        public static bool operator !=(Vector2d a, Vector2d b) => !(a == b);
+        public override bool Equals(object obj) => obj is Vector2d v && v == this;
+        public override int GetHashCode() => X.GetHashCode() * 31 + Y.GetHashCode();
+        public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + ")";
+    }
+
+    public partial struct Point3d
+    {
+        public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+        public static Point3d Origin => new Point3d(0, 0, 0);
+        public double DistanceTo(Point3d p) => (p - this).Length;
+        public bool IsEqualTo(Point3d p, double tolerance = Num.Tol) => DistanceTo(p) <= tolerance;
+        public Vector3d GetVectorTo(Point3d p) => p - this;
+        public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
+        public Point3d TransformBy(Matrix3d m) => new Point3d(
+            m[0, 0] * X + m[0, 1] * Y + m[0, 2] * Z + m[0, 3],
+            m[1, 0] * X + m[1, 1] * Y + m[1, 2] * Z + m[1, 3],
+            m[2, 0] * X + m[2, 1] * Y + m[2, 2] * Z + m[2, 3]);
+        public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+        public static Point3d operator +(Point3d a, Vector3d v) => new Point3d(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
+        public static Point3d operator -(Point3d a, Vector3d v) => new Point3d(a.X - v.X, a.Y - v.Y, a.Z - v.Z);
+        public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
+        public static bool operator !=(Point3d a, Point3d b) => !(a == b);
+        public override bool Equals(object obj) => obj is Point3d p && p == this;
+        public override int GetHashCode() => (X.GetHashCode() * 31 + Y.GetHashCode()) * 31 + Z.GetHashCode();
+        public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + "," + Num.F(Z) + ")";
+    }
+
+    public partial struct Vector3d
+    {
+        public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+        public static Vector3d XAxis => new Vector3d(1, 0, 0);
+        public static Vector3d YAxis => new Vector3d(0, 1, 0);
+        public static Vector3d ZAxis => new Vector3d(0, 0, 1);
+        public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
+        public bool IsZeroLength(double tolerance = Num.Tol) => Length <= tolerance;
+        public Vector3d GetNormal() { double l = Length; return l == 0 ? this : new Vector3d(X / l, Y / l, Z / l); }
+        public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
+        public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
+        public Vector3d MultiplyBy(double s) => this * s;
+        public Vector3d DivideBy(double s) => new Vector3d(X / s, Y / s, Z / s);
+        public Vector3d Negate() => -this;
+        public double GetAngleTo(Vector3d v)
+        {
+            double d = Length * v.Length;
+            return d == 0 ? 0 : Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(v) / d)));
+        }
+        public bool IsEqualTo(Vector3d v, double tolerance = Num.Tol) => (this - v).Length <= tolerance;
+        public Vector3d TransformBy(Matrix3d m) => new Vector3d(
+            m[0, 0] * X + m[0, 1] * Y + m[0, 2] * Z,
+            m[1, 0] * X + m[1, 1] * Y + m[1, 2] * Z,
+            m[2, 0] * X + m[2, 1] * Y + m[2, 2] * Z);
+        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+        public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+        public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
+        public static Vector3d operator *(Vector3d a, double s) => new Vector3d(a.X * s, a.Y * s, a.Z * s);
+        public static Vector3d operator *(double s, Vector3d a) => a * s;
+        public static Vector3d operator /(Vector3d a, double s) => a.DivideBy(s);
+        public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
+        public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
+        public override bool Equals(object obj) => obj is Vector3d v && v == this;
+        public override int GetHashCode() => (X.GetHashCode() * 31 + Y.GetHashCode()) * 31 + Z.GetHashCode();
+        public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + "," + Num.F(Z) + ")";
+    }
+
+    public partial struct Scale3d
+    {
+        public Scale3d(double factor) : this(factor, factor, factor) { }
+        public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+        public bool IsEqualTo(Scale3d s, double tolerance = Num.Tol) =>
+            Math.Abs(X - s.X) <= tolerance && Math.Abs(Y - s.Y) <= tolerance && Math.Abs(Z - s.Z) <= tolerance;
+        public static bool operator ==(Scale3d a, Scale3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
+        public static bool operator !=(Scale3d a, Scale3d b) => !(a == b);
+        public override bool Equals(object obj) => obj is Scale3d s && s == this;
+        public override int GetHashCode() => (X.GetHashCode() * 31 + Y.GetHashCode()) * 31 + Z.GetHashCode();
+        public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + "," + Num.F(Z) + ")";
+    }
+
+    public partial struct CoordinateSystem3d
+    {
+        public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis)
+        {
+            Origin = origin; Xaxis = xAxis; Yaxis = yAxis; Zaxis = xAxis.CrossProduct(yAxis);
+        }
+        public Point3d Origin { get; }
+        public Vector3d Xaxis { get; }
+        public Vector3d Yaxis { get; }
+        public Vector3d Zaxis { get; }
+    }
+
+    // 4x4 matrix, row-major, acting on column vectors. The default value is the zero matrix.
+    public partial struct Matrix3d
+    {
+        private readonly double[] m;
+
+        public Matrix3d(double[] data)
+        {
+            if (data == null || data.Length != 16) throw new ArgumentException("16 values are needed", nameof(data));
+            m = (double[])data.Clone();
+        }
+
+        public double this[int row, int column] => m == null ? 0 : m[row * 4 + column];
+
+        public double[] ToArray() => m == null ? new double[16] : (double[])m.Clone();
+
+        public static Matrix3d Identity => new Matrix3d(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
+
+        public static Matrix3d Displacement(Vector3d v) =>
+            new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
+
+        public static Matrix3d Scaling(double s, Point3d center) =>
+            new Matrix3d(new double[] { s, 0, 0, center.X * (1 - s), 0, s, 0, center.Y * (1 - s), 0, 0, s, center.Z * (1 - s), 0, 0, 0, 1 });
+
+        internal static Matrix3d Scaling(double sx, double sy, double sz) =>
+            new Matrix3d(new double[] { sx, 0, 0, 0, 0, sy, 0, 0, 0, 0, sz, 0, 0, 0, 0, 1 });
+
+        public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)
+        {
+            Vector3d u = axis.GetNormal();
+            double c = Math.Cos(angle), s = Math.Sin(angle), t = 1 - c;
+            var r = new Matrix3d(new double[]
+            {
+                t * u.X * u.X + c, t * u.X * u.Y - s * u.Z, t * u.X * u.Z + s * u.Y, 0,
+                t * u.X * u.Y + s * u.Z, t * u.Y * u.Y + c, t * u.Y * u.Z - s * u.X, 0,
+                t * u.X * u.Z - s * u.Y, t * u.Y * u.Z + s * u.X, t * u.Z * u.Z + c, 0,
+                0, 0, 0, 1
+            });
+            Vector3d cv = center.GetAsVector();
+            return Displacement(cv) * r * Displacement(-cv);
+        }
+
+        public static Matrix3d Mirroring(Point3d point) => Scaling(-1, point);
+
+        public static Matrix3d AlignCoordinateSystem(Point3d fromOrigin, Vector3d fromX, Vector3d fromY, Vector3d fromZ,
+            Point3d toOrigin, Vector3d toX, Vector3d toY, Vector3d toZ)
+        {
+            Matrix3d from = FromAxes(fromOrigin, fromX, fromY, fromZ), to = FromAxes(toOrigin, toX, toY, toZ);
+            return to * from.Inverse();
+        }
+
+        private static Matrix3d FromAxes(Point3d o, Vector3d x, Vector3d y, Vector3d z) =>
+            new Matrix3d(new double[] { x.X, y.X, z.X, o.X, x.Y, y.Y, z.Y, o.Y, x.Z, y.Z, z.Z, o.Z, 0, 0, 0, 1 });
+
+        public Vector3d Translation => new Vector3d(this[0, 3], this[1, 3], this[2, 3]);
+
+        public CoordinateSystem3d CoordinateSystem3d =>
+            new CoordinateSystem3d(new Point3d(this[0, 3], this[1, 3], this[2, 3]),
+                new Vector3d(this[0, 0], this[1, 0], this[2, 0]), new Vector3d(this[0, 1], this[1, 1], this[2, 1]));
+
+        public double Determinant => Det4();
+
+        private double Det3(int r0, int r1, int r2, int c0, int c1, int c2) =>
+            this[r0, c0] * (this[r1, c1] * this[r2, c2] - this[r1, c2] * this[r2, c1])
+            - this[r0, c1] * (this[r1, c0] * this[r2, c2] - this[r1, c2] * this[r2, c0])
+            + this[r0, c2] * (this[r1, c0] * this[r2, c1] - this[r1, c1] * this[r2, c0]);
+
+        private double Det4()
+        {
+            double d = 0;
+            for (int c = 0; c < 4; c++)
+            {
+                int[] cs = Enumerable.Range(0, 4).Where(i => i != c).ToArray();
+                d += (c % 2 == 0 ? 1 : -1) * this[0, c] * Det3(1, 2, 3, cs[0], cs[1], cs[2]);
+            }
+            return d;
+        }
+
+        // Gauss-Jordan elimination with partial pivoting.
+        public Matrix3d Inverse()
+        {
+            double[] a = ToArray();
+            double[] inv = Identity.ToArray();
+            for (int col = 0; col < 4; col++)
+            {
+                int piv = col;
+                for (int r = col + 1; r < 4; r++) if (Math.Abs(a[r * 4 + col]) > Math.Abs(a[piv * 4 + col])) piv = r;
+                if (Math.Abs(a[piv * 4 + col]) < 1e-300) throw new InvalidOperationException("The matrix is singular.");
+                for (int k = 0; k < 4; k++)
+                {
+                    (a[col * 4 + k], a[piv * 4 + k]) = (a[piv * 4 + k], a[col * 4 + k]);
+                    (inv[col * 4 + k], inv[piv * 4 + k]) = (inv[piv * 4 + k], inv[col * 4 + k]);
+                }
+                double p = a[col * 4 + col];
+                for (int k = 0; k < 4; k++) { a[col * 4 + k] /= p; inv[col * 4 + k] /= p; }
+                for (int r = 0; r < 4; r++)
+                {
+                    if (r == col) continue;
+                    double f = a[r * 4 + col];
+                    if (f == 0) continue;
+                    for (int k = 0; k < 4; k++) { a[r * 4 + k] -= f * a[col * 4 + k]; inv[r * 4 + k] -= f * inv[col * 4 + k]; }
+                }
+            }
+            return new Matrix3d(inv);
+        }
+
+        public Matrix3d Transpose()
+        {
+            var t = new double[16];
+            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[c * 4 + r] = this[r, c];
+            return new Matrix3d(t);
+        }
+
+        public bool IsEqualTo(Matrix3d other, double tolerance = Num.Tol)
+        {
+            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) if (Math.Abs(this[r, c] - other[r, c]) > tolerance) return false;
+            return true;
+        }
+
+        public static Matrix3d operator *(Matrix3d a, Matrix3d b)
+        {
+            var p = new double[16];
+            for (int r = 0; r < 4; r++)
+                for (int c = 0; c < 4; c++)
+                {
+                    double s = 0;
+                    for (int k = 0; k < 4; k++) s += a[r, k] * b[k, c];
+                    p[r * 4 + c] = s;
+                }
+            return new Matrix3d(p);
+        }
+
+        public static bool operator ==(Matrix3d a, Matrix3d b) => a.IsEqualTo(b);
+        public static bool operator !=(Matrix3d a, Matrix3d b) => !a.IsEqualTo(b);
+        public override bool Equals(object obj) => obj is Matrix3d o && o == this;
+        public override int GetHashCode() => Math.Round(this[0, 0] + this[1, 1] * 3 + this[2, 2] * 7, 6).GetHashCode();
+        public override string ToString()
+        {
+            Matrix3d me = this;
+            return "(" + string.Join(",", Enumerable.Range(0, 4).Select(r => "(" + string.Join(",", Enumerable.Range(0, 4).Select(c => Num.F(me[r, c]))) + ")")) + ")";
+        }
+    }
+
+    public partial class Point3dCollection : IEnumerable<Point3d>
+    {
+        private readonly List<Point3d> items = new List<Point3d>();
+        public Point3dCollection() { }
+        public Point3dCollection(Point3d[] points) { items.AddRange(points); }
+        public int Add(Point3d p) { items.Add(p); return items.Count - 1; }
+        public int Count => items.Count;
+        public Point3d this[int index] { get => items[index]; set => items[index] = value; }
+        public bool Contains(Point3d p) => items.Contains(p);
+        public int IndexOf(Point3d p) => items.IndexOf(p);
+        public void RemoveAt(int index) => items.RemoveAt(index);
+        public void Clear() => items.Clear();
+        public Point3d[] ToArray() => items.ToArray();
+        public IEnumerator<Point3d> GetEnumerator() => items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public partial class BoundBlock2d
+    {
+        private Point2d min, max;
+        public BoundBlock2d(Point2d point1, Point2d point2) { Set(point1, point2); }
+        public BoundBlock2d Set(Point2d point1, Point2d point2)
+        {
+            min = new Point2d(Math.Min(point1.X, point2.X), Math.Min(point1.Y, point2.Y));
+            max = new Point2d(Math.Max(point1.X, point2.X), Math.Max(point1.Y, point2.Y));
+            return this;
+        }
+        public Point2d GetMinimumPoint() => min;
+        public Point2d GetMaximumPoint() => max;
+        public bool Contains(Point2d p) => p.X >= min.X && p.X <= max.X && p.Y >= min.Y && p.Y <= max.Y;
+        public BoundBlock2d Extend(Point2d p) => Set(new Point2d(Math.Min(min.X, p.X), Math.Min(min.Y, p.Y)), new Point2d(Math.Max(max.X, p.X), Math.Max(max.Y, p.Y)));
+        public bool IsDisjoint(BoundBlock2d b) => b.min.X > max.X || b.max.X < min.X || b.min.Y > max.Y || b.max.Y < min.Y;
+    }
+}
