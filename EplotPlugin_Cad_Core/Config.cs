@@ -21,7 +21,14 @@ namespace EplotPlugin_Cad_Core
         public string CadVersion { get; set; } = "";
 
         // 路径
-        public string AutoLispSavePath { get; set; } = "";
+        private string autoLispSavePath = "";
+
+        /// <summary>工具箱 LISP 脚本目录，未配置时为插件目录下的 AutoLisp</summary>
+        public string AutoLispSavePath
+        {
+            get => string.IsNullOrWhiteSpace(autoLispSavePath) ? Path.Combine(ApplicationPath, "AutoLisp") : autoLispSavePath;
+            set => autoLispSavePath = value;
+        }
         public string OutputPath { get; set; } = "";
         public string DefaultRelativeOutputPath { get; set; } = "\\Output";
         public string DefaultRelativePc3PackPath { get; set; } = "\\Plotters";

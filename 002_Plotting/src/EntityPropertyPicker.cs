@@ -121,7 +121,7 @@ namespace Plotting
             {
                 Entity obj2 = (Entity)transaction.GetObject(result.ObjectId, OpenMode.ForRead);
                 Autodesk.AutoCAD.Colors.Color color = obj2.Color;
-                Color color2 = (color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByAci || color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByColor || color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByLayer) ? color.ColorValue : ResolveEntityColor(obj2);
+                Color color2 = (color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByAci || color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByColor) ? color.ColorValue : ResolveEntityColor(obj2);
                 transaction.Commit();
                 return ("#" + color2.R.ToString("X2", CultureInfo.InvariantCulture)) + color2.G.ToString("X2", CultureInfo.InvariantCulture) + color2.B.ToString("X2", CultureInfo.InvariantCulture);
             }

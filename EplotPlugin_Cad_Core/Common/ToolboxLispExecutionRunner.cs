@@ -104,7 +104,7 @@ namespace EplotPlugin_Cad_Core.Common
                 }
                 subscriptions.Add(cancellationToken.Register(() => end(false, true, null, "执行已取消。")));
 
-                string call = "(" + entry + " \"" + requestId + "\" \"" + EscapeLispString(runtimeParameterJson ?? "{}") + "\")";
+                string call = "(" + entry + " \"" + requestId + "\" \"" + EscapeLispString(string.IsNullOrWhiteSpace(runtimeParameterJson) ? "{}" : runtimeParameterJson) + "\")";
                 await host.SendLispToCadAsync(file, call, cancellationToken);
                 return await done.Task;
             }

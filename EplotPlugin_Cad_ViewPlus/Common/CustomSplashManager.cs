@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Threading;
 using EplotPlugin_Cad_Core.Interface;
 
 namespace EplotPlugin_Cad_ViewPlus.Common
@@ -31,6 +32,8 @@ namespace EplotPlugin_Cad_ViewPlus.Common
                 Content = new TextBlock { Text = message, Margin = new Thickness(30, 20, 30, 20), FontSize = 14 },
             };
             splash.Show();
+            // 随后的工作会占住 UI 线程，先把提示画出来
+            splash.Dispatcher.Invoke(() => { }, DispatcherPriority.Render);
         }
 
         public void CloseSplash()

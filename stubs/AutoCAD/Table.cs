@@ -186,7 +186,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Table.CellData First => Owner.Data(TopRow, IsRow ? 0 : LeftColumn);
 
         public string TextString { get => First.Text; set { foreach (var d in All()) d.Text = value ?? ""; } }
-        public CellAlignment? Alignment { get => First.Alignment; set { foreach (var d in All()) d.Alignment = value; } }
+        // A cell with no alignment of its own reports its table style's data-row alignment.
+        public CellAlignment? Alignment
+        {
+            get => First.Alignment ?? ((Owner.TableStyle.IsNull ? null : Owner.TableStyle.GetObject(OpenMode.ForRead)) as TableStyle)?.Alignment(RowType.DataRow) ?? CellAlignment.TopLeft;
+            set { foreach (var d in All()) d.Alignment = value; }
+        }
         public double? TextHeight { get => First.TextHeight; set { foreach (var d in All()) d.TextHeight = value; } }
 
         public string Style

@@ -50,7 +50,7 @@ namespace EplotPlugin_Cad_Core.Common.CadToExcel
                     model.Merges.Add(new CoreMergeRegion { R1 = a.FirstRow, C1 = a.FirstColumn, R2 = a.LastRow, C2 = a.LastColumn });
                     for (int r = a.FirstRow; r <= a.LastRow; r++)
                         for (int c = a.FirstColumn; c <= a.LastColumn; c++)
-                            covered[r, c] = r != a.FirstRow || c != a.FirstColumn;
+                            covered[r, c] |= r != a.FirstRow || c != a.FirstColumn;
                 }
 
                 var formatter = new DataFormatter();

@@ -33,7 +33,8 @@ namespace EplotPlugin_Cad_Core.Common.CadToExcel
                 }
                 for (int r = 0; r < model.Rows && r < model.RowHeightsCad.Length; r++)
                 {
-                    Row(sheet, r).HeightInPoints = (float)CadToRowHeight(model.RowHeightsCad[r]);
+                    // 行高按 1/20 磅保存，取最近值
+                    Row(sheet, r).HeightInPoints = (float)(Math.Round(CadToRowHeight(model.RowHeightsCad[r]) * 20) / 20);
                 }
 
                 var styles = new Dictionary<(CoreHAlign, CoreVAlign), ICellStyle>();
