@@ -200,6 +200,7 @@ namespace Tests
         [InlineData("0,0,100,0;0,100,100,100;0,200,100,200;0,0,0,100;100,0,100,100;0,100,0,200;100,100,100,200", "0,0-100,100;0,100-100,200")]
         public void ChainBuilderPairsBottomEdgeSidesAndTop(string segments, string expected)
         {
+            App.Reset();
             var h = new ArrayList();
             var v = new ArrayList();
             foreach (string s in segments.Split(';'))
@@ -223,6 +224,7 @@ namespace Tests
         [InlineData(5, 9, 3.0, -1)]
         public void ClassifyRangeComparesWithinTolerance(double first, double second, double? range, int expected)
         {
+            App.Reset();
             Assert.Equal(expected, range == null ? IntervalCompare.ClassifyRange(first, second) : IntervalCompare.ClassifyRange(first, second, range.Value));
         }
 
@@ -272,6 +274,7 @@ namespace Tests
         [InlineData(500, 300, 1, false)]
         public void IsStandardPaperSizeMatchesTheShortSide(double w, double h, double tolerance, bool expected)
         {
+            App.Reset();
             Assert.Equal(expected, PlotFrameExtractor.IsStandardPaperSize(w, h, tolerance));
         }
 

@@ -65,7 +65,7 @@ namespace Tests
         public void RealPlotterSendsEachSelectedFrameToThePrinterAtItsScale()
         {
             PlotDwg.New();
-            PlotDwg.Add(PlotDwg.Rect(0, 0, 1682, 1188));
+            PlotDwg.Add(PlotDwg.Rect(0, 0, 1485, 1050));
             PlotDwg.Add(PlotDwg.Rect(2000, 0, 297, 210));
             AbstractPlotter plotter = PlotterFactory.Instance.GetRealPlotter();
             SelectObjectIdsData data = Select(plotter, false, "all");
@@ -77,8 +77,8 @@ namespace Tests
             Assert.Empty(PlotFactory.PlottedFiles);
             List<string> jobs = PlotPages.All();
             Assert.Equal(new[] { "Printer A", "Printer A" }, jobs.Select(p => PlotPages.Field(p, "Device")));
-            Assert.Equal(new[] { "1:4", "1:1" }, jobs.Select(p => PlotPages.Field(p, "Scale")));
-            Assert.Equal(new[] { "ISO_full_bleed_A3_(420.00_x_297.00_MM)", "ISO_full_bleed_A4_(297.00_x_210.00_MM)" }, jobs.Select(p => PlotPages.Field(p, "Media")));
+            Assert.Equal(new[] { "1:5", "1:1" }, jobs.Select(p => PlotPages.Field(p, "Scale")));
+            Assert.Equal(new[] { "ISO_full_bleed_A4_(297.00_x_210.00_MM)", "ISO_full_bleed_A4_(297.00_x_210.00_MM)" }, jobs.Select(p => PlotPages.Field(p, "Media")));
         }
 
         [Fact]
@@ -172,12 +172,13 @@ namespace Tests
             Assert.Empty(PlotPages.All());
         }
 
-        // 标准图框按整数比例取最小的标准纸；非标图框取 1:1 放得下的最小纸，都放不下取最大纸并缩小
+        // 标准图框按整数比例取最大的标准纸（1:1 即原图幅）；非标图框取 1:1 放得下的最小纸，都放不下取最大纸并缩小
         [Theory]
         [InlineData(420, 297, "A3_(420.00_x_297.00_MM)", "1")]
         [InlineData(297, 420, "A3_(420.00_x_297.00_MM)", "1")]
         [InlineData(210, 297, "A4_(297.00_x_210.00_MM)", "1")]
-        [InlineData(840, 594, "A3_(420.00_x_297.00_MM)", "2")]
+        [InlineData(594, 420, "A2_(594.00_x_420.00_MM)", "1")]
+        [InlineData(1260, 891, "A3_(420.00_x_297.00_MM)", "3")]
         [InlineData(500, 300, "A2_(594.00_x_420.00_MM)", "1")]
         [InlineData(3000, 2000, "A0_(1189.00_x_841.00_MM)", "3")]
         public void MediaIsChosenForStandardAndNonStandardFrames(double w, double h, string media, string scale)

@@ -52,14 +52,14 @@ namespace Tests
         [Theory]
         [InlineData("pdf", "Acad_Eplot.pc3", "ScaleToFit", "ScaleToFit")]
         [InlineData("dwf", "Acad_DWF_Eplot.pc3", "ScaleToFit", "ScaleToFit")]
-        [InlineData("real", "Printer A", "1:2", "1:1")]
+        [InlineData("real", "Printer A", "1:3", "1:1")]
         public void ExecutePlotTaskPlotsOnePagePerFrameWithStrategySettings(string kind, string device, string scaleBig, string scaleSmall)
         {
             PlotDwg.New();
             Singleton<Config>.Instance.PlotStyleSheet = "acad.ctb";
             PlotDwg.Add(PlotDwg.Rect(0, 0, 420, 297));
             PlotDwg.Add(new Circle(new Point3d(200, 150, 0), Vector3d.ZAxis, 50));
-            PlotDwg.Add(PlotDwg.Rect(1000, 0, 840, 594));
+            PlotDwg.Add(PlotDwg.Rect(1000, 0, 1260, 891));
             PlotDwg.Add(new Line(new Point3d(1100, 100, 0), new Point3d(1700, 100, 0)));
             AbstractPlotter plotter = PlotPages.Plotter(kind);
 
@@ -71,7 +71,7 @@ namespace Tests
             Assert.Equal(kind == "real" ? new string[0] : new[] { "Drawing1_1" + ext, "Drawing1_2" + ext },
                 PlotFactory.PlottedFiles.Select(Path.GetFileName));
             Assert.All(PlotFactory.PlottedFiles, f => Assert.True(File.Exists(f)));
-            Assert.Equal(new[] { "1000,0 - 1840,594", "0,0 - 420,297" }, pages.Select(p => PlotPages.Field(p, "Window")));
+            Assert.Equal(new[] { "1000,0 - 2260,891", "0,0 - 420,297" }, pages.Select(p => PlotPages.Field(p, "Window")));
             Assert.Equal(new[] { scaleBig, scaleSmall }, pages.Select(p => PlotPages.Field(p, "Scale")));
             foreach (string p in pages)
             {

@@ -289,7 +289,7 @@ namespace Plotting
         }
 
         /// <summary>
-        /// 每个图框一个输出文件；纸张为能按整数比例对上标准图幅的最小 ISO 纸（非标图框取 1:1 能放下的最小纸，
+        /// 每个图框一个输出文件；纸张为能按整数比例对上标准图幅的最大 ISO 纸（非标图框取 1:1 能放下的最小纸，
         /// 都放不下取最大纸并按比例缩小）；竖放图框由设置策略旋转
         /// </summary>
         public override List<PlotFrameInfo> ToPlotFrameInfos(List<PlotFrame> frames, string outputFolder, string printerName = null)
@@ -347,8 +347,8 @@ namespace Plotting
             {
                 return;
             }
-            // 标准图框：图框按整数比例缩小后正好是一张标准纸
-            foreach (var m in media)
+            // 标准图框：图框按整数比例缩小后正好是一张标准纸；ISO 纸互为缩放，取比例最小（纸最大）的一张，1:1 时即原图幅
+            foreach (var m in Enumerable.Reverse(media))
             {
                 double ratio = Math.Round(longSide / m.Long);
                 if (ratio >= 1 && Math.Abs(longSide / ratio - m.Long) <= 1 && Math.Abs(shortSide / ratio - m.Short) <= 1
