@@ -19,10 +19,6 @@ namespace AcadPlotting
         // 多页时后续页放在第一页右侧，页与页之间留 20 个图形单位
         private const double PageGap = 20.0;
 
-        public DrawingDirectoryGenerator()
-        {
-        }
-
         public bool Generate(TemplateDefinition template, List<Dictionary<string, string>> rows)
         {
             Document doc = CoreApp.DocumentManager.MdiActiveDocument;

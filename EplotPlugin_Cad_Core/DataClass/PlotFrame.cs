@@ -10,10 +10,6 @@ namespace EplotPlugin_Cad_Core.DataClass
         public double X { get; set; }
         public double Y { get; set; }
 
-        public Core_Point2d()
-        {
-        }
-
         public Core_Point2d(double x, double y)
         {
             X = x;
@@ -26,8 +22,6 @@ namespace EplotPlugin_Cad_Core.DataClass
     /// </summary>
     public class PaperFrame
     {
-        public double Width { get; set; }
-        public double Height { get; set; }
         public bool IsWidthHightReverse { get; set; }
     }
 
@@ -38,10 +32,6 @@ namespace EplotPlugin_Cad_Core.DataClass
     {
         public Core_Point2d MinPoint { get; set; }
         public Core_Point2d MaxPoint { get; set; }
-
-        public PlotFrame()
-        {
-        }
 
         public PlotFrame(Core_Point2d min, Core_Point2d max)
         {
@@ -54,11 +44,6 @@ namespace EplotPlugin_Cad_Core.DataClass
         public double CenterX => (MinPoint.X + MaxPoint.X) / 2;
         public double CenterY => (MinPoint.Y + MaxPoint.Y) / 2;
 
-        public PaperFrame PaperFrame => new PaperFrame
-        {
-            Width = Math.Max(Width, Height),
-            Height = Math.Min(Width, Height),
-            IsWidthHightReverse = Height > Width,
-        };
+        public PaperFrame PaperFrame => new PaperFrame { IsWidthHightReverse = Height > Width };
     }
 }

@@ -68,10 +68,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Editor Editor { get; }
         public Windows.Window Window { get; } = new Windows.Window();
         public bool IsReadOnly { get; }
-        public bool IsActive => ReferenceEquals(Owner.MdiActiveDocument, this);
         public int LockCount { get; internal set; }
         public List<string> SentStrings { get; } = new List<string>();
-        public Hashtable UserData { get; } = new Hashtable();
 
         public event EventHandler LispEnded;
         public event EventHandler LispCancelled;
@@ -91,11 +89,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public void CloseAndDiscard() => Owner.Close(this);
 
-        public void CloseAndSave(string fileName)
-        {
-            Database.SaveAs(fileName, DwgVersion.Current);
-            Owner.Close(this);
-        }
     }
 
     public partial class DocumentCollection : IEnumerable<Document>
@@ -107,7 +100,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public Document MdiActiveDocument { get; set; }
         public int Count => documents.Count;
-        public bool IsApplicationContext => false;
 
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentDestroyedEventHandler DocumentDestroyed;

@@ -23,16 +23,12 @@ namespace Autodesk.AutoCAD.Colors
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
 
         public static Color ByLayer => new Color(ColorMethod.ByLayer, 256, 255, 255, 255);
         public static Color ByBlock => new Color(ColorMethod.ByBlock, 0, 255, 255, 255);
 
         public static Color FromRgb(byte red, byte green, byte blue) => new Color(ColorMethod.ByColor, -1, red, green, blue);
 
-        public static Color FromColor(System.Drawing.Color c) => FromRgb(c.R, c.G, c.B);
 
         public static Color FromColorIndex(ColorMethod method, short index)
         {

@@ -31,7 +31,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LayoutDictionaryId { get; private set; }
         public ObjectId CurrentSpaceId { get; set; }
         public bool IsDisposed { get; private set; }
-        public int ObjectCount => objects.Count;
 
         internal DBObject Find(long handle) => objects.TryGetValue(handle, out DBObject o) ? o : null;
 
@@ -125,7 +124,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return t;
         }
         public Transaction TopTransaction { get { lock (open) return open.Count == 0 ? null : open[open.Count - 1]; } }
-        public int NumberOfActiveTransactions { get { lock (open) return open.Count; } }
         public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) => TopTransaction?.AddNewlyCreatedDBObject(obj, add);
 
@@ -225,22 +223,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsErased { get; private set; }
         public bool IsNewObject { get; internal set; }
         public bool IsWriteEnabled { get; private set; }
-        public bool IsReadEnabled => true;
         public ObjectId ExtensionDictionary { get; internal set; }
         public bool IsDisposed { get; private set; }
 
         public void Erase() => Erase(true);
         public virtual void Erase(bool erasing) => IsErased = erasing;
 
-        public void CreateExtensionDictionary()
-        {
-            if (!ExtensionDictionary.IsNull) return;
-            if (Database == null) throw new InvalidOperationException("eNoDatabase: the object is not in a database.");
-            ExtensionDictionary = Database.AddObject(new DBDictionary(), ObjectId);
-        }
 
         public void UpgradeOpen() => IsWriteEnabled = true;
-        public void DowngradeOpen() => IsWriteEnabled = false;
 
         internal virtual void RemoveChild(ObjectId id) { }
 

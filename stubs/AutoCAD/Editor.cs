@@ -22,13 +22,10 @@ namespace Autodesk.AutoCAD.EditorInput
         public Document Document { get; }
         public ObjectId ActiveViewportId => ObjectId.Null;
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
-        public int RegenCount { get; private set; }
-        public bool IsQuiescent => true;
 
         public void WriteMessage(string message) => Console.Write(message);
         public void WriteMessage(string message, params object[] parameter) => Console.Write(string.Format(CultureInfo.InvariantCulture, message, parameter));
 
-        public void Regen() => RegenCount++;
 
         public EditorUserInteraction StartUserInteraction(System.Windows.Window window) => new EditorUserInteraction();
         public EditorUserInteraction StartUserInteraction(IntPtr hwnd) => new EditorUserInteraction();
@@ -81,12 +78,6 @@ namespace Autodesk.AutoCAD.EditorInput
             return ParsePoint(ReadLine());
         }
 
-        public PromptResult GetString(string message)
-        {
-            Prompt(message);
-            string line = ReadLine();
-            return IsCancel(line) ? new PromptResult(PromptStatus.Cancel, "") : new PromptResult(PromptStatus.OK, line);
-        }
 
         private Database Db => Document?.Database ?? HostApplicationServices.WorkingDatabase;
 
@@ -225,7 +216,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         private readonly TypedValue[] values;
         public SelectionFilter(TypedValue[] value) { values = value ?? new TypedValue[0]; }
-        public TypedValue[] GetFilter() => (TypedValue[])values.Clone();
 
         internal bool Matches(Entity e)
         {

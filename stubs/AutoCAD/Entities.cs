@@ -104,21 +104,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string DxfName => "LWPOLYLINE";
         public double Elevation { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double ConstantWidth { get; set; }
         public int NumberOfVertices => vertices.Count;
         public override bool Closed { get; set; }
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) =>
             vertices.Insert(index, new Vertex { P = pt, Bulge = bulge, StartWidth = startWidth, EndWidth = endWidth });
 
-        public void RemoveVertexAt(int index) => vertices.RemoveAt(index);
         public Point2d GetPoint2dAt(int index) => vertices[index].P;
         public Point3d GetPoint3dAt(int index) => new Point3d(vertices[index].P.X, vertices[index].P.Y, Elevation);
         public double GetBulgeAt(int index) => vertices[index].Bulge;
         public double GetStartWidthAt(int index) => vertices[index].StartWidth;
         public double GetEndWidthAt(int index) => vertices[index].EndWidth;
         public void SetPointAt(int index, Point2d pt) { var v = vertices[index]; v.P = pt; vertices[index] = v; }
-        public void SetBulgeAt(int index, double bulge) { var v = vertices[index]; v.Bulge = bulge; vertices[index] = v; }
 
         public override Point3d StartPoint { get => vertices.Count == 0 ? Point3d.Origin : GetPoint3dAt(0); set => SetPointAt(0, new Point2d(value.X, value.Y)); }
         public override Point3d EndPoint { get => vertices.Count == 0 ? Point3d.Origin : GetPoint3dAt(vertices.Count - 1); set => SetPointAt(vertices.Count - 1, new Point2d(value.X, value.Y)); }
@@ -201,7 +198,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Center { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Radius { get; set; }
-        public double Diameter => 2 * Radius;
         public override double Length => 2 * Math.PI * Radius;
         public double Area => Math.PI * Radius * Radius;
         public override bool Closed { get => true; set { } }
@@ -223,7 +219,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get; set; } = 2.5;
         public double WidthFactor { get; set; } = 1;
         public double Rotation { get; set; }
-        public double Oblique { get; set; }
         public ObjectId TextStyleId { get; set; }
         public string TextStyleName => TextStyleNames.Of(TextStyleId, Database);
         public TextHorizontalMode HorizontalMode { get; set; } = TextHorizontalMode.TextLeft;
@@ -392,25 +387,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d CenterPoint { get; set; }
         public double Width { get; set; }
         public double Height { get; set; }
-        public Point2d ViewCenter { get; set; }
-        public double ViewHeight { get; set; }
         public double CustomScale { get; set; } = 1;
         public bool On { get; set; } = true;
-        public int Number { get; set; }
 
         public ObjectIdCollection GetFrozenLayers() => new ObjectIdCollection(frozen.ToArray());
 
-        public void FreezeLayersInViewport(System.Collections.IEnumerator layerIds)
-        {
-            while (layerIds.MoveNext()) if (layerIds.Current is ObjectId id && !frozen.Contains(id)) frozen.Add(id);
-        }
 
-        public void ThawLayersInViewport(System.Collections.IEnumerator layerIds)
-        {
-            while (layerIds.MoveNext()) if (layerIds.Current is ObjectId id) frozen.Remove(id);
-        }
 
-        public bool IsLayerFrozenInViewport(ObjectId layerId) => frozen.Contains(layerId);
 
         public override Extents3d? Bounds =>
             new Extents3d(CenterPoint - new Vector3d(Width / 2, Height / 2, 0), CenterPoint + new Vector3d(Width / 2, Height / 2, 0));

@@ -62,7 +62,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point3d Origin => new Point3d(0, 0, 0);
         public double DistanceTo(Point3d p) => (p - this).Length;
         public bool IsEqualTo(Point3d p, double tolerance = Num.Tol) => DistanceTo(p) <= tolerance;
-        public Vector3d GetVectorTo(Point3d p) => p - this;
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
         public Point3d TransformBy(Matrix3d m) => new Point3d(
             m[0, 0] * X + m[0, 1] * Y + m[0, 2] * Z + m[0, 3],
@@ -88,18 +87,11 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public bool IsZeroLength(double tolerance = Num.Tol) => Length <= tolerance;
         public Vector3d GetNormal() { double l = Length; return l == 0 ? this : new Vector3d(X / l, Y / l, Z / l); }
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public Vector3d MultiplyBy(double s) => this * s;
         public Vector3d DivideBy(double s) => new Vector3d(X / s, Y / s, Z / s);
-        public Vector3d Negate() => -this;
-        public double GetAngleTo(Vector3d v)
-        {
-            double d = Length * v.Length;
-            return d == 0 ? 0 : Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(v) / d)));
-        }
         public bool IsEqualTo(Vector3d v, double tolerance = Num.Tol) => (this - v).Length <= tolerance;
         public Vector3d TransformBy(Matrix3d m) => new Vector3d(
             m[0, 0] * X + m[0, 1] * Y + m[0, 2] * Z,
@@ -187,76 +179,11 @@ namespace Autodesk.AutoCAD.Geometry
             return Displacement(cv) * r * Displacement(-cv);
         }
 
-        public static Matrix3d Mirroring(Point3d point) => Scaling(-1, point);
-
-        public static Matrix3d AlignCoordinateSystem(Point3d fromOrigin, Vector3d fromX, Vector3d fromY, Vector3d fromZ,
-            Point3d toOrigin, Vector3d toX, Vector3d toY, Vector3d toZ)
-        {
-            Matrix3d from = FromAxes(fromOrigin, fromX, fromY, fromZ), to = FromAxes(toOrigin, toX, toY, toZ);
-            return to * from.Inverse();
-        }
-
-        private static Matrix3d FromAxes(Point3d o, Vector3d x, Vector3d y, Vector3d z) =>
-            new Matrix3d(new double[] { x.X, y.X, z.X, o.X, x.Y, y.Y, z.Y, o.Y, x.Z, y.Z, z.Z, o.Z, 0, 0, 0, 1 });
-
         public Vector3d Translation => new Vector3d(this[0, 3], this[1, 3], this[2, 3]);
 
         public CoordinateSystem3d CoordinateSystem3d =>
             new CoordinateSystem3d(new Point3d(this[0, 3], this[1, 3], this[2, 3]),
                 new Vector3d(this[0, 0], this[1, 0], this[2, 0]), new Vector3d(this[0, 1], this[1, 1], this[2, 1]));
-
-        public double Determinant => Det4();
-
-        private double Det3(int r0, int r1, int r2, int c0, int c1, int c2) =>
-            this[r0, c0] * (this[r1, c1] * this[r2, c2] - this[r1, c2] * this[r2, c1])
-            - this[r0, c1] * (this[r1, c0] * this[r2, c2] - this[r1, c2] * this[r2, c0])
-            + this[r0, c2] * (this[r1, c0] * this[r2, c1] - this[r1, c1] * this[r2, c0]);
-
-        private double Det4()
-        {
-            double d = 0;
-            for (int c = 0; c < 4; c++)
-            {
-                int[] cs = Enumerable.Range(0, 4).Where(i => i != c).ToArray();
-                d += (c % 2 == 0 ? 1 : -1) * this[0, c] * Det3(1, 2, 3, cs[0], cs[1], cs[2]);
-            }
-            return d;
-        }
-
-        // Gauss-Jordan elimination with partial pivoting.
-        public Matrix3d Inverse()
-        {
-            double[] a = ToArray();
-            double[] inv = Identity.ToArray();
-            for (int col = 0; col < 4; col++)
-            {
-                int piv = col;
-                for (int r = col + 1; r < 4; r++) if (Math.Abs(a[r * 4 + col]) > Math.Abs(a[piv * 4 + col])) piv = r;
-                if (Math.Abs(a[piv * 4 + col]) < 1e-300) throw new InvalidOperationException("The matrix is singular.");
-                for (int k = 0; k < 4; k++)
-                {
-                    (a[col * 4 + k], a[piv * 4 + k]) = (a[piv * 4 + k], a[col * 4 + k]);
-                    (inv[col * 4 + k], inv[piv * 4 + k]) = (inv[piv * 4 + k], inv[col * 4 + k]);
-                }
-                double p = a[col * 4 + col];
-                for (int k = 0; k < 4; k++) { a[col * 4 + k] /= p; inv[col * 4 + k] /= p; }
-                for (int r = 0; r < 4; r++)
-                {
-                    if (r == col) continue;
-                    double f = a[r * 4 + col];
-                    if (f == 0) continue;
-                    for (int k = 0; k < 4; k++) { a[r * 4 + k] -= f * a[col * 4 + k]; inv[r * 4 + k] -= f * inv[col * 4 + k]; }
-                }
-            }
-            return new Matrix3d(inv);
-        }
-
-        public Matrix3d Transpose()
-        {
-            var t = new double[16];
-            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) t[c * 4 + r] = this[r, c];
-            return new Matrix3d(t);
-        }
 
         public bool IsEqualTo(Matrix3d other, double tolerance = Num.Tol)
         {
@@ -318,7 +245,5 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d GetMinimumPoint() => min;
         public Point2d GetMaximumPoint() => max;
         public bool Contains(Point2d p) => p.X >= min.X && p.X <= max.X && p.Y >= min.Y && p.Y <= max.Y;
-        public BoundBlock2d Extend(Point2d p) => Set(new Point2d(Math.Min(min.X, p.X), Math.Min(min.Y, p.Y)), new Point2d(Math.Max(max.X, p.X), Math.Max(max.Y, p.Y)));
-        public bool IsDisjoint(BoundBlock2d b) => b.min.X > max.X || b.max.X < min.X || b.min.Y > max.Y || b.max.Y < min.Y;
     }
 }

@@ -10,7 +10,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     public partial class WorldDraw
     {
         public WorldGeometry Geometry { get; } = new WorldGeometry();
-        public bool RegenAbort => false;
     }
 
     // Records what a jig draws so a host or a test can read it back.

@@ -89,7 +89,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetPlotOrigin(PlotSettings plotSettings, Point2d origin) => Check(plotSettings).PlotOrigin = origin;
         public void SetPlotRotation(PlotSettings plotSettings, PlotRotation rotationType) => Check(plotSettings).PlotRotation = rotationType;
         public void SetPlotPaperUnits(PlotSettings plotSettings, PlotPaperUnit units) => Check(plotSettings).PlotPaperUnits = units;
-        public void SetCanonicalMediaName(PlotSettings plotSettings, string mediaName) => Check(plotSettings).CanonicalMediaName = mediaName ?? "";
 
         public void SetCustomPrintScale(PlotSettings plotSettings, CustomScale scale)
         {

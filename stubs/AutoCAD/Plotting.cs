@@ -19,7 +19,6 @@ namespace Autodesk.AutoCAD.PlottingServices
         public PlotSettings OverrideSettings { get; set; }
         public PlotSettings ValidatedSettings { get; internal set; }
         public bool IsValidated { get; internal set; }
-        public string DeviceOverride { get; set; }
 
         // The settings a plot uses: the override, else the layout's own.
         internal PlotSettings Effective =>
@@ -97,7 +96,6 @@ namespace Autodesk.AutoCAD.PlottingServices
         public static List<string> DeviceJobs { get; } = new List<string>();
 
         public static PlotEngine CreatePublishEngine() => new PlotEngine();
-        public static PlotEngine CreatePreviewEngine(int flags) => new PlotEngine();
 
         internal static void Reset() { PlottedFiles.Clear(); DeviceJobs.Clear(); PlotProgressDialog.Last = null; }
     }
@@ -229,7 +227,6 @@ namespace Autodesk.AutoCAD.PlottingServices
             return "1:" + F(s.CustomPrintScale.Denominator / s.CustomPrintScale.Numerator);
         }
 
-        public void Destroy() => Dispose();
 
         public void Dispose() => IsDisposed = true;
     }

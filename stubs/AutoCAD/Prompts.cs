@@ -20,7 +20,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         protected PromptOptions(string message) { Message = message; }
         public string Message { get; set; }
-        public bool AppendKeywordsToMessage { get; set; } = true;
     }
 
     public partial class PromptPointOptions : PromptOptions
@@ -47,17 +46,12 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowNone { get; set; }
         public void SetRejectMessage(string message) => RejectMessage = message;
         public void AddAllowedClass(Type type, bool exactMatch) => allowed.Add((type, exactMatch));
-        public void RemoveAllowedClass(Type type) => allowed.RemoveAll(a => a.Type == type);
         internal bool Allows(Entity e) => allowed.Count == 0 || allowed.Any(a => a.Exact ? e.GetType() == a.Type : a.Type.IsInstanceOfType(e));
     }
 
     public partial class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; } = "";
-        public string MessageForRemoval { get; set; } = "";
-        public bool SingleOnly { get; set; }
-        public bool AllowDuplicates { get; set; }
-        public bool RejectObjectsOnLockedLayers { get; set; }
     }
 
     public partial class PromptResult
@@ -96,7 +90,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public UserInputControls UserInputControls { get; set; }
         public Point3d BasePoint { get; set; }
         public bool UseBasePoint { get; set; }
-        public bool Cursor { get; set; }
     }
 
     // What the jig's Sampler reads: the point of the current input line.

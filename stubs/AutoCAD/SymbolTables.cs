@@ -57,8 +57,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsLayout => !LayoutId.IsNull;
         public ObjectId LayoutId { get; set; }
         public Point3d Origin { get; set; }
-        public string Comments { get; set; } = "";
-        public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
 
         public ObjectId AppendEntity(Entity entity)
         {
@@ -79,8 +77,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsOff { get; set; }
         public bool IsFrozen { get; set; }
         public bool IsHidden { get; set; }
-        public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
     }
@@ -90,7 +86,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string FileName { get; set; } = "";
         public string BigFontFileName { get; set; } = "";
         public double TextSize { get; set; }
-        public double XScale { get; set; } = 1;
     }
 
     public partial class ViewTableRecord : SymbolTableRecord
@@ -192,20 +187,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public int LayoutCount => Layouts(Db).Count();
 
-        public bool LayoutExists(string name) => !GetLayoutId(name).IsNull;
 
         public ObjectId GetLayoutId(string name) =>
             Layouts(Db).FirstOrDefault(l => string.Equals(l.LayoutName, name, StringComparison.OrdinalIgnoreCase))?.ObjectId ?? ObjectId.Null;
 
-        public ObjectId CreateLayout(string name)
-        {
-            Database db = Db;
-            if (LayoutExists(name)) throw new ArgumentException("eDuplicateKey: layout '" + name + "' exists.");
-            var bt = db.Get<BlockTable>(db.BlockTableId);
-            int n = 0;
-            while (bt.Has("*Paper_Space" + n)) n++;
-            ObjectId btr = bt.Add(new BlockTableRecord { Name = "*Paper_Space" + n });
-            return db.AddLayout(db.Get<DBDictionary>(db.LayoutDictionaryId), name, btr, LayoutCount, false);
-        }
     }
 }

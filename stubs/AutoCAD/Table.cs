@@ -64,8 +64,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             merges.Add(CellRange.Create(this, range.TopRow, range.LeftColumn, range.BottomRow, range.RightColumn));
         }
 
-        public void UnmergeCells(CellRange range) =>
-            merges.RemoveAll(m => !(m.BottomRow < range.TopRow || m.TopRow > range.BottomRow || m.RightColumn < range.LeftColumn || m.LeftColumn > range.RightColumn));
 
         internal CellRange MergeAt(int row, int column) =>
             merges.FirstOrDefault(m => row >= m.TopRow && row <= m.BottomRow && column >= m.LeftColumn && column <= m.RightColumn);
@@ -246,13 +244,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             foreach (var l in Lines(borders)) foreach (var r in Rows(rowTypes)) gridColors[(l, r)] = color;
         }
-        public Color GridColor(GridLineType gridLineType, RowType rowType) => gridColors.TryGetValue((gridLineType, rowType), out var c) ? c : Color.ByBlock;
 
         public void SetGridLineWeight(LineWeight lineWeight, int borders, int rowTypes)
         {
             foreach (var l in Lines(borders)) foreach (var r in Rows(rowTypes)) gridWeights[(l, r)] = lineWeight;
         }
-        public LineWeight GridLineWeight(GridLineType gridLineType, RowType rowType) => gridWeights.TryGetValue((gridLineType, rowType), out var w) ? w : LineWeight.ByBlock;
 
         public void SetMargin(CellMargins margin, double value, string cellStyle) => margins[(margin, cellStyle ?? "")] = value;
         public double Margin(CellMargins margin, string cellStyle) => margins.TryGetValue((margin, cellStyle ?? ""), out double v) ? v : 0.06;

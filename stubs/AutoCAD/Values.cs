@@ -66,7 +66,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (mode == OpenMode.ForWrite) obj.UpgradeOpen();
             return obj;
         }
-        public string ObjectClassName => IsValid ? Database.Find(Handle).GetType().Name : "";
         public bool Equals(ObjectId other) => ReferenceEquals(Database, other.Database) && Handle == other.Handle || (IsNull && other.IsNull);
         public override bool Equals(object obj) => obj is ObjectId o && Equals(o);
         public override int GetHashCode() => IsNull ? 0 : Handle.GetHashCode();

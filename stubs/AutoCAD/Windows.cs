@@ -32,7 +32,6 @@ namespace Autodesk.AutoCAD.Windows
         public DockSides Dock { get; set; }
         public bool Visible { get; set; }
         public System.Drawing.Size Size { get; set; }
-        public System.Drawing.Size MinimumSize { get; set; }
         public List<KeyValuePair<string, System.Windows.Forms.Control>> Palettes { get; } = new List<KeyValuePair<string, System.Windows.Forms.Control>>();
         public int Count => Palettes.Count;
         public object Add(string name, System.Windows.Forms.Control control)
