@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -172,7 +173,7 @@ namespace Tests
             Assert.Empty(PlotPages.All());
         }
 
-        // 标准图框按整数比例取最大的标准纸（1:1 即原图幅）；非标图框取 1:1 放得下的最小纸，都放不下取最大纸并缩小
+        // 标准图框按整数比例取最接近的标准纸（1:1 即原图幅）；非标图框取 1:1 放得下的最小纸，都放不下取最大纸并缩小
         [Theory]
         [InlineData(420, 297, "A3_(420.00_x_297.00_MM)", "1")]
         [InlineData(297, 420, "A3_(420.00_x_297.00_MM)", "1")]
@@ -205,6 +206,75 @@ namespace Tests
             Assert.Equal("Degrees090", PlotPages.Field(page, "Rotation"));
             Assert.Equal("ISO_full_bleed_A3_(420.00_x_297.00_MM)", PlotPages.Field(page, "Media"));
             Assert.Equal("0,0 - 297,420", PlotPages.Field(page, "Window"));
+        }
+
+        // A3 1:100 不是 A1 1:50；A4 1:100 与 A2 1:50 一样大，取较大的纸
+        [Fact]
+        public void FramesDrawnAtAScaleGoOnTheMatchingSheet()
+        {
+            PlotDwg.New();
+            PlotDwg.Add(PlotDwg.Rect(0, 0, 42000, 29700));
+            PlotDwg.Add(PlotDwg.Rect(100000, 0, 29700, 21000));
+            AbstractPlotter plotter = PlotterFactory.Instance.GetRealPlotter();
+
+            plotter.ExecutePlotTask(plotter.ToPlotFrameInfos(plotter.GetPlotFrames(), Out, "Printer A"), Doc);
+
+            Assert.Equal(new[] { "0,0 - 42000,29700 ISO_full_bleed_A3_(420.00_x_297.00_MM) 1:100", "100000,0 - 129700,21000 ISO_full_bleed_A2_(594.00_x_420.00_MM) 1:50" },
+                PlotPages.All().Select(p => PlotPages.Field(p, "Window") + " " + PlotPages.Field(p, "Media") + " " + PlotPages.Field(p, "Scale")).OrderBy(p => p));
+        }
+
+        // 打印机不旋转：竖放图框（1:1 的 A4，转 90° 放大 3 倍的图块）取竖放的纸，按比例放得下
+        [Fact]
+        public void PortraitFramesArePrintedOnAPageTheyFit()
+        {
+            PlotDwg.New();
+            PlotDwg.Add(PlotDwg.Rect(0, 0, 210, 297));
+            PlotDwg.Add(PlotDwg.Ref(PlotDwg.Block("TK", PlotDwg.Rect(0, 0, 297, 210)), 2000, 0, 90, 3));
+            AbstractPlotter plotter = PlotterFactory.Instance.GetRealPlotter();
+
+            Assert.Equal(2, plotter.ExecutePlotTask(plotter.ToPlotFrameInfos(plotter.GetPlotFrames(), Out, "Printer A"), Doc));
+
+            foreach (string page in PlotPages.All())
+            {
+                double[] window = PlotPages.Field(page, "Window").Split(new[] { ',', '-' }, StringSplitOptions.RemoveEmptyEntries).Select(double.Parse).ToArray();
+                double scale = double.Parse(PlotPages.Field(page, "Scale").Substring(2));
+                Assert.Equal("ISO_full_bleed_A4_(210.00_x_297.00_MM)", PlotPages.Field(page, "Media"));
+                Assert.Equal("Degrees000", PlotPages.Field(page, "Rotation"));
+                Assert.True((window[2] - window[0]) / scale <= 210 + 1e-6 && (window[3] - window[1]) / scale <= 297 + 1e-6, page);
+            }
+        }
+
+        [Fact]
+        public void FramePlotsTheSameWhateverTheUcs()
+        {
+            PlotDwg.New();
+            PlotDwg.Add(PlotDwg.Rect(0, 0, 420, 297));
+            Doc.Editor.CurrentUserCoordinateSystem = Matrix3d.Displacement(new Vector3d(1000, 500, 0));
+            AbstractPlotter plotter = PlotterFactory.Instance.GetPlotter();
+
+            plotter.ExecutePlotTask(plotter.ToPlotFrameInfos(plotter.GetPlotFrames(), Out), Doc);
+
+            string page = PlotPages.All().Single();
+            Assert.Equal("0,0 - 420,297", PlotPages.Field(page, "Window"));
+            Assert.Contains("Entity: LWPOLYLINE", page);
+        }
+
+        // 只出第 1、3 个图框：文件仍按图框序号命名，不会覆盖第 2 个图框的文件
+        [Fact]
+        public void PartOfTheFramesKeepTheirNumbersInFileNames()
+        {
+            PlotDwg.New();
+            for (int i = 0; i < 3; i++) PlotDwg.Add(PlotDwg.Rect(1000 * i, 0, 420, 297));
+            AbstractPlotter plotter = PlotterFactory.Instance.GetPlotter();
+            List<PlotFrame> frames = plotter.GetPlotFrames();
+            var chosen = new List<PlotFrame> { frames[0], frames[2] };
+
+            plotter.ExecutePlotTask(plotter.ToPlotFrameInfos(chosen, Out), Doc);
+            List<string> split = plotter.SplitDrawing(chosen, Out);
+
+            Assert.Equal(new[] { "Drawing1_1.pdf", "Drawing1_3.pdf" }, PlotFactory.PlottedFiles.Select(Path.GetFileName));
+            Assert.Equal(new[] { "0,0 - 420,297", "2000,0 - 2420,297" }, PlotPages.All().Select(p => PlotPages.Field(p, "Window")));
+            Assert.Equal(new[] { "Drawing1_1.dwg", "Drawing1_3.dwg" }, split.Select(Path.GetFileName));
         }
 
         [Fact]

@@ -215,14 +215,11 @@ namespace Plotting
         }
 
         /// <summary>
-        /// 图框角点由用户坐标系转为世界坐标，返回 Extents2d
+        /// 图框角点（PlotFrameExtractor 给出的已是世界坐标，与当前用户坐标系无关）作为出图窗口 Extents2d
         /// </summary>
         public override object LocalPointToWorldPoint(PlotFrame plotFrame)
         {
-            Matrix3d ucs = ActiveDocument.Editor.CurrentUserCoordinateSystem;
-            Point3d first = new Point3d(plotFrame.MinPoint.X, plotFrame.MinPoint.Y, 0).TransformBy(ucs);
-            Point3d second = new Point3d(plotFrame.MaxPoint.X, plotFrame.MaxPoint.Y, 0).TransformBy(ucs);
-            return new Extents2d(Math.Min(first.X, second.X), Math.Min(first.Y, second.Y), Math.Max(first.X, second.X), Math.Max(first.Y, second.Y));
+            return new Extents2d(plotFrame.MinPoint.X, plotFrame.MinPoint.Y, plotFrame.MaxPoint.X, plotFrame.MaxPoint.Y);
         }
 
         public override string GetCurrentDocumentName()
@@ -283,30 +280,40 @@ namespace Plotting
                 && extents.MaxPoint.X <= frame.MaxPoint.X + tolerance && extents.MaxPoint.Y <= frame.MaxPoint.Y + tolerance;
         }
 
+        /// <summary>
+        /// 图纸的图框，Number 为其在列表中的序号（从 1 起），输出文件按它编号
+        /// </summary>
         public override List<PlotFrame> GetPlotFrames(List<object> objectIds = null)
         {
-            return new PlotFrameExtractor().Extract(objectIds?.Cast<ObjectId>().ToList());
+            List<PlotFrame> frames = new PlotFrameExtractor().Extract(objectIds?.Cast<ObjectId>().ToList());
+            for (int i = 0; i < frames.Count; i++)
+            {
+                frames[i].Number = i + 1;
+            }
+            return frames;
         }
 
         /// <summary>
-        /// 每个图框一个输出文件；纸张为能按整数比例对上标准图幅的最大 ISO 纸（非标图框取 1:1 能放下的最小纸，
-        /// 都放不下取最大纸并按比例缩小）；竖放图框由设置策略旋转
+        /// 每个图框一个输出文件（按图框序号）；纸张为按整数比例与图框最接近的标准 ISO 纸（非标图框取 1:1 能放下的最小纸，
+        /// 都放不下取最大纸并按比例缩小）；出图到文件时竖放图框由设置策略旋转，打印机不旋转，竖放图框取竖放的纸
         /// </summary>
         public override List<PlotFrameInfo> ToPlotFrameInfos(List<PlotFrame> frames, string outputFolder, string printerName = null)
         {
             string device = string.IsNullOrEmpty(printerName) ? GetDeviceName() + ".pc3" : printerName;
-            List<(string Name, double Long, double Short)> media = GetLandscapeMedia(device);
+            List<(string Name, double Long, double Short)> media = GetMedia(device, false);
+            List<(string Name, double Long, double Short)> portraitMedia = string.IsNullOrEmpty(printerName) ? media : GetMedia(device, true);
             string baseName = GetCurrentDocumentName();
             var infos = new List<PlotFrameInfo>();
             for (int i = 0; i < frames.Count; i++)
             {
                 PlotFrame frame = frames[i];
-                ChooseMedia(media, Math.Max(frame.Width, frame.Height), Math.Min(frame.Width, frame.Height), out string mediaName, out double scale);
+                var frameMedia = frame.PaperFrame.IsWidthHightReverse && portraitMedia.Count > 0 ? portraitMedia : media;
+                ChooseMedia(frameMedia, Math.Max(frame.Width, frame.Height), Math.Min(frame.Width, frame.Height), out string mediaName, out double scale);
                 infos.Add(new PlotFrameInfo
                 {
                     Index = i,
                     PlotFrame = frame,
-                    FileSavePath = Path.Combine(outputFolder, baseName + "_" + (i + 1) + "." + GetOutPutFileExtension()),
+                    FileSavePath = Path.Combine(outputFolder, baseName + "_" + frame.Number + "." + GetOutPutFileExtension()),
                     Plotsize = mediaName,
                     RealPlotterName = printerName,
                     RealPlotterPlotSize = mediaName,
@@ -316,7 +323,7 @@ namespace Plotting
             return infos;
         }
 
-        private static List<(string Name, double Long, double Short)> GetLandscapeMedia(string device)
+        private static List<(string Name, double Long, double Short)> GetMedia(string device, bool portrait)
         {
             PlotSettingsValidator validator = PlotSettingsValidator.Current;
             var settings = new PlotSettings(true);
@@ -331,9 +338,9 @@ namespace Plotting
                 }
                 double width = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
                 double height = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
-                if (width >= height)
+                if ((width < height) == portrait)
                 {
-                    media.Add((name, width, height));
+                    media.Add((name, Math.Max(width, height), Math.Min(width, height)));
                 }
             }
             return media.OrderBy(m => m.Long).ToList();
@@ -347,17 +354,24 @@ namespace Plotting
             {
                 return;
             }
-            // 标准图框：图框按整数比例缩小后正好是一张标准纸；ISO 纸互为缩放，取比例最小（纸最大）的一张，1:1 时即原图幅
-            foreach (var m in Enumerable.Reverse(media))
+            // 标准图框：图框按整数比例缩小后是一张标准纸；取放大后与图框最接近的一张，
+            // 完全一样时（A4 1:100 与 A2 1:50 同为 29700 x 21000）取较大的纸
+            double bestError = double.MaxValue;
+            foreach (var m in media)
             {
                 double ratio = Math.Round(longSide / m.Long);
+                double error = Math.Abs(longSide - m.Long * ratio) + Math.Abs(shortSide - m.Short * ratio);
                 if (ratio >= 1 && Math.Abs(longSide / ratio - m.Long) <= 1 && Math.Abs(shortSide / ratio - m.Short) <= 1
-                    && PlotFrameExtractor.IsStandardPaperSize(longSide / ratio, shortSide / ratio))
+                    && PlotFrameExtractor.IsStandardPaperSize(longSide / ratio, shortSide / ratio) && error <= bestError)
                 {
                     mediaName = m.Name;
                     scale = ratio;
-                    return;
+                    bestError = error;
                 }
+            }
+            if (mediaName != null)
+            {
+                return;
             }
             var fitting = media.FirstOrDefault(m => m.Long >= longSide && m.Short >= shortSide);
             if (fitting.Name != null)
@@ -396,7 +410,7 @@ namespace Plotting
                         }
                         tr.Commit();
                     }
-                    string file = Path.Combine(outputFolder, GetCurrentDocumentName() + "_" + (i + 1) + ".dwg");
+                    string file = Path.Combine(outputFolder, GetCurrentDocumentName() + "_" + frames[i].Number + ".dwg");
                     using (Database frameDb = db.Wblock(ids, new Point3d(frames[i].MinPoint.X, frames[i].MinPoint.Y, 0)))
                     {
                         frameDb.SaveAs(file, DwgVersion.Current);

@@ -32,6 +32,8 @@ namespace EplotPlugin_Cad_Core.DataClass
     {
         public Core_Point2d MinPoint { get; set; }
         public Core_Point2d MaxPoint { get; set; }
+        /// <summary>在图框列表中的序号（从 1 起），输出文件按它编号</summary>
+        public int Number { get; set; }
 
         public PlotFrame(Core_Point2d min, Core_Point2d max)
         {

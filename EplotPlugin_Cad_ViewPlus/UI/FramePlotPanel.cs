@@ -21,7 +21,7 @@ namespace EplotPlugin_Cad_ViewPlus.UI
     {
         private readonly BusinessMode mode;
         private readonly List<object> objectIds;
-        private readonly AbstractPlotter plotter;
+        private readonly OutputFormat format;
         private readonly ListBox frameList = new ListBox { SelectionMode = SelectionMode.Extended, MinHeight = 200, MaxHeight = 400 };
         private readonly ComboBox printerBox = new ComboBox();
         private readonly TextBlock statusText = new TextBlock { Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
@@ -31,9 +31,7 @@ namespace EplotPlugin_Cad_ViewPlus.UI
         {
             this.mode = mode;
             this.objectIds = objectIds;
-            plotter = PlotService.GetPlotter(parameters.BusinessOutPutType, mode);
-            plotter.OnExecuteStart = d => SetStatus($"正在出图 ({d.Index + 1}/{d.Total}) {Path.GetFileName(d.FilePath)}");
-            plotter.OnExportPdfEnd = d => SetStatus($"已完成 ({d.Index + 1}/{d.Total}) {Path.GetFileName(d.FilePath)}");
+            format = parameters.BusinessOutPutType;
 
             var panel = new StackPanel { Margin = new Thickness(10) };
             panel.Children.Add(new TextBlock { Text = "图框（可多选）：" });
@@ -46,7 +44,7 @@ namespace EplotPlugin_Cad_ViewPlus.UI
             }
             panel.Children.Add(statusText);
             plotButton = ViewHelper.Button(mode == BusinessMode.DwgSplitPlot ? "拆分" : "出图", (s, e) => Execute());
-            var buttons = new List<UIElement> { ViewHelper.Button("刷新", (s, e) => Reload()), plotButton, ViewHelper.Button("取消", (s, e) => PlotService.Cancel()) };
+            var buttons = new List<UIElement> { ViewHelper.Button("刷新", (s, e) => Reload()), plotButton };
             buttons.AddRange(extraButtons);
             panel.Children.Add(ViewHelper.ButtonRow(buttons.ToArray()));
             Content = panel;
@@ -58,10 +56,11 @@ namespace EplotPlugin_Cad_ViewPlus.UI
             try
             {
                 frameList.Items.Clear();
+                AbstractPlotter plotter = CreatePlotter();
                 List<PlotFrame> frames = plotter.GetPlotFrames(objectIds);
-                for (int i = 0; i < frames.Count; i++)
+                foreach (PlotFrame frame in frames)
                 {
-                    frameList.Items.Add(new ListBoxItem { Content = $"{i + 1}.  {frames[i].Width:0.##} x {frames[i].Height:0.##}", Tag = frames[i] });
+                    frameList.Items.Add(new ListBoxItem { Content = $"{frame.Number}.  {frame.Width:0.##} x {frame.Height:0.##}", Tag = frame });
                 }
                 frameList.SelectAll();
                 if (mode == BusinessMode.RealWorldPrint && printerBox.Items.Count == 0)
@@ -95,6 +94,7 @@ namespace EplotPlugin_Cad_ViewPlus.UI
             plotButton.IsEnabled = false;
             try
             {
+                AbstractPlotter plotter = CreatePlotter();
                 if (mode == BusinessMode.DwgSplitPlot)
                 {
                     List<string> files = PlotService.SplitFrames(plotter, frames);
@@ -116,11 +116,13 @@ namespace EplotPlugin_Cad_ViewPlus.UI
             }
         }
 
-        /// <summary>释放出图器回调</summary>
-        public void Release()
+        /// <summary>出图器按当时的设置取（输出格式为 None 时随 PlotterType）</summary>
+        private AbstractPlotter CreatePlotter()
         {
-            plotter.OnExecuteStart = null;
-            plotter.OnExportPdfEnd = null;
+            AbstractPlotter plotter = PlotService.GetPlotter(format, mode);
+            plotter.OnExecuteStart = d => SetStatus($"正在出图 ({d.Index + 1}/{d.Total}) {Path.GetFileName(d.FilePath)}");
+            plotter.OnExportPdfEnd = d => SetStatus($"已完成 ({d.Index + 1}/{d.Total}) {Path.GetFileName(d.FilePath)}");
+            return plotter;
         }
 
         private void SetStatus(string text)

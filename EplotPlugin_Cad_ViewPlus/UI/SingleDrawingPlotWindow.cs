@@ -24,7 +24,6 @@ namespace EplotPlugin_Cad_ViewPlus.UI
                 // 自动出图：窗体打开即开始
                 if (parameters.PostOpenBehavior == PostOpenBehavior.AutoPrint) panel.Execute();
             };
-            Closed += (s, e) => panel.Release();
         }
     }
 }

@@ -98,10 +98,23 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         internal DocumentCollection() { }
 
-        public Document MdiActiveDocument { get; set; }
+        private Document active;
+
+        public Document MdiActiveDocument
+        {
+            get => active;
+            set
+            {
+                if (ReferenceEquals(active, value)) return;
+                active = value;
+                if (value != null) DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value));
+            }
+        }
+
         public int Count => documents.Count;
 
         public event DocumentCollectionEventHandler DocumentCreated;
+        public event DocumentCollectionEventHandler DocumentActivated;
         public event DocumentDestroyedEventHandler DocumentDestroyed;
 
         public Document Add(string templateFileName)

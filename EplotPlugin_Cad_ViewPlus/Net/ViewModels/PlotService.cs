@@ -57,11 +57,5 @@ namespace EplotPlugin_Cad_ViewPlus.Net.ViewModels
             Singleton<ExportTaskShut>.Instance.TaskShut = false;
             return plotter.PlotDrawings(files, GetOutputFolder());
         }
-
-        /// <summary>中止正在进行的出图</summary>
-        public static void Cancel()
-        {
-            Singleton<ExportTaskShut>.Instance.TaskShut = true;
-        }
     }
 }

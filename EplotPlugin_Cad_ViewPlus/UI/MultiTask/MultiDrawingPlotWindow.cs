@@ -29,7 +29,6 @@ namespace EplotPlugin_Cad_ViewPlus.UI.MultiTask
             panel.Children.Add(statusText);
             panel.Children.Add(ViewHelper.ButtonRow(
                 ViewHelper.Button("出图", (s, e) => Execute()),
-                ViewHelper.Button("取消", (s, e) => PlotService.Cancel()),
                 ViewHelper.Button("关闭", (s, e) => Close())));
             Content = panel;
             Loaded += (s, e) =>
