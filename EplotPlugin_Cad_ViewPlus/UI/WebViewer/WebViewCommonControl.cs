@@ -3,12 +3,13 @@ using System.IO;
 using System.Windows.Controls;
 using EplotPlugin_Cad_Core.Common;
 using EplotPlugin_Cad_Core.Design;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace EplotPlugin_Cad_ViewPlus.UI.WebViewer
 {
     /// <summary>
-    /// WebView2 网页控件
+    /// WebView2 网页控件；网页消息交给 AICommandDispatcher（AI 助手的出图命令）
     /// </summary>
     public class WebViewCommonControl : UserControl
     {
@@ -21,6 +22,7 @@ namespace EplotPlugin_Cad_ViewPlus.UI.WebViewer
         public WebViewCommonControl(string url)
         {
             Content = webView;
+            webView.WebMessageReceived += OnWebMessageReceived;
             NavigateTo(url);
         }
 
@@ -32,6 +34,21 @@ namespace EplotPlugin_Cad_ViewPlus.UI.WebViewer
                 return;
             }
             webView.Source = uri;
+        }
+
+        private void OnWebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
+        {
+            string message;
+            try
+            {
+                message = e.TryGetWebMessageAsString();
+            }
+            catch (ArgumentException)
+            {
+                // 不是字符串的消息按 JSON 原文记日志并忽略
+                message = e.WebMessageAsJson;
+            }
+            AICommandDispatcher.Dispatch(CoreServiceLocator.CommandFactory, message);
         }
     }
 }
