@@ -68,7 +68,7 @@ namespace Tests
             Write(plugin + "\\Fonts\\gbcbig.shx", "gbcbig");
             Write(fonts + "\\txt.shx", "txt");
             Directory.CreateDirectory(root + Roaming + "Support");
-            App.SetSystemVariable("ACADPREFIX", root + Roaming + "Support\\;" + fonts);
+            App.SetSystemVariable("ACADPREFIX", root + Roaming + "Support\\;" + fonts + "\\;");
             var db = new Database();
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
@@ -123,6 +123,22 @@ namespace Tests
             Assert.Equal(new[] { "REGEN " }, replaced.SentStrings);
             Assert.Equal("nofont.shx|nobig.shx", StyleFont(untouched, "EP"));
             Assert.Empty(untouched.SentStrings);
+        }
+
+        [Fact]
+        public void Initialize_WithNoFontsFolderKnown_ReplacesNoFont()
+        {
+            string root = NewPluginFolder(c => c.ServerUrl = "");
+            App.SetSystemVariable("ACADPREFIX", root + Roaming + "Support\\;");
+            App.DocumentManager.Add("");
+            var acad = new AcadPlugin();
+            acad.Initialize();
+
+            Document opened = App.DocumentManager.Add("");
+            acad.Terminate();
+
+            Assert.Equal("txt|", StyleFont(opened, "Standard"));
+            Assert.Empty(opened.SentStrings);
         }
 
         [Theory]
@@ -187,7 +203,7 @@ namespace Tests
             Write(Config.ApplicationPath + "\\Fonts\\hztxt.shx", "plugin");
             Write(Config.ApplicationPath + "\\Fonts\\new.shx", "plugin");
             Write(root + "\\Fonts\\hztxt.shx", "user");
-            App.SetSystemVariable("ACADPREFIX", root + "\\Support;" + root + "\\Fonts");
+            App.SetSystemVariable("ACADPREFIX", root + "\\Support\\;" + root + "\\Fonts\\;");
             App.DocumentManager.Add("");
 
             new AcadPlugin().InstallFonts();

@@ -11,12 +11,13 @@ namespace AcadPlotting
     public partial class AcadPlugin
     {
         /// <summary>
-        /// 新建/打开图纸时，把找不到字体文件的文字样式换成配置的替换字体，有改动则重生成
+        /// 新建/打开图纸时，把字体目录中找不到字体文件的文字样式换成配置的替换字体，有改动则重生成；
+        /// 不知道字体目录时无从判断，不替换
         /// </summary>
         private void ReplaceCadFonts(object sender, DocumentCollectionEventArgs e)
         {
             Document doc = e.Document;
-            if (doc == null)
+            if (doc == null || string.IsNullOrEmpty(GetUserFontPath()))
             {
                 return;
             }

@@ -486,8 +486,8 @@ namespace AcadPlotting
             foreach (string path in userFontspath)
             {
                 // The first ACADPREFIX entry whose name ends in "fonts" (ignoring case) is taken;
-                // an entry with a trailing backslash will not match.
-                if (path.ToLower().EndsWith("fonts"))
+                // a trailing backslash or slash is ignored.
+                if (path.ToLower().TrimEnd('\\', '/').EndsWith("fonts"))
                 {
                     return path;
                 }
