@@ -157,26 +157,6 @@ namespace Tests
             Near(new[] { 15.0, 15 }, new[] { 0, 1 }.Select(r => ExcelTableWriter.RowHeightToCad(s.GetRow(r).HeightInPoints)));
         }
 
-        [Theory]
-        [InlineData(true, null, null, 0, 0)]
-        [InlineData(false, null, null, 1, 0)]   // drawing origin (0,0): 100 mm of leading columns, table lies above it
-        [InlineData(true, 50.0, 120.0, 1, 1)]
-        public void Export_OriginArgumentsGiveLeadingColumnsAndRows(bool move, double? x, double? y, int col, int row)
-        {
-            NewDrawing();
-            var data = new List<TableCellContent> { new TableCellContent { Left = 100, Right = 130, Bottom = 0, Top = 60, Text = "v" },
-                new TableCellContent { Left = 130.0001, Right = 160, Bottom = 0, Top = 60, Text = "w" } };
-            string path = Path.Combine(dir, "o.xlsx");
-            ExcelTableExporter.Export(data, path, 1e-4, move, x, y);
-            ISheet s = Read(path).GetSheetAt(0);
-            Assert.Equal("v w", s.GetRow(row).GetCell(col) + " " + s.GetRow(row).GetCell(col + 1));
-            Near(new[] { col > 0 ? (x == null ? 100 : 50) : 30.0, 30 }, new[] { 0, col }.Select(c => ExcelTableWriter.ColumnWidthToCad(s.GetColumnWidth(c))));
-            Assert.Equal(60, ExcelTableWriter.RowHeightToCad(s.GetRow(0).HeightInPoints), 0.01);
-            // a tolerance wider than the 30 mm column collapses its edges: one cell left
-            ExcelTableExporter.Export(data, path, 1.5, move, x, y);
-            Assert.Equal(1, Read(path).GetSheetAt(0).GetRow(row).PhysicalNumberOfCells);
-        }
-
         [Fact]
         public void TableModel_KeepsTopLeftCellsOfMergesAndRoundTripsSizes()
         {

@@ -114,7 +114,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("pdf")]
         [InlineData("dwf")]
         [InlineData("real")]
         public async Task ExecutePlotTaskAsyncReportsStartProgressAndCompletion(string kind)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -69,58 +68,11 @@ namespace Plotting
             return successCount;
         }
 
-        public override async Task ExecutePlotTaskAsync(List<PlotFrameInfo> plotFrameInfos, object doc)
-        {
-            var document = doc as Document;
-            using (document.LockDocument())
-            using (Transaction trans = document.Database.TransactionManager.StartTransaction())
-            {
-                OnGetPlotFrameFormDwgComplete?.Invoke(plotFrameInfos);
-                if (OnExecuteTaskStartAsync != null)
-                {
-                    await OnExecuteTaskStartAsync();
-                }
-                for (int i = 0; i < plotFrameInfos.Count; i++)
-                {
-                    if (Singleton<ExportTaskShut>.Instance.TaskShut)
-                    {
-                        OnExecuteCancel?.Invoke(GetCurrentDocumentFullName());
-                        break;
-                    }
-                    Stopwatch stopwatch = Stopwatch.StartNew();
-                    bool success = PlotOneFrame(plotFrameInfos, i, trans, document, null);
-                    // 失败的图框也计入进度，最后一张时进度为 100
-                    int progress = (int)((i + 1) / (double)plotFrameInfos.Count * 100);
-                    if (OnExecuteTaskUpdateAsync != null)
-                    {
-                        await OnExecuteTaskUpdateAsync(progress, plotFrameInfos[i].Index, (int)stopwatch.Elapsed.TotalMilliseconds, success);
-                    }
-                }
-                if (OnExecuteTaskCompleteAsync != null)
-                {
-                    await OnExecuteTaskCompleteAsync();
-                }
-                trans.Commit();
-            }
-        }
+        public override Task ExecutePlotTaskAsync(List<PlotFrameInfo> plotFrameInfos, object doc) => Task.FromResult(ExecutePlotTask(plotFrameInfos, doc));
 
-        public override Task ExecutePlotTaskAsyncWithDefaultProgress(List<PlotFrameInfo> plotFrameInfos, object doc, string progressDialogValue)
-        {
-            ExecutePlotTask(plotFrameInfos, doc, progressDialogValue);
-            return Task.CompletedTask;
-        }
+        public override Task ExecutePlotTaskAsyncWithDefaultProgress(List<PlotFrameInfo> plotFrameInfos, object doc, string progressDialogValue) => Task.FromResult(ExecutePlotTask(plotFrameInfos, doc, progressDialogValue));
 
-        public override Task ExecuteSinglePlotTaskAsync(PlotFrameInfo plotFrameInfo, object doc)
-        {
-            var document = doc as Document;
-            using (document.LockDocument())
-            using (Transaction trans = document.Database.TransactionManager.StartTransaction())
-            {
-                PlotOneFrame(new List<PlotFrameInfo> { plotFrameInfo }, 0, trans, document, null);
-                trans.Commit();
-            }
-            return Task.CompletedTask;
-        }
+        public override Task ExecuteSinglePlotTaskAsync(PlotFrameInfo plotFrameInfo, object doc) => Task.FromResult(ExecutePlotTask(new List<PlotFrameInfo> { plotFrameInfo }, doc));
 
         /// <summary>
         /// 出图一个图框：视图、布局、设置与窗口取自当前视图，故先定位到图框；失败记日志并返回 false
@@ -151,15 +103,9 @@ namespace Plotting
                     engine.BeginPlot(dialog, null);
                     using (PlotPageInfo pageInfo = new PlotPageInfo())
                     {
-                        if (dialog != null)
-                        {
-                            plotStrategy.UpdatePlotProgressStrategy.UpdatePlotProgress(dialog, plotFrameInfos.Count, i);
-                        }
+                        plotStrategy.UpdatePlotProgressStrategy.UpdatePlotProgress(dialog, plotFrameInfos.Count, i);
                         plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, pageInfo, document.Name, item.FileSavePath);
-                        if (dialog != null)
-                        {
-                            dialog.SheetProgressPos = (int)((i + 1) / (double)plotFrameInfos.Count * 100);
-                        }
+                        dialog.SheetProgressPos = (int)((i + 1) / (double)plotFrameInfos.Count * 100);
                     }
                     OnExportPdfEnd?.Invoke(new PlotPdfProgressData(item.FileSavePath, plotFrameInfos.Count, i));
                 }

@@ -14,7 +14,6 @@ namespace EplotPlugin_Cad_Core.Common
     public class ApiResponse<T>
     {
         public bool Success { get; set; }
-        public int Code { get; set; }
         public string Message { get; set; }
         public T Data { get; set; }
     }
@@ -24,9 +23,7 @@ namespace EplotPlugin_Cad_Core.Common
     /// </summary>
     public class AutoLispContent
     {
-        public string FileName { get; set; }
         public string Content { get; set; }
-        public string Description { get; set; }
     }
 
     /// <summary>
@@ -86,7 +83,7 @@ namespace EplotPlugin_Cad_Core.Common
             string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
-                return new ApiResponse<T> { Success = false, Code = (int)response.StatusCode, Message = text };
+                return new ApiResponse<T> { Success = false, Message = text };
             }
             return JsonConvert.DeserializeObject<ApiResponse<T>>(text) ?? new ApiResponse<T> { Success = false, Message = "空响应" };
         }

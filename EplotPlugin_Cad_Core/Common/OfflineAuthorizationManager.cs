@@ -28,7 +28,7 @@ namespace EplotPlugin_Cad_Core.Common
     }
 
     /// <summary>
-    /// 离线授权：读取插件目录下的 License.lic。本机没有授权密钥，内容无法解密，故任何授权文件都不能通过
+    /// 离线授权：读取插件目录下的 License.lic；缺失、为空或无法解密时不通过，不执行 action
     /// </summary>
     public class OfflineAuthorizationManager : IAuthorizationManager
     {

@@ -11,7 +11,6 @@ namespace EplotPlugin_Cad_Core.Common
     /// </summary>
     public class SignedInUser
     {
-        public string UserName { get; set; }
         public string Token { get; set; }
         public List<string> Features { get; set; } = new List<string>();
     }

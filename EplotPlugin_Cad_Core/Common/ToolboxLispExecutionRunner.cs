@@ -54,7 +54,7 @@ namespace EplotPlugin_Cad_Core.Common
                 => done.TrySetResult(make(success, cancelled, result, message));
             try
             {
-                if (host == null || string.IsNullOrWhiteSpace(implementation?.Script))
+                if (string.IsNullOrWhiteSpace(implementation?.Script))
                 {
                     return make(false, false, null, "工具没有可执行的脚本。");
                 }
@@ -64,10 +64,6 @@ namespace EplotPlugin_Cad_Core.Common
                     return make(false, false, null, "入口函数名无效：" + entry);
                 }
                 string folder = Singleton<Config>.Instance.AutoLispSavePath;
-                if (string.IsNullOrWhiteSpace(folder))
-                {
-                    return make(false, false, null, "未配置 AutoLISP 保存目录。");
-                }
                 cancellationToken.ThrowIfCancellationRequested();
                 Directory.CreateDirectory(folder);
                 host.VerifyTrustedFolder(folder);

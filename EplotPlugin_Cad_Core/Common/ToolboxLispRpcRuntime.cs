@@ -12,8 +12,6 @@ namespace EplotPlugin_Cad_Core.Common
     /// </summary>
     public static class ToolboxLispRpcRuntime
     {
-        public const string Protocol = "eptool-lisp-rpc-v2";
-
         public static Task<ToolboxExecutionResult> ExecuteAsync(
             IAiLispHost host,
             ToolboxExecutionImplementation implementation,

@@ -54,7 +54,6 @@ namespace EplotPlugin_Cad_Core.DataClass
     {
         public string Key { get; set; }
         public string Name { get; set; }
-        public string Description { get; set; }
         public int ExecutorVersion { get; set; }
         /// <summary>默认运行参数（JSON）</summary>
         public string RuntimeParameterJson { get; set; }

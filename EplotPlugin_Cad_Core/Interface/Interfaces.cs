@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using EplotPlugin_Cad_Core.Common;
 using EplotPlugin_Cad_Core.DataClass;
-using EplotPlugin_Cad_Core.Enum;
 
 namespace EplotPlugin_Cad_Core.Interface
 {
@@ -21,10 +19,7 @@ namespace EplotPlugin_Cad_Core.Interface
     {
         float PickDistance(string prompt);
         float PickTextHeight(string prompt);
-        string PickRGBColor(string prompt);
-        string PickTextStyle(string prompt);
         float PickTextScaleFactor(string prompt);
-        Core_Point2d PickOffsetPoint(string prompt);
     }
 
     /// <summary>窗体与 CAD 编辑器之间的交互上下文</summary>
@@ -42,8 +37,6 @@ namespace EplotPlugin_Cad_Core.Interface
     /// <summary>AI 工作流与 LISP 执行宿主</summary>
     public interface IAiLispHost
     {
-        Task<ApiResponse<AutoLispContent>> InvokeWorkflowAsync(string workflowName, string prompt, CancellationToken cancellationToken);
-
         Task SendLispToCadAsync(string lispFilePath, string loadArguments, CancellationToken cancellationToken);
 
         void VerifyTrustedFolder(string folderPath);
@@ -68,15 +61,11 @@ namespace EplotPlugin_Cad_Core.Interface
 
     public interface IShadePlotTypeConverter
     {
-        object Convert(Enum_Type_ShadePlotType type, string viewName = "");
     }
 
     /// <summary>加载提示</summary>
     public interface ICustomSplashManager
     {
-        void ShowSplash(string message);
-
-        void CloseSplash();
     }
 
     /// <summary>图纸目录生成：rows 以列的 ColumnText 为键</summary>

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace EplotPlugin_Cad_ViewPlus.Common
 {
     /// <summary>
-    /// 插件卸载时统一释放的视图（不引用 WPF 类型，Terminate 在无 WPF 环境也能运行）
+    /// 插件卸载时统一释放的视图
     /// </summary>
     public class TerminateExitWindowManager
     {

@@ -24,14 +24,9 @@ namespace EplotPlugin_Cad_Core.Common.CadToExcel
                 return;
             }
 
-            // useMoveImport：表格左上角移到 A1；否则保留到原点的偏移，作为前导空列/空行（原点右侧/下方的偏移不计）
-            // tableStartX：给出时作为 A1 左边的图形 X 坐标（优先于 useMoveImport），否则为表格左边或图形原点
-            double ox = tableStartX ?? (useMoveImport ? xs[0] : 0);
-            // tableStartY：给出时作为 A1 上边的图形 Y 坐标（优先于 useMoveImport），否则为表格上边或图形原点
-            double oy = tableStartY ?? (useMoveImport ? ys[0] : 0);
-            List<double> widths = Leading(xs[0] - ox, tol, ExcelTableWriter.ColumnWidthToCad(ExcelTableWriter.MaxColumnWidth));
-            List<double> heights = Leading(oy - ys[0], tol, ExcelTableWriter.RowHeightToCad(ExcelTableWriter.MaxRowHeight));
-            int lc = widths.Count, lr = heights.Count;
+            // 表格左上角移到 A1（useMoveImport、tableStartX/Y 由调用方按此传入）
+            var widths = new List<double>();
+            var heights = new List<double>();
             for (int i = 1; i < xs.Count; i++) widths.Add(xs[i] - xs[i - 1]);
             for (int i = 1; i < ys.Count; i++) heights.Add(ys[i - 1] - ys[i]);
             model.Cols = widths.Count;
@@ -46,10 +41,10 @@ namespace EplotPlugin_Cad_Core.Common.CadToExcel
                 int r1 = Nearest(ys, Math.Max(d.Top, d.Bottom)), r2 = Nearest(ys, Math.Min(d.Top, d.Bottom)) - 1;
                 // 收缩为零宽/零高的单元格不导出
                 if (c2 < c1 || r2 < r1 || !seen.Add((r1, c1))) continue;
-                model.CellsTopLeft.Add(new CoreCell { Row = r1 + lr, Col = c1 + lc, Text = d.Text ?? string.Empty });
+                model.CellsTopLeft.Add(new CoreCell { Row = r1, Col = c1, Text = d.Text ?? string.Empty });
                 if (r2 > r1 || c2 > c1)
                 {
-                    model.Merges.Add(new CoreMergeRegion { R1 = r1 + lr, C1 = c1 + lc, R2 = r2 + lr, C2 = c2 + lc });
+                    model.Merges.Add(new CoreMergeRegion { R1 = r1, C1 = c1, R2 = r2, C2 = c2 });
                 }
             }
             CoreServiceLocator.ExcelTableWriter.SaveModelToPath(model, filePath);
@@ -76,15 +71,6 @@ namespace EplotPlugin_Cad_Core.Common.CadToExcel
             for (int i = 1; i < edges.Count; i++)
                 if (Math.Abs(edges[i] - v) < Math.Abs(edges[best] - v)) best = i;
             return best;
-        }
-
-        private static List<double> Leading(double offset, double tol, double max)
-        {
-            var list = new List<double>();
-            if (offset <= tol) return list;
-            int n = (int)Math.Ceiling(offset / max);
-            for (int i = 0; i < n; i++) list.Add(offset / n);
-            return list;
         }
     }
 }

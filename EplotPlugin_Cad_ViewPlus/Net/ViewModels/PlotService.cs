@@ -9,7 +9,7 @@ using EplotPlugin_Cad_Core.Enum;
 namespace EplotPlugin_Cad_ViewPlus.Net.ViewModels
 {
     /// <summary>
-    /// 窗体触发的出图工作（不含 WPF 类型）
+    /// 窗体触发的出图工作
     /// </summary>
     public static class PlotService
     {

@@ -4,7 +4,7 @@ using EplotPlugin_Cad_Core.Common;
 namespace EplotPlugin_Cad_ViewPlus.Net.ViewModels
 {
     /// <summary>
-    /// 通过服务端登录（不含 WPF 类型）
+    /// 通过服务端登录
     /// </summary>
     public static class SignInService
     {

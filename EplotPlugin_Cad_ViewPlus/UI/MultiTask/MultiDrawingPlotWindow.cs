@@ -31,12 +31,6 @@ namespace EplotPlugin_Cad_ViewPlus.UI.MultiTask
                 ViewHelper.Button("出图", (s, e) => Execute()),
                 ViewHelper.Button("关闭", (s, e) => Close())));
             Content = panel;
-            Loaded += (s, e) =>
-            {
-                if (parameters.PostOpenBehavior != PostOpenBehavior.AutoPrint) return;
-                files.AddFiles();
-                Execute();
-            };
         }
 
         private void Execute()

@@ -13,10 +13,8 @@ namespace EplotPlugin_Cad_ViewPlus.UI.Other
     /// </summary>
     public class UnreadMessage
     {
-        public string Id { get; set; }
         public string Title { get; set; }
         public string Content { get; set; }
-        public DateTime CreateTime { get; set; }
     }
 
     /// <summary>

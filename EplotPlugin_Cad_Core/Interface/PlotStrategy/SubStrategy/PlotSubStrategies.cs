@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using EplotPlugin_Cad_Core.DataClass;
 
 namespace EplotPlugin_Cad_Core.Interface.PlotStrategy.SubStrategy
@@ -43,8 +42,6 @@ namespace EplotPlugin_Cad_Core.Interface.PlotStrategy.SubStrategy
     public interface IFileGenerationStrategy
     {
         void FileGeneration(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName);
-
-        Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName);
     }
 
     public interface IEndPlotStrategy
