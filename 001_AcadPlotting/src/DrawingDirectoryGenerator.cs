@@ -71,39 +71,93 @@ namespace AcadPlotting
             for (int c = 0; c < t.Columns.Count; c++)
             {
                 ColumnTemplate col = t.Columns[c];
-                AddText(add, col.ColumnText, col.HeaderAlign, xs[c], xs[c + 1], ys[t.RowCount], top, o.Z, Math.Max(0.1, col.HeaderTextHeight), col.HeaderWidthRatio);
+                AddText(add, new CellText
+                {
+                    Text = col.ColumnText, Align = col.HeaderAlign, Height = Math.Max(0.1, col.HeaderTextHeight), Ratio = col.HeaderWidthRatio,
+                    Left = xs[c], Right = xs[c + 1], Bottom = ys[t.RowCount], Top = top, Z = o.Z
+                });
                 for (int r = 0; r < rows.Count; r++)
                 {
                     string text = col.ColumnText != null && rows[r] != null && rows[r].TryGetValue(col.ColumnText, out string v) ? v : null;
-                    AddText(add, text, col.CellAlign, xs[c], xs[c + 1], ys[t.RowCount - 1 - r], ys[t.RowCount - r], o.Z, Math.Max(0.1, col.CellTextHeight), col.CellWidthRatio);
+                    AddText(add, new CellText
+                    {
+                        Text = text, Align = col.CellAlign, Height = Math.Max(0.1, col.CellTextHeight), Ratio = col.CellWidthRatio,
+                        Left = xs[c], Right = xs[c + 1], Bottom = ys[t.RowCount - 1 - r], Top = ys[t.RowCount - r], Z = o.Z
+                    });
                 }
             }
         }
 
+        // 一格要写入的文字：格子四边 Left/Right/Bottom/Top、标高 Z，字高 Height、宽度因子 Ratio
+        private class CellText
+        {
+            public string Text, Align;
+            public double Left, Right, Bottom, Top, Z, Height, Ratio;
+        }
+
         // 对齐解析同 TableGridJig.ResolveAlignment（边距 1.0）；Position 取预览文字的插入点（含预览的偏移），
         // AlignmentPoint 为对齐点。空文字不写。
-        private static void AddText(Action<Entity> add, string text, string align, double l, double r, double b, double t, double z, double height, double ratio)
+        private static void AddText(Action<Entity> add, CellText cell)
         {
-            if (string.IsNullOrEmpty(text))
+            if (string.IsNullOrEmpty(cell.Text))
             {
                 return;
             }
-            string n = (align == null ? "Center" : align.Trim().ToLower())
+            string n = (cell.Align == null ? "Center" : cell.Align.Trim().ToLower())
                 .Replace("左", "left").Replace("中", "middle").Replace("右", "right").Replace("上", "top").Replace("下", "bottom");
-            string h = n.Contains("center") ? "Center" : n.Contains("right") ? "Right" : n.Contains("left") ? "Left" : "Center";
-            string v = n.Contains("bottom") ? "Bottom" : n.Contains("top") ? "Top" : "Middle";
-            double x = h == "Left" ? l + 1.0 : h == "Right" ? r - 1.0 : (l + r) * 0.5;
-            double y = v == "Top" ? t - 1.0 : v == "Bottom" ? b + 1.0 : (b + t) * 0.5;
-            double px = x + (h == "Left" ? 1.0 : h == "Right" ? -1.0 : -4.5);
-            double py = y + (v == "Bottom" ? 1.0 : -1.0);
+            string h = "Center";
+            if (!n.Contains("center"))
+            {
+                if (n.Contains("right"))
+                {
+                    h = "Right";
+                }
+                else if (n.Contains("left"))
+                {
+                    h = "Left";
+                }
+            }
+            string v = "Middle";
+            if (n.Contains("bottom"))
+            {
+                v = "Bottom";
+            }
+            else if (n.Contains("top"))
+            {
+                v = "Top";
+            }
+            double x = (cell.Left + cell.Right) * 0.5;
+            double px = x - 4.5;
+            if (h == "Left")
+            {
+                x = cell.Left + 1.0;
+                px = x + 1.0;
+            }
+            else if (h == "Right")
+            {
+                x = cell.Right - 1.0;
+                px = x - 1.0;
+            }
+            double y = (cell.Bottom + cell.Top) * 0.5;
+            double py = y - 1.0;
+            if (v == "Top")
+            {
+                y = cell.Top - 1.0;
+                py = y - 1.0;
+            }
+            else if (v == "Bottom")
+            {
+                y = cell.Bottom + 1.0;
+                py = y + 1.0;
+            }
             add(new DBText
             {
-                TextString = text,
-                Height = height,
-                WidthFactor = ratio > 0.0 ? ratio : 1.0,
-                Position = new Point3d(px, py, z),
+                TextString = cell.Text,
+                Height = cell.Height,
+                WidthFactor = cell.Ratio > 0.0 ? cell.Ratio : 1.0,
+                Position = new Point3d(px, py, cell.Z),
                 Justify = (AttachmentPoint)Enum.Parse(typeof(AttachmentPoint), v + h),
-                AlignmentPoint = new Point3d(x, y, z)
+                AlignmentPoint = new Point3d(x, y, cell.Z)
             });
         }
     }
