@@ -106,7 +106,7 @@ namespace Tests
             PlotDwg.Add(PlotDwg.Rect(0, 0, 420, 297));
             foreach (Line l in PlotDwg.Lines(500, 100, 594, 420)) PlotDwg.Add(l);
             PlotDwg.Add(PlotDwg.Ref(PlotDwg.Block("TK", PlotDwg.Rect(0, 0, 297, 210)), 2000, 0));
-            PlotDwg.Add(new Circle(new Point3d(3000, 0, 0), Vector3d.ZAxis, 300));
+            PlotDwg.Add(new Line(new Point3d(2700, -300, 0), new Point3d(3300, 300, 0)));
             PlotDwg.Add(new DBText { Position = new Point3d(3000, 500, 0), TextString = "TITLE", Height = 200 });
             Assert.Equal("500,100-1094,520;0,0-420,297;2000,0-2297,210", Frames());
         }
@@ -257,7 +257,7 @@ namespace Tests
             if (content == "pline") entities.Add(PlotDwg.Rect(0, 0, 297, 210));
             if (content == "lines") entities.AddRange(PlotDwg.Lines(0, 0, 400, 300));
             if (content == "nested") entities.Add(PlotDwg.Ref(PlotDwg.Block("TK", PlotDwg.Rect(0, 0, 297, 210)), 100, 0, 0, 2));
-            if (content == "none") entities = new List<Entity> { new Circle(new Point3d(50, 50, 0), Vector3d.ZAxis, 40) };
+            if (content == "none") entities = new List<Entity> { new Line(new Point3d(10, 10, 0), new Point3d(90, 90, 0)) };
             BlockReference br = PlotDwg.Ref(PlotDwg.Block("B", entities.ToArray()), 1000, 0, 90);
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {

@@ -48,7 +48,7 @@ namespace Tests
             PlotDwg.New();
             var frames = new[] { PlotDwg.Add(PlotDwg.Rect(0, 0, 420, 297)), PlotDwg.Add(PlotDwg.Rect(1000, 0, 420, 297)) };
             PlotDwg.Add(PlotDwg.Rect(0, 2000, 420, 297));
-            PlotDwg.Add(new Circle(new Point3d(200, 150, 0), Vector3d.ZAxis, 100));
+            PlotDwg.Add(new DBText { Position = new Point3d(200, 150, 0), TextString = "NOTE", Height = 50 });
             PlotDwg.Add(new DBText { Position = new Point3d(1100, 100, 0), TextString = "TITLE", Height = 50 });
             AbstractPlotter plotter = PlotterFactory.Instance.GetDWFPlotter();
 
@@ -89,7 +89,7 @@ namespace Tests
             for (int i = 0; i < 3; i++)
             {
                 PlotDwg.Add(PlotDwg.Rect(1000 * i, 0, 420, 297));
-                PlotDwg.Add(new Circle(new Point3d(1000 * i + 200, 150, 0), Vector3d.ZAxis, 10 * (i + 1)));
+                PlotDwg.Add(new DBText { Position = new Point3d(1000 * i + 200, 150, 0), TextString = "T" + (i + 1), Height = 10 * (i + 1) });
             }
             PlotDwg.Add(new Line(new Point3d(300, 100, 0), new Point3d(1200, 100, 0)));
             AbstractPlotter plotter = PlotterFactory.Instance.GetPlotter();
@@ -105,10 +105,10 @@ namespace Tests
                 {
                     var space = (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace], OpenMode.ForRead);
                     List<Entity> entities = space.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
-                    Assert.Equal(new[] { "LWPOLYLINE", "CIRCLE" }, entities.Select(e => e.DxfName));
-                    var circle = (Circle)entities[1];
-                    Assert.Equal(10.0 * (i + 1), circle.Radius);
-                    Assert.Equal(new Point3d(1000 * i + 200, 150, 0), circle.Center);
+                    Assert.Equal(new[] { "LWPOLYLINE", "TEXT" }, entities.Select(e => e.DxfName));
+                    var text = (DBText)entities[1];
+                    Assert.Equal("T" + (i + 1), text.TextString);
+                    Assert.Equal(new Point3d(1000 * i + 200, 150, 0), text.Position);
                 }
             }
         }

@@ -58,7 +58,7 @@ namespace Tests
             PlotDwg.New();
             Singleton<Config>.Instance.PlotStyleSheet = "acad.ctb";
             PlotDwg.Add(PlotDwg.Rect(0, 0, 420, 297));
-            PlotDwg.Add(new Circle(new Point3d(200, 150, 0), Vector3d.ZAxis, 50));
+            PlotDwg.Add(new DBText { Position = new Point3d(200, 150, 0), TextString = "A", Height = 50 });
             PlotDwg.Add(PlotDwg.Rect(1000, 0, 1260, 891));
             PlotDwg.Add(new Line(new Point3d(1100, 100, 0), new Point3d(1700, 100, 0)));
             AbstractPlotter plotter = PlotPages.Plotter(kind);
@@ -82,8 +82,8 @@ namespace Tests
                 Assert.Equal("Centered", PlotPages.Field(p, "Placement"));
             }
             Assert.Contains("Entity: LINE", pages[0]);
-            Assert.DoesNotContain("CIRCLE", pages[0]);
-            Assert.Contains("Entity: CIRCLE", pages[1]);
+            Assert.DoesNotContain("Entity: TEXT", pages[0]);
+            Assert.Contains("Entity: TEXT", pages[1]);
             Assert.DoesNotContain("Entity: LINE", pages[1]);
         }
 

@@ -43,22 +43,15 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public partial class DocumentLock : IDisposable
     {
-        private readonly Document document;
-        internal DocumentLock(Document document) { this.document = document; document.LockCount++; }
-        public bool IsDisposed { get; private set; }
-        public void Dispose()
-        {
-            if (IsDisposed) return;
-            IsDisposed = true;
-            document.LockCount--;
-        }
+        internal DocumentLock() { }
+        public void Dispose() { }
     }
 
     public partial class Document
     {
-        internal Document(DocumentCollection owner, string name, Database database, bool readOnly)
+        internal Document(DocumentCollection owner, string name, Database database)
         {
-            Owner = owner; Name = name; Database = database; IsReadOnly = readOnly;
+            Owner = owner; Name = name; Database = database;
             Editor = new Editor(this);
         }
 
@@ -67,15 +60,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Database Database { get; }
         public Editor Editor { get; }
         public Windows.Window Window { get; } = new Windows.Window();
-        public bool IsReadOnly { get; }
-        public int LockCount { get; internal set; }
         public List<string> SentStrings { get; } = new List<string>();
 
         public event EventHandler LispEnded;
         public event EventHandler LispCancelled;
         public event CommandEventHandler CommandCancelled;
 
-        public DocumentLock LockDocument() => new DocumentLock(this);
+        public DocumentLock LockDocument() => new DocumentLock();
 
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
         {
@@ -111,8 +102,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             }
         }
 
-        public int Count => documents.Count;
-
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentCollectionEventHandler DocumentActivated;
         public event DocumentDestroyedEventHandler DocumentDestroyed;
@@ -125,14 +114,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 db.ReadDwgFile(templateFileName, FileShare.Read, true, "");
                 db.Filename = "";
             }
-            return Register(new Document(this, "Drawing" + (++counter) + ".dwg", db, false));
+            return Register(new Document(this, "Drawing" + (++counter) + ".dwg", db));
         }
 
         public Document Open(string fileName, bool forReadOnly = false)
         {
             var db = new Database(false, false);
             db.ReadDwgFile(fileName, FileShare.Read, true, "");
-            return Register(new Document(this, fileName, db, forReadOnly));
+            return Register(new Document(this, fileName, db));
         }
 
         private Document Register(Document doc)
@@ -199,7 +188,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         public static bool? ShowModalWindow(System.Windows.Window formToShow) => formToShow.ShowDialog();
 
-        // Host/test side: back to a fresh application (no documents, default variables, empty records).
+        // Back to a fresh application: no documents, default variables, empty records.
         public static void Reset()
         {
             DocumentManager.Reset();

@@ -24,17 +24,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockTableId { get; private set; }
         public ObjectId LayerTableId { get; private set; }
         public ObjectId TextStyleTableId { get; private set; }
-        public ObjectId ViewTableId { get; private set; }
         public ObjectId NamedObjectsDictionaryId { get; private set; }
         public ObjectId TableStyleDictionaryId { get; private set; }
         public ObjectId VisualStyleDictionaryId { get; private set; }
         public ObjectId LayoutDictionaryId { get; private set; }
         public ObjectId CurrentSpaceId { get; set; }
-        public bool IsDisposed { get; private set; }
 
         internal DBObject Find(long handle) => objects.TryGetValue(handle, out DBObject o) ? o : null;
-
-        internal IEnumerable<DBObject> AllObjects => objects.Values;
 
         // Puts a new object into the database (owned by owner) and into the open transaction, if any.
         internal ObjectId AddObject(DBObject obj, ObjectId owner, long preferredHandle = 0)
@@ -64,7 +60,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             objects.Clear();
             nextHandle = 1;
-            BlockTableId = LayerTableId = TextStyleTableId = ViewTableId = ObjectId.Null;
+            BlockTableId = LayerTableId = TextStyleTableId = ObjectId.Null;
             NamedObjectsDictionaryId = TableStyleDictionaryId = VisualStyleDictionaryId = LayoutDictionaryId = CurrentSpaceId = ObjectId.Null;
         }
 
@@ -74,7 +70,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             BlockTableId = AddObject(new BlockTable(), ObjectId.Null);
             LayerTableId = AddObject(new LayerTable(), ObjectId.Null);
             TextStyleTableId = AddObject(new TextStyleTable(), ObjectId.Null);
-            ViewTableId = AddObject(new ViewTable(), ObjectId.Null);
             NamedObjectsDictionaryId = AddObject(new DBDictionary(), ObjectId.Null);
             var nod = (DBDictionary)Find(NamedObjectsDictionaryId.Handle);
             LayoutDictionaryId = nod.SetAt("ACAD_LAYOUT", new DBDictionary());
@@ -85,22 +80,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ObjectId ms = bt.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
             ObjectId ps = bt.Add(new BlockTableRecord { Name = BlockTableRecord.PaperSpace });
             var layouts = (DBDictionary)Find(LayoutDictionaryId.Handle);
-            AddLayout(layouts, "Model", ms, 0, true);
-            AddLayout(layouts, "Layout1", ps, 1, false);
+            AddLayout(layouts, "Model", ms, true);
+            AddLayout(layouts, "Layout1", ps, false);
             CurrentSpaceId = ms;
 
             var layer0 = new LayerTableRecord { Name = "0" };
             ((LayerTable)Find(LayerTableId.Handle)).Add(layer0);
             ((TextStyleTable)Find(TextStyleTableId.Handle)).Add(new TextStyleTableRecord { Name = "Standard", FileName = "txt", BigFontFileName = "" });
-            ((DBDictionary)Find(TableStyleDictionaryId.Handle)).SetAt("Standard", new TableStyle { Name = "Standard" });
+            ((DBDictionary)Find(TableStyleDictionaryId.Handle)).SetAt("Standard", new TableStyle());
             var styles = (DBDictionary)Find(VisualStyleDictionaryId.Handle);
             styles.SetAt("2dWireframe", new DBObject());
             styles.SetAt("Realistic", new DBObject());
         }
 
-        internal ObjectId AddLayout(DBDictionary layouts, string name, ObjectId btrId, int tabOrder, bool model)
+        internal ObjectId AddLayout(DBDictionary layouts, string name, ObjectId btrId, bool model)
         {
-            var layout = new Layout(model) { LayoutName = name, BlockTableRecordId = btrId, TabOrder = tabOrder };
+            var layout = new Layout(model) { LayoutName = name, BlockTableRecordId = btrId };
             ObjectId id = layouts.SetAt(name, layout);
             var btr = (BlockTableRecord)Find(btrId.Handle);
             btr.LayoutId = id;
@@ -109,7 +104,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal T Get<T>(ObjectId id) where T : DBObject => id.IsNull ? null : Find(id.Handle) as T;
 
-        public void Dispose() => IsDisposed = true;
+        public void Dispose() { }
     }
 
     public partial class TransactionManager
@@ -124,8 +119,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return t;
         }
         public Transaction TopTransaction { get { lock (open) return open.Count == 0 ? null : open[open.Count - 1]; } }
-        public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add) => TopTransaction?.AddNewlyCreatedDBObject(obj, add);
 
         internal Transaction End(Transaction t)
         {
@@ -146,8 +139,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Transaction(TransactionManager manager) { TransactionManager = manager; }
 
         public TransactionManager TransactionManager { get; }
-        public bool IsCommitted { get; private set; }
-        public bool IsAborted { get; private set; }
 
         internal void Track(DBObject obj)
         {
@@ -156,8 +147,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
 
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayers)
         {
@@ -176,7 +165,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (ended) throw new InvalidOperationException("The transaction has already ended.");
             ended = true;
-            IsCommitted = true;
             Transaction outer = TransactionManager.End(this);
             foreach (DBObject o in added)
             {
@@ -190,7 +178,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (ended) return;
             ended = true;
-            IsAborted = true;
             TransactionManager.End(this);
             for (int i = added.Count - 1; i >= 0; i--) added[i].Database?.RemoveObject(added[i]);
             added.Clear();
@@ -222,18 +209,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId OwnerId { get; internal set; }
         public bool IsErased { get; private set; }
         public bool IsNewObject { get; internal set; }
-        public bool IsWriteEnabled { get; private set; }
         public ObjectId ExtensionDictionary { get; internal set; }
-        public bool IsDisposed { get; private set; }
 
         public void Erase() => Erase(true);
         public virtual void Erase(bool erasing) => IsErased = erasing;
 
-
-        public void UpgradeOpen() => IsWriteEnabled = true;
+        public void UpgradeOpen() { }
 
         internal virtual void RemoveChild(ObjectId id) { }
 
-        public void Dispose() => IsDisposed = true;
+        public void Dispose() { }
     }
 }

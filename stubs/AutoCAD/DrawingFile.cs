@@ -36,11 +36,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var r = styles.Has(name) ? Get<TextStyleTableRecord>(styles[name]) : Get<TextStyleTableRecord>(styles.Add(new TextStyleTableRecord { Name = name }));
                 r.FileName = (string)s["file"] ?? "";
                 r.BigFontFileName = (string)s["bigFont"] ?? "";
-                r.TextSize = (double?)s["size"] ?? 0;
             }
             var tableStyles = Get<DBDictionary>(TableStyleDictionaryId);
             foreach (JToken t in DrawingFile.Items(doc, "tableStyles"))
-                if (!tableStyles.Contains((string)t)) tableStyles.SetAt((string)t, new TableStyle { Name = (string)t });
+                if (!tableStyles.Contains((string)t)) tableStyles.SetAt((string)t, new TableStyle());
             var bt = Get<BlockTable>(BlockTableId);
             var blocks = DrawingFile.Items(doc, "blocks").Cast<JObject>().ToList();
             foreach (JObject b in blocks)
@@ -66,7 +65,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 })),
                 ["textStyles"] = new JArray(Get<TextStyleTable>(TextStyleTableId).Records.Cast<TextStyleTableRecord>().Select(s => new JObject
                 {
-                    ["name"] = s.Name, ["file"] = s.FileName, ["bigFont"] = s.BigFontFileName, ["size"] = s.TextSize
+                    ["name"] = s.Name, ["file"] = s.FileName, ["bigFont"] = s.BigFontFileName
                 })),
                 ["tableStyles"] = new JArray(Get<DBDictionary>(TableStyleDictionaryId).Select(e => e.Key)),
                 ["blocks"] = new JArray(bt.Records.Cast<BlockTableRecord>().Where(b => !b.IsLayout).Select(b => new JObject
@@ -79,8 +78,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             File.WriteAllText(fileName, doc.ToString(Formatting.Indented));
             Filename = fileName;
         }
-
-        public void SaveAs(string fileName, bool bakAndRename, DwgVersion version, object security) => SaveAs(fileName, version);
 
         // A new drawing whose model space holds copies of the given entities (and the blocks, layers and styles they use).
         public Database Wblock(ObjectIdCollection outObjIds, Point3d basePoint)
@@ -160,7 +157,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     o["vertices"] = new JArray(Enumerable.Range(0, p.NumberOfVertices).Select(i =>
                         new JArray(p.GetPoint2dAt(i).X, p.GetPoint2dAt(i).Y, p.GetBulgeAt(i), p.GetStartWidthAt(i), p.GetEndWidthAt(i))));
                     break;
-                case Circle c: o["center"] = A(c.Center); o["radius"] = c.Radius; break;
                 case DBText t:
                     o["position"] = A(t.Position); o["alignmentPoint"] = A(t.AlignmentPoint); o["text"] = t.TextString; o["height"] = t.Height;
                     o["widthFactor"] = t.WidthFactor; o["rotation"] = t.Rotation; o["style"] = Name(t.TextStyleId);
@@ -228,7 +224,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         p.AddVertexAt(p.NumberOfVertices, new Point2d((double)v[0], (double)v[1]), v.Count > 2 ? (double)v[2] : 0, v.Count > 3 ? (double)v[3] : 0, v.Count > 4 ? (double)v[4] : 0);
                     e = p;
                     break;
-                case "Circle": e = new Circle(P3((JArray)o["center"]), Vector3d.ZAxis, (double)o["radius"]); break;
                 case "DBText":
                     e = new DBText
                     {
@@ -305,12 +300,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ObjectId styleId = e is DBText t ? t.TextStyleId : e is MText m ? m.TextStyleId : ObjectId.Null;
             var styles = dst.Get<TextStyleTable>(dst.TextStyleTableId);
             if (src.Find(styleId.Handle) is TextStyleTableRecord s && !styleId.IsNull && !styles.Has(s.Name))
-                styles.Add(new TextStyleTableRecord { Name = s.Name, FileName = s.FileName, BigFontFileName = s.BigFontFileName, TextSize = s.TextSize });
+                styles.Add(new TextStyleTableRecord { Name = s.Name, FileName = s.FileName, BigFontFileName = s.BigFontFileName });
             if (e is Table tb && !tb.TableStyle.IsNull)
             {
                 string name = src.Get<DBDictionary>(src.TableStyleDictionaryId)?.NameAt(tb.TableStyle);
                 var dict = dst.Get<DBDictionary>(dst.TableStyleDictionaryId);
-                if (name != null && !dict.Contains(name)) dict.SetAt(name, new TableStyle { Name = name });
+                if (name != null && !dict.Contains(name)) dict.SetAt(name, new TableStyle());
             }
         }
     }

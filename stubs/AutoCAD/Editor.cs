@@ -24,11 +24,8 @@ namespace Autodesk.AutoCAD.EditorInput
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
 
         public void WriteMessage(string message) => Console.Write(message);
-        public void WriteMessage(string message, params object[] parameter) => Console.Write(string.Format(CultureInfo.InvariantCulture, message, parameter));
-
 
         public EditorUserInteraction StartUserInteraction(System.Windows.Window window) => new EditorUserInteraction();
-        public EditorUserInteraction StartUserInteraction(IntPtr hwnd) => new EditorUserInteraction();
 
         // The next answer line, or null when there is none (= cancel).
         internal static string ReadLine()
@@ -62,22 +59,17 @@ namespace Autodesk.AutoCAD.EditorInput
 
         private static void Prompt(string message) { if (!string.IsNullOrEmpty(message)) Console.Write(message); }
 
-        public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
-
         public PromptPointResult GetPoint(PromptPointOptions options)
         {
             Prompt(options.Message);
             return ParsePoint(ReadLine());
         }
 
-        public PromptPointResult GetCorner(string message, Point3d basePoint) => GetCorner(new PromptCornerOptions(message, basePoint));
-
         public PromptPointResult GetCorner(PromptCornerOptions options)
         {
             Prompt(options.Message);
             return ParsePoint(ReadLine());
         }
-
 
         private Database Db => Document?.Database ?? HostApplicationServices.WorkingDatabase;
 
@@ -96,8 +88,6 @@ namespace Autodesk.AutoCAD.EditorInput
             }
             return list;
         }
-
-        public PromptEntityResult GetEntity(string message) => GetEntity(new PromptEntityOptions(message));
 
         public PromptEntityResult GetEntity(PromptEntityOptions options)
         {
@@ -134,8 +124,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         private static double Area(Extents3d b) => (b.MaxPoint.X - b.MinPoint.X) * (b.MaxPoint.Y - b.MinPoint.Y);
 
-        public PromptSelectionResult GetSelection() => GetSelection(new PromptSelectionOptions(), null);
-        public PromptSelectionResult GetSelection(SelectionFilter filter) => GetSelection(new PromptSelectionOptions(), filter);
         public PromptSelectionResult GetSelection(PromptSelectionOptions options) => GetSelection(options, null);
 
         public PromptSelectionResult GetSelection(PromptSelectionOptions options, SelectionFilter filter)
@@ -154,15 +142,7 @@ namespace Autodesk.AutoCAD.EditorInput
                     && b.MinPoint.Y <= window.MaxPoint.Y && b.MaxPoint.Y >= window.MinPoint.Y);
             }
             else return new PromptSelectionResult(PromptStatus.Error, null);
-            return Result(found, filter);
-        }
-
-        public PromptSelectionResult SelectAll() => SelectAll(null);
-        public PromptSelectionResult SelectAll(SelectionFilter filter) => Result(SpaceEntities(), filter);
-
-        private static PromptSelectionResult Result(IEnumerable<Entity> entities, SelectionFilter filter)
-        {
-            ObjectId[] ids = entities.Where(e => filter == null || filter.Matches(e)).Select(e => e.ObjectId).ToArray();
+            ObjectId[] ids = found.Where(e => filter == null || filter.Matches(e)).Select(e => e.ObjectId).ToArray();
             return ids.Length == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids));
         }
 
@@ -170,11 +150,8 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             if (view != null) return view.Copy();
             var v = new ViewTableRecord { CenterPoint = new Point2d(210, 148.5), Width = 420, Height = 297 };
-            List<Entity> all = SpaceEntities().Where(e => e.Bounds != null).ToList();
-            if (all.Count > 0)
+            if (Entity.Union(SpaceEntities()) is Extents3d b)
             {
-                Extents3d b = all[0].Bounds.Value;
-                foreach (Entity e in all) b.AddExtents(e.Bounds.Value);
                 v.CenterPoint = new Point2d((b.MinPoint.X + b.MaxPoint.X) / 2, (b.MinPoint.Y + b.MaxPoint.Y) / 2);
                 v.Width = Math.Max(1e-6, b.MaxPoint.X - b.MinPoint.X);
                 v.Height = Math.Max(1e-6, b.MaxPoint.Y - b.MinPoint.Y);
@@ -207,9 +184,7 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class EditorUserInteraction : IDisposable
     {
         internal EditorUserInteraction() { }
-        public bool IsDisposed { get; private set; }
-        public void End() => Dispose();
-        public void Dispose() => IsDisposed = true;
+        public void Dispose() { }
     }
 
     public partial class SelectionFilter
@@ -223,7 +198,7 @@ namespace Autodesk.AutoCAD.EditorInput
             return Group(e, ref i, "and", null);
         }
 
-        // Reads conditions up to the closing marker and combines them with and/or/not.
+        // Reads conditions up to the closing marker and combines them with and/or.
         private bool Group(Entity e, ref int i, string op, string close)
         {
             var results = new List<bool>();
@@ -240,27 +215,11 @@ namespace Autodesk.AutoCAD.EditorInput
                 }
                 results.Add(Test(e, v.TypeCode, s));
             }
-            switch (op)
-            {
-                case "or": return results.Any(r => r);
-                case "not": return !results.All(r => r);
-                case "xor": return results.Count(r => r) == 1;
-                default: return results.All(r => r);
-            }
+            return op == "or" ? results.Any(r => r) : results.All(r => r);
         }
 
-        private static bool Test(Entity e, int code, string pattern)
-        {
-            switch (code)
-            {
-                case 0: return Wild(e.DxfName, pattern);
-                case 8: return Wild(e.Layer, pattern);
-                case 2: return e is BlockReference br && Wild(br.Name, pattern);
-                case 62: return e.ColorIndex.ToString(CultureInfo.InvariantCulture) == pattern.Trim();
-                case 67: return (pattern.Trim() == "1") == (e.Database != null && e.OwnerId != e.Database.Get<BlockTable>(e.Database.BlockTableId)?[BlockTableRecord.ModelSpace]);
-                default: return false;
-            }
-        }
+        // Code 0 is the entity type; other codes match nothing.
+        private static bool Test(Entity e, int code, string pattern) => code == 0 && Wild(e.DxfName, pattern);
 
         private static bool Wild(string value, string patterns) =>
             patterns.Split(',').Any(p => System.Text.RegularExpressions.Regex.IsMatch(value ?? "",
@@ -268,20 +227,10 @@ namespace Autodesk.AutoCAD.EditorInput
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase));
     }
 
-    public partial class SelectedObject
-    {
-        internal SelectedObject(ObjectId id) { ObjectId = id; }
-        public ObjectId ObjectId { get; }
-    }
-
-    public partial class SelectionSet : IEnumerable<SelectedObject>
+    public partial class SelectionSet
     {
         private readonly ObjectId[] ids;
         internal SelectionSet(ObjectId[] ids) { this.ids = ids; }
-        public int Count => ids.Length;
-        public SelectedObject this[int index] => new SelectedObject(ids[index]);
         public ObjectId[] GetObjectIds() => (ObjectId[])ids.Clone();
-        public IEnumerator<SelectedObject> GetEnumerator() => ids.Select(id => new SelectedObject(id)).GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

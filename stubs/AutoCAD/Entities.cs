@@ -1,4 +1,4 @@
-// Stand-in for the AutoCAD .NET API (AutoCAD is not on this machine): entities (line, polyline, circle, texts, block reference, viewport).
+// Stand-in for the AutoCAD .NET API (AutoCAD is not on this machine): entities (line, polyline, texts, block reference, viewport).
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 
@@ -10,12 +10,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Color Color { get; set; } = Color.ByLayer;
         public bool Visible { get; set; } = true;
         public abstract string DxfName { get; }
-
-        public short ColorIndex
-        {
-            get => Color.ColorIndex;
-            set => Color = Color.FromColorIndex(ColorMethod.ByAci, value);
-        }
 
         public ObjectId LayerId
         {
@@ -44,25 +38,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Visible = true;
         }
 
-        public virtual void TransformBy(Matrix3d transform) { }
-
-        // A copy that is not in a database.
-        public virtual object Clone()
-        {
-            var c = (Entity)MemberwiseClone();
-            c.Database = null;
-            c.HandleValue = 0;
-            c.OwnerId = ObjectId.Null;
-            c.ExtensionDictionary = ObjectId.Null;
-            c.IsNewObject = false;
-            c.CopyState();
-            return c;
-        }
-
-        // Subclasses give the clone its own copies of mutable state.
-        protected virtual void CopyState() { }
-
-        internal static Extents3d Box(IEnumerable<Point3d> points)
+        // The box around the points, or null when there are none.
+        internal static Extents3d? Box(IEnumerable<Point3d> points)
         {
             Extents3d? e = null;
             foreach (Point3d p in points)
@@ -70,8 +47,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (e == null) e = new Extents3d(p, p);
                 else { var v = e.Value; v.AddPoint(p); e = v; }
             }
-            return e ?? new Extents3d();
+            return e;
         }
+
+        // The box around the entities' boxes, or null when none has one.
+        internal static Extents3d? Union(IEnumerable<Entity> entities) =>
+            Box(entities.Select(e => e.Bounds).Where(b => b != null).SelectMany(b => new[] { b.Value.MinPoint, b.Value.MaxPoint }));
     }
 
     public abstract partial class Curve : Entity
@@ -88,10 +69,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Line(Point3d pointer1, Point3d pointer2) { StartPoint = pointer1; EndPoint = pointer2; }
         public override string DxfName => "LINE";
         public override double Length => StartPoint.DistanceTo(EndPoint);
-        public Vector3d Delta => EndPoint - StartPoint;
-        public double Angle { get { double a = Math.Atan2(Delta.Y, Delta.X); return a < 0 ? a + 2 * Math.PI : a; } }
         public override Extents3d? Bounds => new Extents3d(StartPoint, EndPoint);
-        public override void TransformBy(Matrix3d m) { StartPoint = StartPoint.TransformBy(m); EndPoint = EndPoint.TransformBy(m); }
     }
 
     public partial class Polyline : Curve
@@ -100,10 +78,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private List<Vertex> vertices = new List<Vertex>();
 
         public Polyline() { }
-        public Polyline(int vertices) { }
         public override string DxfName => "LWPOLYLINE";
         public double Elevation { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public int NumberOfVertices => vertices.Count;
         public override bool Closed { get; set; }
 
@@ -172,41 +148,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (delta <= Math.Abs(theta)) yield return new Point3d(center.X + r * Math.Cos(ang), center.Y + r * Math.Sin(ang), Elevation);
             }
         }
-
-        public override void TransformBy(Matrix3d m)
-        {
-            bool mirrored = m[0, 0] * m[1, 1] - m[0, 1] * m[1, 0] < 0;
-            for (int i = 0; i < vertices.Count; i++)
-            {
-                Point3d p = GetPoint3dAt(i).TransformBy(m);
-                var v = vertices[i];
-                v.P = new Point2d(p.X, p.Y);
-                if (mirrored) v.Bulge = -v.Bulge;
-                vertices[i] = v;
-            }
-            if (vertices.Count > 0) Elevation = new Point3d(0, 0, Elevation).TransformBy(m).Z;
-        }
-
-        protected override void CopyState() => vertices = new List<Vertex>(vertices);
-    }
-
-    public partial class Circle : Curve
-    {
-        public Circle() { }
-        public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
-        public override string DxfName => "CIRCLE";
-        public Point3d Center { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public double Radius { get; set; }
-        public override double Length => 2 * Math.PI * Radius;
-        public double Area => Math.PI * Radius * Radius;
-        public override bool Closed { get => true; set { } }
-        public override Extents3d? Bounds => new Extents3d(Center - new Vector3d(Radius, Radius, 0), Center + new Vector3d(Radius, Radius, 0));
-        public override void TransformBy(Matrix3d m)
-        {
-            Radius *= Vector3d.XAxis.TransformBy(m).Length;
-            Center = Center.TransformBy(m);
-        }
     }
 
     public partial class DBText : Entity
@@ -223,7 +164,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string TextStyleName => TextStyleNames.Of(TextStyleId, Database);
         public TextHorizontalMode HorizontalMode { get; set; } = TextHorizontalMode.TextLeft;
         public TextVerticalMode VerticalMode { get; set; } = TextVerticalMode.TextBase;
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
 
         public AttachmentPoint Justify
         {
@@ -257,15 +197,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return Box(new[] { new Point3d(0, 0, 0), new Point3d(w, 0, 0), new Point3d(0, Height, 0), new Point3d(w, Height, 0) }.Select(p => p.TransformBy(m)));
             }
         }
-
-        public override void TransformBy(Matrix3d m)
-        {
-            Vector3d x = Vector3d.XAxis.TransformBy(m);
-            Rotation += Math.Atan2(x.Y, x.X);
-            Height *= x.Length;
-            Position = Position.TransformBy(m);
-            AlignmentPoint = AlignmentPoint.TransformBy(m);
-        }
     }
 
     public partial class MText : Entity
@@ -298,15 +229,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return Box(new[] { new Point3d(left, top, 0), new Point3d(left + w, top, 0), new Point3d(left, top - h, 0), new Point3d(left + w, top - h, 0) }.Select(p => p.TransformBy(m)));
             }
         }
-
-        public override void TransformBy(Matrix3d m)
-        {
-            Vector3d x = Vector3d.XAxis.TransformBy(m);
-            Rotation += Math.Atan2(x.Y, x.X);
-            TextHeight *= x.Length;
-            Width *= x.Length;
-            Location = Location.TransformBy(m);
-        }
     }
 
     internal static partial class TextStyleNames
@@ -326,7 +248,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         public double Rotation { get; set; }
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1);
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId BlockTableRecord { get; set; }
 
         internal BlockTableRecord Definition => BlockTableRecord.IsNull ? null : BlockTableRecord.Database.Find(BlockTableRecord.Handle) as BlockTableRecord;
@@ -366,46 +287,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return all;
             }
         }
-
-        public override void TransformBy(Matrix3d m)
-        {
-            Vector3d x = new Vector3d(ScaleFactors.X, 0, 0).TransformBy(Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin)).TransformBy(m);
-            Vector3d y = new Vector3d(0, ScaleFactors.Y, 0).TransformBy(Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin)).TransformBy(m);
-            Vector3d z = new Vector3d(0, 0, ScaleFactors.Z).TransformBy(m);
-            double sign = x.X * y.Y - x.Y * y.X < 0 ? -1 : 1;
-            Position = Position.TransformBy(m);
-            Rotation = Math.Atan2(x.Y, x.X);
-            ScaleFactors = new Scale3d(x.Length, sign * y.Length, z.Length);
-        }
     }
 
     public partial class Viewport : Entity
     {
-        private List<ObjectId> frozen = new List<ObjectId>();
         public Viewport() { }
         public override string DxfName => "VIEWPORT";
         public Point3d CenterPoint { get; set; }
         public double Width { get; set; }
         public double Height { get; set; }
-        public double CustomScale { get; set; } = 1;
-        public bool On { get; set; } = true;
 
-        public ObjectIdCollection GetFrozenLayers() => new ObjectIdCollection(frozen.ToArray());
-
-
-
+        public ObjectIdCollection GetFrozenLayers() => new ObjectIdCollection();
 
         public override Extents3d? Bounds =>
             new Extents3d(CenterPoint - new Vector3d(Width / 2, Height / 2, 0), CenterPoint + new Vector3d(Width / 2, Height / 2, 0));
-
-        public override void TransformBy(Matrix3d m)
-        {
-            double s = Vector3d.XAxis.TransformBy(m).Length;
-            CenterPoint = CenterPoint.TransformBy(m);
-            Width *= s;
-            Height *= s;
-        }
-
-        protected override void CopyState() => frozen = new List<ObjectId>(frozen);
     }
 }

@@ -15,16 +15,10 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
         public double Y { get; }
-        public static Point2d Origin => new Point2d(0, 0);
         public double DistanceTo(Point2d p) => (p - this).Length;
-        public bool IsEqualTo(Point2d p, double tolerance = Num.Tol) => DistanceTo(p) <= tolerance;
-        public Vector2d GetAsVector() => new Vector2d(X, Y);
         public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static Point2d operator +(Point2d a, Vector2d v) => new Point2d(a.X + v.X, a.Y + v.Y);
-        public static Point2d operator -(Point2d a, Vector2d v) => new Point2d(a.X - v.X, a.Y - v.Y);
-        public static bool operator ==(Point2d a, Point2d b) => a.X == b.X && a.Y == b.Y;
-        public static bool operator !=(Point2d a, Point2d b) => !(a == b);
-        public override bool Equals(object obj) => obj is Point2d p && p == this;
+        public override bool Equals(object obj) => obj is Point2d p && p.X == X && p.Y == Y;
         public override int GetHashCode() => X.GetHashCode() * 31 + Y.GetHashCode();
         public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + ")";
     }
@@ -37,18 +31,10 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector2d XAxis => new Vector2d(1, 0);
         public static Vector2d YAxis => new Vector2d(0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y);
-        public double Angle { get { double a = Math.Atan2(Y, X); return a < 0 ? a + 2 * Math.PI : a; } }
         public Vector2d GetNormal() { double l = Length; return l == 0 ? this : new Vector2d(X / l, Y / l); }
         public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
-        public bool IsEqualTo(Vector2d v, double tolerance = Num.Tol) => (this - v).Length <= tolerance;
-        public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
-        public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
-        public static Vector2d operator -(Vector2d a) => new Vector2d(-a.X, -a.Y);
         public static Vector2d operator *(Vector2d a, double s) => new Vector2d(a.X * s, a.Y * s);
-        public static Vector2d operator *(double s, Vector2d a) => a * s;
-        public static bool operator ==(Vector2d a, Vector2d b) => a.X == b.X && a.Y == b.Y;
-        public static bool operator !=(Vector2d a, Vector2d b) => !(a == b);
-        public override bool Equals(object obj) => obj is Vector2d v && v == this;
+        public override bool Equals(object obj) => obj is Vector2d v && v.X == X && v.Y == Y;
         public override int GetHashCode() => X.GetHashCode() * 31 + Y.GetHashCode();
         public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + ")";
     }
@@ -84,25 +70,13 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public double Z { get; }
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
-        public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public Vector3d GetNormal() { double l = Length; return l == 0 ? this : new Vector3d(X / l, Y / l, Z / l); }
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
-        public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public Vector3d MultiplyBy(double s) => this * s;
-        public Vector3d DivideBy(double s) => new Vector3d(X / s, Y / s, Z / s);
-        public bool IsEqualTo(Vector3d v, double tolerance = Num.Tol) => (this - v).Length <= tolerance;
-        public Vector3d TransformBy(Matrix3d m) => new Vector3d(
-            m[0, 0] * X + m[0, 1] * Y + m[0, 2] * Z,
-            m[1, 0] * X + m[1, 1] * Y + m[1, 2] * Z,
-            m[2, 0] * X + m[2, 1] * Y + m[2, 2] * Z);
-        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
         public static Vector3d operator *(Vector3d a, double s) => new Vector3d(a.X * s, a.Y * s, a.Z * s);
-        public static Vector3d operator *(double s, Vector3d a) => a * s;
-        public static Vector3d operator /(Vector3d a, double s) => a.DivideBy(s);
         public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
         public override bool Equals(object obj) => obj is Vector3d v && v == this;
@@ -117,11 +91,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public bool IsEqualTo(Scale3d s, double tolerance = Num.Tol) =>
-            Math.Abs(X - s.X) <= tolerance && Math.Abs(Y - s.Y) <= tolerance && Math.Abs(Z - s.Z) <= tolerance;
-        public static bool operator ==(Scale3d a, Scale3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
-        public static bool operator !=(Scale3d a, Scale3d b) => !(a == b);
-        public override bool Equals(object obj) => obj is Scale3d s && s == this;
+        public override bool Equals(object obj) => obj is Scale3d s && s.X == X && s.Y == Y && s.Z == Z;
         public override int GetHashCode() => (X.GetHashCode() * 31 + Y.GetHashCode()) * 31 + Z.GetHashCode();
         public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + "," + Num.F(Z) + ")";
     }
@@ -130,12 +100,11 @@ namespace Autodesk.AutoCAD.Geometry
     {
         public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis)
         {
-            Origin = origin; Xaxis = xAxis; Yaxis = yAxis; Zaxis = xAxis.CrossProduct(yAxis);
+            Origin = origin; Xaxis = xAxis; Yaxis = yAxis;
         }
         public Point3d Origin { get; }
         public Vector3d Xaxis { get; }
         public Vector3d Yaxis { get; }
-        public Vector3d Zaxis { get; }
     }
 
     // 4x4 matrix, row-major, acting on column vectors. The default value is the zero matrix.
@@ -151,15 +120,10 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double this[int row, int column] => m == null ? 0 : m[row * 4 + column];
 
-        public double[] ToArray() => m == null ? new double[16] : (double[])m.Clone();
-
         public static Matrix3d Identity => new Matrix3d(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
 
         public static Matrix3d Displacement(Vector3d v) =>
             new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
-
-        public static Matrix3d Scaling(double s, Point3d center) =>
-            new Matrix3d(new double[] { s, 0, 0, center.X * (1 - s), 0, s, 0, center.Y * (1 - s), 0, 0, s, center.Z * (1 - s), 0, 0, 0, 1 });
 
         internal static Matrix3d Scaling(double sx, double sy, double sz) =>
             new Matrix3d(new double[] { sx, 0, 0, 0, 0, sy, 0, 0, 0, 0, sz, 0, 0, 0, 0, 1 });
@@ -219,15 +183,7 @@ namespace Autodesk.AutoCAD.Geometry
     {
         private readonly List<Point3d> items = new List<Point3d>();
         public Point3dCollection() { }
-        public Point3dCollection(Point3d[] points) { items.AddRange(points); }
         public int Add(Point3d p) { items.Add(p); return items.Count - 1; }
-        public int Count => items.Count;
-        public Point3d this[int index] { get => items[index]; set => items[index] = value; }
-        public bool Contains(Point3d p) => items.Contains(p);
-        public int IndexOf(Point3d p) => items.IndexOf(p);
-        public void RemoveAt(int index) => items.RemoveAt(index);
-        public void Clear() => items.Clear();
-        public Point3d[] ToArray() => items.ToArray();
         public IEnumerator<Point3d> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -244,6 +200,5 @@ namespace Autodesk.AutoCAD.Geometry
         }
         public Point2d GetMinimumPoint() => min;
         public Point2d GetMaximumPoint() => max;
-        public bool Contains(Point2d p) => p.X >= min.X && p.X <= max.X && p.Y >= min.Y && p.Y <= max.Y;
     }
 }

@@ -12,7 +12,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public WorldGeometry Geometry { get; } = new WorldGeometry();
     }
 
-    // Records what a jig draws so a host or a test can read it back.
+    // Records what a jig draws.
     public partial class WorldGeometry
     {
         public List<Point3d[]> Polylines { get; } = new List<Point3d[]>();

@@ -13,7 +13,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public bool ModelType { get; private set; }
-        public string PlotSettingsName { get; set; } = "";
         public string PlotConfigurationName { get; internal set; } = "None";
         public string CanonicalMediaName { get; internal set; } = "";
         public Extents2d PlotWindowArea { get; internal set; }
@@ -30,8 +29,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ShadePlotResLevel ShadePlotResLevel { get; set; } = ShadePlotResLevel.Normal;
         public short ShadePlotCustomDpi { get; set; } = 300;
         public ObjectId ShadePlotId { get; set; }
-        public bool PrintLineweights { get; set; } = true;
-        public bool PlotPlotStyles { get; set; } = true;
 
         public void SetShadePlot(PlotSettingsShadePlotType type, ObjectId shadePlotId)
         {
@@ -42,12 +39,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void CopyFrom(DBObject other)
         {
             if (!(other is PlotSettings s)) throw new ArgumentException("eWrongObjectType: only plot settings can be copied.");
-            ModelType = s.ModelType; PlotSettingsName = s.PlotSettingsName; PlotConfigurationName = s.PlotConfigurationName;
+            ModelType = s.ModelType; PlotConfigurationName = s.PlotConfigurationName;
             CanonicalMediaName = s.CanonicalMediaName; PlotWindowArea = s.PlotWindowArea; PlotType = s.PlotType;
             UseStandardScale = s.UseStandardScale; StdScaleType = s.StdScaleType; CustomPrintScale = s.CustomPrintScale;
             PlotCentered = s.PlotCentered; PlotOrigin = s.PlotOrigin; PlotRotation = s.PlotRotation; PlotPaperUnits = s.PlotPaperUnits;
             CurrentStyleSheet = s.CurrentStyleSheet; ShadePlot = s.ShadePlot; ShadePlotResLevel = s.ShadePlotResLevel;
-            ShadePlotCustomDpi = s.ShadePlotCustomDpi; ShadePlotId = s.ShadePlotId; PrintLineweights = s.PrintLineweights; PlotPlotStyles = s.PlotPlotStyles;
+            ShadePlotCustomDpi = s.ShadePlotCustomDpi; ShadePlotId = s.ShadePlotId;
         }
     }
 
@@ -122,8 +119,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (string m in IsoMedia()) list.Add(m);
             return list;
         }
-
-        public string GetLocaleMediaName(PlotSettings plotSettings, string canonicalName) => canonicalName;
-        public string GetLocaleMediaName(PlotSettings plotSettings, int index) => IsoMedia().ElementAt(index);
     }
 }

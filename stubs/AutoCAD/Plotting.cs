@@ -1,17 +1,13 @@
 // Stand-in for the AutoCAD .NET API (AutoCAD is not on this machine): plot info, validator, progress dialog and the plot engine.
-using System.Globalization;
 using System.Text;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.PlottingServices
 {
-    public enum MatchingPolicy { MatchDisabled = 1, MatchPrompt = 2, MatchEnabled = 3 }
+    public enum MatchingPolicy { MatchDisabled = 1, MatchEnabled = 3 }
 
-    public enum PlotMessageIndex
-    {
-        DialogTitle = 0, CancelJobButtonMessage = 1, CancelSheetButtonMessage = 2, SheetSetProgressCaption = 3,
-        SheetProgressCaption = 4, Status = 5, MessageCanceling = 6, MessageCancelingCurrentSheet = 7
-    }
+    public enum PlotMessageIndex { DialogTitle = 0, SheetProgressCaption = 4, MessageCanceling = 6, MessageCancelingCurrentSheet = 7 }
 
     public partial class PlotInfo
     {
@@ -46,25 +42,16 @@ namespace Autodesk.AutoCAD.PlottingServices
 
     public partial class PlotPageInfo : IDisposable
     {
-        public bool IsDisposed { get; private set; }
-        public void Dispose() => IsDisposed = true;
+        public void Dispose() { }
     }
 
     public partial class PlotProgressDialog : IDisposable
     {
         public static PlotProgressDialog Last { get; internal set; }
 
-        public PlotProgressDialog(bool isPreview, int numberOfSheets, bool showCancelSheetButton)
-        {
-            IsPreview = isPreview; NumberOfSheets = numberOfSheets; ShowCancelSheetButton = showCancelSheetButton;
-            Last = this;
-        }
+        public PlotProgressDialog(bool isPreview, int numberOfSheets, bool showCancelSheetButton) { Last = this; }
 
-        public bool IsPreview { get; }
-        public int NumberOfSheets { get; }
-        public bool ShowCancelSheetButton { get; }
         public Dictionary<PlotMessageIndex, string> Messages { get; } = new Dictionary<PlotMessageIndex, string>();
-        public List<string> Events { get; } = new List<string>();
         public int LowerPlotProgressRange { get; set; }
         public int UpperPlotProgressRange { get; set; }
         public int LowerSheetProgressRange { get; set; }
@@ -74,20 +61,19 @@ namespace Autodesk.AutoCAD.PlottingServices
         public bool IsVisible { get; set; }
         public bool IsPlotCancelled { get; private set; }
         public bool IsSheetCancelled { get; private set; }
-        public bool IsDisposed { get; private set; }
 
         public void set_PlotMsgString(PlotMessageIndex index, string message) => Messages[index] = message;
         public string get_PlotMsgString(PlotMessageIndex index) => Messages.TryGetValue(index, out string m) ? m : "";
 
-        public void OnBeginPlot() => Events.Add("BeginPlot");
-        public void OnEndPlot() => Events.Add("EndPlot");
-        public void OnBeginSheet() => Events.Add("BeginSheet");
-        public void OnEndSheet() => Events.Add("EndSheet");
+        public void OnBeginPlot() { }
+        public void OnEndPlot() { }
+        public void OnBeginSheet() { }
+        public void OnEndSheet() { }
 
         // Host side: the user pressed Cancel.
         public void Cancel() { IsPlotCancelled = true; IsSheetCancelled = true; }
 
-        public void Dispose() => IsDisposed = true;
+        public void Dispose() { }
     }
 
     public static partial class PlotFactory
@@ -107,33 +93,24 @@ namespace Autodesk.AutoCAD.PlottingServices
         private Stage stage = Stage.Idle;
         private PlotInfo info;
         private string documentName, fileName;
-        private bool toFile;
-        private int copies;
+        private bool toFile, disposed;
 
         internal PlotEngine() { }
 
-        public bool IsDisposed { get; private set; }
-        public PlotProgressDialog ProgressDialog { get; private set; }
-
         private void Step(string method, Stage to, params Stage[] from)
         {
-            if (IsDisposed) throw new ObjectDisposedException(nameof(PlotEngine));
+            if (disposed) throw new ObjectDisposedException(nameof(PlotEngine));
             if (!from.Contains(stage)) throw new InvalidOperationException(method + " is out of order: the engine is at " + stage + ".");
             stage = to;
         }
 
-        public void BeginPlot(PlotProgressDialog plotProgressDialog, object parameters)
-        {
-            Step(nameof(BeginPlot), Stage.PlotBegun, Stage.Idle);
-            ProgressDialog = plotProgressDialog;
-        }
+        public void BeginPlot(PlotProgressDialog plotProgressDialog, object parameters) => Step(nameof(BeginPlot), Stage.PlotBegun, Stage.Idle);
 
         public void BeginDocument(PlotInfo plotInfo, string documentName, object parameters, int copies, bool plotToFile, string fileName)
         {
             Step(nameof(BeginDocument), Stage.DocumentBegun, Stage.PlotBegun);
             info = plotInfo ?? throw new ArgumentNullException(nameof(plotInfo));
             this.documentName = documentName;
-            this.copies = copies;
             toFile = plotToFile;
             this.fileName = fileName;
         }
@@ -168,8 +145,6 @@ namespace Autodesk.AutoCAD.PlottingServices
 
         public void EndPlot(object parameters) => Step(nameof(EndPlot), Stage.PlotEnded, Stage.DocumentEnded);
 
-        private static string F(double v) => v.ToString(CultureInfo.InvariantCulture);
-
         private string Describe()
         {
             PlotSettings s = info.Effective ?? new PlotSettings(true);
@@ -183,18 +158,14 @@ namespace Autodesk.AutoCAD.PlottingServices
             if (space != null)
                 foreach (ObjectId id in space)
                     if (id.Database.Find(id.Handle) is Entity e && e.Bounds != null) entities.Add(e);
-            if (s.PlotType != PlotType.Window && entities.Count > 0)
-            {
-                Extents3d all = entities[0].Bounds.Value;
-                foreach (Entity e in entities) all.AddExtents(e.Bounds.Value);
+            if (s.PlotType != PlotType.Window && Entity.Union(entities) is Extents3d all)
                 window = new Extents2d(all.MinPoint.X, all.MinPoint.Y, all.MaxPoint.X, all.MaxPoint.Y);
-            }
-            sb.Append("Window: ").Append(F(window.MinPoint.X)).Append(',').Append(F(window.MinPoint.Y)).Append(" - ")
-              .Append(F(window.MaxPoint.X)).Append(',').Append(F(window.MaxPoint.Y)).Append('\n');
-            sb.Append("Scale: ").Append(ScaleText(s)).Append('\n');
+            sb.Append("Window: ").Append(Num.F(window.MinPoint.X)).Append(',').Append(Num.F(window.MinPoint.Y)).Append(" - ")
+              .Append(Num.F(window.MaxPoint.X)).Append(',').Append(Num.F(window.MaxPoint.Y)).Append('\n');
+            sb.Append("Scale: ").Append(s.UseStandardScale ? "ScaleToFit" : "1:" + Num.F(s.CustomPrintScale.Denominator / s.CustomPrintScale.Numerator)).Append('\n');
             sb.Append("Rotation: ").Append(s.PlotRotation).Append('\n');
             sb.Append("StyleSheet: ").Append(s.CurrentStyleSheet).Append('\n');
-            sb.Append("Placement: ").Append(s.PlotCentered ? "Centered" : "Origin " + F(s.PlotOrigin.X) + "," + F(s.PlotOrigin.Y)).Append('\n');
+            sb.Append("Placement: ").Append(s.PlotCentered ? "Centered" : "Origin " + Num.F(s.PlotOrigin.X) + "," + Num.F(s.PlotOrigin.Y)).Append('\n');
             sb.Append("ShadePlot: ").Append(s.ShadePlot).Append(' ').Append(s.ShadePlotResLevel).Append('\n');
             const double tol = 1e-6;
             foreach (Entity e in entities)
@@ -216,18 +187,6 @@ namespace Autodesk.AutoCAD.PlottingServices
             return db == null || db.CurrentSpaceId.IsNull ? null : db.Find(db.CurrentSpaceId.Handle) as BlockTableRecord;
         }
 
-        internal static string ScaleText(PlotSettings s)
-        {
-            if (s.UseStandardScale)
-            {
-                if (s.StdScaleType == StdScaleType.ScaleToFit) return "ScaleToFit";
-                string[] parts = s.StdScaleType.ToString().Substring("StdScale".Length).Split(new[] { "To" }, StringSplitOptions.None);
-                return "1:" + F(double.Parse(parts[1], CultureInfo.InvariantCulture) / double.Parse(parts[0], CultureInfo.InvariantCulture));
-            }
-            return "1:" + F(s.CustomPrintScale.Denominator / s.CustomPrintScale.Numerator);
-        }
-
-
-        public void Dispose() => IsDisposed = true;
+        public void Dispose() => disposed = true;
     }
 }

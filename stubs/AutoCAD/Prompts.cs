@@ -6,13 +6,7 @@ using Autodesk.AutoCAD.GraphicsInterface;
 namespace Autodesk.AutoCAD.EditorInput
 {
     [Flags]
-    public enum UserInputControls
-    {
-        Accept3dCoordinates = 128, AcceptMouseUpAsPoint = 256, AcceptOtherInputString = 2048, AnyBlankTerminatesInput = 512,
-        DoNotEchoCancelForCtrlC = 4, DoNotUpdateLastPoint = 8, GovernedByOrthoMode = 1, GovernedByUCSDetect = 4096,
-        InitialBlankTerminatesInput = 1024, NoDwgLimitsChecking = 16, NoNegativeResponseAccepted = 64, NoZDirectionOrtho = 8192,
-        NoZeroResponseAccepted = 32, NullResponseAccepted = 2, UseBasePointElevation = 16384
-    }
+    public enum UserInputControls { DoNotEchoCancelForCtrlC = 4, NoNegativeResponseAccepted = 64, Accept3dCoordinates = 128, AcceptMouseUpAsPoint = 256 }
 
     public enum SamplerStatus { OK = 0, NoChange = 1, Cancel = 2 }
 
@@ -27,15 +21,12 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptPointOptions(string message) : base(message) { }
         public Point3d BasePoint { get; set; }
         public bool UseBasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
-        public bool AllowNone { get; set; }
     }
 
     public partial class PromptCornerOptions : PromptOptions
     {
         public PromptCornerOptions(string message, Point3d basePoint) : base(message) { BasePoint = basePoint; }
         public Point3d BasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
     }
 
     public partial class PromptEntityOptions : PromptOptions
@@ -43,7 +34,6 @@ namespace Autodesk.AutoCAD.EditorInput
         private readonly List<(Type Type, bool Exact)> allowed = new List<(Type, bool)>();
         public PromptEntityOptions(string message) : base(message) { }
         public string RejectMessage { get; private set; }
-        public bool AllowNone { get; set; }
         public void SetRejectMessage(string message) => RejectMessage = message;
         public void AddAllowedClass(Type type, bool exactMatch) => allowed.Add((type, exactMatch));
         internal bool Allows(Entity e) => allowed.Count == 0 || allowed.Any(a => a.Exact ? e.GetType() == a.Type : a.Type.IsInstanceOfType(e));
@@ -98,7 +88,6 @@ namespace Autodesk.AutoCAD.EditorInput
         private readonly PromptPointResult current;
         internal JigPrompts(PromptPointResult current) { this.current = current; }
         public PromptPointResult AcquirePoint(JigPromptPointOptions options) => current;
-        public PromptPointResult AcquirePoint(string message) => current;
     }
 
     public abstract partial class Jig
@@ -126,7 +115,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         protected EntityJig(Entity entity) { Entity = entity; }
         protected Entity Entity { get; }
-        public Entity GetEntity() => Entity;
         protected abstract SamplerStatus Sampler(JigPrompts prompts);
         protected abstract bool Update();
         internal override SamplerStatus RunSampler(JigPrompts prompts) => Sampler(prompts);

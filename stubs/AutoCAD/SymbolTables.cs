@@ -16,7 +16,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Records.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
 
         public bool Has(string key) => Lookup(key) != null;
-        public bool Has(ObjectId id) => records.Contains(id) && !id.IsErased;
 
         public ObjectId this[string key] =>
             Lookup(key)?.ObjectId ?? throw new KeyNotFoundException("eKeyNotFound: '" + key + "' is not in the " + GetType().Name + ".");
@@ -40,7 +39,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class BlockTable : SymbolTable { }
     public partial class LayerTable : SymbolTable { }
     public partial class TextStyleTable : SymbolTable { }
-    public partial class ViewTable : SymbolTable { }
 
     public abstract partial class SymbolTableRecord : DBObject
     {
@@ -78,14 +76,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsFrozen { get; set; }
         public bool IsHidden { get; set; }
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
-        public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
     }
 
     public partial class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = "";
         public string BigFontFileName { get; set; } = "";
-        public double TextSize { get; set; }
     }
 
     public partial class ViewTableRecord : SymbolTableRecord
@@ -114,9 +110,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private int IndexOf(string key) => entries.FindIndex(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
         private IEnumerable<DBDictionaryEntry> Live => entries.Where(e => !e.Value.IsErased);
 
-        public int Count => Live.Count();
         public bool Contains(string key) { int i = IndexOf(key); return i >= 0 && !entries[i].Value.IsErased; }
-        public bool Contains(ObjectId id) => Live.Any(e => e.Value == id);
 
         public ObjectId GetAt(string key) =>
             Contains(key) ? entries[IndexOf(key)].Value : throw new KeyNotFoundException("eKeyNotFound: '" + key + "' is not in the dictionary.");
@@ -133,18 +127,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        public ObjectId Remove(string key)
-        {
-            int i = IndexOf(key);
-            if (i < 0) throw new KeyNotFoundException("eKeyNotFound: '" + key + "' is not in the dictionary.");
-            ObjectId id = entries[i].Value;
-            entries.RemoveAt(i);
-            return id;
-        }
-
-        public void Remove(ObjectId id) => entries.RemoveAll(e => e.Value == id);
-
-        internal override void RemoveChild(ObjectId id) => Remove(id);
+        internal override void RemoveChild(ObjectId id) => entries.RemoveAll(e => e.Value == id);
 
         public IEnumerator<DBDictionaryEntry> GetEnumerator() => Live.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -152,11 +135,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Layout : PlotSettings
     {
-        public Layout() : base(false) { }
         internal Layout(bool modelType) : base(modelType) { }
         public string LayoutName { get; set; } = "";
         public ObjectId BlockTableRecordId { get; set; }
-        public int TabOrder { get; set; }
     }
 
     // Works on the working database: the current layout is the one whose block is the current space.
@@ -185,11 +166,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public int LayoutCount => Layouts(Db).Count();
-
-
         public ObjectId GetLayoutId(string name) =>
             Layouts(Db).FirstOrDefault(l => string.Equals(l.LayoutName, name, StringComparison.OrdinalIgnoreCase))?.ObjectId ?? ObjectId.Null;
-
     }
 }

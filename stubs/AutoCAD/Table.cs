@@ -12,7 +12,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             public CellAlignment? Alignment;
             public double? TextHeight;
             public string Style;
-            public CellData Copy() => (CellData)MemberwiseClone();
         }
 
         internal List<List<CellData>> cells = new List<List<CellData>>();
@@ -25,12 +24,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override string DxfName => "ACAD_TABLE";
         public ObjectId TableStyle { get; set; }
-        public RowsCollection Rows { get; private set; }
-        public ColumnsCollection Columns { get; private set; }
+        public RowsCollection Rows { get; }
+        public ColumnsCollection Columns { get; }
         public int NumRows => rowHeights.Count;
         public int NumColumns => columnWidths.Count;
         public CellRange Cells => new CellRange(this, 0, 0, NumRows - 1, NumColumns - 1);
-        public int LayoutCount { get; private set; }
         public double Width => columnWidths.Sum();
         public double Height => rowHeights.Sum();
 
@@ -71,7 +69,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // Grows each row to hold its tallest text (lines x height x 1.5, plus the default margins).
         public void GenerateLayout()
         {
-            LayoutCount++;
             for (int r = 0; r < NumRows; r++)
                 for (int c = 0; c < NumColumns; c++)
                 {
@@ -92,26 +89,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return Box(new[] { new Point3d(0, 0, 0), new Point3d(w, 0, 0), new Point3d(0, -h, 0), new Point3d(w, -h, 0) }.Select(p => p.TransformBy(m)));
             }
         }
-
-        public override void TransformBy(Matrix3d m)
-        {
-            double s = Vector3d.XAxis.TransformBy(m).Length;
-            base.TransformBy(m);
-            ScaleFactors = new Scale3d(1);
-            for (int i = 0; i < rowHeights.Count; i++) rowHeights[i] *= s;
-            for (int i = 0; i < columnWidths.Count; i++) columnWidths[i] *= s;
-        }
-
-        protected override void CopyState()
-        {
-            cells = cells.Select(r => r.Select(c => c.Copy()).ToList()).ToList();
-            rowHeights = new List<double>(rowHeights);
-            columnWidths = new List<double>(columnWidths);
-            rowStyles = new List<string>(rowStyles);
-            merges = merges.Select(x => CellRange.Create(this, x.TopRow, x.LeftColumn, x.BottomRow, x.RightColumn)).ToList();
-            Rows = new RowsCollection(this);
-            Columns = new ColumnsCollection(this);
-        }
     }
 
     public partial class Row
@@ -120,7 +97,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly int index;
         internal Row(Table table, int index) { this.table = table; this.index = index; }
         public double Height { get => table.rowHeights[index]; set => table.rowHeights[index] = value; }
-        public string Style { get => table.rowStyles[index]; set => table.rowStyles[index] = value; }
     }
 
     public partial class Column
@@ -212,45 +188,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class Cell : CellRange
     {
         internal Cell(Table table, int row, int column) : base(table, row, column, row, column) { }
-        public int Row => TopRow;
-        public int Column => LeftColumn;
     }
 
+    // Of a style only the alignment per row type is kept: it is what a table reads.
     public partial class TableStyle : DBObject
     {
-        private readonly Dictionary<RowType, double> textHeights = new Dictionary<RowType, double>();
         private readonly Dictionary<RowType, CellAlignment> alignments = new Dictionary<RowType, CellAlignment>();
-        private readonly Dictionary<(GridLineType, RowType), Color> gridColors = new Dictionary<(GridLineType, RowType), Color>();
-        private readonly Dictionary<(GridLineType, RowType), LineWeight> gridWeights = new Dictionary<(GridLineType, RowType), LineWeight>();
-        private readonly Dictionary<(CellMargins, string), double> margins = new Dictionary<(CellMargins, string), double>();
         private static readonly RowType[] RowTypes = { RowType.TitleRow, RowType.HeaderRow, RowType.DataRow };
-        private static readonly GridLineType[] LineTypes =
-            { GridLineType.HorizontalTop, GridLineType.HorizontalInside, GridLineType.HorizontalBottom, GridLineType.VerticalLeft, GridLineType.VerticalInside, GridLineType.VerticalRight };
 
         public TableStyle() { }
-        public string Name { get; set; } = "";
-        public string Description { get; set; } = "";
 
-        private static IEnumerable<RowType> Rows(int rowTypes) => RowTypes.Where(r => (rowTypes & (int)r) != 0);
-        private static IEnumerable<GridLineType> Lines(int lineTypes) => LineTypes.Where(l => (lineTypes & (int)l) != 0);
+        public void SetTextHeight(double height, int rowTypes) { }
 
-        public void SetTextHeight(double height, int rowTypes) { foreach (var r in Rows(rowTypes)) textHeights[r] = height; }
-        public double TextHeight(RowType rowType) => textHeights.TryGetValue(rowType, out double h) ? h : 0.18;
-
-        public void SetAlignment(CellAlignment alignment, int rowTypes) { foreach (var r in Rows(rowTypes)) alignments[r] = alignment; }
+        public void SetAlignment(CellAlignment alignment, int rowTypes) { foreach (var r in RowTypes.Where(r => (rowTypes & (int)r) != 0)) alignments[r] = alignment; }
         public CellAlignment Alignment(RowType rowType) => alignments.TryGetValue(rowType, out var a) ? a : CellAlignment.TopLeft;
 
-        public void SetGridColor(Color color, int borders, int rowTypes)
-        {
-            foreach (var l in Lines(borders)) foreach (var r in Rows(rowTypes)) gridColors[(l, r)] = color;
-        }
-
-        public void SetGridLineWeight(LineWeight lineWeight, int borders, int rowTypes)
-        {
-            foreach (var l in Lines(borders)) foreach (var r in Rows(rowTypes)) gridWeights[(l, r)] = lineWeight;
-        }
-
-        public void SetMargin(CellMargins margin, double value, string cellStyle) => margins[(margin, cellStyle ?? "")] = value;
-        public double Margin(CellMargins margin, string cellStyle) => margins.TryGetValue((margin, cellStyle ?? ""), out double v) ? v : 0.06;
+        public void SetGridColor(Color color, int borders, int rowTypes) { }
+        public void SetGridLineWeight(LineWeight lineWeight, int borders, int rowTypes) { }
+        public void SetMargin(CellMargins margin, double value, string cellStyle) { }
     }
 }

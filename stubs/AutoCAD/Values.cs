@@ -5,17 +5,11 @@ using Autodesk.AutoCAD.Geometry;
 namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
-    public enum DwgVersion { Current = 33, Newest = 33, AC1015 = 23, AC1024 = 31, AC1027 = 32, AC1032 = 33 }
-    public enum PlotType { Display = 0, Extents = 1, Limits = 2, View = 3, Window = 4, Layout = 5 }
-    public enum StdScaleType
-    {
-        ScaleToFit = 0, StdScale1To1 = 16, StdScale1To2 = 17, StdScale1To4 = 18, StdScale1To8 = 19, StdScale1To10 = 20,
-        StdScale1To16 = 21, StdScale1To20 = 22, StdScale1To30 = 23, StdScale1To40 = 24, StdScale1To50 = 25,
-        StdScale1To100 = 26, StdScale2To1 = 27, StdScale4To1 = 28, StdScale8To1 = 29, StdScale10To1 = 30,
-        StdScale100To1 = 31, StdScale1000To1 = 32
-    }
+    public enum DwgVersion { Current = 33 }
+    public enum PlotType { Display = 0, Window = 4, Layout = 5 }
+    public enum StdScaleType { ScaleToFit = 0 }
     public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
-    public enum PlotPaperUnit { Inches = 0, Millimeters = 1, Pixels = 2 }
+    public enum PlotPaperUnit { Millimeters = 1 }
     public enum ShadePlotResLevel { Draft = 0, Preview = 1, Normal = 2, Presentation = 3, Maximum = 4, Custom = 5 }
     public enum PlotSettingsShadePlotType { AsDisplayed = 0, Wireframe = 1, Hidden = 2, Rendered = 3, VisualStyle = 4, RenderPreset = 5 }
     public enum AttachmentPoint
@@ -35,16 +29,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         InvalidGridLine = 0, HorizontalTop = 1, HorizontalInside = 2, HorizontalBottom = 4,
         VerticalLeft = 8, VerticalInside = 16, VerticalRight = 32, AllGridLines = 63
     }
-    public enum LineWeight
-    {
-        ByLineWeightDefault = -3, ByBlock = -2, ByLayer = -1, LineWeight000 = 0, LineWeight005 = 5, LineWeight009 = 9,
-        LineWeight013 = 13, LineWeight015 = 15, LineWeight018 = 18, LineWeight020 = 20, LineWeight025 = 25,
-        LineWeight030 = 30, LineWeight035 = 35, LineWeight040 = 40, LineWeight050 = 50, LineWeight053 = 53,
-        LineWeight060 = 60, LineWeight070 = 70, LineWeight080 = 80, LineWeight090 = 90, LineWeight100 = 100,
-        LineWeight106 = 106, LineWeight120 = 120, LineWeight140 = 140, LineWeight158 = 158, LineWeight200 = 200, LineWeight211 = 211
-    }
+    public enum LineWeight { LineWeight018 = 18, LineWeight050 = 50 }
     public enum CellMargins { Top = 1, Left = 2, Bottom = 4, Right = 8, HorizontalSpacing = 16, VerticalSpacing = 32 }
-    public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
+    public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2 }
     public enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
 
     // A reference to an object of a Database: the database plus the object's handle.
@@ -78,15 +65,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<ObjectId> items = new List<ObjectId>();
         public ObjectIdCollection() { }
-        public ObjectIdCollection(ObjectId[] ids) { items.AddRange(ids); }
         public int Add(ObjectId id) { items.Add(id); return items.Count - 1; }
-        public void Remove(ObjectId id) => items.Remove(id);
-        public void RemoveAt(int index) => items.RemoveAt(index);
-        public void Clear() => items.Clear();
-        public int Count => items.Count;
-        public ObjectId this[int index] { get => items[index]; set => items[index] = value; }
-        public bool Contains(ObjectId id) => items.Contains(id);
-        public int IndexOf(ObjectId id) => items.IndexOf(id);
         public IEnumerator<ObjectId> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -100,7 +79,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public Point3d MinPoint { get; private set; }
         public Point3d MaxPoint { get; private set; }
-        public void Set(Point3d min, Point3d max) => this = new Extents3d(min, max);
         public void AddPoint(Point3d p)
         {
             MinPoint = new Point3d(Math.Min(MinPoint.X, p.X), Math.Min(MinPoint.Y, p.Y), Math.Min(MinPoint.Z, p.Z));
@@ -119,7 +97,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         internal bool Contains2d(Point3d p, double tol) =>
             p.X >= MinPoint.X - tol && p.X <= MaxPoint.X + tol && p.Y >= MinPoint.Y - tol && p.Y <= MaxPoint.Y + tol;
-        public bool IsEqualTo(Extents3d e, double tolerance = 1e-10) => MinPoint.IsEqualTo(e.MinPoint, tolerance) && MaxPoint.IsEqualTo(e.MaxPoint, tolerance);
         public override string ToString() => "(" + MinPoint + "," + MaxPoint + ")";
     }
 
@@ -141,13 +118,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public CustomScale(double numerator, double denominator) { Numerator = numerator; Denominator = denominator; }
         public double Numerator { get; }
         public double Denominator { get; }
-        public double Scale => Denominator == 0 ? 0 : Numerator / Denominator;
     }
 
     public partial struct TypedValue
     {
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-        public TypedValue(int typeCode) : this(typeCode, null) { }
         public short TypeCode { get; }
         public object Value { get; }
         public override string ToString() => "(" + TypeCode + "," + Value + ")";
@@ -156,9 +131,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class ResultBuffer : IEnumerable<TypedValue>, IDisposable
     {
         private readonly List<TypedValue> values = new List<TypedValue>();
-        public ResultBuffer() { }
         public ResultBuffer(params TypedValue[] values) { this.values.AddRange(values ?? new TypedValue[0]); }
-        public void Add(TypedValue value) => values.Add(value);
         public TypedValue[] AsArray() => values.ToArray();
         public IEnumerator<TypedValue> GetEnumerator() => values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
