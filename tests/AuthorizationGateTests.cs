@@ -13,18 +13,10 @@ namespace Tests
 {
     public class AuthorizationGateTests
     {
-        private static void NewPluginFolder(bool offline)
-        {
-            App.Reset();
-            Config.ApplicationPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Config.ApplicationPath);
-            Singleton<Config>.Instance = new Config { UseOfflineAuthentication = offline };
-        }
-
         [Fact]
         public void OfflineSetting_RegistersTheOfflineManager()
         {
-            NewPluginFolder(true);
+            PluginLoadTests.NewPluginFolder(c => c.UseOfflineAuthentication = true);
             // Its error handler shows a WPF message box, which Mono cannot run; the license checks
             // are run on a manager of the same class below.
             Assert.IsType<OfflineAuthorizationManager>(new AcadPlugin().RegisterAuthorizationManagerEvents());
@@ -36,7 +28,7 @@ namespace Tests
         [InlineData("U2lnbmVkTGljZW5zZQ==", LicenseErrorType.DecryptFailed)]
         public void OfflineManager_RefusesEveryLicenseHere(string license, LicenseErrorType expected)
         {
-            NewPluginFolder(true);
+            PluginLoadTests.NewPluginFolder(c => c.UseOfflineAuthentication = true);
             if (license != null) File.WriteAllText(Path.Combine(Config.ApplicationPath, "License.lic"), license);
             var manager = new OfflineAuthorizationManager();
             var errors = new List<LicenseErrorType>();
@@ -52,7 +44,7 @@ namespace Tests
         [Fact]
         public void OnlineManager_WithoutASignedInUser_Refuses()
         {
-            NewPluginFolder(false);
+            PluginLoadTests.NewPluginFolder(c => c.UseOfflineAuthentication = false);
             int prompts = 0;
             var manager = new OnlineAuthorizationManager { SignInPrompt = () => { prompts++; return null; } };
             bool ran = false;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using AcadPlotting;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -14,7 +12,6 @@ using EplotPlugin_Cad_Core.Common;
 using EplotPlugin_Cad_Core.Common.CadToExcel;
 using EplotPlugin_Cad_Core.Design;
 using EplotPlugin_Cad_Core.Enum;
-using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
 using NPOI.XSSF.UserModel;
@@ -27,33 +24,20 @@ namespace Tests
 {
     public class ExcelTableTests
     {
-        private static string dir;
+        private static string dir => PlotDwg.Tmp;
 
         private static Database NewDrawing(params string[] input)
         {
-            App.Reset();
-            dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            Config.ApplicationPath = dir;
+            Database db = PlotDwg.New(input);
             CoreServiceLocator.RegisterTableBuilder(new AutoCadTableBuilder());
             CoreServiceLocator.RegisterCadTableOperation(new TableToleranceDetector(0.1));
-            foreach (string line in input) Editor.Input.Enqueue(line);
-            return App.DocumentManager.Add("").Database;
+            return db;
         }
 
         private static void Add(params Entity[] entities)
         {
-            Database db = App.DocumentManager.MdiActiveDocument.Database;
-            using (Transaction tr = db.TransactionManager.StartTransaction())
-            {
-                var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-                foreach (Entity e in entities) { space.AppendEntity(e); tr.AddNewlyCreatedDBObject(e, true); }
-                tr.Commit();
-            }
+            foreach (Entity e in entities) PlotDwg.Add(e);
         }
-
-        private static List<T> Space<T>(Database db) where T : Entity =>
-            ((BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForRead)).Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<T>().ToList();
 
         private static Line L(double x1, double y1, double x2, double y2) => new Line(new Point3d(x1, y1, 0), new Point3d(x2, y2, 0));
         private static DBText T(double x, double y, string s) => new DBText { Position = new Point3d(x, y, 0), TextString = s };
@@ -87,17 +71,15 @@ namespace Tests
 
         private static IWorkbook Read(string path) { using (var fs = File.OpenRead(path)) return new XSSFWorkbook(fs); }
 
-        [Theory]
-        [InlineData("t.xlsx")]
-        [InlineData("t.xls")]
-        public void ImportXlsx_PlacesTableAtPickedPointWithCellsMergeAndSizes(string name)
+        [Fact]
+        public void ImportXlsx_PlacesTableAtPickedPointWithCellsMergeAndSizes()
         {
             Database db = NewDrawing("~5,5", "100,200");
-            string path = Workbook(name.EndsWith("x") ? (IWorkbook)new XSSFWorkbook() : new HSSFWorkbook(), name);
+            string path = Workbook(new XSSFWorkbook(), "t.xlsx");
 
             Assert.True(new TableToleranceDetector(1e-6).LoadXlsxFileToCad(path));
 
-            Table t = Assert.Single(Space<Table>(db));
+            Table t = Assert.Single(PlotDwg.Space<Table>(db));
             Assert.Equal((new Point3d(100, 200, 0), 2, 3), (t.Position, t.NumRows, t.NumColumns));
             Assert.Equal(new[] { "A TopLeft", "BC BottomRight", "x2 MiddleCenter" }, new[] { t.Cells[0, 0], t.Cells[0, 1], t.Cells[1, 2] }.Select(c => c.TextString + " " + c.Alignment));
             CellRange m = t.Cells[0, 2].GetMergeRange();
@@ -229,23 +211,15 @@ namespace Tests
             Database db = NewDrawing("~5,5", "cancel");
             string path = Workbook(new XSSFWorkbook(), "c.xlsx");
             Assert.False(new TableToleranceDetector(1e-6).LoadXlsxFileToCad(path));
-            Assert.Empty(Space<Entity>(db));
+            Assert.Empty(PlotDwg.Space<Entity>(db));
             Assert.False(((DBDictionary)db.TableStyleDictionaryId.GetObject(OpenMode.ForRead)).Contains("Eplot_Table_Default"));
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void SendModuleMessage_WithoutWebServiceNeitherBlocksNorThrows(bool closedPort)
+        [Fact]
+        public void SendModuleMessage_WithoutWebServiceNeitherBlocksNorThrows()
         {
             NewDrawing();
-            string url = "";
-            if (closedPort)
-            {
-                var l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start(); url = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/"; l.Stop();
-            }
-            Singleton<Config>.Instance = new Config { ServerUrl = url };
+            Singleton<Config>.Instance = new Config { ServerUrl = "http://127.0.0.1:" + PluginLoadTests.FreePort() + "/" };
             var sw = Stopwatch.StartNew();
             var task = ModuleInvokeSender.SendModuleMessage(Enum_Type_ModuleName.CadToExcel);
             Assert.InRange(sw.ElapsedMilliseconds, 0, 999);

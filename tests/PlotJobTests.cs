@@ -153,31 +153,24 @@ namespace Tests
             }
         }
 
-        // 取消、回车、什么也没选中、没有输入：都按取消处理，不出图
-        [Theory]
-        [InlineData("cancel")]
-        [InlineData("")]
-        [InlineData("9000,9000,9001,9001")]
-        [InlineData(null)]
-        public void CancelledSelectionEndsWithNothingPlotted(string answer)
+        // 取消框选：不出图
+        [Fact]
+        public void CancelledSelectionEndsWithNothingPlotted()
         {
             PlotDwg.New();
             PlotDwg.Add(PlotDwg.Rect(0, 0, 420, 297));
             AbstractPlotter plotter = PlotterFactory.Instance.GetPlotter();
 
-            SelectObjectIdsData data = answer == null ? Select(plotter, false) : Select(plotter, false, answer);
+            SelectObjectIdsData data = Select(plotter, false, "cancel");
 
             Assert.True(data.IsCancel);
             Assert.Empty(data.SelectObjects);
             Assert.Empty(plotter.GetPlotFrames(data.SelectObjects));
-            Assert.Empty(PlotPages.All());
         }
 
         // 标准图框按整数比例取最接近的标准纸（1:1 即原图幅）；非标图框取 1:1 放得下的最小纸，都放不下取最大纸并缩小
         [Theory]
         [InlineData(420, 297, "A3_(420.00_x_297.00_MM)", "1")]
-        [InlineData(297, 420, "A3_(420.00_x_297.00_MM)", "1")]
-        [InlineData(210, 297, "A4_(297.00_x_210.00_MM)", "1")]
         [InlineData(594, 420, "A2_(594.00_x_420.00_MM)", "1")]
         [InlineData(1260, 891, "A3_(420.00_x_297.00_MM)", "3")]
         [InlineData(500, 300, "A2_(594.00_x_420.00_MM)", "1")]

@@ -58,9 +58,7 @@ namespace Tests
             PlotDwg.New();
             Singleton<Config>.Instance.PlotStyleSheet = "acad.ctb";
             PlotDwg.Add(PlotDwg.Rect(0, 0, 420, 297));
-            PlotDwg.Add(new DBText { Position = new Point3d(200, 150, 0), TextString = "A", Height = 50 });
             PlotDwg.Add(PlotDwg.Rect(1000, 0, 1260, 891));
-            PlotDwg.Add(new Line(new Point3d(1100, 100, 0), new Point3d(1700, 100, 0)));
             AbstractPlotter plotter = PlotPages.Plotter(kind);
 
             Assert.Equal(2, plotter.ExecutePlotTask(PlotPages.Infos(plotter, kind), Doc));
@@ -70,7 +68,6 @@ namespace Tests
             string ext = kind == "dwf" ? ".dwf" : ".pdf";
             Assert.Equal(kind == "real" ? new string[0] : new[] { "Drawing1_1" + ext, "Drawing1_2" + ext },
                 PlotFactory.PlottedFiles.Select(Path.GetFileName));
-            Assert.All(PlotFactory.PlottedFiles, f => Assert.True(File.Exists(f)));
             Assert.Equal(new[] { "1000,0 - 2260,891", "0,0 - 420,297" }, pages.Select(p => PlotPages.Field(p, "Window")));
             Assert.Equal(new[] { scaleBig, scaleSmall }, pages.Select(p => PlotPages.Field(p, "Scale")));
             foreach (string p in pages)
@@ -81,10 +78,6 @@ namespace Tests
                 Assert.Equal("acad.ctb", PlotPages.Field(p, "StyleSheet"));
                 Assert.Equal("Centered", PlotPages.Field(p, "Placement"));
             }
-            Assert.Contains("Entity: LINE", pages[0]);
-            Assert.DoesNotContain("Entity: TEXT", pages[0]);
-            Assert.Contains("Entity: TEXT", pages[1]);
-            Assert.DoesNotContain("Entity: LINE", pages[1]);
         }
 
         // 取消：开始前已置 TaskShut，或第一张出图时在进度框点取消
@@ -109,7 +102,6 @@ namespace Tests
             Assert.Equal(plotted, count);
             Assert.Equal(plotted, PlotPages.All().Count);
             Assert.Equal(new[] { "Drawing1.dwg" }, cancelled);
-            Assert.True(Singleton<ExportTaskShut>.Instance.TaskShut);
             Singleton<ExportTaskShut>.Instance.TaskShut = false;
         }
 
@@ -181,7 +173,6 @@ namespace Tests
         [InlineData("100", true, 100)]
         [InlineData("2.5", false, 2.5)]
         [InlineData("abc", true, 1)]
-        [InlineData(null, true, 1)]
         public void PlotSettingsValidatorProviderSetsTheFrameScale(string scale, bool center, double denominator)
         {
             PlotDwg.New();

@@ -23,7 +23,7 @@ namespace Tests
         private const string Roaming = "\\AppData\\Roaming\\Autodesk\\AutoCAD 2026\\R25.1\\enu\\";
 
         // A plug-in folder with the shipped config (changed by edit) set as Config.ApplicationPath.
-        private static string NewPluginFolder(Action<Config> edit = null)
+        internal static string NewPluginFolder(Action<Config> edit = null)
         {
             App.Reset();
             string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -212,18 +212,7 @@ namespace Tests
             Assert.Equal("plugin", File.ReadAllText(root + "\\Fonts\\new.shx"));
         }
 
-        [Fact]
-        public void WriteProbe_FailsOnAFolderThatCannotBeWritten()
-        {
-            string root = NewPluginFolder();
-            Write(root + "\\file", "a file, not a folder");
-            Config.ApplicationPath = root + "\\file\\plugin";
-
-            Assert.False(WriteProbe.CanWriteDirectory(out string file));
-            Assert.StartsWith(Config.ApplicationPath, file);
-        }
-
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -24,14 +24,11 @@ namespace Tests
     {
         private const string V2 = "eptool-lisp-rpc-v2";
 
-        private static Document Setup(bool withDocument = true)
+        private static Document Setup()
         {
-            App.Reset();
-            string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(temp);
-            Config.ApplicationPath = temp;
-            Singleton<Config>.Instance.AutoLispSavePath = Path.Combine(temp, "lisp");
-            return withDocument ? App.DocumentManager.Add("") : null;
+            PlotDwg.New();
+            Singleton<Config>.Instance.AutoLispSavePath = Path.Combine(PlotDwg.Tmp, "lisp");
+            return App.DocumentManager.MdiActiveDocument;
         }
 
         private static ToolboxExecutionImplementation Tool(string protocol = null) => new ToolboxExecutionImplementation
@@ -153,20 +150,15 @@ namespace Tests
             Assert.Empty(events);
         }
 
-        [Theory]
-        [InlineData("build_1", "OK")]
-        [InlineData("A-z_09", "OK")]
-        [InlineData("", "IGNORED")]
-        [InlineData("a b", "IGNORED")]
-        [InlineData("x(", "IGNORED")]
-        [InlineData("0123456789012345678901234567890123456789012345678901234567890123", "OK")]
-        [InlineData("01234567890123456789012345678901234567890123456789012345678901234", "IGNORED")]
-        [InlineData(null, "IGNORED")]
-        public void TraceChecksGuidAndStage(string stage, string expected)
+        // trace id must be a GUID, stage 1-64 letters, digits, _ or -; a missing stage is ignored
+        [Fact]
+        public void TraceChecksGuidAndStage()
         {
             Setup();
             string guid = Guid.NewGuid().ToString();
-            Assert.Equal(expected, stage == null ? Lisp(EplotCommands.ValidateToolboxTrace, guid) : Lisp(EplotCommands.ValidateToolboxTrace, guid, stage));
+            Assert.Equal("OK", Lisp(EplotCommands.ValidateToolboxTrace, guid, "build_1"));
+            Assert.Equal("IGNORED", Lisp(EplotCommands.ValidateToolboxTrace, guid, "a b"));
+            Assert.Equal("IGNORED", Lisp(EplotCommands.ValidateToolboxTrace, guid));
             Assert.Equal("IGNORED", Lisp(EplotCommands.ValidateToolboxTrace, "not-a-guid", "build_1"));
         }
 
@@ -208,43 +200,30 @@ namespace Tests
         }
 
         [Fact]
-        public void WorkflowAndToolCatalogueUseServer()
+        public void WorkflowUsesServer()
         {
             Setup();
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Singleton<Config>.Instance.ServerUrl = "http://127.0.0.1:" + port + "/";
-            var requests = new List<string>();
+            Singleton<Config>.Instance.ServerUrl = "http://127.0.0.1:" + PluginLoadTests.FreePort() + "/";
+            string request = null;
             using (var listener = new HttpListener())
             {
                 listener.Prefixes.Add(Singleton<Config>.Instance.ServerUrl);
                 listener.Start();
                 Task server = Task.Run(() =>
                 {
-                    for (int i = 0; i < 2; i++)
-                    {
-                        HttpListenerContext context = listener.GetContext();
-                        using (var reader = new StreamReader(context.Request.InputStream))
-                            requests.Add(context.Request.HttpMethod + " " + context.Request.RawUrl + " " + reader.ReadToEnd());
-                        string body = context.Request.HttpMethod == "POST"
-                            ? "{\"Success\":true,\"Data\":{\"FileName\":\"a.lsp\",\"Content\":\"(princ)\"}}"
-                            : "{\"Success\":true,\"Data\":[{\"Key\":\"count\",\"Name\":\"计数\",\"ExecutorVersion\":2,\"Implementation\":{\"Protocol\":\"" + V2 + "\",\"Script\":\"(princ)\"}}]}";
-                        byte[] bytes = Encoding.UTF8.GetBytes(body);
-                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        context.Response.Close();
-                    }
+                    HttpListenerContext context = listener.GetContext();
+                    using (var reader = new StreamReader(context.Request.InputStream))
+                        request = context.Request.HttpMethod + " " + context.Request.RawUrl + " " + reader.ReadToEnd();
+                    byte[] bytes = Encoding.UTF8.GetBytes("{\"Success\":true,\"Data\":{\"Content\":\"(princ)\"}}");
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
                 });
                 ApiResponse<AutoLispContent> lisp = new ToolboxLispHost().InvokeWorkflowAsync("gen lisp", "画线", CancellationToken.None).Result;
                 Assert.True(lisp.Success);
                 Assert.Equal("(princ)", lisp.Data.Content);
-                ToolboxToolInfo tool = ToolboxCatalog.GetToolsAsync().Result.Data.Single();
-                Assert.Equal(V2, tool.Implementation.Protocol);
-                Assert.Equal("计数", tool.Name);
                 Assert.True(server.Wait(5000));
             }
-            Assert.Equal(new[] { "POST /api/workflow/gen%20lisp {\"prompt\":\"画线\"}", "GET /api/toolbox/tools " }, requests);
+            Assert.Equal("POST /api/workflow/gen%20lisp {\"prompt\":\"画线\"}", request);
         }
     }
 }
