@@ -38,7 +38,7 @@ namespace EplotPlugin_Cad_Core.AbstractClass
 
         /// <summary>视图移到图框</summary>
         public abstract void LookAt(PlotFrame plotFrame);
-        /// <summary>图框角点（UCS）转为世界坐标的出图窗口</summary>
+        /// <summary>图框角点（世界坐标）作为出图窗口</summary>
         public abstract object LocalPointToWorldPoint(PlotFrame plotFrame);
         public abstract string GetCurrentDocumentName();
         public abstract string GetCurrentDocumentFullName();
@@ -50,7 +50,7 @@ namespace EplotPlugin_Cad_Core.AbstractClass
 
         /// <summary>当前图纸（或给定对象）中的图框</summary>
         public abstract List<PlotFrame> GetPlotFrames(List<object> objectIds = null);
-        /// <summary>图框转为出图参数：每个图框一个输出文件、合适的纸张、竖放时旋转；printerName 为实际打印机</summary>
+        /// <summary>图框转为出图参数：每个图框一个按其序号命名的输出文件、合适的纸张；printerName 为实际打印机</summary>
         public abstract List<PlotFrameInfo> ToPlotFrameInfos(List<PlotFrame> frames, string outputFolder, string printerName = null);
         /// <summary>每个图框的实体写为一张独立图纸，返回文件</summary>
         public abstract List<string> SplitDrawing(List<PlotFrame> frames, string outputFolder);

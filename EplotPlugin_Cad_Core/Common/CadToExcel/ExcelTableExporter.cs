@@ -24,7 +24,7 @@ namespace EplotPlugin_Cad_Core.Common.CadToExcel
                 return;
             }
 
-            // 表格左上角移到 A1（useMoveImport、tableStartX/Y 由调用方按此传入）
+            // 表格左上角为 A1
             var widths = new List<double>();
             var heights = new List<double>();
             for (int i = 1; i < xs.Count; i++) widths.Add(xs[i] - xs[i - 1]);
