@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.PlottingServices;
+using DwfExport;
 using EplotPlugin_Cad_Core;
 using EplotPlugin_Cad_Core.AbstractClass;
 using EplotPlugin_Cad_Core.DataClass;
@@ -22,6 +25,39 @@ namespace Tests
     internal class PlotUiThread : IInvokeUiThread
     {
         public void InvokeOnUIThread(Action action) => action();
+    }
+
+    /// <summary>The document's own thread: work from another thread queues there and waits; its own work runs inline.</summary>
+    internal sealed class DocumentThread : IInvokeUiThread, IDisposable
+    {
+        private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        private readonly Thread thread;
+
+        public DocumentThread()
+        {
+            thread = new Thread(() => { foreach (Action work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+            thread.Start();
+        }
+
+        public int Id => thread.ManagedThreadId;
+
+        public void InvokeOnUIThread(Action action)
+        {
+            if (Thread.CurrentThread == thread)
+            {
+                action();
+                return;
+            }
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                queue.Add(() => { try { action(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+                done.Wait();
+            }
+            if (error != null) throw error;
+        }
+
+        public void Dispose() => queue.CompleteAdding();
     }
 
     internal static class PlotPages
@@ -139,6 +175,112 @@ namespace Tests
             Assert.Equal(2, PlotFactory.PlottedFiles.Count);
             Assert.Equal("(2-5)", PlotProgressDialog.Last.get_PlotMsgString(PlotMessageIndex.DialogTitle));
             Assert.Equal("任务进度:2/2", PlotProgressDialog.Last.get_PlotMsgString(PlotMessageIndex.SheetProgressCaption));
+        }
+
+        // The printer plotter's loop, writing files so that a frame's file can fail
+        static AbstractPlotter FilePlotter(string kind) =>
+            kind == "real" ? new PdfPlotter(new PlotStrategyFactory().GetDefaultPlotStrategy()) : PlotPages.Plotter(kind);
+
+        // 第一个图框的输出文件写不出（同名文件夹已在）：该图框不计数、不报完成，其余照常
+        [Theory]
+        [InlineData("pdf")]
+        [InlineData("dwf")]
+        [InlineData("real")]
+        public void AFrameWhoseFileCannotBeWrittenIsNotCounted(string kind)
+        {
+            Frames(2);
+            AbstractPlotter plotter = FilePlotter(kind);
+            List<PlotFrameInfo> infos = PlotPages.Infos(plotter, kind);
+            Directory.CreateDirectory(infos[0].FileSavePath);
+            var ended = new List<string>();
+            plotter.OnExportPdfEnd = d => ended.Add(d.FilePath);
+
+            Assert.Equal(1, plotter.ExecutePlotTask(infos, Doc));
+
+            Assert.Equal(new[] { infos[1].FileSavePath }, ended);
+            Assert.Equal(new[] { infos[1].FileSavePath }, PlotFactory.PlottedFiles);
+        }
+
+        [Theory]
+        [InlineData("dwf", false, "33/0/False 66/1/True 100/2/True")]
+        [InlineData("real", false, "33/0/False 66/1/True 100/2/True")]
+        [InlineData("dwf", true, "33/1/True 66/2/True")]
+        public async Task AsyncPlotsDoNotReportAFrameWhoseFileCannotBeWrittenAsPlotted(string kind, bool defaultProgress, string expected)
+        {
+            Frames(3);
+            AbstractPlotter plotter = FilePlotter(kind);
+            plotter.InvokeUiThreadAction = new PlotUiThread();
+            var calls = new List<string>();
+            plotter.OnExecuteTaskUpdateAsync = (p, index, ms, ok) => { calls.Add(p + "/" + index + "/" + ok); return Task.CompletedTask; };
+            List<PlotFrameInfo> infos = PlotPages.Infos(plotter, kind);
+            Directory.CreateDirectory(infos[0].FileSavePath);
+
+            await (defaultProgress ? plotter.ExecutePlotTaskAsyncWithDefaultProgress(infos, Doc, "(1-1)") : plotter.ExecutePlotTaskAsync(infos, Doc));
+
+            Assert.Equal(expected, string.Join(" ", calls));
+            Assert.Equal(infos.Skip(1).Select(i => i.FileSavePath), PlotFactory.PlottedFiles);
+        }
+
+        [Fact]
+        public async Task DwfSinglePlotFaultsWhenTheFileCannotBeWritten()
+        {
+            Frames(1);
+            AbstractPlotter plotter = PlotterFactory.Instance.GetDWFPlotter();
+            plotter.InvokeUiThreadAction = new PlotUiThread();
+            PlotFrameInfo info = PlotPages.Infos(plotter, "dwf")[0];
+            Directory.CreateDirectory(info.FileSavePath);
+
+            await Assert.ThrowsAnyAsync<Exception>(() => plotter.ExecuteSinglePlotTaskAsync(info, Doc));
+            Assert.Empty(PlotFactory.PlottedFiles);
+        }
+
+        // 回调让出线程后，出图回到图纸所在线程继续
+        [Theory]
+        [InlineData("dwf", false)]
+        [InlineData("real", false)]
+        [InlineData("dwf", true)]
+        public async Task AsyncPlotsResumeOnTheDocumentThreadAfterACallbackYields(string kind, bool defaultProgress)
+        {
+            Frames(2);
+            AbstractPlotter plotter = PlotPages.Plotter(kind);
+            using (var ui = new DocumentThread())
+            {
+                plotter.InvokeUiThreadAction = ui;
+                var threads = new List<int>();
+                plotter.OnExecuteTaskStartAsync = async () => await Task.Yield();
+                plotter.OnExecuteTaskUpdateAsync = async (p, index, ms, ok) => { threads.Add(Environment.CurrentManagedThreadId); await Task.Yield(); };
+                plotter.OnExecuteTaskCompleteAsync = async () => await Task.Yield();
+                List<PlotFrameInfo> infos = PlotPages.Infos(plotter, kind);
+                Task plot = null;
+
+                ui.InvokeOnUIThread(() => plot = defaultProgress ? plotter.ExecutePlotTaskAsyncWithDefaultProgress(infos, Doc, "(1-1)") : plotter.ExecutePlotTaskAsync(infos, Doc));
+                await plot;
+
+                Assert.Equal(new[] { ui.Id, ui.Id }, threads);
+                Assert.Equal(2, PlotPages.All().Count);
+            }
+        }
+
+        // 异步生成文件：引擎在调用线程上走完，包括 EndPlot
+        [Theory]
+        [InlineData("file")]
+        [InlineData("alt")]
+        [InlineData("device")]
+        public async Task FileGenerationAsyncPlotsOnTheCallingThreadAndEndsThePlot(string writer)
+        {
+            PlotDwg.New();
+            string file = Path.Combine(PlotDwg.Tmp, "page.pdf");
+            using (PlotEngine engine = PlotFactory.CreatePublishEngine())
+            {
+                engine.BeginPlot(null, null);
+                var info = new PlotInfo { OverrideSettings = new PlotSettings(true) };
+                await (writer == "file" ? new PlotFileWriter().FileGenerationAsync(engine, info, new PlotPageInfo(), "Drawing1", file)
+                    : writer == "alt" ? new PlotFileWriterAlt().FileGenerationAsync(engine, info, new PlotPageInfo(), "Drawing1", file)
+                    : new PlotNoFileWriter().FileGenerationAsync(engine, info, new PlotPageInfo(), "Drawing1", file));
+
+                Assert.Contains("at PlotEnded", Assert.Throws<InvalidOperationException>(() => engine.EndPlot(null)).Message);
+            }
+            Assert.Single(writer == "device" ? PlotFactory.DeviceJobs : PlotFactory.PlottedFiles);
         }
 
         static PlotFrameInfo Info(double w, double h) =>

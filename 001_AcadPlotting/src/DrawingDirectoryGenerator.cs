@@ -95,7 +95,7 @@ namespace AcadPlotting
             public double Left, Right, Bottom, Top, Z, Height, Ratio;
         }
 
-        // 对齐解析同 TableGridJig.ResolveAlignment（边距 1.0）；Position 取预览文字的插入点（含预览的偏移），
+        // 对齐解析同 TableGridJig.ResolveAlignment（边距 1.0）；Position 取预览文字的插入点（含预览的偏移，右对齐时按字宽左移），
         // AlignmentPoint 为对齐点。空文字不写。
         private static void AddText(Action<Entity> add, CellText cell)
         {
@@ -136,7 +136,7 @@ namespace AcadPlotting
             else if (h == "Right")
             {
                 x = cell.Right - 1.0;
-                px = x - 1.0;
+                px = x - 1.0 - cell.Text.Length * cell.Height * (cell.Ratio > 0.0 ? cell.Ratio : 1.0);
             }
             double y = (cell.Bottom + cell.Top) * 0.5;
             double py = y - 1.0;

@@ -115,12 +115,11 @@ namespace Plotting
                 style.SetTextHeight(4.0, (int)RowType.DataRow);
                 style.SetAlignment(TableCellFormat.MiddleCenter, (int)RowType.HeaderRow | (int)RowType.TitleRow);
                 style.SetAlignment(TableCellFormat.MiddleLeft, (int)RowType.DataRow);
-                style.SetGridColor(Autodesk.AutoCAD.Colors.Color.FromRgb(0, 0, 0), (int)GridLineType.HorizontalTop, all);
-                style.SetGridLineWeight(LineWeight.LineWeight050, (int)GridLineType.HorizontalTop, all);
-                // These two calls target HorizontalTop again, so they replace the black 0.50 mm
-                // settings above with grey 0.18 mm.
-                style.SetGridColor(Autodesk.AutoCAD.Colors.Color.FromRgb(160, 160, 160), (int)GridLineType.HorizontalTop, all);
-                style.SetGridLineWeight(LineWeight.LineWeight018, (int)GridLineType.HorizontalTop, all);
+                style.SetGridColor(Autodesk.AutoCAD.Colors.Color.FromRgb(0, 0, 0), (int)GridLineType.OuterGridLines, all);
+                style.SetGridLineWeight(LineWeight.LineWeight050, (int)GridLineType.OuterGridLines, all);
+                // The outer borders are black 0.50 mm; the inner grid lines are grey 0.18 mm.
+                style.SetGridColor(Autodesk.AutoCAD.Colors.Color.FromRgb(160, 160, 160), (int)GridLineType.InnerGridLines, all);
+                style.SetGridLineWeight(LineWeight.LineWeight018, (int)GridLineType.InnerGridLines, all);
                 // Margins are set per named cell style, each side 0.8 horizontally and 0.5
                 // vertically.
                 style.SetMargin(CellMargins.Left, 0.8, "_Data");

@@ -115,8 +115,8 @@ namespace Plotting
                 {
                     Polyline polyline = dbObject as Polyline;
                     // A closed rectangle has 4 vertices, or 5 when the first vertex is repeated as
-                    // the last.
-                    if (polyline is not null && polyline.Visible && !polyline.IsErased && polyline.NumberOfVertices >= 4 && polyline.NumberOfVertices <= 5)
+                    // the last, and exactly two X and two Y levels, so a stair step is not taken.
+                    if (polyline is not null && polyline.Visible && !polyline.IsErased && polyline.NumberOfVertices >= 4 && polyline.NumberOfVertices <= 5 && ExtentsHelper.IsAxisAlignedRectangle(polyline))
                     {
                         bool isRectangle = false;
                         int index = 0;

@@ -223,7 +223,7 @@ namespace Plotting
                      align == Autodesk.AutoCAD.DatabaseServices.AttachmentPoint.TopRight ||
                      align == Autodesk.AutoCAD.DatabaseServices.AttachmentPoint.BottomRight)
             {
-                x -= 1.0; // Only slight margin if strictly right
+                x -= 1.0 + (str ?? string.Empty).Length * height * widthFactor; // 右对齐：按字宽估算左移，文字止于右边距
             }
             else
             {

@@ -175,8 +175,7 @@ namespace Plotting
         public static bool IsRightAngleRotated(BlockReference blockReference, double tolerance = 1E-06)
         {
             // Normalisation maps negative and multi-turn angles into 0 to 360. Example: -90
-            // degrees becomes 270. An angle just below 360, such as 359.9999999, is not matched
-            // against 0.
+            // degrees becomes 270. An angle just below 360, such as 359.9999999, counts as 0.
             double angleInDegrees = blockReference.Rotation * (180.0 / Math.PI);
 
             // 规范化角度到 0-360 度
@@ -184,6 +183,7 @@ namespace Plotting
 
             // 检查角度是否接近 0, 90, 180, 270 度
             return Math.Abs(angleInDegrees - 0) < tolerance ||
+                   Math.Abs(angleInDegrees - 360) < tolerance ||
                    Math.Abs(angleInDegrees - 90) < tolerance ||
                    Math.Abs(angleInDegrees - 180) < tolerance ||
                    Math.Abs(angleInDegrees - 270) < tolerance;

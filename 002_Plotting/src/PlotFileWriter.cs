@@ -45,15 +45,16 @@ public class PlotFileWriter : IFileGenerationStrategy
         }
         catch (Exception ex)
         {
-           // Failures are logged by message only and not rethrown, so the caller cannot tell a
-           // failed page from a plotted one.
+           // Failures are logged and rethrown, so the caller does not count a failed page as
+           // plotted.
            Singleton<Logger>.Instance.Error(ex.Message);
+           throw;
         }
     }
 
     /// <summary>
-    /// Same sequence as FileGeneration, but the engine calls run on a thread-pool task. The folder
-    /// is still created on the calling thread first.
+    /// Same sequence as FileGeneration, EndPlot included. The engine is not thread-safe, so its
+    /// calls run on the calling thread; a failure faults the returned task.
     /// </summary>
     public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
     {
@@ -69,21 +70,18 @@ public class PlotFileWriter : IFileGenerationStrategy
 
         try
         {
-            // Exceptions from the task surface at this await and reach the catch below.
-            await Task.Run(() =>
-            {
-                pe.BeginDocument(data1, path, null, 1, true, layoutName);
-                pe.BeginPage(data2, data1, true, null);
-                pe.BeginGenerateGraphics(null);
-                pe.EndGenerateGraphics(null);
-                pe.EndPage(null);
-                pe.EndDocument(null);
-            }
-            );
+            pe.BeginDocument(data1, path, null, 1, true, layoutName);
+            pe.BeginPage(data2, data1, true, null);
+            pe.BeginGenerateGraphics(null);
+            pe.EndGenerateGraphics(null);
+            pe.EndPage(null);
+            pe.EndDocument(null);
+            pe.EndPlot(null);
         }
         catch (Exception ex)
         {
             Singleton<Logger>.Instance.Error(ex.Message);
+            throw;
         }
     }
 }

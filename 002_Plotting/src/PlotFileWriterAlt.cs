@@ -44,11 +44,13 @@ public class PlotFileWriterAlt : IFileGenerationStrategy
         catch (Exception ex)
         {
            Singleton<Logger>.Instance.Error(ex.Message);
+           throw;
         }
     }
 
     /// <summary>
-    /// Runs the file sequence on a background task after the folder check on the caller's thread.
+    /// Runs the file sequence, EndPlot included, on the caller's thread after the folder check;
+    /// the engine is not thread-safe. A failure faults the returned task.
     /// </summary>
     public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
     {
@@ -64,21 +66,19 @@ public class PlotFileWriterAlt : IFileGenerationStrategy
 
         try
         {
-            await Task.Run(() =>
-            {
-                pe.BeginDocument(data1, path, null, 1, true, layoutName);
-                pe.BeginPage(data2, data1, true, null);
-                pe.BeginGenerateGraphics(null);
-                pe.EndGenerateGraphics(null);
-                pe.EndPage(null);
-                pe.EndDocument(null);
-            }
-            );
+            pe.BeginDocument(data1, path, null, 1, true, layoutName);
+            pe.BeginPage(data2, data1, true, null);
+            pe.BeginGenerateGraphics(null);
+            pe.EndGenerateGraphics(null);
+            pe.EndPage(null);
+            pe.EndDocument(null);
+            pe.EndPlot(null);
         }
         catch (Exception ex)
         {
-            // Only the message is logged; the returned task still completes normally.
+            // The message is logged and the error rethrown, so the returned task faults.
             Singleton<Logger>.Instance.Error(ex.Message);
+            throw;
         }
     }
 }

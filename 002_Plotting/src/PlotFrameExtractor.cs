@@ -350,9 +350,8 @@ namespace Plotting
                 }
                 catch (System.Exception)
                 {
-                    // Any failure while reading one entity throws away the whole list and returns
-                    // empty.
-                    return [];
+                    // An entity that fails to read is skipped; the others stay candidates.
+                    continue;
                 }
             }
             return ids;
@@ -476,7 +475,7 @@ namespace Plotting
                     var ed = new Point3d(rect.GetMaximumPoint().X, rect.GetMaximumPoint().Y, 0);
                     rectList.Add(new Extents3d(st, ed));
                 }
-                AfterExtract?.Invoke();
+                MergeCompleted?.Invoke().GetAwaiter().GetResult();
             }
 
             // Chain rectangles and polyline bounds are merged into one list here, so the overlap
@@ -596,7 +595,7 @@ namespace Plotting
                     var ed = new Autodesk.AutoCAD.Geometry.Point3d(rect.GetMaximumPoint().X, rect.GetMaximumPoint().Y, 0);
                     rectList.Add(new Extents3d(st, ed));
                 }
-                MergeCompleted?.Invoke();
+                if (MergeCompleted != null) await MergeCompleted.Invoke();
             }
 
             rectList.RemoveAll(x => x == null);

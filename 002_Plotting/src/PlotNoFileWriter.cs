@@ -36,13 +36,15 @@ internal class PlotNoFileWriter : IFileGenerationStrategy
         }
         catch (Exception ex)
         {
-           // Errors are logged and swallowed, so one failing page does not end the caller's loop.
+           // Errors are logged and rethrown, so the caller does not count a failed page as plotted.
            Singleton<Logger>.Instance.Error(ex.Message);
+           throw;
         }
     }
 
     /// <summary>
-    /// Runs the whole engine sequence, including EndPlot, on a thread-pool task.
+    /// Runs the whole engine sequence, including EndPlot, on the calling thread, as the engine is
+    /// not thread-safe; a failure faults the returned task.
     /// </summary>
     public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
     {
@@ -52,22 +54,18 @@ internal class PlotNoFileWriter : IFileGenerationStrategy
 
         try
         {
-            // The await brings task exceptions back into this method's catch.
-            await Task.Run(() =>
-                {
-                    pe.BeginDocument(data1, path, null, 1, false, "");
-                    pe.BeginPage(data2, data1, true, null);
-                    pe.BeginGenerateGraphics(null);
-                    pe.EndGenerateGraphics(null);
-                    pe.EndPage(null);
-                    pe.EndDocument(null);
-                    pe.EndPlot(null);
-                }
-            );
+            pe.BeginDocument(data1, path, null, 1, false, "");
+            pe.BeginPage(data2, data1, true, null);
+            pe.BeginGenerateGraphics(null);
+            pe.EndGenerateGraphics(null);
+            pe.EndPage(null);
+            pe.EndDocument(null);
+            pe.EndPlot(null);
         }
         catch (Exception ex)
         {
             Singleton<Logger>.Instance.Error(ex.Message);
+            throw;
         }
     }
 }

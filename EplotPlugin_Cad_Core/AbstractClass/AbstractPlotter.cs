@@ -17,6 +17,9 @@ namespace EplotPlugin_Cad_Core.AbstractClass
         /// <summary>异步出图时切回 UI 线程；未注册 UI 调用时为 null</summary>
         public IInvokeUiThread InvokeUiThreadAction { get; set; } = InvokeUiThreadService.GetInvoker();
 
+        /// <summary>await 回调之后回到 UI 线程继续</summary>
+        protected UiThreadAwaiter ResumeOnUiThread(Task task) => new UiThreadAwaiter(task, InvokeUiThreadAction);
+
         // 回调由派生类直接调用，故为委托而非事件
         public Action<List<PlotFrameInfo>> OnGetPlotFrameFormDwgComplete;
         public Action<string> OnExecuteCancel;

@@ -86,7 +86,7 @@ namespace Autodesk.AutoCAD.PlottingServices
         internal static void Reset() { PlottedFiles.Clear(); DeviceJobs.Clear(); PlotProgressDialog.Last = null; }
     }
 
-    // Checks the Begin/End order and writes the page description at EndDocument.
+    // Checks the Begin/End order and the thread (the host's API is single-threaded) and writes the page description at EndDocument.
     public partial class PlotEngine : IDisposable
     {
         private enum Stage { Idle, PlotBegun, DocumentBegun, PageBegun, GraphicsBegun, GraphicsEnded, PageEnded, DocumentEnded, PlotEnded }
@@ -94,12 +94,14 @@ namespace Autodesk.AutoCAD.PlottingServices
         private PlotInfo info;
         private string documentName, fileName;
         private bool toFile, disposed;
+        private readonly int thread = Environment.CurrentManagedThreadId;
 
         internal PlotEngine() { }
 
         private void Step(string method, Stage to, params Stage[] from)
         {
             if (disposed) throw new ObjectDisposedException(nameof(PlotEngine));
+            if (Environment.CurrentManagedThreadId != thread) throw new InvalidOperationException(method + " is called off the thread that created the engine.");
             if (!from.Contains(stage)) throw new InvalidOperationException(method + " is out of order: the engine is at " + stage + ".");
             stage = to;
         }

@@ -27,7 +27,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum GridLineType
     {
         InvalidGridLine = 0, HorizontalTop = 1, HorizontalInside = 2, HorizontalBottom = 4,
-        VerticalLeft = 8, VerticalInside = 16, VerticalRight = 32, AllGridLines = 63
+        VerticalLeft = 8, VerticalInside = 16, VerticalRight = 32, InnerGridLines = 18, OuterGridLines = 45, AllGridLines = 63
     }
     public enum LineWeight { LineWeight018 = 18, LineWeight050 = 50 }
     public enum CellMargins { Top = 1, Left = 2, Bottom = 4, Right = 8, HorizontalSpacing = 16, VerticalSpacing = 32 }

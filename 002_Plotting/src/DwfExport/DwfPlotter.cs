@@ -33,8 +33,7 @@ namespace DwfExport
         {
             var successCount = 0;
             var document = doc as Document;
-            Database db = new Database();
-            db = document.Database;
+            Database db = document.Database;
             // The document lock and the transaction cover the whole batch. Layout and plot
             // settings are read through this one transaction, which is committed only after every
             // frame, including after a cancel break.
@@ -108,7 +107,9 @@ namespace DwfExport
                             }
                             catch
                             {
-
+                                // A frame whose file was not written goes on to the outer catch,
+                                // so it is neither counted nor reported as ended.
+                                throw;
                             }
                             successCount++;
                             OnExportPdfEnd?.Invoke(new PlotPdfProgressData(plotFrameInfo.FileSavePath, plotFrameInfos.Count, i));
@@ -137,8 +138,7 @@ namespace DwfExport
         {
             var successCount = 0;
             var document = doc as Document;
-            Database db = new Database();
-            db = document.Database;
+            Database db = document.Database;
             using (document.LockDocument())
             using (Transaction trans = db.TransactionManager.StartTransaction())
             {
@@ -147,7 +147,7 @@ namespace DwfExport
                 OnGetPlotFrameFormDwgComplete?.Invoke(plotFrameInfos);
                 if (OnExecuteTaskStartAsync != null)
                 {
-                    await OnExecuteTaskStartAsync();
+                    await ResumeOnUiThread(OnExecuteTaskStartAsync());
                 }
 
                 for (int i = 0; i < plotFrameInfos.Count; i++)
@@ -187,7 +187,7 @@ namespace DwfExport
                     PlotSettingsValidator plotSettingsValidator = (PlotSettingsValidator)plotStrategy.PlotSettingValidatorStragtegy.GetPlotSettingValidator(plotSettings, dExtentsToPlot, plotFrameInfo);
 
                     Stopwatch stopwatch = Stopwatch.StartNew();
-                    bool earsePlotResults = true;
+                    bool earsePlotResults = false;
 
                     try
                     {
@@ -217,10 +217,10 @@ namespace DwfExport
                             }
                             catch
                             {
-
+                                throw;
                             }
-                            // Here the flag is true on every path, so every frame is reported as
-                            // finished.
+                            // Reached only when the file was written; a failure goes on to the
+                            // outer catch and the frame is reported with the flag false.
                             earsePlotResults = true;
                             OnExportPdfEnd?.Invoke(new PlotPdfProgressData(plotFrameInfo.FileSavePath, plotFrameInfos.Count, i));
 
@@ -242,13 +242,13 @@ namespace DwfExport
                     {
                         // The frame's own Index is reported, not the loop position, so callers can
                         // match results to frames after reordering.
-                        await OnExecuteTaskUpdateAsync(progressBar, plotFrameInfo.Index, executeTime, earsePlotResults);
+                        await ResumeOnUiThread(OnExecuteTaskUpdateAsync(progressBar, plotFrameInfo.Index, executeTime, earsePlotResults));
                     }
                 }
 
                 if (OnExecuteTaskCompleteAsync != null)
                 {
-                    await OnExecuteTaskCompleteAsync();
+                    await ResumeOnUiThread(OnExecuteTaskCompleteAsync());
                 }
 
                 trans.Commit();
@@ -260,8 +260,7 @@ namespace DwfExport
         {
             var successCount = 0;
             var document = doc as Document;
-            Database db = new Database();
-            db = document.Database;
+            Database db = document.Database;
             using (document.LockDocument())
             using (Transaction trans = db.TransactionManager.StartTransaction())
             {
@@ -329,7 +328,7 @@ namespace DwfExport
                             }
                             catch
                             {
-
+                                throw;
                             }
                             successCount++;
                             earsePlotResults = true;
@@ -355,7 +354,7 @@ namespace DwfExport
 
                     if (OnExecuteTaskUpdateAsync != null)
                     {
-                        await OnExecuteTaskUpdateAsync(progress2, plotFrameInfo.Index, executeTime, earsePlotResults);
+                        await ResumeOnUiThread(OnExecuteTaskUpdateAsync(progress2, plotFrameInfo.Index, executeTime, earsePlotResults));
                     }
 
                 }
@@ -376,8 +375,7 @@ namespace DwfExport
             // Handles a single frame with the same steps as the batch loop, without cancel checks
             // or progress callbacks.
             var document = doc as Document;
-            Database db = new Database();
-            db = document.Database;
+            Database db = document.Database;
             using (document.LockDocument())
             using (Transaction trans = db.TransactionManager.StartTransaction())
             {
@@ -426,17 +424,19 @@ namespace DwfExport
                         }
                         catch
                         {
-
+                            throw;
                         }
                     }
                 }
                 catch (System.Exception ex)
                 {
+                    // The failure is logged and faults the returned task.
                     Singleton<Logger>.Instance.Error(ex.Message);
+                    throw;
                 }
                 // This await makes the method complete asynchronously before the commit, even
-                // though plotting itself runs synchronously.
-                await Task.Delay(10); // 模拟异步
+                // though plotting itself runs synchronously; the commit is back on the UI thread.
+                await ResumeOnUiThread(Task.Delay(10)); // 模拟异步
                 trans.Commit();
             }
         }

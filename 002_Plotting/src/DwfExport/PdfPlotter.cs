@@ -29,14 +29,14 @@ namespace DwfExport
 
        /// <summary>
        /// Prints each frame in the list to its own file and returns how many were counted as
-       /// produced; a frame whose setup throws is logged and skipped without counting.
+       /// produced; a frame whose setup or file generation throws is logged and skipped without
+       /// counting.
        /// </summary>
        public override int ExecutePlotTask(List<PlotFrameInfo> plotFrameInfoList, object plottableObject, string fileCountMessage = "(1-1)")
         {
             int fileCount = 0;
             Autodesk.AutoCAD.ApplicationServices.Document doc = plottableObject as Document;
-            Database db = new Database();
-            db = doc.Database;
+            Database db = doc.Database;
             // Plot settings are changed inside the document, so the document lock and one
             // transaction span the whole loop and are committed once after it.
             using (var dc1 = doc.LockDocument())
@@ -96,8 +96,8 @@ namespace DwfExport
                                 // The progress dialog is passed to the engine so its cancel
                                 // buttons are live while this sheet plots.
                                 engine.BeginPlot(progressDialog, null);
-                                // Errors while generating the file are swallowed here, so the
-                                // frame still counts toward fileCount and still raises
+                                // Errors while generating the file go on to the outer catch, so
+                                // the frame neither counts toward fileCount nor raises
                                 // OnExportPdfEnd.
                                 try
                                 {
@@ -113,7 +113,7 @@ namespace DwfExport
                                     }
 
                                 }
-                                catch { }
+                                catch { throw; }
                                 fileCount += 1;
                                 OnExportPdfEnd?.Invoke(new PlotPdfProgressData(item.FileSavePath,plotFrameInfoList.Count,i));
 
@@ -154,8 +154,7 @@ namespace DwfExport
         {
             int fileCount = 0;
             Autodesk.AutoCAD.ApplicationServices.Document doc = plottableObject as Document;
-            Database db = new Database();
-            db = doc.Database;
+            Database db = doc.Database;
             using (var dc1 = doc.LockDocument())
             {
                 using (Transaction trans = db.TransactionManager.StartTransaction())
@@ -164,7 +163,7 @@ namespace DwfExport
 
                     // 启动任务
                     if (OnExecuteTaskStartAsync != null)
-                        await OnExecuteTaskStartAsync();
+                        await ResumeOnUiThread(OnExecuteTaskStartAsync());
 
                     // 逐个处理图框
                     for (int i = 0; i < plotFrameInfoList.Count; i++)
@@ -180,8 +179,8 @@ namespace DwfExport
 
 
                        
-                        // View, layout and extents work is marshalled to the UI thread, because
-                        // the awaits in this method can resume the loop on another thread.
+                        // View, layout and extents work is marshalled to the UI thread; the
+                        // awaits in this method also resume there, through the same invoker.
                         if (InvokeUiThreadAction != null)
                             InvokeUiThreadAction.InvokeOnUIThread(() => base.LookAt(item.PlotFrame));
 
@@ -231,10 +230,10 @@ namespace DwfExport
                                         plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, ppi, title, item.FileSavePath);
                                     }
                                 }
-                                catch { }
+                                catch { throw; }
 
-                                // Set even when file generation threw inside the swallowed catch
-                                // above; it is false only when setup before it threw.
+                                // Reached only when file generation succeeded; any failure goes on
+                                // to the outer catch and leaves it false.
                                 isPlotSuccess = true;
                                 OnExportPdfEnd?.Invoke(new PlotPdfProgressData(item.FileSavePath, plotFrameInfoList.Count, i));
                             }
@@ -254,12 +253,12 @@ namespace DwfExport
                         int costTime = (int)stopwatch.Elapsed.TotalMilliseconds;
 
                         if (OnExecuteTaskUpdateAsync != null)
-                            await OnExecuteTaskUpdateAsync(progress, item.Index,costTime, isPlotSuccess);
+                            await ResumeOnUiThread(OnExecuteTaskUpdateAsync(progress, item.Index,costTime, isPlotSuccess));
                     }
 
                     // 任务完成
                     if (OnExecuteTaskCompleteAsync != null)
-                        await OnExecuteTaskCompleteAsync?.Invoke();
+                        await ResumeOnUiThread(OnExecuteTaskCompleteAsync());
 
                     trans.Commit();
                 }
