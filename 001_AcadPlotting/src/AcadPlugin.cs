@@ -421,13 +421,20 @@ namespace AcadPlotting
                     string dest = Path.Combine(acadIconsDir, name);
                     if (!File.Exists(dest))
                     {
-                        File.Copy(file, dest);
+                        try
+                        {
+                            File.Copy(file, dest);
+                        }
+                        catch
+                        {
+                            // 忽略单个拷贝失败，其余图标照常拷贝
+                        }
                     }
                 }
             }
             catch
             {
-                // 忽略单个拷贝失败，避免影响主流程
+                // 忽略图标安装失败，避免影响主流程
             }
         }
 

@@ -842,7 +842,7 @@ namespace AcadPlotting
             Singleton<Logger>.Instance.Debug("触发框选打印");
             var parameters = new global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.CommandParameters();
             parameters.BusinessOutPutType = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.OutputFormat.None;
-            parameters.PostOpenBehavior = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.None;
+            parameters.PostOpenBehavior = global::EplotPlugin_Cad_ViewPlus.Net.ViewModels.PostOpenBehavior.AutoPrint;
             var window = new SingleDrawingPlotWindow(parameters, BusinessMode.RealWorldPrint, selectObjectIds.SelectObjects);
             Application.ShowModelessWindow(window);
         }
