@@ -53,35 +53,11 @@ public class PlotFileWriter : IFileGenerationStrategy
     }
 
     /// <summary>
-    /// Same sequence as FileGeneration, EndPlot included. The engine is not thread-safe, so its
-    /// calls run on the calling thread; a failure faults the returned task.
+    /// FileGeneration on the calling thread, as the engine is not thread-safe; a failure faults
+    /// the returned task.
     /// </summary>
     public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
     {
-        var pe = (PlotEngine)plotEngine;
-        var data1 = (PlotInfo)plotInfo;
-        var data2 = (PlotPageInfo)pageInfo;
-
-        var fileDir = Path.GetDirectoryName(layoutName);
-        if (!Directory.Exists(fileDir))
-        {
-            Directory.CreateDirectory(fileDir!);
-        }
-
-        try
-        {
-            pe.BeginDocument(data1, path, null, 1, true, layoutName);
-            pe.BeginPage(data2, data1, true, null);
-            pe.BeginGenerateGraphics(null);
-            pe.EndGenerateGraphics(null);
-            pe.EndPage(null);
-            pe.EndDocument(null);
-            pe.EndPlot(null);
-        }
-        catch (Exception ex)
-        {
-            Singleton<Logger>.Instance.Error(ex.Message);
-            throw;
-        }
+        FileGeneration(plotEngine, plotInfo, pageInfo, path, layoutName);
     }
 }

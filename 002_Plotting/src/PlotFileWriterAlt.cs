@@ -49,36 +49,11 @@ public class PlotFileWriterAlt : IFileGenerationStrategy
     }
 
     /// <summary>
-    /// Runs the file sequence, EndPlot included, on the caller's thread after the folder check;
-    /// the engine is not thread-safe. A failure faults the returned task.
+    /// FileGeneration on the caller's thread, as the engine is not thread-safe; a failure faults
+    /// the returned task.
     /// </summary>
     public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
     {
-        var pe = (PlotEngine)plotEngine;
-        var data1 = (PlotInfo)plotInfo;
-        var data2 = (PlotPageInfo)pageInfo;
-
-        var fileDir = Path.GetDirectoryName(layoutName);
-        if (!Directory.Exists(fileDir))
-        {
-            Directory.CreateDirectory(fileDir!);
-        }
-
-        try
-        {
-            pe.BeginDocument(data1, path, null, 1, true, layoutName);
-            pe.BeginPage(data2, data1, true, null);
-            pe.BeginGenerateGraphics(null);
-            pe.EndGenerateGraphics(null);
-            pe.EndPage(null);
-            pe.EndDocument(null);
-            pe.EndPlot(null);
-        }
-        catch (Exception ex)
-        {
-            // The message is logged and the error rethrown, so the returned task faults.
-            Singleton<Logger>.Instance.Error(ex.Message);
-            throw;
-        }
+        FileGeneration(plotEngine, plotInfo, pageInfo, path, layoutName);
     }
 }

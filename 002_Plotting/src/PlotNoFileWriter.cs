@@ -43,29 +43,11 @@ internal class PlotNoFileWriter : IFileGenerationStrategy
     }
 
     /// <summary>
-    /// Runs the whole engine sequence, including EndPlot, on the calling thread, as the engine is
-    /// not thread-safe; a failure faults the returned task.
+    /// FileGeneration on the calling thread, as the engine is not thread-safe; a failure faults
+    /// the returned task.
     /// </summary>
     public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
     {
-        var pe = (PlotEngine)plotEngine;
-        var data1 = (PlotInfo)plotInfo;
-        var data2 = (PlotPageInfo)pageInfo;
-
-        try
-        {
-            pe.BeginDocument(data1, path, null, 1, false, "");
-            pe.BeginPage(data2, data1, true, null);
-            pe.BeginGenerateGraphics(null);
-            pe.EndGenerateGraphics(null);
-            pe.EndPage(null);
-            pe.EndDocument(null);
-            pe.EndPlot(null);
-        }
-        catch (Exception ex)
-        {
-            Singleton<Logger>.Instance.Error(ex.Message);
-            throw;
-        }
+        FileGeneration(plotEngine, plotInfo, pageInfo, path, layoutName);
     }
 }
