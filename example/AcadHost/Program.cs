@@ -24,7 +24,7 @@ namespace AcadHost
         {
             string hostDir = AppDomain.CurrentDomain.BaseDirectory;
             string configuration = new DirectoryInfo(hostDir).Parent?.Name ?? "Debug";
-            string plugin = Path.GetFullPath(Path.Combine(hostDir, "..", "..", "..", "..", "..", "001_AcadPlotting", "bin", configuration, "net48", "AcadPlotting26.dll"));
+            string plugin = Path.GetFullPath(Path.Combine(hostDir, "..", "..", "..", "..", "..", "AcadPlotting", "bin", configuration, "net48", "AcadPlotting26.dll"));
             string drawing = null;
             for (int i = 0; i < args.Length; i++)
             {
