@@ -31,7 +31,7 @@ namespace AcadPlotting
             _context.Value = new Tuple<Editor, Window>(ed, window);
             // The returned scope clears this thread's context when disposed; contexts do not nest,
             // so an inner scope also clears the outer one.
-            return new AcadCommandFactory();
+            return new ContextScope();
         }
 
         public IUiInteractionToken BeginInteraction()
@@ -50,7 +50,7 @@ namespace AcadPlotting
         /// <summary>
         /// 上下文生命周期作用域追踪器
         /// </summary>
-        private class AcadCommandFactory : IDisposable
+        private class ContextScope : IDisposable
         {
             public void Dispose()
             {
