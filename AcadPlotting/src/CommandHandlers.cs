@@ -151,10 +151,10 @@ namespace AcadPlotting
             if (string.IsNullOrEmpty(defaultBase)) defaultBase = "drawing";
 
             // 提取内存表格内容
-            var emptyRow = CoreServiceLocator.CadTableOperation.CadEntitiesToTableCellContents();
+            var cellContents = CoreServiceLocator.CadTableOperation.CadEntitiesToTableCellContents();
             // A null or empty result means nothing table-like was found, and it returns before the
             // save dialog opens.
-            if (emptyRow == null || emptyRow.Count == 0)
+            if (cellContents == null || cellContents.Count == 0)
             {
                 ed.WriteMessage("\n所选区域未识别到可导出的表格内容。");
                 return;
@@ -184,7 +184,7 @@ namespace AcadPlotting
                 {
                     // 核心导出
                     EplotPlugin_Cad_Core.Common.CadToExcel.ExcelTableExporter.Export(
-                        data: emptyRow,
+                        data: cellContents,
                         filePath: savePath,
                         emptyAbsTolInch: 1e-4,
                         useMoveImport: true,
