@@ -210,7 +210,6 @@ namespace AcadPlotting
             // CadVersion is the last two characters of this assembly's name, for example
             // "...Acad25" gives "25".
             Singleton<Config>.Instance.CadVersion = this.GetDllValue();
-            string acad_version = System.Windows.Forms.Application.ProductVersion;
 
             var roaming = Singleton<Config>.Instance.RoamingCadPatterns;
             var validRoaming = roaming?.Where(p => !string.IsNullOrWhiteSpace(p)).ToArray();
@@ -304,8 +303,7 @@ namespace AcadPlotting
 
                     // GetDirectoryName returns null at a drive root, which ends the loop and gives
                     // an empty result.
-                    string? parent = Path.GetDirectoryName(matchedPath);
-                    matchedPath = parent;
+                    matchedPath = Path.GetDirectoryName(matchedPath);
                 }
 
                 // 3️⃣ 返回时补一个 '\'

@@ -79,7 +79,6 @@ namespace AcadPlotting
         {
             var doc = Application.DocumentManager.MdiActiveDocument;
             var ed = doc.Editor;
-            var db = doc.Database;
 
             string defaultBase = Path.GetFileNameWithoutExtension(doc.Name);
             if (string.IsNullOrEmpty(defaultBase)) defaultBase = "drawing";
