@@ -209,7 +209,7 @@ namespace AcadPlotting
             Singleton<Config>.Instance.CadType = "Acad";
             // CadVersion is the last two characters of this assembly's name, for example
             // "...Acad25" gives "25".
-            Singleton<Config>.Instance.CadVersion = this.GetDllValue();
+            Singleton<Config>.Instance.CadVersion = this.GetCadVersion();
 
             var roaming = Singleton<Config>.Instance.RoamingCadPatterns;
             var validRoaming = roaming?.Where(p => !string.IsNullOrWhiteSpace(p)).ToArray();
@@ -315,7 +315,7 @@ namespace AcadPlotting
             return string.Empty;
         }
 
-        private string GetDllValue()
+        private string GetCadVersion()
         {
             string appName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
             // 如果字符串的长度小于2，直接返回原字符串
