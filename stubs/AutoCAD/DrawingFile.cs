@@ -18,7 +18,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             BuildDefaultDrawing();
             Filename = fileName;
             FingerprintGuid = (string)doc["fingerprint"] ?? FingerprintGuid;
-            Insbase = DrawingFile.P3((JArray)doc["insbase"]);
+            Insbase = DrawingFile.ReadPoint((JArray)doc["insbase"]);
             var layers = Get<LayerTable>(LayerTableId);
             foreach (JObject l in DrawingFile.Items(doc, "layers"))
             {
@@ -43,7 +43,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var bt = Get<BlockTable>(BlockTableId);
             var blocks = DrawingFile.Items(doc, "blocks").Cast<JObject>().ToList();
             foreach (JObject b in blocks)
-                bt.Add(new BlockTableRecord { Name = (string)b["name"], Origin = DrawingFile.P3((JArray)b["origin"]) });
+                bt.Add(new BlockTableRecord { Name = (string)b["name"], Origin = DrawingFile.ReadPoint((JArray)b["origin"]) });
             foreach (JObject b in blocks)
                 DrawingFile.ReadEntities((JArray)b["entities"], Get<BlockTableRecord>(bt[(string)b["name"]]), true);
             DrawingFile.ReadEntities((JArray)doc["modelSpace"], Get<BlockTableRecord>(bt[BlockTableRecord.ModelSpace]), true);
@@ -58,7 +58,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 ["format"] = "AutoCAD stand-in drawing",
                 ["version"] = version.ToString(),
                 ["fingerprint"] = FingerprintGuid,
-                ["insbase"] = DrawingFile.A(Insbase),
+                ["insbase"] = DrawingFile.WritePoint(Insbase),
                 ["layers"] = new JArray(Get<LayerTable>(LayerTableId).Records.Cast<LayerTableRecord>().Select(l => new JObject
                 {
                     ["name"] = l.Name, ["off"] = l.IsOff, ["frozen"] = l.IsFrozen, ["hidden"] = l.IsHidden, ["color"] = l.Color.ToString()
@@ -70,7 +70,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 ["tableStyles"] = new JArray(Get<DBDictionary>(TableStyleDictionaryId).Select(e => e.Key)),
                 ["blocks"] = new JArray(bt.Records.Cast<BlockTableRecord>().Where(b => !b.IsLayout).Select(b => new JObject
                 {
-                    ["name"] = b.Name, ["origin"] = DrawingFile.A(b.Origin), ["entities"] = DrawingFile.WriteEntities(b)
+                    ["name"] = b.Name, ["origin"] = DrawingFile.WritePoint(b.Origin), ["entities"] = DrawingFile.WriteEntities(b)
                 })),
                 ["modelSpace"] = DrawingFile.WriteEntities(Get<BlockTableRecord>(bt[BlockTableRecord.ModelSpace])),
                 ["paperSpace"] = DrawingFile.WriteEntities(Get<BlockTableRecord>(bt[BlockTableRecord.PaperSpace])),
@@ -110,8 +110,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     internal static partial class DrawingFile
     {
-        public static JArray A(Point3d p) => new JArray(p.X, p.Y, p.Z);
-        public static Point3d P3(JArray a) => a == null ? Point3d.Origin : new Point3d((double)a[0], (double)a[1], a.Count > 2 ? (double)a[2] : 0);
+        public static JArray WritePoint(Point3d p) => new JArray(p.X, p.Y, p.Z);
+        public static Point3d ReadPoint(JArray a) => a == null ? Point3d.Origin : new Point3d((double)a[0], (double)a[1], a.Count > 2 ? (double)a[2] : 0);
         public static IEnumerable<JToken> Items(JObject o, string key) => (o[key] as JArray) ?? new JArray();
 
         public static JArray WriteEntities(BlockTableRecord btr) =>
@@ -137,7 +137,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             switch (e)
             {
                 case Table t:
-                    o["position"] = A(t.Position); o["rotation"] = t.Rotation;
+                    o["position"] = WritePoint(t.Position); o["rotation"] = t.Rotation;
                     o["style"] = t.TableStyle.IsNull ? null : t.TableStyle.Database.Get<DBDictionary>(t.TableStyle.Database.TableStyleDictionaryId)?.NameAt(t.TableStyle);
                     o["rowHeights"] = new JArray(t.rowHeights); o["columnWidths"] = new JArray(t.columnWidths);
                     o["rowStyles"] = new JArray(t.rowStyles);
@@ -148,25 +148,25 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     o["merges"] = new JArray(t.merges.Select(m => new JArray(m.TopRow, m.LeftColumn, m.BottomRow, m.RightColumn)));
                     break;
                 case BlockReference b:
-                    o["block"] = Name(b.BlockTableRecord); o["position"] = A(b.Position); o["rotation"] = b.Rotation;
+                    o["block"] = Name(b.BlockTableRecord); o["position"] = WritePoint(b.Position); o["rotation"] = b.Rotation;
                     o["scale"] = new JArray(b.ScaleFactors.X, b.ScaleFactors.Y, b.ScaleFactors.Z);
                     break;
-                case Line l: o["start"] = A(l.StartPoint); o["end"] = A(l.EndPoint); break;
+                case Line l: o["start"] = WritePoint(l.StartPoint); o["end"] = WritePoint(l.EndPoint); break;
                 case Polyline p:
                     o["closed"] = p.Closed; o["elevation"] = p.Elevation;
                     o["vertices"] = new JArray(Enumerable.Range(0, p.NumberOfVertices).Select(i =>
                         new JArray(p.GetPoint2dAt(i).X, p.GetPoint2dAt(i).Y, p.GetBulgeAt(i), p.GetStartWidthAt(i), p.GetEndWidthAt(i))));
                     break;
                 case DBText t:
-                    o["position"] = A(t.Position); o["alignmentPoint"] = A(t.AlignmentPoint); o["text"] = t.TextString; o["height"] = t.Height;
+                    o["position"] = WritePoint(t.Position); o["alignmentPoint"] = WritePoint(t.AlignmentPoint); o["text"] = t.TextString; o["height"] = t.Height;
                     o["widthFactor"] = t.WidthFactor; o["rotation"] = t.Rotation; o["style"] = Name(t.TextStyleId);
                     o["horizontal"] = t.HorizontalMode.ToString(); o["vertical"] = t.VerticalMode.ToString();
                     break;
                 case MText m:
-                    o["location"] = A(m.Location); o["contents"] = m.Contents; o["height"] = m.TextHeight; o["width"] = m.Width;
+                    o["location"] = WritePoint(m.Location); o["contents"] = m.Contents; o["height"] = m.TextHeight; o["width"] = m.Width;
                     o["rotation"] = m.Rotation; o["attachment"] = m.Attachment.ToString(); o["style"] = Name(m.TextStyleId);
                     break;
-                case Viewport v: o["center"] = A(v.CenterPoint); o["width"] = v.Width; o["height"] = v.Height; break;
+                case Viewport v: o["center"] = WritePoint(v.CenterPoint); o["width"] = v.Width; o["height"] = v.Height; break;
                 default: return null;
             }
             return o;
@@ -178,7 +178,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return name == null || name.Type == JTokenType.Null || !table.Has((string)name) ? ObjectId.Null : table[(string)name];
         }
 
-        private static T En<T>(JToken t, T fallback) where T : struct => t == null || t.Type == JTokenType.Null ? fallback : (T)Enum.Parse(typeof(T), (string)t);
+        private static T ReadEnum<T>(JToken t, T fallback) where T : struct => t == null || t.Type == JTokenType.Null ? fallback : (T)Enum.Parse(typeof(T), (string)t);
 
         public static Entity Read(JObject o, Database db)
         {
@@ -186,7 +186,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             switch ((string)o["type"])
             {
                 case "Table":
-                    var t = new Table { Position = P3((JArray)o["position"]), Rotation = (double?)o["rotation"] ?? 0 };
+                    var t = new Table { Position = ReadPoint((JArray)o["position"]), Rotation = (double?)o["rotation"] ?? 0 };
                     var ts = db.Get<DBDictionary>(db.TableStyleDictionaryId);
                     string sn = (string)o["style"];
                     if (sn != null && ts.Contains(sn)) t.TableStyle = ts.GetAt(sn);
@@ -202,7 +202,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                             var cj = (JObject)rows[r][c];
                             var d = t.cells[r][c];
                             d.Text = (string)cj["text"] ?? ""; d.TextHeight = (double?)cj["height"]; d.Style = (string)cj["style"];
-                            d.Alignment = cj["alignment"] == null || cj["alignment"].Type == JTokenType.Null ? (CellAlignment?)null : En(cj["alignment"], CellAlignment.TopLeft);
+                            d.Alignment = cj["alignment"] == null || cj["alignment"].Type == JTokenType.Null ? (CellAlignment?)null : ReadEnum(cj["alignment"], CellAlignment.TopLeft);
                         }
                     foreach (JArray m in Items(o, "merges")) t.merges.Add(CellRange.Create(t, (int)m[0], (int)m[1], (int)m[2], (int)m[3]));
                     e = t;
@@ -211,13 +211,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     var bt = db.Get<BlockTable>(db.BlockTableId);
                     string block = (string)o["block"];
                     var sc = (JArray)o["scale"];
-                    e = new BlockReference(P3((JArray)o["position"]), block != null && bt.Has(block) ? bt[block] : ObjectId.Null)
+                    e = new BlockReference(ReadPoint((JArray)o["position"]), block != null && bt.Has(block) ? bt[block] : ObjectId.Null)
                     {
                         Rotation = (double?)o["rotation"] ?? 0,
                         ScaleFactors = sc == null ? new Scale3d(1) : new Scale3d((double)sc[0], (double)sc[1], (double)sc[2])
                     };
                     break;
-                case "Line": e = new Line(P3((JArray)o["start"]), P3((JArray)o["end"])); break;
+                case "Line": e = new Line(ReadPoint((JArray)o["start"]), ReadPoint((JArray)o["end"])); break;
                 case "Polyline":
                     var p = new Polyline { Closed = (bool?)o["closed"] ?? false, Elevation = (double?)o["elevation"] ?? 0 };
                     foreach (JArray v in Items(o, "vertices"))
@@ -227,21 +227,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 case "DBText":
                     e = new DBText
                     {
-                        Position = P3((JArray)o["position"]), AlignmentPoint = P3((JArray)o["alignmentPoint"]), TextString = (string)o["text"] ?? "",
+                        Position = ReadPoint((JArray)o["position"]), AlignmentPoint = ReadPoint((JArray)o["alignmentPoint"]), TextString = (string)o["text"] ?? "",
                         Height = (double?)o["height"] ?? 2.5, WidthFactor = (double?)o["widthFactor"] ?? 1, Rotation = (double?)o["rotation"] ?? 0,
-                        TextStyleId = Style(db, o["style"]), HorizontalMode = En(o["horizontal"], TextHorizontalMode.TextLeft), VerticalMode = En(o["vertical"], TextVerticalMode.TextBase)
+                        TextStyleId = Style(db, o["style"]), HorizontalMode = ReadEnum(o["horizontal"], TextHorizontalMode.TextLeft), VerticalMode = ReadEnum(o["vertical"], TextVerticalMode.TextBase)
                     };
                     break;
                 case "MText":
                     e = new MText
                     {
-                        Location = P3((JArray)o["location"]), Contents = (string)o["contents"] ?? "", TextHeight = (double?)o["height"] ?? 2.5,
-                        Width = (double?)o["width"] ?? 0, Rotation = (double?)o["rotation"] ?? 0, Attachment = En(o["attachment"], AttachmentPoint.TopLeft),
+                        Location = ReadPoint((JArray)o["location"]), Contents = (string)o["contents"] ?? "", TextHeight = (double?)o["height"] ?? 2.5,
+                        Width = (double?)o["width"] ?? 0, Rotation = (double?)o["rotation"] ?? 0, Attachment = ReadEnum(o["attachment"], AttachmentPoint.TopLeft),
                         TextStyleId = Style(db, o["style"])
                     };
                     break;
                 case "Viewport":
-                    e = new Viewport { CenterPoint = P3((JArray)o["center"]), Width = (double?)o["width"] ?? 0, Height = (double?)o["height"] ?? 0 };
+                    e = new Viewport { CenterPoint = ReadPoint((JArray)o["center"]), Width = (double?)o["width"] ?? 0, Height = (double?)o["height"] ?? 0 };
                     break;
                 default: return null;
             }
