@@ -7,7 +7,7 @@ namespace Autodesk.AutoCAD.Geometry
     internal static partial class Num
     {
         public const double Tol = 1e-10;
-        public static string F(double v) => v.ToString(CultureInfo.InvariantCulture);
+        public static string Format(double v) => v.ToString(CultureInfo.InvariantCulture);
     }
 
     public partial struct Point2d
@@ -20,7 +20,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point2d operator +(Point2d a, Vector2d v) => new Point2d(a.X + v.X, a.Y + v.Y);
         public override bool Equals(object obj) => obj is Point2d p && p.X == X && p.Y == Y;
         public override int GetHashCode() => X.GetHashCode() * 31 + Y.GetHashCode();
-        public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + ")";
+        public override string ToString() => "(" + Num.Format(X) + "," + Num.Format(Y) + ")";
     }
 
     public partial struct Vector2d
@@ -36,7 +36,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector2d operator *(Vector2d a, double s) => new Vector2d(a.X * s, a.Y * s);
         public override bool Equals(object obj) => obj is Vector2d v && v.X == X && v.Y == Y;
         public override int GetHashCode() => X.GetHashCode() * 31 + Y.GetHashCode();
-        public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + ")";
+        public override string ToString() => "(" + Num.Format(X) + "," + Num.Format(Y) + ")";
     }
 
     public partial struct Point3d
@@ -60,7 +60,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
         public override bool Equals(object obj) => obj is Point3d p && p == this;
         public override int GetHashCode() => (X.GetHashCode() * 31 + Y.GetHashCode()) * 31 + Z.GetHashCode();
-        public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + "," + Num.F(Z) + ")";
+        public override string ToString() => "(" + Num.Format(X) + "," + Num.Format(Y) + "," + Num.Format(Z) + ")";
     }
 
     public partial struct Vector3d
@@ -81,7 +81,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
         public override bool Equals(object obj) => obj is Vector3d v && v == this;
         public override int GetHashCode() => (X.GetHashCode() * 31 + Y.GetHashCode()) * 31 + Z.GetHashCode();
-        public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + "," + Num.F(Z) + ")";
+        public override string ToString() => "(" + Num.Format(X) + "," + Num.Format(Y) + "," + Num.Format(Z) + ")";
     }
 
     public partial struct Scale3d
@@ -93,7 +93,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double Z { get; }
         public override bool Equals(object obj) => obj is Scale3d s && s.X == X && s.Y == Y && s.Z == Z;
         public override int GetHashCode() => (X.GetHashCode() * 31 + Y.GetHashCode()) * 31 + Z.GetHashCode();
-        public override string ToString() => "(" + Num.F(X) + "," + Num.F(Y) + "," + Num.F(Z) + ")";
+        public override string ToString() => "(" + Num.Format(X) + "," + Num.Format(Y) + "," + Num.Format(Z) + ")";
     }
 
     public partial struct CoordinateSystem3d
@@ -175,7 +175,7 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString()
         {
             Matrix3d me = this;
-            return "(" + string.Join(",", Enumerable.Range(0, 4).Select(r => "(" + string.Join(",", Enumerable.Range(0, 4).Select(c => Num.F(me[r, c]))) + ")")) + ")";
+            return "(" + string.Join(",", Enumerable.Range(0, 4).Select(r => "(" + string.Join(",", Enumerable.Range(0, 4).Select(c => Num.Format(me[r, c]))) + ")")) + ")";
         }
     }
 

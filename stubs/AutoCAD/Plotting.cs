@@ -162,12 +162,12 @@ namespace Autodesk.AutoCAD.PlottingServices
                     if (id.Database.Find(id.Handle) is Entity e && e.Bounds != null) entities.Add(e);
             if (s.PlotType != PlotType.Window && Entity.Union(entities) is Extents3d all)
                 window = new Extents2d(all.MinPoint.X, all.MinPoint.Y, all.MaxPoint.X, all.MaxPoint.Y);
-            sb.Append("Window: ").Append(Num.F(window.MinPoint.X)).Append(',').Append(Num.F(window.MinPoint.Y)).Append(" - ")
-              .Append(Num.F(window.MaxPoint.X)).Append(',').Append(Num.F(window.MaxPoint.Y)).Append('\n');
-            sb.Append("Scale: ").Append(s.UseStandardScale ? "ScaleToFit" : "1:" + Num.F(s.CustomPrintScale.Denominator / s.CustomPrintScale.Numerator)).Append('\n');
+            sb.Append("Window: ").Append(Num.Format(window.MinPoint.X)).Append(',').Append(Num.Format(window.MinPoint.Y)).Append(" - ")
+              .Append(Num.Format(window.MaxPoint.X)).Append(',').Append(Num.Format(window.MaxPoint.Y)).Append('\n');
+            sb.Append("Scale: ").Append(s.UseStandardScale ? "ScaleToFit" : "1:" + Num.Format(s.CustomPrintScale.Denominator / s.CustomPrintScale.Numerator)).Append('\n');
             sb.Append("Rotation: ").Append(s.PlotRotation).Append('\n');
             sb.Append("StyleSheet: ").Append(s.CurrentStyleSheet).Append('\n');
-            sb.Append("Placement: ").Append(s.PlotCentered ? "Centered" : "Origin " + Num.F(s.PlotOrigin.X) + "," + Num.F(s.PlotOrigin.Y)).Append('\n');
+            sb.Append("Placement: ").Append(s.PlotCentered ? "Centered" : "Origin " + Num.Format(s.PlotOrigin.X) + "," + Num.Format(s.PlotOrigin.Y)).Append('\n');
             sb.Append("ShadePlot: ").Append(s.ShadePlot).Append(' ').Append(s.ShadePlotResLevel).Append('\n');
             const double tol = 1e-6;
             foreach (Entity e in entities)
