@@ -173,10 +173,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 int h = HorizontalMode == TextHorizontalMode.TextRight ? 2 : HorizontalMode == TextHorizontalMode.TextLeft ? 0 : 1;
                 switch (VerticalMode)
                 {
-                    case TextVerticalMode.TextTop: return (AttachmentPoint)(1 + h);
-                    case TextVerticalMode.TextVerticalMid: return (AttachmentPoint)(4 + h);
-                    case TextVerticalMode.TextBottom: return (AttachmentPoint)(7 + h);
-                    default: return (AttachmentPoint)(10 + h);
+                    case TextVerticalMode.TextTop: return AttachmentPoint.TopLeft + h;
+                    case TextVerticalMode.TextVerticalMid: return AttachmentPoint.MiddleLeft + h;
+                    case TextVerticalMode.TextBottom: return AttachmentPoint.BottomLeft + h;
+                    default: return AttachmentPoint.BaseLeft + h;
                 }
             }
             set
