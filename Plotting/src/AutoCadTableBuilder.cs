@@ -31,10 +31,10 @@ namespace Plotting
             Database database = HostApplicationServices.WorkingDatabase;
             // The style is reused by name, so edits to CreateDefaultTableStyle never reach a
             // drawing that already holds "Eplot_Table_Default".
-            var CED = CreateDefaultTableStyle(database, "Eplot_Table_Default");
+            var tableStyleId = CreateDefaultTableStyle(database, "Eplot_Table_Default");
             Table table = new Table();
             table.SetDatabaseDefaults();
-            table.TableStyle = CED;
+            table.TableStyle = tableStyleId;
             table.SetSize(model.Rows, model.Cols);
             // Runs after SetSize so every row exists before its style is assigned.
             ApplyLegacyDataCellStyle(table);
@@ -152,51 +152,51 @@ namespace Plotting
             var top = v == CoreVAlign.Top;
             var middle = v == CoreVAlign.Middle;
             var bottom = v == CoreVAlign.Bottom;
-            var lt = h == CoreHAlign.Left;
-            var lc = h == CoreHAlign.Center;
-            var ld = h == CoreHAlign.Right;
+            var left = h == CoreHAlign.Left;
+            var center = h == CoreHAlign.Center;
+            var right = h == CoreHAlign.Right;
 
-            if (top && lt)
+            if (top && left)
             {
                 return TableCellFormat.TopLeft;
             }
 
-            if (top && lc)
+            if (top && center)
             {
                 return TableCellFormat.TopCenter;
             }
 
-            if (top && ld)
+            if (top && right)
             {
                 return TableCellFormat.TopRight;
             }
 
-            if (middle && lt)
+            if (middle && left)
             {
                 return TableCellFormat.MiddleLeft;
             }
 
-            if (middle && lc)
+            if (middle && center)
             {
                 return TableCellFormat.MiddleCenter;
             }
 
-            if (middle && ld)
+            if (middle && right)
             {
                 return TableCellFormat.MiddleRight;
             }
 
-            if (bottom && lt)
+            if (bottom && left)
             {
                 return TableCellFormat.BottomLeft;
             }
 
-            if (bottom && lc)
+            if (bottom && center)
             {
                 return TableCellFormat.BottomCenter;
             }
 
-            if (bottom && ld)
+            if (bottom && right)
             {
                 return TableCellFormat.BottomRight;
             }
@@ -213,7 +213,7 @@ namespace Plotting
             Table table = (Table)tableObject;
             for (int r = 0; r < table.Rows.Count; r++)
             {
-                try { ((CellRange)table.Cells[r, -1]).Style = "_DATA"; }
+                try { table.Cells[r, -1].Style = "_DATA"; }
                 catch {}
             }
         }
