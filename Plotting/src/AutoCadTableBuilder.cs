@@ -11,7 +11,6 @@ using EplotPlugin_Cad_Core.Common.CadToExcel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TableCellFormat = Autodesk.AutoCAD.DatabaseServices.CellAlignment;
 
 namespace Plotting
 {
@@ -76,7 +75,7 @@ namespace Plotting
             {
                 Autodesk.AutoCAD.DatabaseServices.Cell cc = table.Cells[cell.Row, cell.Col];
                 cc.TextString = cell.Text;
-                cc.Alignment = (TableCellFormat)MapCoreAlign(cell.HAlign, cell.VAlign);
+                cc.Alignment = (CellAlignment)MapCoreAlign(cell.HAlign, cell.VAlign);
             }
 
             // 强制重建布局，否则合并区域和样式往往不显示
@@ -113,8 +112,8 @@ namespace Plotting
                 style.SetTextHeight(5.0, (int)RowType.TitleRow);
                 style.SetTextHeight(3.5, (int)RowType.HeaderRow);
                 style.SetTextHeight(4.0, (int)RowType.DataRow);
-                style.SetAlignment(TableCellFormat.MiddleCenter, (int)RowType.HeaderRow | (int)RowType.TitleRow);
-                style.SetAlignment(TableCellFormat.MiddleLeft, (int)RowType.DataRow);
+                style.SetAlignment(CellAlignment.MiddleCenter, (int)RowType.HeaderRow | (int)RowType.TitleRow);
+                style.SetAlignment(CellAlignment.MiddleLeft, (int)RowType.DataRow);
                 style.SetGridColor(Autodesk.AutoCAD.Colors.Color.FromRgb(0, 0, 0), (int)GridLineType.OuterGridLines, all);
                 style.SetGridLineWeight(LineWeight.LineWeight050, (int)GridLineType.OuterGridLines, all);
                 // The outer borders are black 0.50 mm; the inner grid lines are grey 0.18 mm.
@@ -158,50 +157,50 @@ namespace Plotting
 
             if (top && left)
             {
-                return TableCellFormat.TopLeft;
+                return CellAlignment.TopLeft;
             }
 
             if (top && center)
             {
-                return TableCellFormat.TopCenter;
+                return CellAlignment.TopCenter;
             }
 
             if (top && right)
             {
-                return TableCellFormat.TopRight;
+                return CellAlignment.TopRight;
             }
 
             if (middle && left)
             {
-                return TableCellFormat.MiddleLeft;
+                return CellAlignment.MiddleLeft;
             }
 
             if (middle && center)
             {
-                return TableCellFormat.MiddleCenter;
+                return CellAlignment.MiddleCenter;
             }
 
             if (middle && right)
             {
-                return TableCellFormat.MiddleRight;
+                return CellAlignment.MiddleRight;
             }
 
             if (bottom && left)
             {
-                return TableCellFormat.BottomLeft;
+                return CellAlignment.BottomLeft;
             }
 
             if (bottom && center)
             {
-                return TableCellFormat.BottomCenter;
+                return CellAlignment.BottomCenter;
             }
 
             if (bottom && right)
             {
-                return TableCellFormat.BottomRight;
+                return CellAlignment.BottomRight;
             }
 
-            return TableCellFormat.MiddleCenter;
+            return CellAlignment.MiddleCenter;
         }
 
         /// <summary>
@@ -371,31 +370,31 @@ namespace Plotting
             v = CoreVAlign.Middle;
             switch (a)
             {
-                case TableCellFormat.TopLeft:
+                case CellAlignment.TopLeft:
                     h = CoreHAlign.Left; v = CoreVAlign.Top;
                     break;
-                case TableCellFormat.TopCenter:
+                case CellAlignment.TopCenter:
                     h = CoreHAlign.Center; v = CoreVAlign.Top;
                     break;
-                case TableCellFormat.TopRight:
+                case CellAlignment.TopRight:
                     h = CoreHAlign.Right; v = CoreVAlign.Top;
                     break;
-                case TableCellFormat.MiddleLeft:
+                case CellAlignment.MiddleLeft:
                     h = CoreHAlign.Left; v = CoreVAlign.Middle;
                     break;
-                case TableCellFormat.MiddleCenter:
+                case CellAlignment.MiddleCenter:
                     h = CoreHAlign.Center; v = CoreVAlign.Middle;
                     break;
-                case TableCellFormat.MiddleRight:
+                case CellAlignment.MiddleRight:
                     h = CoreHAlign.Right; v = CoreVAlign.Middle;
                     break;
-                case TableCellFormat.BottomLeft:
+                case CellAlignment.BottomLeft:
                     h = CoreHAlign.Left; v = CoreVAlign.Bottom;
                     break;
-                case TableCellFormat.BottomCenter:
+                case CellAlignment.BottomCenter:
                     h = CoreHAlign.Center; v = CoreVAlign.Bottom;
                     break;
-                case TableCellFormat.BottomRight:
+                case CellAlignment.BottomRight:
                     h = CoreHAlign.Right; v = CoreVAlign.Bottom;
                     break;
             }
