@@ -35,11 +35,11 @@ namespace Plotting
                 }
                 else
                 {
-                    Window args = document.Window;
-                    if (args != null)
+                    Window documentWindow = document.Window;
+                    if (documentWindow != null)
                     {
-                        SetForegroundWindow(args.Handle);
-                        args.Focus();
+                        SetForegroundWindow(documentWindow.Handle);
+                        documentWindow.Focus();
                     }
                 }
             }
@@ -91,20 +91,20 @@ namespace Plotting
             }
             using (Autodesk.AutoCAD.DatabaseServices.Transaction transaction = editor.Document.Database.TransactionManager.StartTransaction())
             {
-                DBObject obj2 = transaction.GetObject(result.ObjectId, OpenMode.ForRead);
-                float num = 0f;
-                if (obj2 is DBText)
+                DBObject obj = transaction.GetObject(result.ObjectId, OpenMode.ForRead);
+                float textHeight = 0f;
+                if (obj is DBText)
                 {
-                    DBText text = (DBText)obj2;
-                    num = (float)text.Height;
+                    DBText text = (DBText)obj;
+                    textHeight = (float)text.Height;
                 }
-                else if (obj2 is MText)
+                else if (obj is MText)
                 {
-                    MText text2 = (MText)obj2;
-                    num = (float)text2.TextHeight;
+                    MText mtext = (MText)obj;
+                    textHeight = (float)mtext.TextHeight;
                 }
                 transaction.Commit();
-                return num;
+                return textHeight;
             }
         }
 
@@ -119,11 +119,11 @@ namespace Plotting
             }
             using (Autodesk.AutoCAD.DatabaseServices.Transaction transaction = editor.Document.Database.TransactionManager.StartTransaction())
             {
-                Entity obj2 = (Entity)transaction.GetObject(result.ObjectId, OpenMode.ForRead);
-                Autodesk.AutoCAD.Colors.Color color = obj2.Color;
-                Color color2 = (color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByAci || color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByColor) ? color.ColorValue : ResolveEntityColor(obj2);
+                Entity entity = (Entity)transaction.GetObject(result.ObjectId, OpenMode.ForRead);
+                Autodesk.AutoCAD.Colors.Color color = entity.Color;
+                Color rgb = (color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByAci || color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByColor) ? color.ColorValue : ResolveEntityColor(entity);
                 transaction.Commit();
-                return ("#" + color2.R.ToString("X2", CultureInfo.InvariantCulture)) + color2.G.ToString("X2", CultureInfo.InvariantCulture) + color2.B.ToString("X2", CultureInfo.InvariantCulture);
+                return ("#" + rgb.R.ToString("X2", CultureInfo.InvariantCulture)) + rgb.G.ToString("X2", CultureInfo.InvariantCulture) + rgb.B.ToString("X2", CultureInfo.InvariantCulture);
             }
         }
 
@@ -166,17 +166,17 @@ namespace Plotting
             }
             using (Autodesk.AutoCAD.DatabaseServices.Transaction transaction = editor.Document.Database.TransactionManager.StartTransaction())
             {
-                DBObject obj2 = transaction.GetObject(result.ObjectId, OpenMode.ForRead);
+                DBObject obj = transaction.GetObject(result.ObjectId, OpenMode.ForRead);
                 string textStyleName = null;
-                if (obj2 is DBText)
+                if (obj is DBText)
                 {
-                    DBText text = (DBText)obj2;
+                    DBText text = (DBText)obj;
                     textStyleName = text.TextStyleName;
                 }
-                else if (obj2 is MText)
+                else if (obj is MText)
                 {
-                    MText text2 = (MText)obj2;
-                    textStyleName = text2.TextStyleName;
+                    MText mtext = (MText)obj;
+                    textStyleName = mtext.TextStyleName;
                 }
                 transaction.Commit();
                 return textStyleName;
@@ -220,8 +220,8 @@ namespace Plotting
             {
                 return new Core_Point2d(0.0, 0.0);
             }
-            Vector3d vectord = result.Value - pointResult.Value;
-            return new Core_Point2d(vectord.X, vectord.Y);
+            Vector3d offset = result.Value - pointResult.Value;
+            return new Core_Point2d(offset.X, offset.Y);
         }
     }
 }
