@@ -219,8 +219,6 @@ namespace Plotting
         {
             try
             {
-                string current = Convert.ToString(
-                    Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("TRUSTEDPATHS"))?.Trim() ?? string.Empty;
                 ToolboxTrustedPath.EnsureRecursive(
                     folderPath,
                     () => Convert.ToString(
@@ -228,9 +226,6 @@ namespace Plotting
                     value => Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable(
                         "TRUSTEDPATHS",
                         value));
-
-                current = Convert.ToString(
-                    Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("TRUSTEDPATHS"))?.Trim() ?? string.Empty;
             }
             catch (Exception ex)
             {
