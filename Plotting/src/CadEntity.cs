@@ -129,16 +129,16 @@ namespace Plotting
 
                 Autodesk.AutoCAD.DatabaseServices.AttachmentPoint headerAtt;
                 double headerTextX, headerTextY;
-                ResolveAlignment(col.HeaderAlign, headerCellLeftX, headerCellRightX, headerBottom, headerTop, 1.0, out headerAtt, out headerTextX, out headerTextY);
+                ResolveAlignment(col.HeaderAlign, headerCellLeftX, headerCellRightX, headerBottom, headerTop, SafeMargin, out headerAtt, out headerTextX, out headerTextY);
 
                 string headerText = string.Empty;
                 if (col.ColumnText != null)
                 {
                     headerText = col.ColumnText ?? string.Empty;
                 }
-                double hy = this.template.Columns[i].HeaderTextHeight > 0.1 ? this.template.Columns[i].HeaderTextHeight : 0.1;
-                double hx = this.template.Columns[i].HeaderWidthRatio;
-                this.DrawText(d, headerText, new Point3d(headerTextX, headerTextY, this.currentPoint.Z), headerAtt, hy, hx);
+                double headerTextHeight = this.template.Columns[i].HeaderTextHeight > 0.1 ? this.template.Columns[i].HeaderTextHeight : 0.1;
+                double headerWidthRatio = this.template.Columns[i].HeaderWidthRatio;
+                this.DrawText(d, headerText, new Point3d(headerTextX, headerTextY, this.currentPoint.Z), headerAtt, headerTextHeight, headerWidthRatio);
             }
 
             // 4. 绘制动态文字
@@ -181,11 +181,11 @@ namespace Plotting
 
                     Autodesk.AutoCAD.DatabaseServices.AttachmentPoint cellAttachment;
                     double textX, textY;
-                    ResolveAlignment(colDef.CellAlign, cellLeftX, cellRightX, rowBottomY, rowTopY, 1.0, out cellAttachment, out textX, out textY);
+                    ResolveAlignment(colDef.CellAlign, cellLeftX, cellRightX, rowBottomY, rowTopY, SafeMargin, out cellAttachment, out textX, out textY);
 
-                    double cy = colDef.CellTextHeight > 0.1 ? colDef.CellTextHeight : 0.1;
-                    double cx = colDef.CellWidthRatio > 0.0 ? colDef.CellWidthRatio : 1.0;
-                    this.DrawText(d, cellText, new Point3d(textX, textY, this.currentPoint.Z), cellAttachment, cy, cx);
+                    double cellTextHeight = colDef.CellTextHeight > 0.1 ? colDef.CellTextHeight : 0.1;
+                    double cellWidthRatio = colDef.CellWidthRatio > 0.0 ? colDef.CellWidthRatio : 1.0;
+                    this.DrawText(d, cellText, new Point3d(textX, textY, this.currentPoint.Z), cellAttachment, cellTextHeight, cellWidthRatio);
                 }
             }
 
@@ -195,20 +195,19 @@ namespace Plotting
         /// <summary>
         /// 在视口绘制辅助线
         /// </summary>
-        private void DrawLine(Autodesk.AutoCAD.GraphicsInterface.WorldDraw innerD, Point3d p1, Point3d p2)
+        private void DrawLine(Autodesk.AutoCAD.GraphicsInterface.WorldDraw draw, Point3d p1, Point3d p2)
         {
             Point3dCollection pts = new Point3dCollection { p1, p2 };
-            innerD.Geometry.Polyline(pts, Vector3d.ZAxis, IntPtr.Zero);
+            draw.Geometry.Polyline(pts, Vector3d.ZAxis, IntPtr.Zero);
         }
 
         /// <summary>
         /// 在视口绘制辅助文字
         /// </summary>
-        private void DrawText(Autodesk.AutoCAD.GraphicsInterface.WorldDraw innerD, string str, Point3d pt, Autodesk.AutoCAD.DatabaseServices.AttachmentPoint align, double height, double ratio)
+        private void DrawText(Autodesk.AutoCAD.GraphicsInterface.WorldDraw draw, string str, Point3d pt, Autodesk.AutoCAD.DatabaseServices.AttachmentPoint align, double height, double widthFactor)
         {
             Vector3d normal = Vector3d.ZAxis;
             Vector3d dir = Vector3d.XAxis; // 触底保底: 文本开关水平向东
-            double widthFactor = ratio;
             double oblique = 0.0;
             double x = pt.X;
             double y = pt.Y;
@@ -242,7 +241,7 @@ namespace Plotting
             }
             Point3d drawPt = new Point3d(x, y, pt.Z);
             // 绘制最终预览文字
-            innerD.Geometry.Text(drawPt, normal, dir, height, widthFactor, oblique, str ?? string.Empty);
+            draw.Geometry.Text(drawPt, normal, dir, height, widthFactor, oblique, str ?? string.Empty);
         }
         /// <summary>
         /// 根据单元格边界、文本对齐方式与安全边距，计算用于绘制文本的附着点与插入坐标。
