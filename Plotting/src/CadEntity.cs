@@ -434,7 +434,7 @@ namespace Plotting
         {
             using (Transaction tr = this.database.TransactionManager.StartTransaction())
             {
-                _ = (BlockTableRecord)tr.GetObject(this.blockId, OpenMode.ForRead);
+                tr.GetObject(this.blockId, OpenMode.ForRead);
                 for (int k = 0; k < this.pageCount; k++)
                 {
                     Point3d position = this.startPoint + this.spacing.MultiplyBy(k) - this.baseOffset;
