@@ -10,10 +10,9 @@ namespace EplotPlugin_Cad_Core.DataClass
         public int Index { get; set; }
         public PlotFrame PlotFrame { get; set; }
         public string FileSavePath { get; set; }
-        /// <summary>打印机（实际出图）名称及纸张</summary>
+        /// <summary>打印机（实际出图）名称</summary>
         public string RealPlotterName { get; set; }
-        public string RealPlotterPlotSize { get; set; }
-        /// <summary>PC3 出图的纸张</summary>
+        /// <summary>出图的纸张（PC3 或打印机）</summary>
         public string Plotsize { get; set; }
         public string PlotStyle { get; set; }
         public bool PlotCenter { get; set; } = true;

@@ -262,7 +262,6 @@ namespace Plotting
                     FileSavePath = Path.Combine(outputFolder, baseName + "_" + frame.Number + "." + GetOutPutFileExtension()),
                     Plotsize = mediaName,
                     RealPlotterName = printerName,
-                    RealPlotterPlotSize = mediaName,
                     Scale = scale.ToString(CultureInfo.InvariantCulture),
                 });
             }

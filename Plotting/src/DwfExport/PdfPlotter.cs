@@ -83,7 +83,7 @@ namespace DwfExport
                             using (PlotEngine engine = PlotFactory.CreatePublishEngine())
                             {
                                 //设置打印配置和大小
-                                pltSettingValidator.SetPlotConfigurationName(plotSetting, item.RealPlotterName, item.RealPlotterPlotSize);
+                                pltSettingValidator.SetPlotConfigurationName(plotSetting, item.RealPlotterName, item.Plotsize);
                                 pltSettingValidator.SetPlotPaperUnits(plotSetting, PlotPaperUnit.Millimeters);
 
                                 //将plotSetting附加到plotInfo 和 plotInfoValidator上
@@ -211,7 +211,7 @@ namespace DwfExport
                             using (PlotEngine engine = PlotFactory.CreatePublishEngine())
                             {
                                 
-                                pltSettingValidator.SetPlotConfigurationName(plotSetting, item.RealPlotterName, item.RealPlotterPlotSize);
+                                pltSettingValidator.SetPlotConfigurationName(plotSetting, item.RealPlotterName, item.Plotsize);
                                 pltSettingValidator.SetPlotPaperUnits(plotSetting, PlotPaperUnit.Millimeters);
 
                                 plotInfo.OverrideSettings = plotSetting;
