@@ -15,16 +15,16 @@ namespace Plotting;
 public class PlotFileWriter : IFileGenerationStrategy
 {
     /// <summary>
-    /// Plots one page of a layout to a file. The layout name doubles as the output file path, so
+    /// Plots one page of a layout to a file. fileName is the output file path, so
     /// its folder must exist before the engine opens the document.
     /// </summary>
-    public void FileGeneration(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
+    public void FileGeneration(object plotEngine, object plotInfo, object pageInfo, string documentName, string fileName)
     {
         var pe = (PlotEngine)plotEngine;
-        var data1 = (PlotInfo)plotInfo;
-        var data2 = (PlotPageInfo)pageInfo;
+        var info = (PlotInfo)plotInfo;
+        var page = (PlotPageInfo)pageInfo;
         // Path.GetDirectoryName returns null for a root path or a bare name without a folder.
-        var fileDir = Path.GetDirectoryName(layoutName);
+        var fileDir = Path.GetDirectoryName(fileName);
         if (!Directory.Exists(fileDir))
         {
             Directory.CreateDirectory(fileDir!);
@@ -34,9 +34,9 @@ public class PlotFileWriter : IFileGenerationStrategy
         // before document.
         try
         {
-            // Passes one copy and plotToFile = true, with layoutName as the target file.
-            pe.BeginDocument(data1, path, null, 1, true, layoutName);
-            pe.BeginPage(data2, data1, true, null);
+            // Passes one copy and plotToFile = true, with fileName as the target file.
+            pe.BeginDocument(info, documentName, null, 1, true, fileName);
+            pe.BeginPage(page, info, true, null);
             pe.BeginGenerateGraphics(null);
             pe.EndGenerateGraphics(null);
             pe.EndPage(null);
@@ -56,8 +56,8 @@ public class PlotFileWriter : IFileGenerationStrategy
     /// FileGeneration on the calling thread, as the engine is not thread-safe; a failure faults
     /// the returned task.
     /// </summary>
-    public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
+    public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string documentName, string fileName)
     {
-        FileGeneration(plotEngine, plotInfo, pageInfo, path, layoutName);
+        FileGeneration(plotEngine, plotInfo, pageInfo, documentName, fileName);
     }
 }

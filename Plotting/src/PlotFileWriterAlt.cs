@@ -15,15 +15,15 @@ namespace Plotting;
 public class PlotFileWriterAlt : IFileGenerationStrategy
 {
     /// <summary>
-    /// Writes one page to the file named by layoutName, creating its folder when missing.
+    /// Writes one page to the file named by fileName, creating its folder when missing.
     /// </summary>
-    public void FileGeneration(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
+    public void FileGeneration(object plotEngine, object plotInfo, object pageInfo, string documentName, string fileName)
     {
         var pe = (PlotEngine)plotEngine;
-        var data1 = (PlotInfo)plotInfo;
-        var data2 = (PlotPageInfo)pageInfo;
-        // GetDirectoryName can return null when layoutName has no folder part.
-        var fileDir = Path.GetDirectoryName(layoutName);
+        var info = (PlotInfo)plotInfo;
+        var page = (PlotPageInfo)pageInfo;
+        // GetDirectoryName can return null when fileName has no folder part.
+        var fileDir = Path.GetDirectoryName(fileName);
         if (!Directory.Exists(fileDir))
         {
             Directory.CreateDirectory(fileDir!);
@@ -33,8 +33,8 @@ public class PlotFileWriterAlt : IFileGenerationStrategy
         // the engine sequence.
         try
         {
-            pe.BeginDocument(data1, path, null, 1, true, layoutName);
-            pe.BeginPage(data2, data1, true, null);
+            pe.BeginDocument(info, documentName, null, 1, true, fileName);
+            pe.BeginPage(page, info, true, null);
             pe.BeginGenerateGraphics(null);
             pe.EndGenerateGraphics(null);
             pe.EndPage(null);
@@ -52,8 +52,8 @@ public class PlotFileWriterAlt : IFileGenerationStrategy
     /// FileGeneration on the caller's thread, as the engine is not thread-safe; a failure faults
     /// the returned task.
     /// </summary>
-    public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
+    public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string documentName, string fileName)
     {
-        FileGeneration(plotEngine, plotInfo, pageInfo, path, layoutName);
+        FileGeneration(plotEngine, plotInfo, pageInfo, documentName, fileName);
     }
 }

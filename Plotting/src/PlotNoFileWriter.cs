@@ -16,18 +16,18 @@ internal class PlotNoFileWriter : IFileGenerationStrategy
     /// <summary>
     /// Plots one page straight to the device; no output file or folder is involved.
     /// </summary>
-    public void FileGeneration(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
+    public void FileGeneration(object plotEngine, object plotInfo, object pageInfo, string documentName, string fileName)
     {
         var pe = (PlotEngine)plotEngine;
-        var data1 = (PlotInfo)plotInfo;
-        var data2 = (PlotPageInfo)pageInfo;
+        var info = (PlotInfo)plotInfo;
+        var page = (PlotPageInfo)pageInfo;
 
         try
         {
-            // plotToFile = false with an empty file name; the path is still passed as the document
-            // name.
-            pe.BeginDocument(data1, path, null, 1, false, "");
-            pe.BeginPage(data2, data1, true, null);
+            // plotToFile = false with an empty file name; only documentName is passed to
+            // the engine.
+            pe.BeginDocument(info, documentName, null, 1, false, "");
+            pe.BeginPage(page, info, true, null);
             pe.BeginGenerateGraphics(null);
             pe.EndGenerateGraphics(null);
             pe.EndPage(null);
@@ -46,8 +46,8 @@ internal class PlotNoFileWriter : IFileGenerationStrategy
     /// FileGeneration on the calling thread, as the engine is not thread-safe; a failure faults
     /// the returned task.
     /// </summary>
-    public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName)
+    public async Task FileGenerationAsync(object plotEngine, object plotInfo, object pageInfo, string documentName, string fileName)
     {
-        FileGeneration(plotEngine, plotInfo, pageInfo, path, layoutName);
+        FileGeneration(plotEngine, plotInfo, pageInfo, documentName, fileName);
     }
 }

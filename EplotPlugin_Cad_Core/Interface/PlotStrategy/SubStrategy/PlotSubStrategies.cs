@@ -41,7 +41,7 @@ namespace EplotPlugin_Cad_Core.Interface.PlotStrategy.SubStrategy
 
     public interface IFileGenerationStrategy
     {
-        void FileGeneration(object plotEngine, object plotInfo, object pageInfo, string path, string layoutName);
+        void FileGeneration(object plotEngine, object plotInfo, object pageInfo, string documentName, string fileName);
     }
 
     public interface IEndPlotStrategy
