@@ -11,17 +11,16 @@ namespace Plotting
         /// The argument must be the open Transaction. The current layout is opened read-only within
         /// it.
         /// </summary>
-        public Object GetLayout(object nulll)
+        public Object GetLayout(object transactionObj)
         {
             try
             {
-                var transaction =  nulll as Transaction;
+                var transaction =  transactionObj as Transaction;
                 var layoutManager = LayoutManager.Current;
                 return transaction.GetObject(layoutManager.GetLayoutId(layoutManager.CurrentLayout), OpenMode.ForRead) as Layout;
             }
-            catch (Exception ee)
+            catch (Exception)
             {
-               string eee= ee.Message;
                 // Rethrows with the original stack trace preserved.
                 throw;
             }

@@ -11,7 +11,7 @@ namespace EplotPlugin_Cad_Core.Interface.PlotStrategy.SubStrategy
     /// <summary>当前布局（参数为打开的事务）</summary>
     public interface IGetLayoutStrategy
     {
-        object GetLayout(object transaction);
+        object GetLayout(object transactionObj);
     }
 
     public interface IGetPlotInfoStragtegy
