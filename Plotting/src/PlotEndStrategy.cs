@@ -14,7 +14,6 @@ namespace Plotting
         public void EndPlot(object plotProgressDialog, object plotEngine, int progressPos)
         {
             var progressDialog = (PlotProgressDialog)plotProgressDialog;
-            _ = (PlotEngine)plotEngine;
             progressDialog.OnEndSheet();
             progressDialog.PlotProgressPos = progressPos;
             progressDialog.OnEndPlot();
