@@ -20,28 +20,28 @@ namespace Plotting
         /// Applies shading, style sheet, window area, scale, origin and rotation to the settings
         /// passed in, then returns the validator.
         /// </summary>
-        public object GetPlotSettingValidator(object psJson, object extents2dJson,PlotFrameInfo plotFrameInfo)
+        public object GetPlotSettingValidator(object plotSettingsObj, object extentsObj,PlotFrameInfo plotFrameInfo)
         {
-            var plotSetting  = psJson as  PlotSettings;
-            var extents2d = (Extents2d)extents2dJson ;
+            var plotSetting  = plotSettingsObj as  PlotSettings;
+            var extents2d = (Extents2d)extentsObj ;
             //传递普通打印管理器
             PlotSettingsValidator psv = PlotSettingsValidator.Current;
             // Shade settings are applied only when a shade plot type is configured.
             if(Singleton<Config>.Instance.ShadePlotType!=Enum_Type_ShadePlotType.none)
             {
-                var shadePlotType2 = new ShadePlotTypeConverter().Convert(
+                var shadePlotSettings = new ShadePlotTypeConverter().Convert(
                     Singleton<Config>.Instance.ShadePlotType, Singleton<Config>.Instance.VisualStyleName) as ShadePlotSettings;
-                if (shadePlotType2 is not null)
+                if (shadePlotSettings is not null)
                 {
                     // A visual style id is passed only when the type is VisualStyle and a style is
                     // resolved. Otherwise only the type is set.
-                    if (shadePlotType2.GetShadePlotType()== PlotSettingsShadePlotType.VisualStyle&& shadePlotType2.GetStyleId() != ObjectId.Null)
+                    if (shadePlotSettings.GetShadePlotType()== PlotSettingsShadePlotType.VisualStyle&& shadePlotSettings.GetStyleId() != ObjectId.Null)
                     {
-                        plotSetting.SetShadePlot(shadePlotType2.GetShadePlotType(), shadePlotType2.GetStyleId());
+                        plotSetting.SetShadePlot(shadePlotSettings.GetShadePlotType(), shadePlotSettings.GetStyleId());
                     }
                     else
                     {
-                        plotSetting.ShadePlot = shadePlotType2.GetShadePlotType();
+                        plotSetting.ShadePlot = shadePlotSettings.GetShadePlotType();
                     }
                 }
                 plotSetting.ShadePlotResLevel = Singleton<Config>.Instance.PlotQualityType;
@@ -55,15 +55,15 @@ namespace Plotting
                     plotSetting.ShadePlotCustomDpi = (short)customDpi;
                 }
             }
-            string str = "";
+            string styleSheet = "";
             // The frame's own style sheet overrides the configured default.
             if (string.IsNullOrEmpty(plotFrameInfo.PlotStyle))
             {
-                str = Singleton<Config>.Instance.PlotStyleSheet;
+                styleSheet = Singleton<Config>.Instance.PlotStyleSheet;
             }
-            else str = plotFrameInfo.PlotStyle;
+            else styleSheet = plotFrameInfo.PlotStyle;
 
-            psv.SetCurrentStyleSheet(plotSetting, str);
+            psv.SetCurrentStyleSheet(plotSetting, styleSheet);
 
                 //图样可见区域作为打印范围 
                 psv.SetPlotWindowArea(plotSetting, extents2d);

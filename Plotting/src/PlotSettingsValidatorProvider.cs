@@ -16,10 +16,10 @@ public class PlotSettingsValidatorProvider : IGetPlotSettingValidatorStragtegy
     /// Fills the plot settings for one frame: style sheet, window area, custom scale, and centring
     /// or offset. Returns the current validator.
     /// </summary>
-    public object GetPlotSettingValidator(object plotSettingValidator, object extentsInfo, PlotFrameInfo frameData)
+    public object GetPlotSettingValidator(object plotSettingsObj, object extentsObj, PlotFrameInfo plotFrameInfo)
     {
-        var plotSetting = plotSettingValidator as PlotSettings;
-        var extents = (Extents2d)extentsInfo;
+        var plotSetting = plotSettingsObj as PlotSettings;
+        var extents = (Extents2d)extentsObj;
         var psv = PlotSettingsValidator.Current;
         var plotCtb = Singleton<Config>.Instance.PlotStyleSheet;
         // Uses the style sheet from the global Config for every frame.
@@ -29,15 +29,15 @@ public class PlotSettingsValidatorProvider : IGetPlotSettingValidatorStragtegy
         psv.SetPlotType(plotSetting, Autodesk.AutoCAD.DatabaseServices.PlotType.Window);
         // The standard scale is turned off so the custom scale below takes effect.
         psv.SetUseStandardScale(plotSetting, false);
-        var count2 = 1.0;
+        var scale = 1.0;
         // A scale that is empty, null or not a number falls back to 1.
-        if (!double.TryParse(frameData.Scale, out count2))
+        if (!double.TryParse(plotFrameInfo.Scale, out scale))
         {
-            count2 = 1.0;
+            scale = 1.0;
         }
-        // 1 paper unit per count2 drawing units. For example, Scale "100" gives 1:100.
-        psv.SetCustomPrintScale(plotSetting, new CustomScale(1.0, count2));
-        if (frameData.PlotCenter)
+        // 1 paper unit per scale drawing units. For example, Scale "100" gives 1:100.
+        psv.SetCustomPrintScale(plotSetting, new CustomScale(1.0, scale));
+        if (plotFrameInfo.PlotCenter)
         {
             psv.SetPlotCentered(plotSetting, true);
         }
@@ -45,7 +45,7 @@ public class PlotSettingsValidatorProvider : IGetPlotSettingValidatorStragtegy
         {
             psv.SetPlotCentered(plotSetting, false);
             // The offset is applied only when the plot is not centred.
-            psv.SetPlotOrigin(plotSetting, new Point2d(frameData.Offset.X, frameData.Offset.Y));
+            psv.SetPlotOrigin(plotSetting, new Point2d(plotFrameInfo.Offset.X, plotFrameInfo.Offset.Y));
         }
 
         return psv;

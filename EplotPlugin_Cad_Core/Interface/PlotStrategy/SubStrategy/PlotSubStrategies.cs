@@ -26,7 +26,7 @@ namespace EplotPlugin_Cad_Core.Interface.PlotStrategy.SubStrategy
 
     public interface IGetPlotSettingValidatorStragtegy
     {
-        object GetPlotSettingValidator(object plotSettings, object extents, PlotFrameInfo plotFrameInfo);
+        object GetPlotSettingValidator(object plotSettingsObj, object extentsObj, PlotFrameInfo plotFrameInfo);
     }
 
     public interface IGetPlotInfoValidatorStragtgy
