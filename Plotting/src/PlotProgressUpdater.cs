@@ -13,11 +13,11 @@ public class PlotProgressUpdater : IUpdatePlotProgressStrategy
     /// </summary>
     public void UpdatePlotProgress(object plotDlg, int count, int currentProgress)
     {
-        var obj = (PlotProgressDialog)plotDlg;
-        if (obj != null)
+        var progressDialog = (PlotProgressDialog)plotDlg;
+        if (progressDialog != null)
         {
             // currentProgress is zero-based. For example, 0 of 5 shows "1/5".
-            obj.set_PlotMsgString(PlotMessageIndex.SheetProgressCaption, "任务进度:" + (currentProgress + 1) + "/" + count);
+            progressDialog.set_PlotMsgString(PlotMessageIndex.SheetProgressCaption, "任务进度:" + (currentProgress + 1) + "/" + count);
         }
     }
 }

@@ -12,14 +12,14 @@ namespace Plotting
     {
         public static PlotterFactory Instance = new PlotterFactory();
 
-        private static Pc3Helper ft;
+        private static Pc3Helper pc3Helper;
 
         public override Pc3Helper GetPc3Helper()
         {
             AbstractPlotter plotter = Singleton<Config>.Instance.PlotterType == Enum_Type_PlotterType.SystemPrinter ? GetPlotter() : GetDWFPlotter();
             plotter.Factory = this;
-            ft = new Acad26Pc3Helper(plotter);
-            return ft;
+            pc3Helper = new Acad26Pc3Helper(plotter);
+            return pc3Helper;
         }
 
         public override AbstractPlotter GetPlotter()
