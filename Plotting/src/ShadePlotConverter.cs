@@ -14,7 +14,7 @@ namespace Plotting
         /// Always returns a ShadePlotSettings and never null; any mode that cannot be resolved
         /// falls back to AsDisplayed.
         /// </summary>
-        public object Convert(Enum_Type_ShadePlotType type, string viewName = "")
+        public object Convert(Enum_Type_ShadePlotType type, string visualStyleName = "")
         {
             ShadePlotSettings result = new ShadePlotSettings();
             // The default is set before the switch so the returned settings are never left without
@@ -36,9 +36,9 @@ namespace Plotting
                     result.SetShadePlotType(PlotSettingsShadePlotType.Rendered);
                     break;
                 case Enum_Type_ShadePlotType.Custom:
-                    // For a custom mode, viewName is taken as the name of a visual style in the
+                    // For a custom mode, visualStyleName names a visual style in the
                     // working database.
-                    ObjectId vsId = GetVisualStyleId(viewName);
+                    ObjectId vsId = GetVisualStyleId(visualStyleName);
                     // An empty name or a style that is not found falls back to AsDisplayed instead
                     // of pointing to a null style.
                     if (vsId == ObjectId.Null)
@@ -64,9 +64,9 @@ namespace Plotting
         /// Looks the name up in the visual style dictionary of the working database, not the
         /// plotted document's, and returns ObjectId.Null when the name is empty or missing.
         /// </summary>
-        private ObjectId GetVisualStyleId(string viewName)
+        private ObjectId GetVisualStyleId(string visualStyleName)
         {
-            if (string.IsNullOrEmpty(viewName))
+            if (string.IsNullOrEmpty(visualStyleName))
             {
                 return ObjectId.Null;
             }
@@ -74,11 +74,11 @@ namespace Plotting
             using (Transaction trans = db.TransactionManager.StartTransaction())
             {
                 DBDictionary styles = (DBDictionary)trans.GetObject(db.VisualStyleDictionaryId, OpenMode.ForRead);
-                if (styles.Contains(viewName))
+                if (styles.Contains(visualStyleName))
                 {
                     // Returns from inside the using block, so the transaction is disposed without
                     // Commit; it was only read from.
-                    return styles.GetAt(viewName);
+                    return styles.GetAt(visualStyleName);
                 }
                 trans.Commit();
             }
