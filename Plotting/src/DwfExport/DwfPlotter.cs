@@ -187,7 +187,7 @@ namespace DwfExport
                     PlotSettingsValidator plotSettingsValidator = (PlotSettingsValidator)plotStrategy.PlotSettingValidatorStragtegy.GetPlotSettingValidator(plotSettings, dExtentsToPlot, plotFrameInfo);
 
                     Stopwatch stopwatch = Stopwatch.StartNew();
-                    bool earsePlotResults = false;
+                    bool isPlotSuccess = false;
 
                     try
                     {
@@ -221,7 +221,7 @@ namespace DwfExport
                             }
                             // Reached only when the file was written; a failure goes on to the
                             // outer catch and the frame is reported with the flag false.
-                            earsePlotResults = true;
+                            isPlotSuccess = true;
                             OnExportPdfEnd?.Invoke(new PlotPdfProgressData(plotFrameInfo.FileSavePath, plotFrameInfos.Count, i));
 
                         }
@@ -242,7 +242,7 @@ namespace DwfExport
                     {
                         // The frame's own Index is reported, not the loop position, so callers can
                         // match results to frames after reordering.
-                        await ResumeOnUiThread(OnExecuteTaskUpdateAsync(progressBar, plotFrameInfo.Index, executeTime, earsePlotResults));
+                        await ResumeOnUiThread(OnExecuteTaskUpdateAsync(progressBar, plotFrameInfo.Index, executeTime, isPlotSuccess));
                     }
                 }
 
@@ -304,7 +304,7 @@ namespace DwfExport
                     Stopwatch stopwatch = Stopwatch.StartNew();
                     // This starts false and is set true only after the engine block completes, so
                     // it tells the caller whether the frame went through plotting.
-                    bool earsePlotResults = false;
+                    bool isPlotSuccess = false;
                     try
                     {
                         using (var engine = PlotFactory.CreatePublishEngine())
@@ -331,7 +331,7 @@ namespace DwfExport
                                 throw;
                             }
                             successCount++;
-                            earsePlotResults = true;
+                            isPlotSuccess = true;
                         }
                     }
                     catch (System.Exception ex)
@@ -346,7 +346,7 @@ namespace DwfExport
                     finishedCount++;
                     // Based on finished frames, not the loop index. With 2 finished out of 5, 2 /
                     // 5 × 100 = 40.
-                    int progress2 = (int)(finishedCount / (double)plotFrameInfos.Count * 100);
+                    int progressBar = (int)(finishedCount / (double)plotFrameInfos.Count * 100);
                     stopwatch.Stop();
 
                     TimeSpan elapsedTime = stopwatch.Elapsed;
@@ -354,7 +354,7 @@ namespace DwfExport
 
                     if (OnExecuteTaskUpdateAsync != null)
                     {
-                        await ResumeOnUiThread(OnExecuteTaskUpdateAsync(progress2, plotFrameInfo.Index, executeTime, earsePlotResults));
+                        await ResumeOnUiThread(OnExecuteTaskUpdateAsync(progressBar, plotFrameInfo.Index, executeTime, isPlotSuccess));
                     }
 
                 }
