@@ -86,10 +86,9 @@ namespace DwfExport
                             plotInfo.OverrideSettings = plotSettings;
                             // The info validator is built from plotInfo only after the overrides
                             // are attached, so it must stay after the previous line.
-                            PlotInfoValidator plotInfoValidator = (PlotInfoValidator)plotStrategy.PlotInfoValidatorStragtgy.GetPlotInfoValidator(plotInfo);
+                            plotStrategy.PlotInfoValidatorStragtgy.GetPlotInfoValidator(plotInfo);
                             OnExecuteStart?.Invoke(new PlotPdfProgressData(plotFrameInfo.FileSavePath, plotFrameInfos.Count, i));
                             //打印动作
-                            var fileName = document.Name;
                             // This engine shows the batch dialog, so cancel buttons and sheet
                             // progress come from the same dialog checked at the top of the loop.
                             engine.BeginPlot(plotProgressDialog, null);
@@ -98,7 +97,7 @@ namespace DwfExport
                                 using (PlotPageInfo pageinfo = new PlotPageInfo())
                                 {
                                     plotStrategy.UpdatePlotProgressStrategy.UpdatePlotProgress(plotProgressDialog, plotFrameInfos.Count, i);
-                                    plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, pageinfo, fileName, plotFrameInfo.FileSavePath);
+                                    plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, pageinfo, document.Name, plotFrameInfo.FileSavePath);
                                     // Percent of frames done so far. With i = 2 and 4 frames, (2 +
                                     // 1) / 4 × 100 = 75.
                                     int progress = (int)((i + 1) / (double)plotFrameInfos.Count * 100);
@@ -196,13 +195,12 @@ namespace DwfExport
                             plotSettingsValidator.SetPlotConfigurationName(plotSettings, GetDeviceName() + ".pc3", plotFrameInfo.Plotsize);
                             plotSettingsValidator.SetPlotPaperUnits(plotSettings, PlotPaperUnit.Millimeters);
                             plotInfo.OverrideSettings = plotSettings;
-                            PlotInfoValidator plotInfoValidator = (PlotInfoValidator)plotStrategy.PlotInfoValidatorStragtgy.GetPlotInfoValidator(plotInfo);
+                            plotStrategy.PlotInfoValidatorStragtgy.GetPlotInfoValidator(plotInfo);
 
                             // 通知开始打印
                             OnExecuteStart?.Invoke(new PlotPdfProgressData(plotFrameInfo.FileSavePath, plotFrameInfos.Count, i));
 
                             // 打印动作
-                            var fileName = document.Name;
                             // No dialog is passed in this path. Progress reaches the caller only
                             // through OnExecuteTaskUpdateAsync.
                             engine.BeginPlot(null, null);
@@ -211,7 +209,7 @@ namespace DwfExport
                             {
                                 using (PlotPageInfo pageInfo = new PlotPageInfo())
                                 {
-                                    plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, pageInfo, fileName, plotFrameInfo.FileSavePath);
+                                    plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, pageInfo, document.Name, plotFrameInfo.FileSavePath);
                                 }
 
                             }
@@ -235,8 +233,7 @@ namespace DwfExport
                     // reaches 100. With 3 of 4 frames counted, 3 / 4 × 100 = 75.
                     int progressBar = (int)((successCount / (double)plotFrameInfos.Count) * 100);
                     stopwatch.Stop();
-                    TimeSpan elapsedTime = stopwatch.Elapsed;
-                    int executeTime = (int)elapsedTime.TotalMilliseconds;
+                    int executeTime = (int)stopwatch.Elapsed.TotalMilliseconds;
 
                     if (OnExecuteTaskUpdateAsync != null)
                     {
@@ -312,16 +309,15 @@ namespace DwfExport
                             plotSettingsValidator.SetPlotConfigurationName(plotSettings, GetDeviceName() + ".pc3", plotFrameInfo.Plotsize);
                             plotSettingsValidator.SetPlotPaperUnits(plotSettings, PlotPaperUnit.Millimeters);
                             plotInfo.OverrideSettings = plotSettings;
-                            PlotInfoValidator plotInfoValidator = (PlotInfoValidator)plotStrategy.PlotInfoValidatorStragtgy.GetPlotInfoValidator(plotInfo);
+                            plotStrategy.PlotInfoValidatorStragtgy.GetPlotInfoValidator(plotInfo);
                             //打印动作
-                            var fileName = document.Name;
                             engine.BeginPlot(plotProgressDialog, null);
                             try
                             {
                                 using (PlotPageInfo pageinfo = new PlotPageInfo())
                                 {
                                     plotStrategy.UpdatePlotProgressStrategy.UpdatePlotProgress(plotProgressDialog, plotFrameInfos.Count, i);
-                                    plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, pageinfo, fileName, plotFrameInfo.FileSavePath);
+                                    plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, pageinfo, document.Name, plotFrameInfo.FileSavePath);
                                     int progress = (int)((i + 1) / (double)plotFrameInfos.Count * 100);
                                     plotProgressDialog.SheetProgressPos = progress;
                                 }
@@ -349,8 +345,7 @@ namespace DwfExport
                     int progressBar = (int)(finishedCount / (double)plotFrameInfos.Count * 100);
                     stopwatch.Stop();
 
-                    TimeSpan elapsedTime = stopwatch.Elapsed;
-                    int executeTime = (int)elapsedTime.TotalMilliseconds;
+                    int executeTime = (int)stopwatch.Elapsed.TotalMilliseconds;
 
                     if (OnExecuteTaskUpdateAsync != null)
                     {
@@ -410,16 +405,15 @@ namespace DwfExport
                         plotSettingsValidator.SetPlotPaperUnits(plotSettings, PlotPaperUnit.Millimeters);
 
                         plotInfo.OverrideSettings = plotSettings;
-                        PlotInfoValidator plotInfoValidator = (PlotInfoValidator)plotStrategy.PlotInfoValidatorStragtgy.GetPlotInfoValidator(plotInfo);
+                        plotStrategy.PlotInfoValidatorStragtgy.GetPlotInfoValidator(plotInfo);
 
                         //打印动作
-                        var fileName = document.Name;
                         engine.BeginPlot(null, null);
                         try
                         {
                             using (PlotPageInfo pageInfo = new PlotPageInfo())
                             {
-                                plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, pageInfo, fileName, plotFrameInfo.FileSavePath);
+                                plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, pageInfo, document.Name, plotFrameInfo.FileSavePath);
                             }
                         }
                         catch

@@ -39,7 +39,7 @@ namespace DwfExport
             Database db = doc.Database;
             // Plot settings are changed inside the document, so the document lock and one
             // transaction span the whole loop and are committed once after it.
-            using (var dc1 = doc.LockDocument())
+            using (doc.LockDocument())
             {
                 using (Transaction trans = db.TransactionManager.StartTransaction())
                 {
@@ -88,11 +88,10 @@ namespace DwfExport
 
                                 //将plotSetting附加到plotInfo 和 plotInfoValidator上
                                 plotInfo.OverrideSettings = plotSetting;
-                                var plotInfoValidator  = plotStrategy.PlotInfoValidatorStragtgy.GetPlotInfoValidator(plotInfo) as PlotInfoValidator;
+                                plotStrategy.PlotInfoValidatorStragtgy.GetPlotInfoValidator(plotInfo);
                                 OnExecuteStart?.Invoke(new PlotPdfProgressData(item.FileSavePath,plotFrameInfoList.Count,i));
 
                                 //Start PlotJob
-                                string title = doc.Name;
                                 // The progress dialog is passed to the engine so its cancel
                                 // buttons are live while this sheet plots.
                                 engine.BeginPlot(progressDialog, null);
@@ -105,7 +104,7 @@ namespace DwfExport
                                     {
                                         plotStrategy.UpdatePlotProgressStrategy.UpdatePlotProgress(progressDialog, plotFrameInfoList.Count, i);
 
-                                        plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, ppi, title, item.FileSavePath);
+                                        plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, ppi, doc.Name, item.FileSavePath);
                                         // Percentage of frames done, counting this one, e.g. frame
                                         // index 2 of 4 gives (3 / 4) * 100 = 75.
                                         int process = (int)((i + 1.0) / plotFrameInfoList.Count * 100);
@@ -155,7 +154,7 @@ namespace DwfExport
             int fileCount = 0;
             Autodesk.AutoCAD.ApplicationServices.Document doc = plottableObject as Document;
             Database db = doc.Database;
-            using (var dc1 = doc.LockDocument())
+            using (doc.LockDocument())
             {
                 using (Transaction trans = db.TransactionManager.StartTransaction())
                 {
@@ -215,11 +214,10 @@ namespace DwfExport
                                 pltSettingValidator.SetPlotPaperUnits(plotSetting, PlotPaperUnit.Millimeters);
 
                                 plotInfo.OverrideSettings = plotSetting;
-                                PlotInfoValidator plotInfoValidator = plotStrategy.PlotInfoValidatorStragtgy.GetPlotInfoValidator(plotInfo) as PlotInfoValidator;
+                                plotStrategy.PlotInfoValidatorStragtgy.GetPlotInfoValidator(plotInfo);
                                 OnExecuteStart?.Invoke(new PlotPdfProgressData(item.FileSavePath, plotFrameInfoList.Count, i));
 
                                 //Start PlotJob
-                                string title = doc.Name;
                                 // No progress dialog is passed, so the engine shows none and a
                                 // cancel is seen only through the shut flag between frames.
                                 engine.BeginPlot(null, null);
@@ -227,7 +225,7 @@ namespace DwfExport
                                 {
                                     using (PlotPageInfo ppi = new PlotPageInfo())
                                     {
-                                        plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, ppi, title, item.FileSavePath);
+                                        plotStrategy.PdfGenerationStrategy.FileGeneration(engine, plotInfo, ppi, doc.Name, item.FileSavePath);
                                     }
                                 }
                                 catch { throw; }
