@@ -73,8 +73,8 @@ namespace DwfExport
                         PlotSettings plotSetting = plotStrategy.PlotSettingStragtegy.GetPlotSetting(curLayout) as PlotSettings;
 
                         //设置打印机和介质
-                        var pointTmp = LocalPointToWorldPoint(item.PlotFrame);
-                        PlotSettingsValidator pltSettingValidator = plotStrategy.PlotSettingValidatorStragtegy.GetPlotSettingValidator(plotSetting, pointTmp, item) as PlotSettingsValidator;
+                        var extentsToPlot = LocalPointToWorldPoint(item.PlotFrame);
+                        PlotSettingsValidator pltSettingValidator = plotStrategy.PlotSettingValidatorStragtegy.GetPlotSettingValidator(plotSetting, extentsToPlot, item) as PlotSettingsValidator;
 
                         // The outer catch only logs, so one bad frame never ends the loop for the
                         // rest.
@@ -194,11 +194,11 @@ namespace DwfExport
 
                         // When there is no UI invoker this stays an empty Extents2d, so the
                         // validator gets empty extents.
-                        Extents2d pointTmp = new Extents2d();
+                        Extents2d extentsToPlot = new Extents2d();
                         if (InvokeUiThreadAction != null)
-                            InvokeUiThreadAction.InvokeOnUIThread(() => pointTmp = (Extents2d)LocalPointToWorldPoint(item.PlotFrame));
+                            InvokeUiThreadAction.InvokeOnUIThread(() => extentsToPlot = (Extents2d)LocalPointToWorldPoint(item.PlotFrame));
 
-                        PlotSettingsValidator pltSettingValidator = plotStrategy.PlotSettingValidatorStragtegy.GetPlotSettingValidator(plotSetting, pointTmp, item) as PlotSettingsValidator;
+                        PlotSettingsValidator pltSettingValidator = plotStrategy.PlotSettingValidatorStragtegy.GetPlotSettingValidator(plotSetting, extentsToPlot, item) as PlotSettingsValidator;
 
                         // 计时，统计单张耗时
                         System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
