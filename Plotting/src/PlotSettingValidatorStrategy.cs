@@ -51,7 +51,7 @@ namespace Plotting
                     int customDpi = Singleton<Config>.Instance.CustomDPI;
                     // The custom DPI is clamped to 100–32767 so that it fits the short field.
                     if (customDpi < 100) customDpi = 100;
-                    else if (customDpi > 32767) customDpi = 32767;
+                    else if (customDpi > short.MaxValue) customDpi = short.MaxValue;
                     plotSetting.ShadePlotCustomDpi = (short)customDpi;
                 }
             }
