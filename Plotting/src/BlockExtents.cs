@@ -51,7 +51,7 @@ namespace Plotting
             // used only when the compound transform carries no translation.
             Vector32 opbkRelativityPoint = new Vector32(bkRelativityPoint.X() * ss.X, bkRelativityPoint.Y() * ss.Y, bkRelativityPoint.Z() * ss.Z);
 
-            PlotQuality direction = block.GetRotation();
+            QuarterTurn direction = block.GetRotation();
             // A nonzero translation in CompoundObjectTransform replaces the scaled position as the
             // origin.
             Vector3d pppp1 = block.CompoundObjectTransform == new Matrix3d() ? new Matrix3d().Translation : block.CompoundObjectTransform.Translation;
@@ -62,21 +62,21 @@ namespace Plotting
             }
             Vector32 first = new Vector32(cps.X() * ss.X, cps.Y() * ss.Y, cps.Z() * ss.Z);
 
-            // With rotation Draft (0°) or any other value, the result is just scaled point plus
+            // With rotation Rotate0 (0°) or any other value, the result is just scaled point plus
             // origin.
             Vector32 first1 = first + opbkRelativityPoint;
-            if (direction == PlotQuality.Normal)
+            if (direction == QuarterTurn.Rotate90)
             {
                 // 90°: (x, y) maps to (-y, x). For example, with origin (10,0) and scaled point
                 // (2,3), the result is (7,2,z).
                 first1 = new Vector32(opbkRelativityPoint.X() - first.Y(), opbkRelativityPoint.Y() + first.X(), first.Z());
             }
-            else if (direction == PlotQuality.High)
+            else if (direction == QuarterTurn.Rotate180)
             {
                 // 180°: (x, y) maps to (-x, -y).
                 first1 = new Vector32(opbkRelativityPoint.X() - first.X(), opbkRelativityPoint.Y() - first.Y(), first.Z());
             }
-            else if (direction == PlotQuality.Best)
+            else if (direction == QuarterTurn.Rotate270)
             {
                 // 270°: (x, y) maps to (y, -x).
                 first1 = new Vector32(opbkRelativityPoint.X() + first.Y(), opbkRelativityPoint.Y() - first.X(), first.Z());
@@ -367,7 +367,7 @@ namespace Plotting
             Scale3d ss = block.ScaleFactors;
 
             var bkRelativityPoint = block.Position;
-            PlotQuality degree1234 = block.GetRotation();
+            QuarterTurn degree1234 = block.GetRotation();
 
 
             Vector32 opbkRelativityPoint = new Vector32(bkRelativityPoint.X * ss.X, bkRelativityPoint.Y * ss.Y, bkRelativityPoint.Z * ss.Z);
@@ -378,15 +378,15 @@ namespace Plotting
             Vector32 first = new Vector32(point.X() * ss.X, point.Y() * ss.Y, point.Z() * ss.Z);
 
             Vector32 first1 = first + opbkRelativityPoint;
-            if (degree1234 == PlotQuality.Normal)
+            if (degree1234 == QuarterTurn.Rotate90)
             {
                 first1 = new Vector32(opbkRelativityPoint.X() - first.Y(), opbkRelativityPoint.Y() + first.X(), first.Z());
             }
-            else if (degree1234 == PlotQuality.High)
+            else if (degree1234 == QuarterTurn.Rotate180)
             {
                 first1 = new Vector32(opbkRelativityPoint.X() - first.X(), opbkRelativityPoint.Y() - first.Y(), first.Z());
             }
-            else if (degree1234 == PlotQuality.Best)
+            else if (degree1234 == QuarterTurn.Rotate270)
             {
                 first1 = new Vector32(opbkRelativityPoint.X() + first.Y(), opbkRelativityPoint.Y() - first.X(), first.Z());
 

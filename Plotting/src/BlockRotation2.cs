@@ -5,15 +5,15 @@ namespace Plotting
     public static class BlockRotation2
     {
         /// <summary>
-        /// Converts the block rotation to a quarter-turn index, 0 to 3, stored as PlotQuality:
-        /// Draft = 0°, Normal = 90°, High = 180°, Best = 270°. For example, 3π/2 gives Round(3) % 4
-        /// = 3, which is Best.
+        /// Converts the block rotation to a quarter turn, 0 to 3:
+        /// Rotate0 = 0°, Rotate90 = 90°, Rotate180 = 180°, Rotate270 = 270°. For example, 3π/2 gives
+        /// Round(3) % 4 = 3, which is Rotate270.
         /// </summary>
-        public static PlotQuality GetRotation(this BlockReference block)
+        public static QuarterTurn GetRotation(this BlockReference block)
         {
             try
             {
-                return (PlotQuality)(Math.Round(block.Rotation / (Math.PI / 2)) % 4);
+                return (QuarterTurn)(Math.Round(block.Rotation / (Math.PI / 2)) % 4);
             }
             catch (Exception ee)
             {
@@ -21,23 +21,23 @@ namespace Plotting
                 // 0°.
                 if (Math.Abs(block.Rotation - Math.PI * 0) < 0.1)
                 {
-                    return PlotQuality.Draft;
+                    return QuarterTurn.Rotate0;
                 }
 
                 else if (Math.Abs(block.Rotation - Math.PI / 2) < 0.1)
                 {
-                    return PlotQuality.Normal;
+                    return QuarterTurn.Rotate90;
                 }
 
                 else if (Math.Abs(block.Rotation - Math.PI) < 0.1)
                 {
-                    return PlotQuality.High;
+                    return QuarterTurn.Rotate180;
                 }
                 else if (Math.Abs(block.Rotation - 3 * Math.PI / 2) < 0.1)
                 {
-                    return PlotQuality.Best;
+                    return QuarterTurn.Rotate270;
                 }
-                return PlotQuality.Draft;
+                return QuarterTurn.Rotate0;
             }
         }
     }

@@ -3,7 +3,7 @@ namespace Plotting;
 /// <summary>
 /// A block rotation rounded to a quarter turn, counted anticlockwise.
 /// </summary>
-internal enum QuarterTurn
+public enum QuarterTurn
 {
     Rotate0 = 0,
     Rotate90 = 1,
