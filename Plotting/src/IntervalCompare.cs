@@ -270,7 +270,7 @@ namespace Plotting
         }
     }
 
-    static class BlockRotation
+    static partial class BlockRotation
     {
         public static QuarterTurn GetQuarterTurn(this BlockReference blockReference)
         {

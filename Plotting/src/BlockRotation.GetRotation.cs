@@ -2,7 +2,7 @@ namespace Plotting
 {
     using System;
     using Autodesk.AutoCAD.DatabaseServices;
-    public static class BlockRotation2
+    public static partial class BlockRotation
     {
         /// <summary>
         /// Converts the block rotation to a quarter turn, 0 to 3:
