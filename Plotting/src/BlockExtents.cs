@@ -11,15 +11,15 @@ namespace Plotting
     /// </summary>
     public static class BlockExtents
     {
-        public static Point3d ToPoint3d(this Vector32 cps)
+        public static Point3d ToPoint3d(this Vector32 point)
         {
 
-            return new Point3d(cps.X(), cps.Y(), cps.Z());
+            return new Point3d(point.X(), point.Y(), point.Z());
         }
 
-        public static Vector32 ToVector3(this Point3d at)
+        public static Vector32 ToVector3(this Point3d point)
         {
-            return new Vector32(at.X, at.Y, at.Z);
+            return new Vector32(point.X, point.Y, point.Z);
         }
 
         /// <summary>
@@ -40,48 +40,48 @@ namespace Plotting
         /// Scales the point per axis, then applies the block's quarter-turn rotation about its
         /// insertion point. Angles between the quarter turns snap to the nearest one.
         /// </summary>
-        public static Vector32 TransformPoint(this Vector32 cps, BlockReference block)
+        public static Vector32 TransformPoint(this Vector32 point, BlockReference block)
         {
-            Scale3d ss = block.ScaleFactors;
+            Scale3d scale = block.ScaleFactors;
 
-            var bkRelativityPoint = block.Position.ToVector3();
+            var position = block.Position.ToVector3();
 
 
             // Fallback origin: the block position scaled by the block's own scale factors. It is
             // used only when the compound transform carries no translation.
-            Vector32 opbkRelativityPoint = new Vector32(bkRelativityPoint.X() * ss.X, bkRelativityPoint.Y() * ss.Y, bkRelativityPoint.Z() * ss.Z);
+            Vector32 origin = new Vector32(position.X() * scale.X, position.Y() * scale.Y, position.Z() * scale.Z);
 
-            QuarterTurn direction = block.GetRotation();
+            QuarterTurn turn = block.GetRotation();
             // A nonzero translation in CompoundObjectTransform replaces the scaled position as the
             // origin.
-            Vector3d pppp1 = block.CompoundObjectTransform == new Matrix3d() ? new Matrix3d().Translation : block.CompoundObjectTransform.Translation;
+            Vector3d translation = block.CompoundObjectTransform == new Matrix3d() ? new Matrix3d().Translation : block.CompoundObjectTransform.Translation;
 
-            if (pppp1 != new Vector3d())
+            if (translation != new Vector3d())
             {
-                opbkRelativityPoint = new Vector32(pppp1.X, pppp1.Y, pppp1.Z);
+                origin = new Vector32(translation.X, translation.Y, translation.Z);
             }
-            Vector32 first = new Vector32(cps.X() * ss.X, cps.Y() * ss.Y, cps.Z() * ss.Z);
+            Vector32 scaled = new Vector32(point.X() * scale.X, point.Y() * scale.Y, point.Z() * scale.Z);
 
             // With rotation Rotate0 (0°) or any other value, the result is just scaled point plus
             // origin.
-            Vector32 first1 = first + opbkRelativityPoint;
-            if (direction == QuarterTurn.Rotate90)
+            Vector32 result = scaled + origin;
+            if (turn == QuarterTurn.Rotate90)
             {
                 // 90°: (x, y) maps to (-y, x). For example, with origin (10,0) and scaled point
                 // (2,3), the result is (7,2,z).
-                first1 = new Vector32(opbkRelativityPoint.X() - first.Y(), opbkRelativityPoint.Y() + first.X(), first.Z());
+                result = new Vector32(origin.X() - scaled.Y(), origin.Y() + scaled.X(), scaled.Z());
             }
-            else if (direction == QuarterTurn.Rotate180)
+            else if (turn == QuarterTurn.Rotate180)
             {
                 // 180°: (x, y) maps to (-x, -y).
-                first1 = new Vector32(opbkRelativityPoint.X() - first.X(), opbkRelativityPoint.Y() - first.Y(), first.Z());
+                result = new Vector32(origin.X() - scaled.X(), origin.Y() - scaled.Y(), scaled.Z());
             }
-            else if (direction == QuarterTurn.Rotate270)
+            else if (turn == QuarterTurn.Rotate270)
             {
                 // 270°: (x, y) maps to (y, -x).
-                first1 = new Vector32(opbkRelativityPoint.X() + first.Y(), opbkRelativityPoint.Y() - first.X(), first.Z());
+                result = new Vector32(origin.X() + scaled.Y(), origin.Y() - scaled.X(), scaled.Z());
             }
-            return first1;
+            return result;
         }
 
         /// <summary>
@@ -364,34 +364,34 @@ namespace Plotting
         /// </summary>
         public static Vector32 TransformOffset(Vector32 point, BlockReference block)
         {
-            Scale3d ss = block.ScaleFactors;
+            Scale3d scale = block.ScaleFactors;
 
-            var bkRelativityPoint = block.Position;
-            QuarterTurn degree1234 = block.GetRotation();
+            var position = block.Position;
+            QuarterTurn turn = block.GetRotation();
 
 
-            Vector32 opbkRelativityPoint = new Vector32(bkRelativityPoint.X * ss.X, bkRelativityPoint.Y * ss.Y, bkRelativityPoint.Z * ss.Z);
+            Vector32 origin = new Vector32(position.X * scale.X, position.Y * scale.Y, position.Z * scale.Z);
 
-            Vector3d pppp1 = block.CompoundObjectTransform == new Matrix3d() ? new Matrix3d().Translation : block.CompoundObjectTransform.Translation;
+            Vector3d translation = block.CompoundObjectTransform == new Matrix3d() ? new Matrix3d().Translation : block.CompoundObjectTransform.Translation;
 
-            if (pppp1 != new Vector3d()) opbkRelativityPoint = new Vector32(pppp1.X, pppp1.Y, pppp1.Z);
-            Vector32 first = new Vector32(point.X() * ss.X, point.Y() * ss.Y, point.Z() * ss.Z);
+            if (translation != new Vector3d()) origin = new Vector32(translation.X, translation.Y, translation.Z);
+            Vector32 scaled = new Vector32(point.X() * scale.X, point.Y() * scale.Y, point.Z() * scale.Z);
 
-            Vector32 first1 = first + opbkRelativityPoint;
-            if (degree1234 == QuarterTurn.Rotate90)
+            Vector32 result = scaled + origin;
+            if (turn == QuarterTurn.Rotate90)
             {
-                first1 = new Vector32(opbkRelativityPoint.X() - first.Y(), opbkRelativityPoint.Y() + first.X(), first.Z());
+                result = new Vector32(origin.X() - scaled.Y(), origin.Y() + scaled.X(), scaled.Z());
             }
-            else if (degree1234 == QuarterTurn.Rotate180)
+            else if (turn == QuarterTurn.Rotate180)
             {
-                first1 = new Vector32(opbkRelativityPoint.X() - first.X(), opbkRelativityPoint.Y() - first.Y(), first.Z());
+                result = new Vector32(origin.X() - scaled.X(), origin.Y() - scaled.Y(), scaled.Z());
             }
-            else if (degree1234 == QuarterTurn.Rotate270)
+            else if (turn == QuarterTurn.Rotate270)
             {
-                first1 = new Vector32(opbkRelativityPoint.X() + first.Y(), opbkRelativityPoint.Y() - first.X(), first.Z());
+                result = new Vector32(origin.X() + scaled.Y(), origin.Y() - scaled.X(), scaled.Z());
 
             }
-            return first1;
+            return result;
         }
     }
 }
