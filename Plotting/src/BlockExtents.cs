@@ -98,7 +98,7 @@ namespace Plotting
             Extents3d ext = new Extents3d();
             double h = 0;
             double v = 0;
-            Segment[] Ps = new Segment[4];
+            Segment[] sides = new Segment[4];
             // A reference without a definition has nothing to scan.
             if (br.BlockTableRecord == ObjectId.Null)
             {
@@ -194,45 +194,45 @@ namespace Plotting
                         lineSegment.Start(li.StartPoint.ToVector3().TransformPoint(br));
                         lineSegment.End(li.EndPoint.ToVector3().TransformPoint(br));
                         Segment segment = lineSegment;
-                        // Exact equality on X means a vertical line. Ps[0] keeps the leftmost and
-                        // Ps[2] the rightmost of the longest vertical lines seen so far.
+                        // Exact equality on X means a vertical line. sides[0] keeps the leftmost and
+                        // sides[2] the rightmost of the longest vertical lines seen so far.
                         if (segment.Start().X() == segment.End().X())
                         {
                             vi = Math.Abs(segment.Start().Y() - segment.End().Y());
                             v = ((vi > v) ? vi : v);
                             // The first vertical line seeds both sides. Separate copies are made
                             // so that later updates to one side do not move the other.
-                            if (Ps[0] == null)
+                            if (sides[0] == null)
                             {
 
                                 Segment left = new Segment();
                                 left.Start(segment.Start());
                                 left.End(segment.End());
-                                Ps[0] = left;
+                                sides[0] = left;
                                 Segment right = new Segment();
                                 right.Start(segment.Start());
                                 right.End(segment.End());
-                                Ps[2] = right;
+                                sides[2] = right;
                             }
                             else
                             {
-                                var f0 = Math.Abs(Ps[0].Start().Y() - Ps[0].End().Y());
-                                var f2 = Math.Abs(Ps[2].Start().Y() - Ps[2].End().Y());
-                                if (vi >= f0)
+                                var leftLength = Math.Abs(sides[0].Start().Y() - sides[0].End().Y());
+                                var rightLength = Math.Abs(sides[2].Start().Y() - sides[2].End().Y());
+                                if (vi >= leftLength)
                                 {
-                                    if (segment.Start().X() <= Ps[0].Start().X())
+                                    if (segment.Start().X() <= sides[0].Start().X())
                                     {
-                                        Ps[0].Start(segment.Start());
-                                        Ps[0].End(segment.End());
+                                        sides[0].Start(segment.Start());
+                                        sides[0].End(segment.End());
                                     }
 
                                 }
-                                if (vi >= f2)
+                                if (vi >= rightLength)
                                 {
-                                    if (segment.Start().X() >= Ps[2].Start().X())
+                                    if (segment.Start().X() >= sides[2].Start().X())
                                     {
-                                        Ps[2].Start(segment.Start());
-                                        Ps[2].End(segment.End());
+                                        sides[2].Start(segment.Start());
+                                        sides[2].End(segment.End());
                                     }
                                 }
                             }
@@ -243,38 +243,38 @@ namespace Plotting
                         {
                             hi = Math.Abs(segment.Start().X() - segment.End().X());
                             h = ((hi > h) ? hi : h);
-                            if (Ps[1] == null)
+                            if (sides[1] == null)
                             {
-                                Segment p3 = new Segment();
+                                Segment top = new Segment();
 
-                                p3.Start(segment.Start());
-                                p3.End(segment.End());
-                                Ps[1] = p3;
-                                Segment p4 = new Segment();
+                                top.Start(segment.Start());
+                                top.End(segment.End());
+                                sides[1] = top;
+                                Segment bottom = new Segment();
 
-                                p4.Start(segment.Start());
-                                p4.End(segment.End());
-                                Ps[3] = p4;
+                                bottom.Start(segment.Start());
+                                bottom.End(segment.End());
+                                sides[3] = bottom;
                             }
                             else
                             {
-                                var f1 = Math.Abs(Ps[1].Start().X() - Ps[1].End().X());
-                                var f3 = Math.Abs(Ps[3].Start().X() - Ps[3].End().X());
-                                if (hi >= f1)
+                                var topLength = Math.Abs(sides[1].Start().X() - sides[1].End().X());
+                                var bottomLength = Math.Abs(sides[3].Start().X() - sides[3].End().X());
+                                if (hi >= topLength)
                                 {
-                                    if (segment.Start().Y() >= Ps[1].Start().Y())
+                                    if (segment.Start().Y() >= sides[1].Start().Y())
                                     {
-                                        Ps[1].Start(segment.Start());
-                                        Ps[1].End(segment.End());
+                                        sides[1].Start(segment.Start());
+                                        sides[1].End(segment.End());
                                     }
 
                                 }
-                                if (hi >= f3)
+                                if (hi >= bottomLength)
                                 {
-                                    if (segment.Start().Y() <= Ps[3].Start().Y())
+                                    if (segment.Start().Y() <= sides[3].Start().Y())
                                     {
-                                        Ps[3].Start(segment.Start());
-                                        Ps[3].End(segment.End());
+                                        sides[3].Start(segment.Start());
+                                        sides[3].End(segment.End());
                                     }
                                 }
                             }
@@ -317,7 +317,7 @@ namespace Plotting
                     }
                 }
             }
-            // h and v being greater than zero guarantees that Ps holds all four sides. The line
+            // h and v being greater than zero guarantees that sides holds all four. The line
             // box is tried only if it is at least as wide and tall as the current best.
             if (h > 0 && v > 0)
             {
@@ -327,10 +327,10 @@ namespace Plotting
                     // Eight endpoints, two per side, ordered around the box: left, top, right,
                     // bottom.
                     var point3ds = new[] {
-                    new Point3d(Ps[0].Start().X(), Math.Min(Ps[0].Start().Y(), Ps[0].End().Y()), 0), new Point3d(Ps[0].Start().X(), Math.Max(Ps[0].Start().Y(), Ps[0].End().Y()), 0),
-                    new Point3d(Math.Min(Ps[1].Start().X(), Ps[1].End().X()), Ps[1].Start().Y(), 0), new Point3d(Math.Max(Ps[1].Start().X(), Ps[1].End().X()), Ps[1].Start().Y(), 0),
-                    new Point3d(Ps[2].Start().X(), Math.Max(Ps[2].Start().Y(), Ps[2].End().Y()), 0), new Point3d(Ps[2].Start().X(), Math.Min(Ps[2].Start().Y(), Ps[2].End().Y()), 0),
-                    new Point3d(Math.Max(Ps[3].Start().X(), Ps[3].End().X()), Ps[3].Start().Y(), 0), new Point3d(Math.Min(Ps[3].Start().X(), Ps[3].End().X()), Ps[3].Start().Y(), 0) };
+                    new Point3d(sides[0].Start().X(), Math.Min(sides[0].Start().Y(), sides[0].End().Y()), 0), new Point3d(sides[0].Start().X(), Math.Max(sides[0].Start().Y(), sides[0].End().Y()), 0),
+                    new Point3d(Math.Min(sides[1].Start().X(), sides[1].End().X()), sides[1].Start().Y(), 0), new Point3d(Math.Max(sides[1].Start().X(), sides[1].End().X()), sides[1].Start().Y(), 0),
+                    new Point3d(sides[2].Start().X(), Math.Max(sides[2].Start().Y(), sides[2].End().Y()), 0), new Point3d(sides[2].Start().X(), Math.Min(sides[2].Start().Y(), sides[2].End().Y()), 0),
+                    new Point3d(Math.Max(sides[3].Start().X(), sides[3].End().X()), sides[3].Start().Y(), 0), new Point3d(Math.Min(sides[3].Start().X(), sides[3].End().X()), sides[3].Start().Y(), 0) };
                     // Adjacent sides must meet within 1 unit at each corner; otherwise the lines
                     // do not form a closed frame.
                     if (point3ds[2].X <= point3ds[1].X + 1d
