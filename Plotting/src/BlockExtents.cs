@@ -32,8 +32,7 @@ namespace Plotting
             var pMax = ext.MaxPoint.ToVector3().TransformPoint(block).ToPoint3d();
             var minPoints = new Point3d(Math.Min(pMin.X, pMax.X), Math.Min(pMin.Y, pMax.Y), 0);
             var MaxPoints = new Point3d(Math.Max(pMin.X, pMax.X), Math.Max(pMin.Y, pMax.Y), 0);
-            Extents3d extents3d = new Extents3d(minPoints, MaxPoints);
-            return extents3d;
+            return new Extents3d(minPoints, MaxPoints);
         }
 
         /// <summary>
@@ -190,10 +189,9 @@ namespace Plotting
                     Autodesk.AutoCAD.DatabaseServices.Line li = dbObject as Autodesk.AutoCAD.DatabaseServices.Line;
                     if (li.Visible && !li.IsErased)
                     {
-                        Segment lineSegment = new Segment();
-                        lineSegment.Start(li.StartPoint.ToVector3().TransformPoint(br));
-                        lineSegment.End(li.EndPoint.ToVector3().TransformPoint(br));
-                        Segment segment = lineSegment;
+                        Segment segment = new Segment();
+                        segment.Start(li.StartPoint.ToVector3().TransformPoint(br));
+                        segment.End(li.EndPoint.ToVector3().TransformPoint(br));
                         // Exact equality on X means a vertical line. sides[0] keeps the leftmost and
                         // sides[2] the rightmost of the longest vertical lines seen so far.
                         if (segment.Start().X() == segment.End().X())
@@ -298,7 +296,7 @@ namespace Plotting
                     {
 
                         //get the extents of the block reference
-                        Extents3d? blkExt = GetLargestBlockExtents(dbObject as BlockReference, transaction, depth + 1);
+                        Extents3d? blkExt = GetLargestBlockExtents(bRef, transaction, depth + 1);
                         if (blkExt != null)
                         {
                             // The child result is already in the nested reference's space, so it

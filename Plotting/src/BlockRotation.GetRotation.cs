@@ -15,7 +15,7 @@ namespace Plotting
             {
                 return (QuarterTurn)(Math.Round(block.Rotation / (Math.PI / 2)) % 4);
             }
-            catch (Exception ee)
+            catch (Exception)
             {
                 // The fallback matches each quarter turn within 0.1 rad; anything else counts as
                 // 0°.

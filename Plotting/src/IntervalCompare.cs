@@ -387,8 +387,6 @@ namespace Plotting
             Vector3 position = blockReference.Position.ToVector();
             Vector3 origin = new Vector3(position.X * scaleFactors.X, position.Y * scaleFactors.Y, position.Z * scaleFactors.Z);
             QuarterTurn turn = blockReference.GetQuarterTurn();
-            Matrix3d compoundObjectTransform = blockReference.CompoundObjectTransform;
-            Vector3d translation = blockReference.CompoundObjectTransform.Translation;
             // The origin comes from the translation of CompoundObjectTransform; the
             // scaled-position value computed above is overwritten and never used.
             origin = new Vector3(blockReference.CompoundObjectTransform.Translation.X, blockReference.CompoundObjectTransform.Translation.Y, blockReference.CompoundObjectTransform.Translation.Z);

@@ -160,7 +160,7 @@ namespace Plotting
                     Entity entity = tr.GetObject(objectId, OpenMode.ForRead) as Entity;
 
                     //过滤视口
-                    if (entity is Viewport viewport)
+                    if (entity is Viewport)
                     {
                         Autodesk.AutoCAD.Geometry.Point3d minPoint3d = entity.GeometricExtents.MinPoint;
                         Autodesk.AutoCAD.Geometry.Point3d maxPoint3d = entity.GeometricExtents.MaxPoint;
