@@ -295,7 +295,7 @@ namespace Plotting
                 {
                     return QuarterTurn.Rotate180;
                 }
-                if (Math.Abs(blockReference.Rotation - 4.71238898038469) < 0.1)
+                if (Math.Abs(blockReference.Rotation - 3.0 * Math.PI / 2.0) < 0.1)
                 {
                     return QuarterTurn.Rotate270;
                 }
