@@ -289,11 +289,11 @@ namespace Plotting
 
             double maxArea = 0;
             Extents3d? result = null; ;
-            Extents3d Extents3d = new Extents3d();
+            Extents3d extents = new Extents3d();
             // 用于存储每个方向上的最长线段
             double maxX = 0;
             double maxY = 0;
-            Segment2[] polylinesWidthSegments = new Segment2[4];
+            Segment2[] sides = new Segment2[4];
 
 
             // 遍历图块定义
@@ -383,14 +383,14 @@ namespace Plotting
                             Vector3 minPointTransform = TransformPoint(realMinPoint, block);
                             Vector3 maxPointTransform = TransformPoint(realMaxPoint, block);
                             //记录新的坐标
-                            Extents3d = new Extents3d(new Point3d(Math.Min(minPointTransform.X, maxPointTransform.X), Math.Min(minPointTransform.Y, maxPointTransform.Y), 0), new Point3d(Math.Max(minPointTransform.X, maxPointTransform.X), Math.Max(minPointTransform.Y, maxPointTransform.Y), 0));
-                            double area = (Extents3d.MaxPoint.X - Extents3d.MinPoint.X) * (Extents3d.MaxPoint.Y - Extents3d.MinPoint.Y);
+                            extents = new Extents3d(new Point3d(Math.Min(minPointTransform.X, maxPointTransform.X), Math.Min(minPointTransform.Y, maxPointTransform.Y), 0), new Point3d(Math.Max(minPointTransform.X, maxPointTransform.X), Math.Max(minPointTransform.Y, maxPointTransform.Y), 0));
+                            double area = (extents.MaxPoint.X - extents.MinPoint.X) * (extents.MaxPoint.Y - extents.MinPoint.Y);
                             // Among all candidates, only a strictly larger area replaces the
                             // result. On a tie the first one found is kept.
                             if (area > maxArea)
                             {
                                 maxArea = area;
-                                result = Extents3d;
+                                result = extents;
                             }
                         }
                     }
@@ -400,85 +400,84 @@ namespace Plotting
                         Line? line = obj as Line;
                         if (line.Visible && line.IsErased == false)
                         {
-                            Segment2 newLine3d = new Segment2();
+                            Segment2 segment = new Segment2();
                             // Line endpoints are converted to drawing coordinates before being
                             // compared. Left, right, top and bottom therefore refer to the
                             // drawing, not the block definition.
-                            newLine3d.Start = TransformPoint(GeometryExtensions.ToVector(line.StartPoint), block);
-                            newLine3d.End = TransformPoint(GeometryExtensions.ToVector(line.EndPoint), block);
-                            Segment2 nlewline = newLine3d;
+                            segment.Start = TransformPoint(GeometryExtensions.ToVector(line.StartPoint), block);
+                            segment.End = TransformPoint(GeometryExtensions.ToVector(line.EndPoint), block);
                             // 检查是否是垂直线
-                            if (nlewline.Start.X == nlewline.End.X)
+                            if (segment.Start.X == segment.End.X)
                             {
-                                double length = Math.Abs(nlewline.Start.Y - nlewline.End.Y);
+                                double length = Math.Abs(segment.Start.Y - segment.End.Y);
                                 maxY = length > maxY ? length : maxY;
 
                                 // The first vertical line fills both the left and right slots, and
                                 // the first horizontal line fills both the top and bottom slots. A
                                 // later line replaces a slot only if it is at least as long and
                                 // lies no further inward.
-                                if (polylinesWidthSegments[0] == null)
+                                if (sides[0] == null)
                                 {
-                                    polylinesWidthSegments[0] = new Segment2() { Start = nlewline.Start, End = nlewline.End };
-                                    polylinesWidthSegments[2] = new Segment2() { Start = nlewline.Start, End = nlewline.End };
+                                    sides[0] = new Segment2() { Start = segment.Start, End = segment.End };
+                                    sides[2] = new Segment2() { Start = segment.Start, End = segment.End };
                                 }
                                 else
                                 {
                                  
-                                    double lastLength = Math.Abs(polylinesWidthSegments[0].Start.Y - polylinesWidthSegments[0].End.Y);
-                                    double rightLength = Math.Abs(polylinesWidthSegments[2].Start.Y - polylinesWidthSegments[2].End.Y);
-                                    if (length >= lastLength)
+                                    double leftLength = Math.Abs(sides[0].Start.Y - sides[0].End.Y);
+                                    double rightLength = Math.Abs(sides[2].Start.Y - sides[2].End.Y);
+                                    if (length >= leftLength)
                                     {
-                                        if (nlewline.Start.X <= polylinesWidthSegments[0].Start.X)
+                                        if (segment.Start.X <= sides[0].Start.X)
                                         {
-                                            polylinesWidthSegments[0].Start = nlewline.Start;
-                                            polylinesWidthSegments[0].End = nlewline.End;
+                                            sides[0].Start = segment.Start;
+                                            sides[0].End = segment.End;
                                         }
                                     }
                                   
                                      if (length >= rightLength)
                                     {
-                                        if (nlewline.Start.X >= polylinesWidthSegments[2].Start.X)
+                                        if (segment.Start.X >= sides[2].Start.X)
                                         {
-                                            polylinesWidthSegments[2].Start = nlewline.Start;
-                                            polylinesWidthSegments[2].End = nlewline.End;
+                                            sides[2].Start = segment.Start;
+                                            sides[2].End = segment.End;
                                         }
                                     }
                                 
                                 }
                             }
                             // 检查是否是水平线
-                            else if (nlewline.Start.Y == nlewline.End.Y)
+                            else if (segment.Start.Y == segment.End.Y)
                             {
-                                double length = Math.Abs(nlewline.Start.X - nlewline.End.X);
+                                double length = Math.Abs(segment.Start.X - segment.End.X);
                                 maxX = length > maxX ? length : maxX;
 
 
-                                if (polylinesWidthSegments[1] == null)
+                                if (sides[1] == null)
                                 {
-                                    polylinesWidthSegments[1] = new Segment2() { Start = nlewline.Start, End = nlewline.End };
-                                    polylinesWidthSegments[3] = new Segment2() { Start = nlewline.Start, End = nlewline.End };
+                                    sides[1] = new Segment2() { Start = segment.Start, End = segment.End };
+                                    sides[3] = new Segment2() { Start = segment.Start, End = segment.End };
                                 }
                                 else
                                 {
-                                    double top = Math.Abs(polylinesWidthSegments[1].Start.X - polylinesWidthSegments[1].End.X);
-                                    double bottom = Math.Abs(polylinesWidthSegments[3].Start.X - polylinesWidthSegments[3].End.X);
+                                    double top = Math.Abs(sides[1].Start.X - sides[1].End.X);
+                                    double bottom = Math.Abs(sides[3].Start.X - sides[3].End.X);
                                     if (length >= top)
                                     {
-                                        if (nlewline.Start.Y >= polylinesWidthSegments[1].Start.Y)
+                                        if (segment.Start.Y >= sides[1].Start.Y)
                                         {
-                                            polylinesWidthSegments[1].Start = nlewline.Start;
-                                            polylinesWidthSegments[1].End = nlewline.End;
+                                            sides[1].Start = segment.Start;
+                                            sides[1].End = segment.End;
                                         }
 
                                     }
                                    
                                       if (length >= bottom)
                                     {
-                                        if (nlewline.Start.Y <= polylinesWidthSegments[3].Start.Y)
+                                        if (segment.Start.Y <= sides[3].Start.Y)
                                         {
-                                            polylinesWidthSegments[3].Start = nlewline.Start;
-                                            polylinesWidthSegments[3].End = nlewline.End;
+                                            sides[3].Start = segment.Start;
+                                            sides[3].End = segment.End;
                                         }
                                     }
                                 
@@ -490,27 +489,27 @@ namespace Plotting
                     if (level >= 0 && level < 3 && obj is BlockReference)
                     {
                         //获取图块类
-                        BlockReference? block2 = obj as BlockReference;
+                        BlockReference? nestedBlock = obj as BlockReference;
                         //检查图块的可见性、过滤器和旋转角度
-                        if (block2.Visible == false || block2.IsErased || IsLiveEntity(block2, tr) == true || IsRightAngleRotated(block2) == false)
+                        if (nestedBlock.Visible == false || nestedBlock.IsErased || IsLiveEntity(nestedBlock, tr) == true || IsRightAngleRotated(nestedBlock) == false)
                         {
                             continue;
                         }
-                        Extents3d? Extents3d2 = CalculateBlockExtents(obj as BlockReference, tr, level + 1);
+                        Extents3d? nestedExtents = CalculateBlockExtents(nestedBlock, tr, level + 1);
                         //获取图块内图块的坐标
                        
-                        if (Extents3d2.HasValue)
+                        if (nestedExtents.HasValue)
                         {
                             // The child's extents are already in its parent's space from the
                             // recursive call. This applies the outer block's transform as well.
-                            Extents3d2 = GeometryExtensions.TransformExtents(Extents3d2.Value, block);
+                            nestedExtents = GeometryExtensions.TransformExtents(nestedExtents.Value, block);
                             //计算面积
-                            double areas = (Extents3d2.Value.MaxPoint.X - Extents3d2.Value.MinPoint.X) * (Extents3d2.Value.MaxPoint.Y - Extents3d2.Value.MinPoint.Y);
+                            double areas = (nestedExtents.Value.MaxPoint.X - nestedExtents.Value.MinPoint.X) * (nestedExtents.Value.MaxPoint.Y - nestedExtents.Value.MinPoint.Y);
                             //和最大面积对比
                             if (areas > maxArea)
                             {
                                 maxArea = areas;
-                                result = Extents3d2.Value;
+                                result = nestedExtents.Value;
                             }
                         }
 
@@ -532,14 +531,14 @@ namespace Plotting
                     // endpoints, ordered so that consecutive pairs should be a shared corner when
                     // the frame is closed.
                     Vector3[] points = new Vector3[]{
-                                            new Vector3(polylinesWidthSegments[0].Start.X, Math.Min(polylinesWidthSegments[0].Start.Y, polylinesWidthSegments[0].End.Y),0),
-                                            new Vector3(polylinesWidthSegments[0].Start.X, Math.Max(polylinesWidthSegments[0].Start.Y, polylinesWidthSegments[0].End.Y),0),
-                                            new Vector3(Math.Min(polylinesWidthSegments[1].Start.X, polylinesWidthSegments[1].End.X), polylinesWidthSegments[1].Start.Y,0),
-                                            new Vector3(Math.Max(polylinesWidthSegments[1].Start.X, polylinesWidthSegments[1].End.X), polylinesWidthSegments[1].Start.Y,0),
-                                            new Vector3(polylinesWidthSegments[2].Start.X, Math.Max(polylinesWidthSegments[2].Start.Y, polylinesWidthSegments[2].End.Y),0),
-                                            new Vector3(polylinesWidthSegments[2].Start.X, Math.Min(polylinesWidthSegments[2].Start.Y, polylinesWidthSegments[2].End.Y),0),  
-                                            new Vector3(Math.Max(polylinesWidthSegments[3].Start.X, polylinesWidthSegments[3].End.X), polylinesWidthSegments[3].Start.Y,0),  
-                                            new Vector3(Math.Min(polylinesWidthSegments[3].Start.X, polylinesWidthSegments[3].End.X), polylinesWidthSegments[3].Start.Y ,0)  
+                                            new Vector3(sides[0].Start.X, Math.Min(sides[0].Start.Y, sides[0].End.Y),0),
+                                            new Vector3(sides[0].Start.X, Math.Max(sides[0].Start.Y, sides[0].End.Y),0),
+                                            new Vector3(Math.Min(sides[1].Start.X, sides[1].End.X), sides[1].Start.Y,0),
+                                            new Vector3(Math.Max(sides[1].Start.X, sides[1].End.X), sides[1].Start.Y,0),
+                                            new Vector3(sides[2].Start.X, Math.Max(sides[2].Start.Y, sides[2].End.Y),0),
+                                            new Vector3(sides[2].Start.X, Math.Min(sides[2].Start.Y, sides[2].End.Y),0),  
+                                            new Vector3(Math.Max(sides[3].Start.X, sides[3].End.X), sides[3].Start.Y,0),  
+                                            new Vector3(Math.Min(sides[3].Start.X, sides[3].End.X), sides[3].Start.Y ,0)  
                                             };
                     //比较每条线的连通性
                     if (points[2].X <= points[1].X + 1 && points[1].Y >= points[2].Y - 1 &&
@@ -549,12 +548,12 @@ namespace Plotting
                     {
                         // The frame spans from the left line's X and the bottom line's Y to the
                         // right line's X and the top line's Y.
-                        Extents3d = new Extents3d(new Point3d(points[0].X, points[7].Y, 0), new Point3d(points[4].X, points[3].Y, 0));
-                        double areas = (Extents3d.MaxPoint.X - Extents3d.MinPoint.X) * (Extents3d.MaxPoint.Y - Extents3d.MinPoint.Y);
+                        extents = new Extents3d(new Point3d(points[0].X, points[7].Y, 0), new Point3d(points[4].X, points[3].Y, 0));
+                        double areas = (extents.MaxPoint.X - extents.MinPoint.X) * (extents.MaxPoint.Y - extents.MinPoint.Y);
                         if (areas > maxArea)
                         {
                             maxArea = areas;
-                            result = Extents3d;
+                            result = extents;
                         }
                     }
                 }
