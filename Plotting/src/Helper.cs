@@ -13,21 +13,21 @@ namespace Plotting
     /// </summary>
     public class ExtentsHolder
     {
-        private Extents3d? MyExtents;
+        private Extents3d? extents;
         public Extents3d? Extents
         {
             get
             {
-                return MyExtents;
+                return extents;
             }
             set
             {
-                MyExtents = value;
+                extents = value;
             }
         }
         public ExtentsHolder(Extents3d? extents)
         {
-            MyExtents = extents;
+            this.extents = extents;
         }
     }
     internal static class ExtentsHelper
@@ -74,8 +74,8 @@ namespace Plotting
                 ypos.Add(point.Y);
             }
             // 检查x数组
-            List<double> xs = GetArrys(xpos);
-            List<double> ys = GetArrys(ypos);
+            List<double> xs = GetDistinctLevels(xpos);
+            List<double> ys = GetDistinctLevels(ypos);
             // Exactly two distinct X levels and two distinct Y levels are required. This rejects
             // L-shapes and stepped outlines even when every edge is axis-aligned.
             if (xs.Count != 2)
@@ -112,7 +112,7 @@ namespace Plotting
 
             return true;
         }
-        private static bool IsLiveEntity(BlockReference blockReference, Transaction tr)
+        private static bool IsFilteredBlock(BlockReference blockReference, Transaction tr)
         {
             if (blockReference == null)
             {
@@ -137,7 +137,7 @@ namespace Plotting
         /// compared against the first value of its group, so a slow drift of 0.09 per step starts a
         /// new level only after it passes 0.1. An empty input gives an empty list.
         /// </summary>
-        static List<double> GetArrys(List<double> xpos, double error = 0.1)
+        static List<double> GetDistinctLevels(List<double> xpos, double error = 0.1)
         {
             List<double> result = new List<double>();
             if (xpos.Count == 0)
@@ -269,12 +269,12 @@ namespace Plotting
                 // Null, erased or non-entity objects count as ignored, so callers skip them.
                 return true;
             }
-            Entity Entity = tr.GetObject(objId, OpenMode.ForRead) as Entity;
-            if (Entity == null)
+            Entity entity = tr.GetObject(objId, OpenMode.ForRead) as Entity;
+            if (entity == null)
             {
                 return true;
             }
-            string layerName = Entity.Layer;
+            string layerName = entity.Layer;
 
             // Check if the layer name is in the ignore list
             if (Singleton<Config>.Instance.IgnoreLayerNames != null && Singleton<Config>.Instance.IgnoreLayerNames.Contains(layerName))
@@ -491,7 +491,7 @@ namespace Plotting
                         //获取图块类
                         BlockReference? nestedBlock = obj as BlockReference;
                         //检查图块的可见性、过滤器和旋转角度
-                        if (nestedBlock.Visible == false || nestedBlock.IsErased || IsLiveEntity(nestedBlock, tr) == true || IsRightAngleRotated(nestedBlock) == false)
+                        if (nestedBlock.Visible == false || nestedBlock.IsErased || IsFilteredBlock(nestedBlock, tr) == true || IsRightAngleRotated(nestedBlock) == false)
                         {
                             continue;
                         }
@@ -562,7 +562,7 @@ namespace Plotting
             return result;
         }
 
-        public static Vector3 TransformPoint(Vector3 realmin, BlockReference blockReference)
+        public static Vector3 TransformPoint(Vector3 point, BlockReference blockReference)
         {
             Scale3d BlockScale = blockReference.ScaleFactors;
 
@@ -600,25 +600,25 @@ namespace Plotting
 
             // Local coordinates are scaled per axis before rotation and offset. Negative scale
             // factors therefore mirror the point here.
-            Vector3 minPointScaled = new Vector3(realmin.X * BlockScale.X,
-            realmin.Y * BlockScale.Y,
-            realmin.Z * BlockScale.Z);
-            Vector3 transformPoint = minPointScaled + BlockOffset;
+            Vector3 scaledPoint = new Vector3(point.X * BlockScale.X,
+            point.Y * BlockScale.Y,
+            point.Z * BlockScale.Z);
+            Vector3 transformPoint = scaledPoint + BlockOffset;
             if (rotation == QuarterTurn.Rotate90)
             {
                 // A quarter turn of Rotate90 maps the scaled local point (x, y) to (ox - y, oy
                 // + x). Example: the offset is (100, 50) and the scaled point is (10, 20), so the
                 // result is (80, 60). Rotate180 maps it to (ox - x, oy - y) and Rotate270 to (ox +
                 // y, oy - x). Any other value keeps the plain sum.
-                transformPoint = new Vector3(BlockOffset.X - minPointScaled.Y, BlockOffset.Y + minPointScaled.X, minPointScaled.Z);
+                transformPoint = new Vector3(BlockOffset.X - scaledPoint.Y, BlockOffset.Y + scaledPoint.X, scaledPoint.Z);
             }
             else if (rotation == QuarterTurn.Rotate180)
             {
-                transformPoint = new Vector3(BlockOffset.X - minPointScaled.X, BlockOffset.Y - minPointScaled.Y, minPointScaled.Z);
+                transformPoint = new Vector3(BlockOffset.X - scaledPoint.X, BlockOffset.Y - scaledPoint.Y, scaledPoint.Z);
             }
             else if (rotation == QuarterTurn.Rotate270)
             {
-                transformPoint = new Vector3(BlockOffset.X + minPointScaled.Y, BlockOffset.Y - minPointScaled.X, minPointScaled.Z);
+                transformPoint = new Vector3(BlockOffset.X + scaledPoint.Y, BlockOffset.Y - scaledPoint.X, scaledPoint.Z);
             }
 
             return transformPoint;
