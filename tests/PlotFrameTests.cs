@@ -245,7 +245,7 @@ namespace Tests
         {
             PlotDwg.New();
             BlockReference br = PlotDwg.Ref(ObjectId.Null, 10, 20, deg, scale);
-            Vector32 a = BlockExtents.TransformPoint(new Vector32(2, 1, 0), br);
+            Point3 a = BlockExtents.TransformPoint(new Point3(2, 1, 0), br);
             Vector3 b = GeometryExtensions.TransformPoint(new Vector3(2, 1, 0), br);
             Assert.Equal(PlotDwg.Show(ex, ey, ex, ey), PlotDwg.Show(a.X(), a.Y(), a.X(), a.Y()));
             Assert.Equal(PlotDwg.Show(ex, ey, ex, ey), PlotDwg.Show(b.X, b.Y, b.X, b.Y));

@@ -11,15 +11,15 @@ namespace Plotting
     /// </summary>
     public static class BlockExtents
     {
-        public static Point3d ToPoint3d(this Vector32 point)
+        public static Point3d ToPoint3d(this Point3 point)
         {
 
             return new Point3d(point.X(), point.Y(), point.Z());
         }
 
-        public static Vector32 ToVector3(this Point3d point)
+        public static Point3 ToPoint3(this Point3d point)
         {
-            return new Vector32(point.X, point.Y, point.Z);
+            return new Point3(point.X, point.Y, point.Z);
         }
 
         /// <summary>
@@ -28,8 +28,8 @@ namespace Plotting
         /// </summary>
         public static Extents3d TransformExtents(this Extents3d ext, BlockReference block)
         {
-            var pMin = ext.MinPoint.ToVector3().TransformPoint(block).ToPoint3d();
-            var pMax = ext.MaxPoint.ToVector3().TransformPoint(block).ToPoint3d();
+            var pMin = ext.MinPoint.ToPoint3().TransformPoint(block).ToPoint3d();
+            var pMax = ext.MaxPoint.ToPoint3().TransformPoint(block).ToPoint3d();
             var minPoints = new Point3d(Math.Min(pMin.X, pMax.X), Math.Min(pMin.Y, pMax.Y), 0);
             var MaxPoints = new Point3d(Math.Max(pMin.X, pMax.X), Math.Max(pMin.Y, pMax.Y), 0);
             return new Extents3d(minPoints, MaxPoints);
@@ -39,16 +39,16 @@ namespace Plotting
         /// Scales the point per axis, then applies the block's quarter-turn rotation about its
         /// insertion point. Angles between the quarter turns snap to the nearest one.
         /// </summary>
-        public static Vector32 TransformPoint(this Vector32 point, BlockReference block)
+        public static Point3 TransformPoint(this Point3 point, BlockReference block)
         {
             Scale3d scale = block.ScaleFactors;
 
-            var position = block.Position.ToVector3();
+            var position = block.Position.ToPoint3();
 
 
             // Fallback origin: the block position scaled by the block's own scale factors. It is
             // used only when the compound transform carries no translation.
-            Vector32 origin = new Vector32(position.X() * scale.X, position.Y() * scale.Y, position.Z() * scale.Z);
+            Point3 origin = new Point3(position.X() * scale.X, position.Y() * scale.Y, position.Z() * scale.Z);
 
             QuarterTurn turn = block.GetRotation();
             // A nonzero translation in CompoundObjectTransform replaces the scaled position as the
@@ -57,28 +57,28 @@ namespace Plotting
 
             if (translation != new Vector3d())
             {
-                origin = new Vector32(translation.X, translation.Y, translation.Z);
+                origin = new Point3(translation.X, translation.Y, translation.Z);
             }
-            Vector32 scaled = new Vector32(point.X() * scale.X, point.Y() * scale.Y, point.Z() * scale.Z);
+            Point3 scaled = new Point3(point.X() * scale.X, point.Y() * scale.Y, point.Z() * scale.Z);
 
             // With rotation Rotate0 (0°) or any other value, the result is just scaled point plus
             // origin.
-            Vector32 result = scaled + origin;
+            Point3 result = scaled + origin;
             if (turn == QuarterTurn.Rotate90)
             {
                 // 90°: (x, y) maps to (-y, x). For example, with origin (10,0) and scaled point
                 // (2,3), the result is (7,2,z).
-                result = new Vector32(origin.X() - scaled.Y(), origin.Y() + scaled.X(), scaled.Z());
+                result = new Point3(origin.X() - scaled.Y(), origin.Y() + scaled.X(), scaled.Z());
             }
             else if (turn == QuarterTurn.Rotate180)
             {
                 // 180°: (x, y) maps to (-x, -y).
-                result = new Vector32(origin.X() - scaled.X(), origin.Y() - scaled.Y(), scaled.Z());
+                result = new Point3(origin.X() - scaled.X(), origin.Y() - scaled.Y(), scaled.Z());
             }
             else if (turn == QuarterTurn.Rotate270)
             {
                 // 270°: (x, y) maps to (y, -x).
-                result = new Vector32(origin.X() + scaled.Y(), origin.Y() - scaled.X(), scaled.Z());
+                result = new Point3(origin.X() + scaled.Y(), origin.Y() - scaled.X(), scaled.Z());
             }
             return result;
         }
@@ -169,8 +169,8 @@ namespace Plotting
                             Math.Max(Math.Max(Math.Max(corners[0].Y, corners[1].Y), corners[2].Y), corners[3].Y),
                             Math.Max(Math.Max(Math.Max(corners[0].Z, corners[1].Z), corners[2].Z), corners[3].Z));
 
-                        Vector32 p1 = pMin.ToVector3();
-                        Vector32 p2 = pMax.ToVector3();
+                        Point3 p1 = pMin.ToPoint3();
+                        Point3 p2 = pMax.ToPoint3();
                         var pMin3 = p1.TransformPoint(br);
                         var pMax3 = p2.TransformPoint(br);
                         ext = new Extents3d(new Point3d(Math.Min(pMin3.X(), pMax3.X()), Math.Min(pMin3.Y(), pMax3.Y()), 0), new Point3d(Math.Max(pMin3.X(), pMax3.X()), Math.Max(pMin3.Y(), pMax3.Y()), 0));
@@ -190,8 +190,8 @@ namespace Plotting
                     if (li.Visible && !li.IsErased)
                     {
                         Segment segment = new Segment();
-                        segment.Start(li.StartPoint.ToVector3().TransformPoint(br));
-                        segment.End(li.EndPoint.ToVector3().TransformPoint(br));
+                        segment.Start(li.StartPoint.ToPoint3().TransformPoint(br));
+                        segment.End(li.EndPoint.ToPoint3().TransformPoint(br));
                         // Exact equality on X means a vertical line. sides[0] keeps the leftmost and
                         // sides[2] the rightmost of the longest vertical lines seen so far.
                         if (segment.Start().X() == segment.End().X())
@@ -360,7 +360,7 @@ namespace Plotting
         /// The same mapping as TransformPoint, except that the fallback origin uses the raw Point3d
         /// position.
         /// </summary>
-        public static Vector32 TransformOffset(Vector32 point, BlockReference block)
+        public static Point3 TransformOffset(Point3 point, BlockReference block)
         {
             Scale3d scale = block.ScaleFactors;
 
@@ -368,25 +368,25 @@ namespace Plotting
             QuarterTurn turn = block.GetRotation();
 
 
-            Vector32 origin = new Vector32(position.X * scale.X, position.Y * scale.Y, position.Z * scale.Z);
+            Point3 origin = new Point3(position.X * scale.X, position.Y * scale.Y, position.Z * scale.Z);
 
             Vector3d translation = block.CompoundObjectTransform == new Matrix3d() ? new Matrix3d().Translation : block.CompoundObjectTransform.Translation;
 
-            if (translation != new Vector3d()) origin = new Vector32(translation.X, translation.Y, translation.Z);
-            Vector32 scaled = new Vector32(point.X() * scale.X, point.Y() * scale.Y, point.Z() * scale.Z);
+            if (translation != new Vector3d()) origin = new Point3(translation.X, translation.Y, translation.Z);
+            Point3 scaled = new Point3(point.X() * scale.X, point.Y() * scale.Y, point.Z() * scale.Z);
 
-            Vector32 result = scaled + origin;
+            Point3 result = scaled + origin;
             if (turn == QuarterTurn.Rotate90)
             {
-                result = new Vector32(origin.X() - scaled.Y(), origin.Y() + scaled.X(), scaled.Z());
+                result = new Point3(origin.X() - scaled.Y(), origin.Y() + scaled.X(), scaled.Z());
             }
             else if (turn == QuarterTurn.Rotate180)
             {
-                result = new Vector32(origin.X() - scaled.X(), origin.Y() - scaled.Y(), scaled.Z());
+                result = new Point3(origin.X() - scaled.X(), origin.Y() - scaled.Y(), scaled.Z());
             }
             else if (turn == QuarterTurn.Rotate270)
             {
-                result = new Vector32(origin.X() + scaled.Y(), origin.Y() - scaled.X(), scaled.Z());
+                result = new Point3(origin.X() + scaled.Y(), origin.Y() - scaled.X(), scaled.Z());
 
             }
             return result;

@@ -7,12 +7,12 @@ namespace Plotting
     /// </summary>
     public class Segment
     {
-        private Vector32 start;
-        private Vector32 end;
+        private Point3 start;
+        private Point3 end;
 
-        public Vector32 Start() { return this.start; }
-        public void Start(Vector32 value) { this.start = value; }
-        public Vector32 End() { return this.end; }
-        public void End(Vector32 value) { this.end = value; }
+        public Point3 Start() { return this.start; }
+        public void Start(Point3 value) { this.start = value; }
+        public Point3 End() { return this.end; }
+        public void End(Point3 value) { this.end = value; }
     }
 }

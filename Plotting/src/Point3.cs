@@ -6,7 +6,7 @@ namespace Plotting
     /// A mutable 3D point using method-style accessors. Arithmetic always returns a new instance
     /// and never changes its operands.
     /// </summary>
-    public class Vector32
+    public class Point3
     {
         private double x;
         private double y;
@@ -20,23 +20,23 @@ namespace Plotting
         public double Z() { return this.z; }
         /// <summary>点高</summary>
         public void Z(double value) { this.z = value; }
-        public Vector32()
+        public Point3()
             : this(0.0, 0.0, 0.0)
         {
         }
-        public Vector32(double x, double y, double z)
+        public Point3(double x, double y, double z)
         {
             this.X(x);
             this.Y(y);
             this.Z(z);
         }
-        public double DistanceTo(Vector32 to)
+        public double DistanceTo(Point3 to)
         {
             return Math.Sqrt((this.X() - to.X()) * (this.X() - to.X()) + (this.Y() - to.Y()) * (this.Y() - to.Y()) + (this.Z() - to.Z()) * (this.Z() - to.Z()));
         }
-        public static Vector32 operator +(Vector32 left, Vector32 right)
+        public static Point3 operator +(Point3 left, Point3 right)
         {
-            return new Vector32(left.X() + right.X(), left.Y() + right.Y(), left.Z() + right.Z());
+            return new Point3(left.X() + right.X(), left.Y() + right.Y(), left.Z() + right.Z());
         }
 
         /// <summary>
