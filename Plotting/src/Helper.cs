@@ -293,7 +293,7 @@ namespace Plotting
             // 用于存储每个方向上的最长线段
             double maxX = 0;
             double maxY = 0;
-            Segment2[] sides = new Segment2[4];
+            Vector3Segment[] sides = new Vector3Segment[4];
 
 
             // 遍历图块定义
@@ -400,7 +400,7 @@ namespace Plotting
                         Line? line = obj as Line;
                         if (line.Visible && line.IsErased == false)
                         {
-                            Segment2 segment = new Segment2();
+                            Vector3Segment segment = new Vector3Segment();
                             // Line endpoints are converted to drawing coordinates before being
                             // compared. Left, right, top and bottom therefore refer to the
                             // drawing, not the block definition.
@@ -418,8 +418,8 @@ namespace Plotting
                                 // lies no further inward.
                                 if (sides[0] == null)
                                 {
-                                    sides[0] = new Segment2() { Start = segment.Start, End = segment.End };
-                                    sides[2] = new Segment2() { Start = segment.Start, End = segment.End };
+                                    sides[0] = new Vector3Segment() { Start = segment.Start, End = segment.End };
+                                    sides[2] = new Vector3Segment() { Start = segment.Start, End = segment.End };
                                 }
                                 else
                                 {
@@ -455,8 +455,8 @@ namespace Plotting
 
                                 if (sides[1] == null)
                                 {
-                                    sides[1] = new Segment2() { Start = segment.Start, End = segment.End };
-                                    sides[3] = new Segment2() { Start = segment.Start, End = segment.End };
+                                    sides[1] = new Vector3Segment() { Start = segment.Start, End = segment.End };
+                                    sides[3] = new Vector3Segment() { Start = segment.Start, End = segment.End };
                                 }
                                 else
                                 {

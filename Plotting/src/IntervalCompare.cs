@@ -342,7 +342,7 @@ namespace Plotting
         }
     }
 
-    class Segment2
+    class Vector3Segment
     {
         private Vector3 start;
         private Vector3 end;
