@@ -467,9 +467,9 @@ namespace Plotting
             // were found.
             if (vLines != null && hLines != null && vLines.Count > 0 && hLines.Count > 0)
             {
-                var ox = new ChainBuilder(hLines, vLines);
-                ox.Progress += Progress;
-                foreach (BoundBlock2d rect in ox.BuildChains())
+                var chainBuilder = new ChainBuilder(hLines, vLines);
+                chainBuilder.Progress += Progress;
+                foreach (BoundBlock2d rect in chainBuilder.BuildChains())
                 {
                     var st = new Point3d(rect.GetMinimumPoint().X, rect.GetMinimumPoint().Y, 0);
                     var ed = new Point3d(rect.GetMaximumPoint().X, rect.GetMaximumPoint().Y, 0);
@@ -587,9 +587,9 @@ namespace Plotting
 
             if (vLines != null && hLines != null && vLines.Count > 0 && hLines.Count > 0)
             {
-                ChainBuilder ox = new ChainBuilder(hLines, vLines);
-                ox.Progress += Progress;
-                foreach (BoundBlock2d rect in ox.BuildChains())
+                ChainBuilder chainBuilder = new ChainBuilder(hLines, vLines);
+                chainBuilder.Progress += Progress;
+                foreach (BoundBlock2d rect in chainBuilder.BuildChains())
                 {
                     var st = new Autodesk.AutoCAD.Geometry.Point3d(rect.GetMinimumPoint().X, rect.GetMinimumPoint().Y, 0);
                     var ed = new Autodesk.AutoCAD.Geometry.Point3d(rect.GetMaximumPoint().X, rect.GetMaximumPoint().Y, 0);
