@@ -62,18 +62,18 @@ namespace Plotting
         public int Compare(object x, object y)
         {
             Line line = x as Line;
-            Point3d point3d = SegmentEndpoints.LeftPoint(line);
-            Point3d point3d2 = SegmentEndpoints.RightPoint(line);
-            Line line2 = y as Line;
-            Point3d point3d3 = SegmentEndpoints.LeftPoint(line2);
-            Point3d point3d4 = SegmentEndpoints.RightPoint(line2);
-            if (IntervalCompare.ClassifyRange(point3d.X, point3d3.X) == 0 && IntervalCompare.ClassifyRange(point3d.Y, point3d3.Y) == 0 && IntervalCompare.ClassifyRange(point3d2.X, point3d4.X) == 0 && IntervalCompare.ClassifyRange(point3d2.Y, point3d4.Y) == 0)
+            Point3d left = SegmentEndpoints.LeftPoint(line);
+            Point3d right = SegmentEndpoints.RightPoint(line);
+            Line otherLine = y as Line;
+            Point3d otherLeft = SegmentEndpoints.LeftPoint(otherLine);
+            Point3d otherRight = SegmentEndpoints.RightPoint(otherLine);
+            if (IntervalCompare.ClassifyRange(left.X, otherLeft.X) == 0 && IntervalCompare.ClassifyRange(left.Y, otherLeft.Y) == 0 && IntervalCompare.ClassifyRange(right.X, otherRight.X) == 0 && IntervalCompare.ClassifyRange(right.Y, otherRight.Y) == 0)
             {
                 return 0;
             }
             // Lines are ordered by left-end Y, then left-end X, each compared within tolerance.
             // Lines equal within tolerance at both ends compare as 0.
-            if (IntervalCompare.ClassifyRange(point3d.Y, point3d3.Y) < 0 || (IntervalCompare.ClassifyRange(point3d.Y, point3d3.Y) == 0 && IntervalCompare.ClassifyRange(point3d.X, point3d3.X) < 0))
+            if (IntervalCompare.ClassifyRange(left.Y, otherLeft.Y) < 0 || (IntervalCompare.ClassifyRange(left.Y, otherLeft.Y) == 0 && IntervalCompare.ClassifyRange(left.X, otherLeft.X) < 0))
             {
                 return -1;
             }
@@ -226,7 +226,7 @@ namespace Plotting
             }
             // Progress starts at 40 and rises by one per frame found, capped at 90 below, so the
             // caller sees values from 41 to 90 while frames are built.
-            frames = new ArrayList(); int num = 40;
+            frames = new ArrayList(); int percent = 40;
             // Each pass consumes the first remaining horizontal line in bottom-to-top,
             // left-to-right order, so the loop always ends after one pass per horizontal line
             // whether or not a frame is found.
@@ -236,32 +236,32 @@ namespace Plotting
                 Point3d minPoint = line.GeometricExtents.MinPoint;
                 Point3d maxPoint = line.GeometricExtents.MaxPoint;
                 pendingLines.RemoveAt(0);
-                string key = PointKey(minPoint);
-                Line line2 = (Line)startPoints[key];
-                if (!(line2 == null))
+                string leftKey = PointKey(minPoint);
+                Line leftSide = (Line)startPoints[leftKey];
+                if (!(leftSide == null))
                 {
-                    string key2 = PointKey(maxPoint);
-                    Line line3 = (Line)startPoints[key2];
-                    if (!(line3 == null))
+                    string rightKey = PointKey(maxPoint);
+                    Line rightSide = (Line)startPoints[rightKey];
+                    if (!(rightSide == null))
                     {
                         // A frame exists only when vertical lines start at both ends of this
                         // bottom edge and a horizontal line joins their tops; the top edge is
                         // rebuilt from the two tops and looked up by its exact rounded key.
-                        Line item = new Line(line2.GeometricExtents.MaxPoint, line3.GeometricExtents.MaxPoint);
-                        string key3 = SegmentKey(item);
-                        if (segments.ContainsKey(key3))
+                        Line top = new Line(leftSide.GeometricExtents.MaxPoint, rightSide.GeometricExtents.MaxPoint);
+                        string topKey = SegmentKey(top);
+                        if (segments.ContainsKey(topKey))
                         {
                             // Removing the matched start points and top edge stops a later bottom
                             // edge from reusing the same sides or top, so shared lines can close
                             // at most one frame.
-                            startPoints.Remove(key);
-                            startPoints.Remove(key2);
-                            segments.Remove(key3);
+                            startPoints.Remove(leftKey);
+                            startPoints.Remove(rightKey);
+                            segments.Remove(topKey);
                             // The frame runs from the bottom edge's lower-left corner to the top
                             // edge's upper-right corner.
-                            BoundBlock2d boundBlock2d = new BoundBlock2d(new Point2d(line.GeometricExtents.MinPoint.X, line.GeometricExtents.MinPoint.Y), new Point2d(item.GeometricExtents.MaxPoint.X, item.GeometricExtents.MaxPoint.Y));
-                            frames.Add(boundBlock2d); num++;
-                            Progress?.Invoke((num < 90) ? num : 90);
+                            BoundBlock2d boundBlock2d = new BoundBlock2d(new Point2d(line.GeometricExtents.MinPoint.X, line.GeometricExtents.MinPoint.Y), new Point2d(top.GeometricExtents.MaxPoint.X, top.GeometricExtents.MaxPoint.Y));
+                            frames.Add(boundBlock2d); percent++;
+                            Progress?.Invoke((percent < 90) ? percent : 90);
                         }
                     }
                 }
@@ -372,12 +372,12 @@ namespace Plotting
 
         public static Extents3d TransformExtents(this Extents3d extents, BlockReference blockReference)
         {
-            Point3d point3d1 = extents.MinPoint.ToVector().TransformPoint(blockReference).ToPoint3d();
-            Point3d point3d = extents.MaxPoint.ToVector().TransformPoint(blockReference).ToPoint3d();
+            Point3d transformedMin = extents.MinPoint.ToVector().TransformPoint(blockReference).ToPoint3d();
+            Point3d transformedMax = extents.MaxPoint.ToVector().TransformPoint(blockReference).ToPoint3d();
             // Min and max are taken again after the transform because a rotation of 90° or more
             // can swap which corner is lower or left. Z is flattened to 0.
-            Point3d minPoint = new Point3d(Math.Min(point3d1.X, point3d.X), Math.Min(point3d1.Y, point3d.Y), 0.0);
-            Point3d maxPoint = new Point3d(Math.Max(point3d1.X, point3d.X), Math.Max(point3d1.Y, point3d.Y), 0.0);
+            Point3d minPoint = new Point3d(Math.Min(transformedMin.X, transformedMax.X), Math.Min(transformedMin.Y, transformedMax.Y), 0.0);
+            Point3d maxPoint = new Point3d(Math.Max(transformedMin.X, transformedMax.X), Math.Max(transformedMin.Y, transformedMax.Y), 0.0);
             return new Extents3d(minPoint, maxPoint);
         }
 
