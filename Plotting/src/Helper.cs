@@ -288,7 +288,7 @@ namespace Plotting
         {
 
             double maxArea = 0;
-            Extents3d? result = null; ;
+            Extents3d? result = null;
             Extents3d extents = new Extents3d();
             // 用于存储每个方向上的最长线段
             double maxX = 0;
@@ -312,7 +312,7 @@ namespace Plotting
                     {
                         Entity entity = tr.GetObject(objId, OpenMode.ForRead) as Entity;
                         //检查可见性 是否删除 是否在忽略图层 是否被冻结
-                        if (entity == null || entity.Visible == false || entity.IsErased == true || entity.Visible == false || IsIgnoredLayer(objId, tr) || !IsVisibleOnScreen(objId, tr))
+                        if (entity == null || entity.Visible == false || entity.IsErased == true || IsIgnoredLayer(objId, tr) || !IsVisibleOnScreen(objId, tr))
                         {
                             continue;
                         }

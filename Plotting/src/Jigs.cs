@@ -166,9 +166,7 @@ namespace Plotting
                     string cellText = string.Empty;
                     if (rowData != null)
                     {
-                        string key = colDef.ColumnText != null
-                            ? colDef.ColumnText
-                            : colDef.ColumnText;
+                        string key = colDef.ColumnText;
 
                         if (!string.IsNullOrEmpty(key) && rowData.ContainsKey(key))
                         {
